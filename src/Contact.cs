@@ -1,0 +1,38 @@
+/*
+ * Immutable value records for contact groups and contacts; Alias defaults to empty, so a contact
+ * with neither nickname nor alias shows its Id.
+ */
+namespace LorviVex;
+
+/// <summary>
+/// Groups are keyed by a numeric Id.
+/// </summary>
+public record ContactGroup(
+    long Id,
+    string Title);
+
+/// <summary>
+/// 联系人一行的不可变快照，不实现 INotifyPropertyChanged。
+/// </summary>
+public record Contact(
+    string Id,
+    string State,
+    string Status,
+    bool Online,
+    int Face,
+    long Seen,
+    long Read,
+    bool Writing,
+    string Photo,
+    int Scene,
+    bool CanSeeMe,
+    long Folder,
+    string Nickname,
+    bool Favorite,
+    string Alias = "")
+{
+    /// <summary>优先显示昵称，其次别名，最后是 Id。</summary>
+    public string Display => string.IsNullOrEmpty(Nickname)
+        ? (string.IsNullOrEmpty(Alias) ? Id : Alias)
+        : Nickname;
+}

@@ -1,0 +1,348 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Media;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using Microsoft.Win32;
+using NAudio.Wave;
+
+namespace LorviVex;
+
+public partial class Main : Shell
+{
+    private void BackgroundUpdate(Feed batch, bool live, int online, bool changed)
+    {
+        if (changed)
+        {
+            Dictionary<string, long> seen = batch.Contacts.Where(c => c.State == "ok").ToDictionary(c => c.Id, c => c.Seen);
+            foreach (Room room in batch.Rooms)
+                if (room.Since >= 0) seen[room.Id] = room.Seen;
+            totalUnread = History.Count(m => m.From != Api.Me && seen.TryGetValue(m.To.StartsWith('@') ? m.To : m.From, out long after) && m.Id > after);
+        }
+        string suffix = totalUnread switch { 0 => "", 1 => "    •    1 necitit", _ => $"    •    {totalUnread} necitite" };
+        connection.Text = $"Conectat    •    {online} online" + suffix;
+        tray?.Update("Valraren! • " + Api.Me + " • " + batch.Status + suffix);
+        if (!IsVisible && tray?.Ready != true) RestoreWindows();
+        if (!live || batch.Status == "Nu deranja") return;
+        Message[] incoming = batch.Messages.Where(m => m.From != Api.Me).ToArray();
+        Message? buzz = incoming.LastOrDefault(m => m.Body == "BUZZ!!!");
+        if (buzz is not null) PlayTheme(buzz.BuzzTheme, false);
+        else if (Pref.Sound && incoming.Length != 0)
+        {
+            int tune = TuneId(incoming[^1].Body);
+            if (tune >= 0) PlayTune(tune);
+            else PlaySound(Pref.ContactSounds.GetValueOrDefault(SoundKey(incoming[^1].From), Pref.MessageSound), false, false);
+        }
+        if (incoming.Length == 0) return;
+        Message[] unseen = incoming.Where(m => { Chat? chat = ChatWindow; return chat is null || !chat.IsActive || !chat.IsVisible || !Belongs(m, chat.Peer); }).ToArray();
+        if (unseen.Length == 0) return;
+        Message last = unseen[^1];
+        latestPeer = last.To.StartsWith('@') ? last.To : last.From;
+        if (!Pref.Notifications) return;
+        string title = last.To.StartsWith('@') ? ChatName(last.To) + " • " + last.From : "Valraren! • " + last.From;
+        string summary = unseen.Length > 1 ? $"{unseen.Length} mesaje noi" : last.FileName is not null ? "Atașament nou" : last.Body == "BUZZ!!!" ? last.DisplayText : "Mesaj nou";
+        string text = Pref.PreviewMessages && unseen.Length == 1 ? last.DisplayText : summary;
+        if (IsActive && IsVisible && WindowState != WindowState.Minimized) { NotifyInside(title, text, latestPeer); return; }
+        tray?.Notify(title, text);
+    }
+
+    private void ConnectionLost(Exception error)
+    {
+        SetLogo(false, true);
+        expired = error is SessionExpired;
+        int seconds = 1 << Math.Min(5, failures++);
+        timer.Interval = TimeSpan.FromSeconds(seconds);
+        if (expired) { timer.Stop(); socialPanel?.Close(); }
+        connection.Text = expired ? "Sesiune expirată" : $"Offline • reîncerc în {seconds} s";
+        reconnect.Visibility = Visibility.Visible;
+        tray?.Update("Valraren! • " + Api.Me + " • " + connection.Text);
+        if (expired && Pref.Notifications && Data?.Status != "Nu deranja") tray?.Notify("Valraren!", "Reconectează-te pentru a primi mesaje.");
+    }
+
+    private void Reconnect() => Guard(async () =>
+    {
+        timer.Stop();
+        await Api.Validate();
+        failures = 0;
+        SetLogo(true, true);
+        timer.Interval = TimeSpan.FromSeconds(SocialRefreshSeconds);
+        await Refresh();
+        timer.Start();
+    });
+
+    public CallWindow? ActiveCall { get; private set; }
+
+    private void PickCall(Room room, bool video)
+    {
+        Shell dialog = Dialog(video ? "Conferință video" : "Conferință audio", 420, 465);
+        StackPanel panel = UI.Stack();
+        Dictionary<string, CheckBox> choices = [];
+        TextBlock hint = Note("Alege între 1 și 3 membri disponibili. Toți vor vedea ID-urile celor invitați, inclusiv ID-ul tău dacă ești invizibil.");
+        Button start = UI.Btn("Pornește apelul", () => { }, true);
+        void Refresh()
+        {
+            for (int i = 0; i < panel.Children.Count; i++) ((CheckBox)panel.Children[i]).IsEnabled = choices.Values.Count(x => x.IsChecked == true) < 3 || ((CheckBox)panel.Children[i]).IsChecked == true;
+            start.IsEnabled = choices.Values.Count(x => x.IsChecked == true) is >= 1 and <= 3;
+        }
+        foreach (string peer in room.People.Where(peer => peer != Api.Me))
+        {
+            Contact? contact = Find(peer);
+            CheckBox box = new() { Content = UI.Row(UI.Avatar(Api, peer, contact?.Face ?? 0, 34, UI.Dot(contact?.Online == true, contact?.Status ?? "")), UI.Margin(UI.T(peer, 15, true), 12, 0, 0, 0)), Margin = new Thickness(4, 7, 0, 7), VerticalContentAlignment = VerticalAlignment.Center };
+            choices[peer] = box;
+            panel.Children.Add(box);
+            box.Click += (_, _) => Refresh();
+        }
+        Refresh();
+        start.Click += async (_, _) =>
+        {
+            Busy(start, true);
+            try { await Api.Call("conference", "", "", long.Parse(room.Id), setup: choices.Where(item => item.Value.IsChecked == true).Select(item => new CallSetup(item.Key, video)).ToArray()); dialog.Close(); }
+            catch (Exception error) { Report(error, dialog); }
+            finally { Busy(start, false); }
+        };
+        dialog.SetPage(UI.Margin(UI.Docked(UI.Scroll(panel), (Dock.Top, UI.Stack(UI.T(room.Title, 19, true), UI.Margin(hint, 0, 8, 0, 14))), (Dock.Bottom, UI.Margin(start, 0, 14, 0, 0))), 18, 18, 18, 16));
+        dialog.ShowDialog();
+    }
+
+    public void StartCall(string peer, bool video)
+    {
+        if (ActiveCall is not null) { ActiveCall.Activate(); return; }
+        if (dialing || closed) return;
+        Room? conference = Conference(peer);
+        if (conference is not null) { PickCall(conference, video); return; }
+        Contact? contact = Find(peer);
+        if (contact?.State != "ok" || !contact.Online || peer.StartsWith('@')) { MessageBox.Show(this, "Poți apela un prieten online din conversația privată."); return; }
+        if (Data?.Status == "Invizibil" && Find(peer)?.CanSeeMe != true && MessageBox.Show(this, "Apelul va afișa ID-ul tău acestui prieten. Continui?", "Invizibil", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        Guard(async () => { dialing = true; int gen = generation; try { await Api.Dial(peer, video); if (gen == generation) await Refresh(); } finally { dialing = false; } });
+    }
+
+    private void CheckCalls(LiveCall? state)
+    {
+        if (state is null) { ending = null; CloseCall(); return; }
+        if (ending == state.Id) return;
+        if (ActiveCall?.Id != state.Id)
+        {
+            CloseCall();
+            CallWindow call = new(Pref, Api, state, state.Room is null ? Find(state.Peer) : null);
+            ActiveCall = call;
+            call.Closed += (_, _) => { if (ActiveCall == call) { ending = call.Id; ActiveCall = null; } };
+            call.Show();
+            if (!state.Outgoing && !state.Accepted && Data?.Status != "Nu deranja") { if (Pref.Sound) SystemSounds.Question.Play(); if (Pref.Notifications && InTray) tray?.Notify("Valraren! • " + state.Peer, state.Video ? "Apel video primit" : "Apel audio primit"); }
+        }
+        ActiveCall?.Sync(state);
+    }
+
+    private void CloseCall()
+    {
+        CallWindow? call = ActiveCall;
+        ActiveCall = null;
+        call?.RemoteClose();
+    }
+
+    private string SoundKey(string peer) => Pref.Address + "|" + Api.Me + "|" + peer;
+
+    private void ChooseSound(string peer)
+    {
+        Shell dialog = Dialog("Sunet pentru " + peer, 405, 270);
+        string key = SoundKey(peer), file = Pref.ContactSounds.GetValueOrDefault(key, "");
+        TextBlock label = Note(file == "" ? "Sunetul general" : Path.GetFileName(file));
+        Button choose = UI.Btn("Alege WAV", () =>
+        {
+            OpenFileDialog open = new() { Filter = "Fișier WAV|*.wav" };
+            if (open.ShowDialog(dialog) != true) return;
+            try { using (LoadSound(open.FileName)) { file = open.FileName; label.Text = Path.GetFileName(file); } }
+            catch (Exception) { MessageBox.Show(dialog, "Alege un WAV local de maximum 5 MB."); }
+        }, false);
+        Button preview = UI.Btn("Ascultă", () => PlaySound(file, false, true), false);
+        Button reset = UI.Btn("Implicit", () => { file = ""; label.Text = "Sunetul general"; }, false);
+        Button save = UI.Btn("Salvează", () =>
+        {
+            if (file == "") Pref.ContactSounds.Remove(key); else Pref.ContactSounds[key] = file;
+            Save();
+            dialog.Close();
+        });
+        dialog.SetPage(UI.Margin(UI.Stack(UI.T("Mesaje de la " + peer, 17, true), UI.Margin(label, 0, 10, 0, 10), UI.Row(choose, preview, reset), UI.Margin(save, 0, 12, 0, 0)), 16));
+        dialog.ShowDialog();
+    }
+
+    private void MusicStatus()
+    {
+        Guard(async () =>
+        {
+            if (Data is null) await Refresh();
+            if (Data is null) return;
+            if (Data.Status == "Muzică")
+            {
+                await Api.Request("PATCH", "/status", new StatusInput(Data.History, Data.LastSeen, Data.Receipts, Data.ReturnStatus, Data.PreviewMessages, Data.ReactionNotifications, Data.PendingBuzz, ""));
+                await Refresh();
+                PlayTune(Pref.MusicStatusTune);
+                return;
+            }
+            if (Data.Status == "Indisponibil" || !OperatingSystem.IsWindows()) { MessageBox.Show(this, "Împarte-ți activitatea preferată din meniul de lângă ID-ul tău."); return; }
+            WSMessageboxInfo? info = CurrentMusic();
+            if (info?.Playing != true) { MessageBox.Show(this, "Pornește muzica favorită înainte de a intra în starea Muzică."); return; }
+            await Api.Request("PATCH", "/status", new StatusInput("Muzică", Data.LastSeen, Data.Receipts, Data.Status, Data.PreviewMessages, Data.ReactionNotifications, Data.PendingBuzz, ""));
+            await Refresh();
+        });
+    }
+
+    public static string TuneBody(int id) => "🔊 " + Tunes[id];
+    public static int TuneId(string text) => Array.FindIndex(Tunes, x => "🔊 " + x == text);
+    internal static byte[] Melody(int index)
+    {
+        int[][] notes = [[523, 659, 784, 1047], [392, 392, 523, 659, 784, 1047], [659, 587, 523, 494, 523], [523, 0, 784, 659, 784, 880, 1047], [659, 554, 440, 330], [784, 659, 587, 523, 392, 523]];
+        using MemoryStream stream = new();
+        using (WaveFileWriter writer = new(stream, new WaveFormat(22050, 16, 1)))
+        {
+            int samples = 2700 + index * 400;
+            foreach (int frequency in notes[index])
+                for (int i = 0; i < samples; i++)
+                {
+                    double time = i / 22050.0, vibrato = 2 * Math.PI * frequency * time + .15 * Math.Sin(26 * time);
+                    writer.WriteSample((float)(.29 * Math.Sin(Math.PI * i / samples) * (Math.Sin(vibrato) + .25 * Math.Sin(2 * vibrato))));
+                }
+        }
+        return stream.ToArray();
+    }
+
+    public void PlayTune(int index)
+    {
+        try { player?.Dispose(); player = new(new MemoryStream(Melody(index))); player.Play(); }
+        catch (Exception) { connection.Text = "Sunet indisponibil"; }
+    }
+
+    private bool Filtered => byTime || mode != 0 || search.Text.Trim() != "";
+
+    private void ResetList()
+    {
+        byTime = false;
+        mode = 0;
+        search.Clear();
+    }
+
+    private void Filters() =>
+        UI.Menu(filter, filters.Select((text, i) => (text, new Action(() => { mode = i; if (i == 4) byTime = false; ListContacts(); }))).ToArray());
+
+    private bool Matches(Contact c, int unread)
+    {
+        string q = search.Text.Trim();
+        bool matchesText = c.Id.Contains(q, StringComparison.CurrentCultureIgnoreCase) || c.Display.Contains(q, StringComparison.CurrentCultureIgnoreCase) || c.Alias.Contains(q, StringComparison.CurrentCultureIgnoreCase) || (Data?.Groups.FirstOrDefault(x => x.Id == c.Folder)?.Title ?? (c.State == "ok" ? "Prietenii mei" : "Invitații")).Contains(q, StringComparison.CurrentCultureIgnoreCase);
+        return matchesText && (mode switch { 1 => c.Online, 2 => c.Favorite, 3 => unread > 0, 4 => c.State != "ok", _ => true });
+    }
+
+    private void Change(string op, string peer = "", string body = "", long after = 0) => Guard(async () =>
+    {
+        await Api.Call(op, peer, body, after);
+        if (op is "group-create" or "move") { ResetList(); collapsed.Remove(after); }
+        await Refresh();
+    });
+
+    private void CreateGroup()
+    {
+        string title = Ask("Grup nou", "Numele grupului", "", 32);
+        if (!string.IsNullOrEmpty(title)) Change("group-create", body: title);
+    }
+
+    private void EditGroup(ContactGroup g, Button anchor)
+    {
+        UI.Menu(anchor,
+            ("Redenumește…", () => { string title = Ask("Redenumește grupul", "Numele grupului", g.Title, 32); if (!string.IsNullOrEmpty(title)) Change("group-rename", body: title, after: g.Id); }),
+            ("Șterge grupul…", () => { if (MessageBox.Show(this, "Ștergi grupul „" + g.Title + "”? Contactele revin în „Prietenii mei”.", "Grupuri", MessageBoxButton.YesNo) == MessageBoxResult.Yes) Change("group-delete", after: g.Id); }));
+    }
+
+    private IEnumerable<ContactGroup> Groups() => (Data?.Groups ?? []).Append(new(0, "Prietenii mei"));
+
+    private IEnumerable<Contact> GroupRows(List<Contact> friends, Func<Contact, int> unread)
+    {
+        if (byTime)
+        {
+            // Pe listă ordinea este făcută doar din timp; nu adunăm rânduri de grup.
+            foreach (Contact c in friends) yield return c;
+            yield break;
+        }
+
+        ILookup<long, Contact> members = friends.ToLookup(c => c.State == "ok" ? c.Folder : -1);
+        foreach (ContactGroup group in Groups().Prepend(new(-1, "Invitații")))
+        {
+            List<Contact> items = [.. members[group.Id]];
+            if (items.Count == 0 && (Filtered || group.Id <= 0)) continue;
+
+            bool folded = collapsed.Contains(group.Id) && !Filtered;
+            var arrow = UI.T(Filtered ? "" : folded ? "\uE76C" : "\uE70D", 11); arrow.FontFamily = new("Segoe MDL2 Assets");
+            var title = UI.T(group.Title, 13, true); title.MaxWidth = 144; title.ToolTip = group.Title;
+            var count = UI.T(group.Id >= 0 ? $"{items.Count(c => c.Online)}/{items.Count}" : $"{items.Count}", 12, true); count.Foreground = UI.Link;
+            StackPanel content = UI.Row(arrow, UI.Margin(title, 8, 0, 9, 0), count);
+            int headerUnread = items.Sum(unread);
+            if (folded && headerUnread > 0) content.Children.Add(UI.T("  • " + headerUnread, 12, true, "#B22D54"));
+            Button header = UI.Btn(content, () => { if (Filtered) return; if (!collapsed.Add(group.Id)) collapsed.Remove(group.Id); ListContacts(); }, false);
+            header.HorizontalAlignment = HorizontalAlignment.Left;
+            header.Padding = new(10, 6, 6, 6);
+            header.IsHitTestVisible = header.Focusable = !Filtered;
+            header.ToolTip = "Online / total";
+            Button edit = UI.Btn("•••", () => { }, false);
+            edit.Padding = new(9, 4, 9, 4);
+            edit.Click += (_, _) => EditGroup(group, edit);
+            if (group.Id <= 0) edit.Visibility = Visibility.Collapsed;
+            rows.Children.Add(UI.Margin(UI.Docked(header, (Dock.Right, edit)), 6, 7, 6, 0));
+            if (folded) continue;
+            if (items.Count == 0) rows.Children.Add(UI.Margin(UI.T("Alege „Mută în” din meniul unui prieten.", 12, false, "#706A80"), 24, 7, 10, 9));
+            foreach (Contact c in items) yield return c;
+        }
+    }
+
+    private ContextMenu ContactMenu(Contact c)
+    {
+        ContextMenu menu = new();
+        if (c.State == "ok")
+        {
+            _ = Add("Mesaj către " + c.Id, () => ShowChat(c.Id)); _ = Add("Vezi profilul", () => Profile(c));
+            _ = Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
+            MenuItem sounds = Add("");
+            foreach (var (kind, name) in Activities)
+            {
+                MenuItem item = new() { Header = name };
+                item.Click += async (_, _) =>
+                {
+                    try
+                    {
+                        Feed feed = await Api.Send(c.Id, body: TuneBody(int.Parse(kind)));
+                        Data = feed;
+                        Status status = feed.Statuses.First(x => x.Id == Data.Status);
+                        Apply(feed, false, status.Online && feed.Contacts.Any(x => x.Online));
+                        ChatWindow?.Apply(feed, status.Online);
+                        SendSignal(c.Id, "message-push");
+                    }
+                    catch (Exception error) { Report(error); }
+                };
+                sounds.Items.Add(item);
+            }
+            if (c.Online) { _ = Add("Apel audio", () => StartCall(c.Id, false)); _ = Add("Apel video", () => StartCall(c.Id, true)); }
+            _ = Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id));
+            MenuItem move = Add("");
+            foreach (ContactGroup g in Groups()) { MenuItem item = new() { Header = UI.T(g.Title, 13), IsChecked = g.Id == c.Folder, IsEnabled = g.Id != c.Folder }; item.Click += (_, _) => Change("move", c.Id, after: g.Id); move.Items.Add(item); }
+            _ = Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Alias, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
+            if (Data?.Status == "Invizibil") _ = Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "false" : "true"));
+            menu.Items.Add(new Separator());
+        }
+        _ = Add("Raportează…", () => { string reason = Ask("Raportează " + c.Id, "Motivul raportării"); if (!string.IsNullOrWhiteSpace(reason)) Change("report", c.Id, reason); });
+        _ = Add("Blochează…", () => { string reason = Ask("Blochează " + c.Id, "Cauza blocării"); if (!string.IsNullOrWhiteSpace(reason)) Change("block", c.Id, reason); });
+        _ = Add(c.State == "in" ? "Refuză" : "Elimină contactul", () => Change(c.State == "in" ? "reject" : "delete", c.Id));
+        return menu;
+
+        MenuItem Add(string text, Action? action = null)
+        {
+            MenuItem item = new() { Header = text };
+            if (action is not null) item.Click += (_, _) => action();
+            menu.Items.Add(item);
+            return item;
+        }
+    }
+
+    public Feed? Data { get; private set; }
+
+    public Chat? ChatWindow { get; private set; }
+}

@@ -1,0 +1,56 @@
+/*
+ * Positional records that carry a call's state, the server's full update and admin list rows; they
+ * hold data only, with no methods of their own.
+ */
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace LorviVex;
+
+/// <summary>
+/// Only the first six values are required; Room, Host, Participants, Waiting and Links stay null
+/// when the caller leaves them out.
+/// </summary>
+public record LiveCall(
+  string Id,
+  string Peer,
+  bool Outgoing,
+  bool Video,
+  bool Accepted,
+  string Description,
+  string? Room = null,
+  string? Host = null,
+  string[]? Participants = null,
+  string[]? Waiting = null,
+  MediaLink[]? Links = null);
+
+/// <summary>
+/// Effects and Vaults default to null and WatchInvites to zero, so code reading them must handle
+/// the null case.
+/// </summary>
+public record Feed(
+  Contact[] Contacts,
+  Message[] Messages,
+  string Status,
+  int Face,
+  string Photo,
+  ContactGroup[] Groups,
+  Room[] Rooms,
+  LiveCall? Call,
+  bool Admin,
+  Message[] Revisions,
+  long Cursor,
+  Ripple[]? Effects = null,
+  Dictionary<string, string>? Vaults = null,
+  int WatchInvites = 0);
+
+//? The operator's user list: one account plus its admin and suspended flags.
+public record UserRow(string Id, bool Admin, bool Suspended);
+
+//? One report for the operator's queue.
+public record ReportRow(
+  long Id,
+  string Reporter,
+  string Peer,
+  string Reason,
+  long Stamp);

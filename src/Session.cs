@@ -1,0 +1,4 @@
+namespace LorviVex;
+
+/// <summary>An account session.</summary>
+public record Session(string Id, string Token);
