@@ -182,6 +182,17 @@ public partial class App: Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        if (e.Args is ["--preview" or "--preview-passwords"])
+        {
+          StartPreview(e.Args[0] == "--preview-passwords");
+          return;
+        }
+        // A second normal start finds the mutex taken and ends without a window.
+        if (!running.WaitOne(0))
+        {
+          Shutdown();
+          return;
+        }
         var options = Options.Load();
         // In Alpha builds a saved address other than the fixed one is replaced, and Ticket is
         // cleared along with it.
