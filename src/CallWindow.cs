@@ -46,6 +46,28 @@ public sealed class CallWindow : Shell {
     public string Id => call.Id;
 
     /// <summary>
+    /// An incoming call that is not yet accepted gets an answer button before the end button; Sync
+    /// removes it once the call is accepted. The watchdog fails the call when Main stops syncing.
+    /// </summary>
+    public CallWindow(Options prefs, Client api, LiveCall state, Contact? contact) : base(prefs, "Valraren! • Apel", 560, 620, 380, 420) {
+        this.api = api; call = state; lastSync = DateTime.UtcNow;
+        status = UI.T(state.Outgoing ? "Se apelează…" : state.Video ? "Apel video primit" : "Apel audio primit", 14, false, null);
+        end = UI.Btn(state.Outgoing ? "Anulează" : "Refuză", Close, false);
+        var buttons = UI.Row(end);
+        if (!state.Outgoing && !state.Accepted) buttons.Children.Insert(0, UI.Margin(UI.Btn("Răspunde", async () => { try { await api.Call("call-accept", Id); } catch (Exception ex) { Fail(ex.Message); } }, true), 0, 0, 8, 0));
+        stage = new Border { CornerRadius = new(12), ClipToBounds = true, Background = Brushes.Black };
+        var title = UI.Stack(UI.T(contact?.Id ?? state.Room ?? state.Peer, 20, true, null), status);
+        SetPage(UI.Margin(UI.Docked(stage, (Dock.Top, UI.Margin(title, 0, 0, 0, 12)), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
+        // Main syncs an active call about twice a second; 20 seconds without a sync means the
+        // connection to the server is lost.
+        watchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        watchdog.Tick += (_, _) => { if (DateTime.UtcNow - lastSync > TimeSpan.FromSeconds(20)) Fail("Legătura cu serverul s-a pierdut."); };
+        watchdog.Start();
+        // A close from this side tells the server; RemoteClose skips that.
+        Closed += (_, _) => { closed = true; watchdog.Stop(); DisposeMedia(); if (!remote) _ = End(); };
+    }
+
+    /// <summary>
     /// Reads settings from environment variables with the prefix VALRAREN_, such as VALRAREN_TURN_URL; an
     /// unset variable counts as empty. Each entry uses the browser's ICE server shape (urls,
     /// username, credential).
@@ -200,7 +222,7 @@ public sealed class CallWindow : Shell {
                             // and remote 7 give "3:audio-live:7".
                             await api.Call("call-media", Id, local + ":audio-live:" + remote, Keys.LocalMedia(local, "audio-live", remote));
                             bool media = value.GetProperty("media").GetBoolean();
-                            status.Text = group.Name + " • " + (media ? "Conectat" : "Audio");
+                            status.Text = group.Room + " • " + (media ? "Conectat" : "Audio");
                         }
                     } else if (type == "end") Close();
                 } catch (Exception ex) { Fail(ex.Message); }
@@ -216,4 +238,13 @@ public sealed class CallWindow : Shell {
         } catch (WebView2RuntimeNotFoundException) { Fail("Instalează Microsoft Edge WebView2 Runtime pentru apeluri."); }
         catch (Exception ex) { if (!closed) Fail(ex.Message); }
     }
+}
+
+/// <summary>
+/// Number form of a group media id for the call-media request: the page's local id in the high 32
+/// bits and the remote id in the low ones, so 3 and 7 give 3 * 2^32 + 7. Every media id of a call
+/// has the same kind, so kind does not change the number.
+/// </summary>
+static class Keys {
+    internal static long LocalMedia(int local, string kind, int remote) => ((long)local << 32) | (uint)remote;
 }

@@ -134,9 +134,10 @@ public sealed class Chat : Shell
 	/// Builds the whole control tree once; chat-specific content is filled in later by SelectPeer
 	/// and Rebuild.
 	/// </summary>
-	public Chat(Main main)
+	public Chat(Main main, Options prefs) : base(prefs, "Valraren!", prefs.ChatWidth, prefs.ChatHeight, 560, 480)
 	{
 		this.main = main;
+		Restore(Pref.ChatPosition);
 		manage = UI.Btn("", ManageRoom, false);
 		audio = UI.Symbol("\uE717", "Apel audio", CallAudio);
 		video = UI.Symbol("\uE714", "Apel video", CallVideo);
@@ -259,7 +260,7 @@ public sealed class Chat : Shell
 			}
 		};
 		conversation.Drop += FileDropped;
-		Content = conversation;
+		Body.Child = conversation;
 		ContentRendered += Rendered;
 		KeyDown += ScreenKey;
 		PreviewKeyDown += PasteKey;
@@ -588,6 +589,10 @@ public sealed class Chat : Shell
 		Fit();
 	}
 
+	/// <summary>
+	/// Takes a feed returned by a send the same way as a polled batch.
+	/// </summary>
+	public void Apply(Feed feed, bool live) => Update(feed.Messages, live);
 	/// <summary>
 	/// Handles fresh data: drops tabs for contacts no longer in state "ok", then appends only the
 	/// new messages of the current chat rather than redrawing.

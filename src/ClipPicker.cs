@@ -38,6 +38,32 @@ internal sealed class ClipPicker : Shell
     private bool tt, closed;
 
     /// <summary>
+    /// Search, back and choose start disabled; the first Search only sets the provider and hint,
+    /// and LoadedEvent repeats it once the browser exists.
+    /// </summary>
+    internal ClipPicker(Options prefs, Client client, bool useTikTok) : base(prefs, "Watch Party   •   Alege clipul", 980, 720, 560, 480)
+    {
+        api = client;
+        youtube = UI.Btn("YouTube", delegate { }); youtube.Click += YouTubeClick;
+        tiktok = UI.Btn("TikTok", delegate { }); tiktok.Click += TikTokClick;
+        query = new() { Height = 36, MaxLength = 300, VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Caută sau lipește linkul unui clip" };
+        query.KeyDown += SearchKey;
+        search = UI.Btn("Caută", delegate { }, true); search.Click += SearchClick; search.IsEnabled = false;
+        account = UI.Btn("", delegate { }); account.Click += AccountClick;
+        back = UI.Btn("Înapoi", delegate { }); back.Click += BackClick; back.IsEnabled = false;
+        choose = UI.Btn("Alege clipul", delegate { }, true); choose.Click += ChooseClick; choose.IsEnabled = false;
+        hint = UI.T("", 13, false);
+        hint.TextWrapping = TextWrapping.Wrap; hint.VerticalAlignment = VerticalAlignment.Center;
+        browser = new();
+        var top = UI.Docked(UI.Margin(query, 8, 0, 8, 0), (Dock.Left, UI.Row(youtube, UI.Margin(tiktok, 4, 0, 0, 0))), (Dock.Right, UI.Row(search, UI.Margin(account, 6, 0, 0, 0))));
+        var bottom = UI.Docked(UI.Margin(hint, 10, 0, 10, 0), (Dock.Left, back), (Dock.Right, UI.Row(choose, UI.Margin(UI.Btn("Anulează", CancelClick), 6, 0, 0, 0))));
+        SetPage(UI.Margin(UI.Docked(UI.Card(browser, 10), (Dock.Top, UI.Margin(top, 0, 0, 0, 10)), (Dock.Bottom, UI.Margin(bottom, 0, 10, 0, 0))), 14, 12, 14, 12));
+        Loaded += LoadedEvent;
+        Closed += ClosedEvent;
+        Search(useTikTok, "");
+    }
+
+    /// <summary>
     /// Clears the search text and the selection, then sends the embedded browser to the TikTok
     /// login page. Before the browser core exists, the navigation does nothing.
     /// </summary>

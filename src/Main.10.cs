@@ -51,6 +51,15 @@ public partial class Main : Shell
         }
     }
     /// <summary>
+    /// Both ask for a reason; a blank or cancelled answer sends nothing.
+    /// </summary>
+    void Report(string id) { string? reason = Ask("Raportează " + id, "Motivul raportării"); if (!string.IsNullOrWhiteSpace(reason)) Change("report", id, reason); }
+    void Block(string id) { string? reason = Ask("Blochează " + id, "Cauza blocării"); if (!string.IsNullOrWhiteSpace(reason)) Change("block", id, reason); }
+    /// <summary>
+    /// The last menu built by Context.
+    /// </summary>
+    ContextMenu? contextMenu;
+    /// <summary>
     /// Only builds the menu and stores it in contextMenu; opening it is left to other code.
     /// </summary>
     void Context(Contact c)
@@ -68,7 +77,7 @@ public partial class Main : Shell
         Item("Deschide chat", () => Open(c.Id));
         Item("Vezi profil", () => ViewProfile(c.Id, this));
         Item("Sunet personalizat", () => ChooseSound(c.Id));
-        Item("Apel audio", () => StartCall(c.Id));
+        Item("Apel audio", () => StartCall(c.Id, false));
         Item("Apel video", () => StartCall(c.Id, true));
         // Passes the target state: 0 removes an existing favorite and 1 adds it.
         Item(c.Favorite ? "Scoate din favorite" : "Marchează ca favorit", () => Change("favorite", c.Id, "", c.Favorite ? 0 : 1));
@@ -88,13 +97,13 @@ public partial class Main : Shell
         });
         // Only user-made groups are offered as move targets; if none exist the submenu is left
         // out.
-        var groups = groups0.Where(g => !g.BuiltIn).ToArray();
+        var groups = Groups().Where(g => g.Id > 0).ToArray();
         if (groups.Length > 0)
         {
             var feed = new MenuItem { Header = UI.T("Grupează în…", 13, false), Padding = new Thickness(7, 5, 10, 5) };
             foreach (var g in groups)
             {
-                var item = new MenuItem { Header = UI.T(g.Name, 13, false), Padding = new Thickness(7, 5, 10, 5) };
+                var item = new MenuItem { Header = UI.T(g.Title, 13, false), Padding = new Thickness(7, 5, 10, 5) };
                 item.Click += (_, _) => Change("move", c.Id, "", g.Id);
                 feed.Items.Add(item);
             }
@@ -239,3 +248,11 @@ sealed class AccountsWindow : Shell
     }
 }
 }
+/// <summary>
+/// Per-contact markers sent by the server.
+/// </summary>
+[Flags] public enum PeerFlags { None = 0, Verified = 1 }
+/// <summary>
+/// Segoe MDL2 Assets glyphs for UI.Icon.
+/// </summary>
+public static class Glyph { public const string Search2 = "\uE721"; }

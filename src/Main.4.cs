@@ -41,6 +41,51 @@ public partial class Main : Shell
         var input = new LastInput { Size = (uint)Marshal.SizeOf<LastInput>() };
         return GetLastInputInfo(ref input) && unchecked((uint)(Environment.TickCount - (int)input.Time)) >= minutes * 60000L;
     }
+    [DllImport("user32.dll")] static extern bool GetLastInputInfo(ref LastInput info);
+    /// <summary>
+    /// The label of the idle button: "Dezactivat" for 0, otherwise the minutes.
+    /// </summary>
+    static string IdleLabel(int minutes) => minutes == 0 ? "Dezactivat  ▾" : minutes + " min  ▾";
+    /// <summary>
+    /// Offers the idle timeouts; minutes changes and true is returned only when one is chosen.
+    /// </summary>
+    bool IdleDialog(ref int minutes)
+    {
+        var d = new Shell(Pref, "Inactiv automat", 320, 420, 300, 300) { Owner = OwnedWindows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        int chosen = minutes;
+        var list = UI.Stack(UI.T("Treci pe Plecat după", 14, true));
+        foreach (int n in new[] { 0, 1, 5, 10, 15, 30, 60 }) list.Children.Add(UI.Margin(UI.Btn(n == 0 ? "Dezactivat" : n + " min", () => { chosen = n; d.DialogResult = true; }, n == minutes), 0, 6, 0, 0));
+        d.SetPage(UI.Margin(UI.Scroll(list), 20, 16, 20, 16));
+        if (d.ShowDialog() != true) return false;
+        minutes = chosen;
+        return true;
+    }
+    /// <summary>
+    /// Gives the process its own AppUserModelID, under which Windows groups its notifications.
+    /// </summary>
+    static class AppNotifications
+    {
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern int SetCurrentProcessExplicitAppUserModelID(string id);
+        public static Task Register(bool enabled) { if (enabled) Marshal.ThrowExceptionForHR(SetCurrentProcessExplicitAppUserModelID("Valraren.Messenger")); return Task.CompletedTask; }
+    }
+    /// <summary>
+    /// A "#RRGGBB" colour prompt: ShowDialog gives true and sets Color only for a valid value.
+    /// </summary>
+    sealed class ColorDialog
+    {
+        public Color Color;
+        public bool? ShowDialog()
+        {
+            var input = new TextBox { Text = UI.RgbText(Color), MaxLength = 7 };
+            var d = new Window { Title = "Culoare", Width = 300, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive), WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var ok = UI.Btn("Aplică", () => { if (input.Text.Length == 7 && input.Text[0] == '#' && input.Text.Skip(1).All(Uri.IsHexDigit)) d.DialogResult = true; }, true);
+            ok.IsDefault = true;
+            d.Content = UI.Margin(UI.Stack(UI.T("Culoare • #RRGGBB", 13, true), UI.Margin(input, 0, 6, 0, 10), ok), 16, 14, 16, 14);
+            if (d.ShowDialog() != true) return false;
+            Color = UI.Paint(input.Text).Color;
+            return true;
+        }
+    }
 
     /// <summary>
     /// All choices are held in locals and controls, and Pref changes only in the save handler. Once
@@ -56,7 +101,7 @@ public partial class Main : Shell
         // Working copies of the accent colour and gradient flag, changed by the swatches, scheme
         // buttons and custom picker.
         string chosen = Pref.Color;
-        bool gradient = Pref.Gradient;
+        bool gradient = Pref.Gradient != "";
         void MarkChoice()
         {
             foreach (Button b in palette.Children.OfType<Button>()) b.Content = b.Background is SolidColorBrush s && string.Equals(UI.RgbText(s.Color), chosen, StringComparison.OrdinalIgnoreCase) ? "✓" : "";
@@ -129,7 +174,8 @@ public partial class Main : Shell
         motion.Checked += delegate { effects.IsEnabled = true; }; motion.Unchecked += delegate { effects.IsEnabled = false; };
         content.Children.Add(UI.Margin(UI.T("Notificări și sunete", 18, true), 0, 13, 0, 4));
         CheckBox trayOption = Check("La minimizare, ascunde lângă ceas", Pref.MinimizeToTray), notify = Check("Notificări în aplicație și în Windows", Pref.Notifications), preview = Check("Arată textul mesajului în notificare", Pref.PreviewMessages), sounds = Check("Sunete pentru mesaje și BUZZ", Pref.Sound);
-        CheckBox messageSound = SoundCheck("Mesaj", Pref.MessageSound, false), buzzSound = SoundCheck("BUZZ clasic", Pref.BuzzSound, true);
+        // A ticked sound box means the built-in sound; unticking keeps a custom WAV path.
+        CheckBox messageSound = SoundCheck("Mesaj", Pref.MessageSound == "", false), buzzSound = SoundCheck("BUZZ clasic", Pref.BuzzSound == "", true);
         int minutes = Pref.IdleMinutes;
         Button idle = UI.Btn(IdleLabel(minutes), delegate { });
         // minutes changes only when IdleDialog returns true, and reaches Pref.IdleMinutes only on
@@ -159,8 +205,8 @@ public partial class Main : Shell
             // Options.Host.
             string address = server.Text.Trim().TrimEnd('/');
             try { if (!Options.Alpha && trayOption.IsChecked == true && notify.IsChecked == true) await AppNotifications.Register(notify.IsChecked == true); } catch (Exception error) { MessageBox.Show(d, error.Message, "Notification Valraren!"); return; }
-            Pref.Color = chosen; Pref.Gradient = gradient; Pref.Dark = dark.IsChecked == true; Pref.Frost = frost.IsChecked == true; Pref.Classic = classic.IsChecked == true; Pref.Motion = motion.IsChecked == true; Pref.BuzzEffects = effects.IsChecked == true;
-            Pref.MinimizeToTray = trayOption.IsChecked == true; Pref.Notifications = notify.IsChecked == true; Pref.PreviewMessages = preview.IsChecked == true; Pref.Sound = sounds.IsChecked == true; Pref.MessageSound = messageSound.IsChecked == true; Pref.BuzzSound = buzzSound.IsChecked == true;
+            Pref.Color = chosen; Pref.Gradient = gradient ? recipes.FirstOrDefault(r => r.Left == chosen).Right ?? "" : ""; Pref.Dark = dark.IsChecked == true; Pref.Frost = frost.IsChecked == true; Pref.Classic = classic.IsChecked == true; Pref.Motion = motion.IsChecked == true; Pref.BuzzEffects = effects.IsChecked == true;
+            Pref.MinimizeToTray = trayOption.IsChecked == true; Pref.Notifications = notify.IsChecked == true; Pref.PreviewMessages = preview.IsChecked == true; Pref.Sound = sounds.IsChecked == true; Pref.MessageSound = messageSound.IsChecked == true ? "" : Pref.MessageSound; Pref.BuzzSound = buzzSound.IsChecked == true ? "" : Pref.BuzzSound;
             Pref.IdleMinutes = minutes; Pref.ReadReceipts = read.IsChecked == true; Pref.Typing = writing.IsChecked == true; Pref.Downloads = images.IsChecked == true; Pref.AutoUpdates = updates.IsChecked == true;
             if (!server.IsReadOnly) Pref.Address = string.IsNullOrWhiteSpace(address) ? Options.Host : address;
             Pref.Save();
@@ -207,6 +253,21 @@ public partial class Main : Shell
         }
         menu.IsOpen = true;
     }
+    /// <summary>
+    /// A menu entry with a coloured dot, a bold title and, when sub is not empty, a second line.
+    /// </summary>
+    static MenuItem PresenceItem(string title, string sub, string color, bool selected, Action run)
+    {
+        var dot = UI.Card(null, 7, UI.Paint(color)); dot.Width = dot.Height = 12;
+        var text = UI.Stack(UI.T(title, 14, true)); if (sub != "") text.Children.Add(UI.T(sub, 12, false, "#605B70"));
+        var item = new MenuItem { Header = UI.Row(UI.Margin(dot, 0, 0, 12, 0), text), IsChecked = selected, Padding = new Thickness(6, 5, 12, 5) };
+        item.Click += (_, _) => run();
+        return item;
+    }
+    /// <summary>
+    /// Asks for a free-text status; a cancelled or blank answer leaves the status unchanged.
+    /// </summary>
+    Task EditStatus() { SetStatus(Ask("Status personalizat", "Ce faci acum?", "", 80) ?? ""); return Task.CompletedTask; }
     public void Exceptions()
     {
         // Opens only when the current status is Invisible.
@@ -270,7 +331,7 @@ public partial class Main : Shell
         var me = await client.Profile(client.Me);
         if (client != Api || closed || Data == null) return;
         var d = new Shell(Pref, "Profilul meu", 432, 686, 365, 430) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        TextBox first = TextBox("FirstName", me.FirstName), last = TextBox("LastName", me.LastName), @alias = TextBox("Alias", me.Alias);
+        TextBox first = ty("FirstName", me.FirstName), last = ty("LastName", me.LastName), @alias = ty("Alias", me.Alias);
         TextBox about = new() { Name = "About", Text = me.About, MaxLength = 300, Height = 80, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, VerticalContentAlignment = VerticalAlignment.Top, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var names = new UniformGrid { Columns = 2 };
         names.Children.Add(UI.Margin(UI.Stack(UI.T("Prenume", 13, true), UI.Margin(first, 0, 5, 0, 0)), 0, 0, 5, 0));
@@ -310,6 +371,10 @@ public partial class Main : Shell
         save.Click += delegate { Guard(async () => { await client.SaveProfile(first.Text.ActiveText(), last.Text.ActiveText(), alias.Text.ActiveText(), about.Text.ActiveText(), real.IsChecked == true, nick.IsChecked == true, bio.IsChecked == true, photo.IsChecked == true); await Refresh(); d.Close(); }); };
         d.ShowDialog();
     });
+    /// <summary>
+    /// A blank profile field is shown as a dash.
+    /// </summary>
+    static string Value(string text) => string.IsNullOrWhiteSpace(text) ? "—" : text;
     public void ViewProfile(string id, Window parent) => Guard(async () =>
     {
         var client = Api;
@@ -326,6 +391,25 @@ public partial class Main : Shell
         d.SetPage(UI.Margin(UI.Docked(UI.Scroll(band), (Dock.Bottom, UI.Margin(UI.Btn("Închide", d.Close, true), 0, 10, 0, 0))), 20, 18, 20, 18));
         d.ShowDialog();
     });
+    /// <summary>
+    /// Downloads and verifies a newer release into a temp folder, then offers to install it and
+    /// close this session. False means there is no newer release.
+    /// </summary>
+    async Task<bool> Update(bool automatic)
+    {
+        DirectoryInfo? temp = Directory.CreateTempSubdirectory("ValrarenUpdate-");
+        try
+        {
+            var version = await Release.Download(Pref.Address, Version.Parse(Release.Current), temp.FullName);
+            if (version == null) return false;
+            if (closed || ActiveCall != null || MessageBox.Show(this, $"Versiunea {version} a fost descărcată și verificată.\nÎnchizi această sesiune și instalezi acum?", "Actualizare Valraren!", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes) return true;
+            using (Process.Start(new ProcessStartInfo(Path.Combine(temp.FullName, "Valraren-Setup.exe")) { UseShellExecute = false, WorkingDirectory = temp.FullName })) { }
+            // The installer runs from the temp folder, so it is not deleted.
+            temp = null; Close();
+            return true;
+        }
+        finally { try { temp?.Delete(true); } catch (IOException) { } }
+    }
     /// <summary>
     /// Returns at once if another update check is running. The server is contacted only when
     /// Pref.AutoUpdates is on; if Update returns true, no message is shown. Otherwise an automatic

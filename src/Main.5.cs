@@ -72,10 +72,14 @@ public partial class Main:Shell {
 			var id=await Api!.Room(t,selected.ToArray());d.DialogResult=true;await RefreshRooms();
 			// Api.Room returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
-			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");};
+			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);};
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,(UIElement)head),(Dock.Bottom,(UIElement)UI.Margin(submit,0,12,0,0))),20,18,20,18));
 		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await LoadSidepanel())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
+	/// <summary>
+	/// Reloads the data and shows the conference list; false when no data could be loaded.
+	/// </summary>
+	async Task<bool> LoadSidepanel(){await RefreshRooms();SwitchList(true,false);return Data!=null;}
 	// Participants and invitations belong only to the conference creator.
 	public void ManageRoom(string id,Window parent){var r=Conference(id);if(r==null||r.Since<0)return;
 		var d=new Shell(Pref,"Participanți",394,488,345,360){Owner=parent,WindowStartupLocation=WindowStartupLocation.CenterOwner};bool owner=r.Owner==Api!.Me;
@@ -123,6 +127,15 @@ public partial class Main:Shell {
 		// The user can edit the suggestion; a blank answer leaves the status unchanged.
 		string? status=Ask("Melodia curentă","Status vizibil prietenilor",text,80);if(!string.IsNullOrWhiteSpace(status))SetStatus(status);}
 	internal static TextBox ty(string key,string value){return new TextBox{Name=key,Text=value,MaxLength=40,Height=37};}
+	/// <summary>
+	/// Shows a new recovery code once, selected so it can be copied.
+	/// </summary>
+	void RecoveryCodeWindow(string code){var d=new Shell(Pref,"Cod de recuperare",400,260,340,240){Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner};var box=new TextBox{Text=code,IsReadOnly=true,Height=40};
+		d.SetPage(UI.Margin(UI.Stack(UI.T("Păstrează codul într-un loc sigur. Nu va mai fi afișat.",13,wrap:true),UI.Margin(box,0,10,0,12),UI.Btn("Am salvat codul",d.Close,true)),20,18,20,14));d.Loaded+=(_,_)=>{box.Focus();box.SelectAll();};d.ShowDialog();}
+	/// <summary>
+	/// Reloads the session data after a security change.
+	/// </summary>
+	Task RefreshSecurity()=>Refresh();
 	/// <summary>
 	/// Passed to Login as the callback that asks for a one-time code.
 	/// </summary>
@@ -199,6 +212,10 @@ public partial class Main:Shell {
 		// across openings.
 		string key=Pref.Address+"|"+Api!.Me+"|"+peer;if(!boards.TryGetValue(key,out var d))boards[key]=d=new SudokuDraft();
 		new SudokuWindow(Pref,Api!,peer,d){Owner=ChatWindow??(Window)this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog();}
+	/// <summary>
+	/// Set while ReconnectLocal signs in again, so a second reconnect cannot start meanwhile.
+	/// </summary>
+	bool reconnecting;
 	async Task ReconnectLocal(){if(busy||reconnecting||closed)return;
 		// Returns when a refresh shows the session is still valid and there have been no failures
 		// or the server is not the local address. Otherwise it carries on to the password prompt.

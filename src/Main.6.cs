@@ -20,10 +20,34 @@ namespace LorviVex; //Main.cs contains the login screen, the message search and 
 
 public partial class Main : Shell
 {
+  /// <summary>Shown while a page loads; the sign-in page hides it.</summary>
+  readonly TextBlock Loading = UI.T("Se încarcă…", 12, false, "#706A80");
+  /// <summary>A bare control of type T holding content, with small padding.</summary>
+  static T Compact<T>(object content) where T : ContentControl, new() => new() { Content = content, Padding = new Thickness(8, 4, 8, 4) };
+  static Thickness M(double left, double top, double right, double bottom) => new(left, top, right, bottom);
+  /// <summary>A text box of the given width with hint as its placeholder.</summary>
+  static TextBox Field(string hint, double width) { var box = UI.Input(hint, 40); box.Width = width; return box; }
+  /// <summary>A password box of the given width; hint is its tooltip.</summary>
+  static PasswordBox Secret(string hint, double width) => new() { Width = width, Height = 40, MaxLength = 128, ToolTip = hint };
+  static T Center<T>(T element) where T : FrameworkElement { element.HorizontalAlignment = HorizontalAlignment.Center; return element; }
+  /// <summary>
+  /// Sets the password typed in pass as the new one for the ID in id, confirmed by a code sent by
+  /// e-mail on request or by a recovery code.
+  /// </summary>
+  void ResetPassword(TextBox id, PasswordBox pass) => Guard(async () =>
+  {
+    string user = id.Text.Trim();
+    if(user.Length < 3 || pass.Password.Length < 8) { MessageBox.Show(this, "Completează ID-ul și noua parolă de minimum 8 caractere, apoi apasă din nou.", "Parolă uitată"); return; }
+    if(MessageBox.Show(this, "Trimitem un cod pe adresa de e-mail confirmată? Alege Nu dacă ai un cod de recuperare.", "Parolă uitată", MessageBoxButton.YesNo) == MessageBoxResult.Yes) await Api.RequestEmail(Pref, user);
+    string? code = Ask("Parolă uitată", "Codul primit pe e-mail sau codul de recuperare", "", 64);
+    if(string.IsNullOrWhiteSpace(code)) return;
+    await Api.Recover(Pref, user, code, pass.Password);
+    MessageBox.Show(this, "Parola a fost schimbată. Te poți conecta.", "Parolă uitată");
+  });
   //Login screen: a server choice, ID, password and a Connect button; a toggle switches between signing in and creating an account.
   void Login()
   {
-    Top.Visibility = Visibility.Collapsed;
+    more.Visibility = Visibility.Collapsed;
     Loading.Visibility = Visibility.Collapsed;
     // Holds the chosen starting presence and is passed to Login; an empty value means keep the
     // last status.
@@ -126,7 +150,7 @@ public partial class Main : Shell
     // Detaching on Unloaded stops the shared settings button from calling into a page that is no
     // longer shown.
     Unloaded += (s, e) => settings.Click -= ShowServerOnSettings;
-    var logo = new Image { Source = Logo, Width = 72, Height = 72 };
+    var logo = new Image { Source = UI.Mark(), Width = 72, Height = 72 };
     var panel = new StackPanel { Width = 300, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     // Checked by default; in Alpha mode it is hidden, but its checked value still reaches Login as
     // true.
@@ -230,7 +254,7 @@ public partial class Main : Shell
   }
 
   //Searches the loaded history, optionally within one conversation: all messages, pinned ones or starred ones, sixty results at a time.
-  void SearchMessages(string? peer = null)
+  void SearchConversations(string? peer = null)
   {
     // limit is how many matches are drawn; mode is the tab index: 0 all, 1 pinned, 2 starred.
     int limit = 60, mode = 0;
@@ -318,6 +342,17 @@ public partial class Main : Shell
     dialog.SetPage(UI.Docked(scroll, (Dock.Top, UI.Margin(UI.Stack(term, tabs, UI.Margin(countLabel, 0, 8, 0, 8)), 18, 16, 18, 0))));
     Render();
     dialog.ShowDialog();
+  }
+
+  /// <summary>
+  /// The composed avatar: the character face for animal and mood (Expression index 48 + animal*12 +
+  /// mood) on a round backdrop in accent colour number tone.
+  /// </summary>
+  public static FrameworkElement AvatarArt(int animal, int mood, int tone)
+  {
+    var card = UI.Card(UI.Margin(new Expression(48 + animal * 12 + mood, 120, false), 20), 80, UI.Paint(ColorsList[tone]));
+    card.Width = card.Height = 160;
+    return card;
   }
 
   //The avatar is drawn from an animal, a mood and a tone and is uploaded as the profile photo.

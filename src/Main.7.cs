@@ -26,6 +26,28 @@ public partial class Main : Shell
 {
     sealed partial class ck 
     {
+        public Main ank;
+        public Shell d;
+        public string peer, kind;
+        public bool draw, running, closedTable;
+        public PlayState? current;
+        public int received, selected;
+        public Queue<int[]> pending = new();
+        public System.Windows.Shapes.Polyline? preview;
+        public Canvas paper;
+        public UniformGrid board;
+        public TextBlock note;
+        public UIElementCollection colors;
+        public System.Windows.Threading.DispatcherTimer timer;
+        /// <summary>
+        /// Starts a line on the paper in the colour of swatch c; swatch 7, the eraser, draws wider.
+        /// </summary>
+        internal System.Windows.Shapes.Polyline ann(int c)
+        {
+            var line = new System.Windows.Shapes.Polyline { Stroke = ((Control)colors[c]).Background, StrokeThickness = c == 7 ? 44 : 8, StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+            paper.Children.Add(line);
+            return line;
+        }
         /// <summary>
         /// In drawing mode the index argument is ignored and the count of lines already drawn is
         /// sent instead.
@@ -321,7 +343,7 @@ public partial class Main : Shell
         public Settings settings;
         internal void Pick() { settings.chosen = left; settings.gradient = right; settings.ApplyColor(); settings.MarkTheme(); }
     }
-    sealed class StatusMenu 
+    sealed class StatusMenuItems 
     {
         public ContextMenu menu;
         public Action<string> choose;
@@ -350,7 +372,7 @@ public partial class Main : Shell
     sealed class StatusOption 
     {
         public string value;
-        public StatusMenu owner;
+        public StatusMenuItems owner;
         /// <summary>
         /// Forwards the stored value through the menu's shared choose callback.
         /// </summary>

@@ -35,6 +35,12 @@ sealed class EmptyTextVisibility: IValueConverter
 public partial class App: Application
 {
     private readonly Mutex running = new(false, Options.Alpha ? "ValrarenAlpha29" : "ValrarenMessengerWpf16");
+    private bool owner;
+    /// <summary>
+    /// The saved options as OnStartup reads them, and the path of this program for a restart.
+    /// </summary>
+    internal static Options Load() => Options.Load();
+    internal static string Executable => Environment.ProcessPath!;
     private async void StartPreview(bool showPasswords = false)
     {
       var server = Path.Combine(AppContext.BaseDirectory, "Server", "Server.exe");
@@ -124,14 +130,14 @@ public partial class App: Application
           var window = new Main(options);
           // Both accounts log in with the passwords handed to the server, so sample content can be
           // created through each window's Api.
-          await window.Api.Login(options, passwords[i]);
+          await window.Api.Login(options, passwords[i], false);
           if (i == 0)
           {
             await window.Api.Call("photo", "", Convert.ToBase64String(LorviVex.Main.AvatarBytes(1, 0, 0)));
           }
           else await window.Api.Call("face", "", "", 7);
-          await window.Api.Publish(i == 0 ? "Bun venit! Aici apar momentele noastre." : "Seară de film? 🍿", true);
-          await window.Api.Publish(i == 0 ? "Cine joacă Sudoku Battle?" : "Eu! Și după aceea alegem un clip pentru Watch Party.");
+          await window.Api.Publish(i == 0 ? "Bun venit! Aici apar momentele noastre." : "Seară de film? 🍿", true, null);
+          await window.Api.Publish(i == 0 ? "Cine joacă Sudoku Battle?" : "Eu! Și după aceea alegem un clip pentru Watch Party.", false, null);
           loaded.Add(window);
         }
         // The first window becomes the main window, so after the mode change below, closing it
@@ -175,6 +181,7 @@ public partial class App: Application
     }
     protected override void OnExit(ExitEventArgs e)
     {
+        if (owner) running.ReleaseMutex();
         running.Dispose();
         base.OnExit(e);
     }
@@ -187,8 +194,9 @@ public partial class App: Application
           StartPreview(e.Args[0] == "--preview-passwords");
           return;
         }
-        // A second normal start finds the mutex taken and ends without a window.
-        if (!running.WaitOne(0))
+        // A second normal start finds the mutex taken and ends without a window; a restart in
+        // login mode waits for the closing instance to let it go.
+        if (!(owner = running.WaitOne(e.Args.FirstOrDefault() == "--login" ? 10000 : 0)))
         {
           Shutdown();
           return;

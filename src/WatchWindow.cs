@@ -90,6 +90,40 @@ public class WatchWindow : Shell
     internal double ObservedSeconds => lastVideoTime;
 
     /// <summary>
+    /// Opens the party described by party; only its host gets the playback controls and the clip
+    /// button. Polling and the player start in Load.
+    /// </summary>
+    public WatchWindow(Options prefs, Client client, PartyInfo party) : base(prefs, "Watch Party", 1000, 720, 560, 480)
+    {
+        api = client; state = party; host = party.Host == client.Me; displayClip = ""; lastVideoTime = -1;
+        web = new WebView2();
+        heading = UI.T("", 16, true); heading.TextTrimming = TextTrimming.CharacterEllipsis;
+        count = UI.T("", 13, false); count.FontFamily = new("Consolas");
+        status = UI.T("", 13, false); status.TextWrapping = TextWrapping.Wrap;
+        change = UI.Btn("Schimbă clipul", delegate { }, true); change.Click += change_Click;
+        controls = UI.Row(UI.Btn("−10 s", minus_Click), UI.Margin(UI.Btn("Redă", play_Click, true), 5, 0, 0, 0),
+            UI.Margin(UI.Btn("Pauză", pause_Click), 5, 0, 0, 0), UI.Margin(UI.Btn("+10 s", plus_Click), 5, 0, 0, 0));
+        controls.Visibility = change.Visibility = host ? Visibility.Visible : Visibility.Collapsed;
+        var latest = UI.Btn("Sincronizează", latest_Click); latest.ToolTip = "Revino la poziția comună.";
+        // The voice browser only carries audio, so its slot stays one pixel wide.
+        voiceSlot = new Grid { Width = 1, Height = 1 };
+        audioButton = UI.Btn("Intră în audio", delegate { }, true);
+        muteButton = UI.Btn("Oprește microfonul", delegate { });
+        clipSound = UI.Btn("Oprește sunetul clipului", delegate { });
+        audioState = UI.T("", 12, false);
+        timer = new() { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += Timer_Tick;
+        voiceTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+        var top = UI.Docked(UI.Stack(heading, count), (Dock.Right, change));
+        var bar = UI.Docked(UI.Margin(status, 10, 0, 10, 0), (Dock.Left, controls), (Dock.Right, latest));
+        SetPage(UI.Margin(UI.Docked(UI.Card(web, 10), (Dock.Top, UI.Margin(top, 0, 0, 0, 10)), (Dock.Bottom, VoiceBar()),
+            (Dock.Bottom, UI.Margin(bar, 0, 10, 0, 8))), 14, 12, 14, 8));
+        PlaybackStatus();
+        Loaded += Load;
+        Closed += Window_Closed;
+    }
+
+    /// <summary>
     /// Forgets the tracked TikTok frame and its progress history; called whenever a new clip is
     /// loaded so old samples do not leak into the new one.
     /// </summary>
