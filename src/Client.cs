@@ -33,7 +33,7 @@ public sealed partial class Client:IDisposable
     /// BaseAddress is null until the first Connect and can't change after that, so switching
     /// servers needs a new Client.
     /// </summary>
-    readonly HttpClient http;
+    readonly HttpClient http=new();
     /// <summary>
     /// Decoded profile pictures keyed by user id, filled by Photo together with versions, which
     /// records the version each cached picture came from.

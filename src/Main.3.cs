@@ -261,7 +261,7 @@ public partial class Main : Shell
              || x.DisplayText.Contains(wanted, StringComparison.CurrentCultureIgnoreCase)
              || x.From.Contains(wanted, StringComparison.CurrentCultureIgnoreCase)
              || (Find(x.From)?.Display.Contains(wanted, StringComparison.CurrentCultureIgnoreCase) ?? false)
-             || (Selected == x.From && Data.Display.Contains(wanted, StringComparison.CurrentCultureIgnoreCase))
+             || (Id == x.From && Data.Display.Contains(wanted, StringComparison.CurrentCultureIgnoreCase))
              || (x.ReplyText?.Contains(wanted, StringComparison.CurrentCultureIgnoreCase) ?? false)
              || (x.EditText?.Contains(wanted, StringComparison.CurrentCultureIgnoreCase) ?? false)
              || (x.FileName?.Contains(wanted, StringComparison.CurrentCultureIgnoreCase) ?? false)
@@ -278,7 +278,7 @@ public partial class Main : Shell
         // messages; otherwise it falls back from display name to raw id.
         string who = x.From == Id ? "Tu"
           : x.To.StartsWith('@') ? "#" + (Conference(x.To)?.Title ?? "")
-          : x.From == Selected ? Data.Display
+          : x.From == Id ? Data.Display
           : (Find(x.From)?.Display ?? x.From);
         // The dialog closes first, then the conversation opens: the conference for conference
         // messages, otherwise the party that is not Id.

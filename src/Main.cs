@@ -14,6 +14,22 @@ namespace LorviVex;
 
 public partial class Main : Shell
 {
+    // Window state shared by the Main.* parts. generation is bumped on each sign-in and on closing,
+    // so awaits started earlier drop their result; busy keeps sign-in and refresh from overlapping.
+    int generation, failures, mode, totalUnread;
+    bool closed, busy, expired, checkingUpdate, logoAwake, showingRooms, byTime, dialing, loadingHistory = true;
+    SocialPanel? socialPanel;
+    TrayIcon? tray;
+    Button settings, more, filter = null!, create = null!, add = null!;
+    Border toast = null!;
+    Image? loginLogo;
+    DockPanel? listPage;
+    ScrollViewer host;
+    string latestPeer = "";
+    string? ending;
+    SoundPlayer? player;
+    string Id => Api.Me ?? "";
+
     private void BackgroundUpdate(Feed batch, bool live, int online, bool changed)
     {
         if (changed)
