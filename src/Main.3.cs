@@ -278,7 +278,6 @@ public partial class Main : Shell
         // messages; otherwise it falls back from display name to raw id.
         string who = x.From == Id ? "Tu"
           : x.To.StartsWith('@') ? "#" + (Conference(x.To)?.Title ?? "")
-          : x.From == Id ? Data.Display
           : (Find(x.From)?.Display ?? x.From);
         // The dialog closes first, then the conversation opens: the conference for conference
         // messages, otherwise the party that is not Id.
