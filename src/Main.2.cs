@@ -213,8 +213,8 @@ public partial class Main : Shell
             Options current = App.Load();
             // Addresses are compared after normalizing, so two spellings of the same server do not
             // count as a change.
-            bool changed = TrustedServer.Normalize(current.Server) != TrustedServer.Normalize(url[0]);
-            current.Server = url[0];
+            bool changed = TrustedServer.Normalize(current.Address) != TrustedServer.Normalize(url[0]);
+            current.Address = url[0];
             // On a real server change the saved identity, ticket, unread and muted lists are
             // cleared and a new device id is made, so nothing from the old server carries over.
             if (changed)
@@ -228,7 +228,7 @@ public partial class Main : Shell
                 current.Muted.Clear();
             }
             current.Save();
-            string address = current.Server;
+            string address = current.Address;
             TrustedServer.Remember(address);
             if (changed)
             {

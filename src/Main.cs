@@ -315,7 +315,7 @@ public partial class Main : Shell
         ContextMenu menu = new();
         if (c.State == "ok")
         {
-            _ = Add("Mesaj către " + c.Id, () => ShowChat(c.Id)); _ = Add("Vezi profilul", () => Profile(c));
+            _ = Add("Mesaj către " + c.Id, () => ShowChat(c.Id)); _ = Add("Vezi profilul", () => Profile(c.Id, this));
             _ = Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
             MenuItem sounds = Add("");
             foreach (var (kind, name) in Activities)
