@@ -18,6 +18,9 @@ public sealed class Options
     public const string PublicServer = "https://api.messenger.example/";
     public const string Local = "http://127.0.0.1:5191/";
 
+    /// <summary>The default chat server, the one an empty address falls back to.</summary>
+    public static string Host => Alpha ? PublicServer : Local;
+
     /// <summary>
     /// Fixed to true, so Folder and the default Address always take their first branch.
     /// </summary>
@@ -33,8 +36,16 @@ public sealed class Options
     public int IdleMinutes { get; set; } = 10;
 
     /// <summary>Default chat server.</summary>
-    public string Address { get; set; } = Alpha ? PublicServer : Local;
+    public string Address { get; set; } = Host;
     public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public int Face { get; set; }
+    /// <summary>This install's device id, sent with each sign-in; a new one is made on a server change.</summary>
+    public string Device { get; set; } = Guid.NewGuid().ToString("N");
+    /// <summary>Unread counts per peer and the muted peers of the signed-in account.</summary>
+    public Dictionary<string, int> Unread { get; set; } = new();
+    public HashSet<string> Muted { get; set; } = new();
+    public int MusicStatusTune { get; set; }
     public string Color { get; set; } = "#5842BA";
     public bool Frost { get; set; } = true;
     public bool Sound { get; set; } = true;
