@@ -29,10 +29,16 @@ public record Contact(
     long Folder,
     string Nickname,
     bool Favorite,
-    string Alias = "")
+    string Alias = "",
+    PeerFlags Flags = PeerFlags.None)
 {
     /// <summary>优先显示昵称，其次别名，最后是 Id。</summary>
     public string Display => string.IsNullOrEmpty(Nickname)
         ? (string.IsNullOrEmpty(Alias) ? Id : Alias)
         : Nickname;
+
+    /// <summary>Hidden from the list is the same switch as CanSeeMe, which ToggleVisibility flips.</summary>
+    public bool Hidden => !CanSeeMe;
 }
+
+[Flags] public enum PeerFlags { None = 0, Verified = 1 }

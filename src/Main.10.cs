@@ -251,7 +251,6 @@ sealed class AccountsWindow : Shell
 /// <summary>
 /// Per-contact markers sent by the server.
 /// </summary>
-[Flags] public enum PeerFlags { None = 0, Verified = 1 }
 /// <summary>
 /// Segoe MDL2 Assets glyphs for UI.Icon.
 /// </summary>

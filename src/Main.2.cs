@@ -237,7 +237,7 @@ public partial class Main : Shell
             // The app restarts itself in login mode; the fallback server gets no --server
             // argument, any other address is passed URL-escaped, and this window then closes.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                App.Executable, address == AppServer.Fallback
+                App.Executable, address == Options.Host
                     ? "--login"
                     : "--login --server " + Uri.EscapeDataString(address))
             { UseShellExecute = true }

@@ -30,9 +30,9 @@ partial class Main
   CheckBox Pair(string key,string text,bool yes)
   {var input=new CheckBox{Name=key,Content=text,IsChecked=yes,Margin=new Thickness(1,5,0,5)};
    panel.Children.Add(input);return input;}
-  var real=Pair("isReal","Numele",current.IsReal);
-  var nick=Pair("isNick","Pseudonimul",current.IsNick);
-  var bio=Pair("isBio","Descrierea",current.IsBio);
+  var real=Pair("isReal","Numele",current.ShareName);
+  var nick=Pair("isNick","Pseudonimul",current.ShareAlias);
+  var bio=Pair("isBio","Descrierea",current.ShareAbout);
   var photo=Pair("isPhoto","Poza principală",current.SharePhoto);
   var note=UI.T("Serverul actualizează identitatea, nu mesajele E2EE.",13,false,"#6A657D");note.TextWrapping=TextWrapping.Wrap;
   panel.Children.Add(UI.Margin(note,1,10,0,6));

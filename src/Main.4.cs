@@ -368,7 +368,7 @@ public partial class Main : Shell
         Button save = UI.Btn("Salvează profilul", delegate { }, true);
         d.SetPage(UI.Docked(UI.Scroll(UI.Margin(panel, 20, 15, 20, 6)), (Dock.Bottom, UI.Margin(save, 20, 8, 20, 16))));
         // The dialog closes only after both SaveProfile and Refresh complete without throwing.
-        save.Click += delegate { Guard(async () => { await client.SaveProfile(first.Text.ActiveText(), last.Text.ActiveText(), alias.Text.ActiveText(), about.Text.ActiveText(), real.IsChecked == true, nick.IsChecked == true, bio.IsChecked == true, photo.IsChecked == true); await Refresh(); d.Close(); }); };
+        save.Click += delegate { Guard(async () => { await client.SaveProfile(new(first.Text.ActiveText(), last.Text.ActiveText(), alias.Text.ActiveText(), about.Text.ActiveText(), real.IsChecked == true, nick.IsChecked == true, bio.IsChecked == true, photo.IsChecked == true)); await Refresh(); d.Close(); }); };
         d.ShowDialog();
     });
     /// <summary>

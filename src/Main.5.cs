@@ -69,7 +69,7 @@ public partial class Main:Shell {
 		// Repeats the enable rule, so a click that arrives after the state has changed does
 		// nothing.
 		submit.Click+=async(_,_)=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
-			var id=await Api!.Room(t,selected.ToArray());d.DialogResult=true;await RefreshRooms();
+			var id=await Api!.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
 			// Api.Room returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
 			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);};

@@ -42,7 +42,32 @@ public record Feed(
   long Cursor,
   Ripple[]? Effects = null,
   Dictionary<string, string>? Vaults = null,
-  int WatchInvites = 0);
+  int WatchInvites = 0)
+{
+  /// <summary>The own name as shown to friends.</summary>
+  public string Display { get; init; } = "";
+  /// <summary>The status to go back to when the Music status ends.</summary>
+  public string History { get; init; } = "Online";
+  public string ReturnStatus { get; init; } = "Online";
+  public bool LastSeen { get; init; } = true;
+  public bool Receipts { get; init; } = true;
+  public bool PreviewMessages { get; init; } = true;
+  public bool ReactionNotifications { get; init; } = true;
+  public bool PendingBuzz { get; init; }
+  /// <summary>The statuses the server offers, each with whether it shows the user online.</summary>
+  public Status[] Statuses { get; init; } = [];
+  public long[] Pinned { get; init; } = [];
+  public long[] Favorites { get; init; } = [];
+}
+
+//? One status the server offers and whether it counts as online.
+public record Status(string Id, bool Online);
+
+//? The body of PATCH /status: the new status and the privacy switches sent with it.
+public record StatusInput(string Status, bool LastSeen, bool Receipts, string ReturnStatus, bool PreviewMessages, bool ReactionNotifications, bool PendingBuzz, string Music);
+
+//? One guest of a conference call and whether the guest is asked for video.
+public record CallSetup(string Peer, bool Video);
 
 //? The operator's user list: one account plus its admin and suspended flags.
 public record UserRow(string Id, bool Admin, bool Suspended);

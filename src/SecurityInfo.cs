@@ -1,4 +1,4 @@
 namespace LorviVex;
 
-/// <summary>Account security settings.</summary>
-public record SecurityInfo(bool Otp, string Mail, bool Smtp);
+/// <summary>Account security settings; Codes counts the active recovery codes.</summary>
+public record SecurityInfo(bool Otp, string Mail, bool Smtp, int Codes = 0);

@@ -9,6 +9,12 @@ using System.Web;
 
 namespace LorviVex;
 
+public static class TextRules
+{
+    /// <summary>The text as it is saved from an input: trimmed of surrounding whitespace.</summary>
+    public static string ActiveText(this string text) => text.Trim();
+}
+
 /// <summary>Recognise a clip address and pull the provider and video id out of it.</summary>
 public static class ClipLink
 {
@@ -57,6 +63,12 @@ public sealed record ProfileInfo(
     bool ShareAbout = false,
     bool SharePhoto = true)
 {
+    /// <summary>Whose profile this is, with that user's status, presence and avatar face.</summary>
+    public string Me { get; init; } = "";
+    public string Status { get; init; } = "";
+    public bool Online { get; init; }
+    public int Photo { get; init; }
+
     /// <summary>
     /// Hidden fields become empty, and the copy's share flags reset to their defaults except
     /// SharePhoto, which carries over.

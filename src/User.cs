@@ -9,6 +9,32 @@
 using System.IO; using System.Text; using System.Text.Json; using System.Windows;
 namespace LorviVex;
 
+/// <summary>A server reply that fails a security check; its message is shown as is.</summary>
+public sealed class ServerSecurityException(string message) : Exception(message);
+
+/// <summary>Servers chosen in the server picker, kept by normalized address.</summary>
+public static class TrustedServer
+{
+    /// <summary>
+    /// Lower-case scheme and host, no default port and one trailing slash, so
+    /// "HTTP://127.0.0.1:5191" and "http://127.0.0.1:5191/" match; other text is only trimmed.
+    /// </summary>
+    public static string Normalize(string address) =>
+        Uri.TryCreate(address.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var uri) ? uri.AbsoluteUri : address.Trim();
+
+    /// <summary>Adds the address to servers.txt in the settings folder once.</summary>
+    public static void Remember(string address)
+    {
+        string file = Path.Combine(Options.Folder, "servers.txt"), entry = Normalize(address);
+        if (File.Exists(file) && File.ReadAllLines(file).Contains(entry)) return;
+        Directory.CreateDirectory(Options.Folder);
+        File.AppendAllLines(file, [entry]);
+    }
+}
+
+/// <summary>The local history kept for one signed-in account: the peers and rooms it holds.</summary>
+public sealed record Identity(string Id, HashSet<string> Peers);
+
 /// <summary>Authentication factor required or already submitted by the client.</summary>
 public sealed class NeedFactor : Exception { public NeedFactor() : base("Introdu codul din aplicația de autentificare.") { } }
 
@@ -46,6 +72,7 @@ public sealed class Options
     public Dictionary<string, int> Unread { get; set; } = new();
     public HashSet<string> Muted { get; set; } = new();
     public int MusicStatusTune { get; set; }
+    public List<Identity> Identities { get; set; } = new();
     public string Color { get; set; } = "#5842BA";
     public bool Frost { get; set; } = true;
     public bool Sound { get; set; } = true;

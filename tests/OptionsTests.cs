@@ -45,4 +45,12 @@ public sealed class OptionsTests : IDisposable
         var loaded = Options.Load();
         Assert.Equal(("", Options.PublicServer), (loaded.Id, loaded.Address));
     }
+
+    [Fact]
+    public void TrustedServerRemembersEachServerOnce()
+    {
+        TrustedServer.Remember("http://127.0.0.1:5191");
+        TrustedServer.Remember("HTTP://127.0.0.1:5191/");
+        Assert.Equal(["http://127.0.0.1:5191/"], File.ReadAllLines(Path.Combine(folder, "servers.txt")));
+    }
 }

@@ -190,7 +190,7 @@ class State
         {
           Contacts = contacts, Messages = seen.Where(m => m.Id > after).Select(m => Wire(me, m)).ToArray(), u.Status, u.Face,
           Photo = u.Photo == "" ? null : u.Photo.GetHashCode().ToString("x"), Groups = u.Groups.Select(g => new { Id = g.Key, Title = g.Value }).ToArray(),
-          Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = r.Id.ToString(), r.Title, r.Owner, r.Scene, r.Since, Seen = r.Seen.GetValueOrDefault(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
+          Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = r.Id.ToString(), r.Title, r.Owner, r.Scene, r.Since, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
           Call = LiveCall(me, call), Admin = false, Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
           Vaults = mine.Where(r => r.Value.Vault != null).ToDictionary(r => r.Key, r => r.Value.Vault)
         };
@@ -218,7 +218,7 @@ class State
           if (!Friends(me, to)) throw new Oops("Profil indisponibil.");
           var p = JsonNode.Parse(Users[to].Profile) as JsonObject ?? []; bool F(string k, bool d) => p[k] is JsonValue v && v.TryGetValue(out bool x) ? x : d;
           string T(string k) => (string)p[k] ?? "";
-          return new { FirstName = F("ShareName", false) ? T("FirstName") : "", LastName = F("ShareName", false) ? T("LastName") : "", Alias = F("ShareAlias", true) ? T("Alias") : "", About = F("ShareAbout", false) ? T("About") : "", ShareName = false, ShareAlias = true, ShareAbout = false, SharePhoto = F("SharePhoto", true) };
+          return new { Me = to, Status = Users[to].Status == "Invizibil" ? "Offline" : Users[to].Status, Online = Online(to), Photo = Users[to].Face, FirstName = F("ShareName", false) ? T("FirstName") : "", LastName = F("ShareName", false) ? T("LastName") : "", Alias = F("ShareAlias", true) ? T("Alias") : "", About = F("ShareAbout", false) ? T("About") : "", ShareName = false, ShareAlias = true, ShareAbout = false, SharePhoto = F("SharePhoto", true) };
         }
       case "profile-save": { var p = j["profile"] as JsonObject ?? throw new Oops("Profil invalid."); if (p.ToJsonString().Length > 2000) throw new Oops("Profil prea lung."); u.Profile = p.ToJsonString(); return new { }; }
       case "add":
