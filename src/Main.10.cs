@@ -137,7 +137,7 @@ sealed class AccountsWindow : Shell
     /// </summary>
     bool reports;
 
-    public AccountsWindow(Main owner)
+    public AccountsWindow(Main owner) : base(owner.Pref, "Valraren — Administrare", 600, 800, 510, 480)
     {
         main = owner;
         Owner = owner;

@@ -673,7 +673,7 @@ public partial class Main : Shell
     dialog.SetPage(UI.Margin(UI.Docked(UI.Scroll(table),
       (Dock.Top, UI.Margin(UI.T("Alege un avatar", 18, true), 0, 0, 0, 12)),
       (Dock.Bottom, UI.Margin(UI.Stack(UI.Btn("Compune un avatar", () =>
-      { dialog.Close(); AvatarMaker(); }), UI.Margin(choose, 0, 6, 0, 0)), 0, 8, 0, 0))), 17, 18, 17, 12));
+      { dialog.Close(); EditAvatar(); }), UI.Margin(choose, 0, 6, 0, 0)), 0, 8, 0, 0))), 17, 18, 17, 12));
     dialog.ShowDialog();
   }
 

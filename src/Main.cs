@@ -315,7 +315,7 @@ public partial class Main : Shell
         ContextMenu menu = new();
         if (c.State == "ok")
         {
-            _ = Add("Mesaj către " + c.Id, () => ShowChat(c.Id)); _ = Add("Vezi profilul", () => Profile(c.Id, this));
+            _ = Add("Mesaj către " + c.Id, () => Open(c.Id)); _ = Add("Vezi profilul", () => Profile(c.Id, this));
             _ = Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
             MenuItem sounds = Add("");
             foreach (var (kind, name) in Activities)
@@ -332,7 +332,7 @@ public partial class Main : Shell
                         ChatWindow?.Apply(feed, status.Online);
                         SendSignal(c.Id, "message-push");
                     }
-                    catch (Exception error) { Report(error); }
+                    catch (Exception error) { Error(error); }
                 };
                 sounds.Items.Add(item);
             }
@@ -361,4 +361,115 @@ public partial class Main : Shell
     public Feed? Data { get; private set; }
 
     public Chat? ChatWindow { get; private set; }
+
+    // ------------------------------------------------------------ shared helpers
+    const int SocialRefreshSeconds = 30;
+
+    /// <summary>A wrapped, muted line of explanation.</summary>
+    static TextBlock Note(string text) { var note = UI.T(text, 13, false, "#706A80"); note.TextWrapping = TextWrapping.Wrap; return note; }
+
+    /// <summary>A modal dialog owned by and centred on this window.</summary>
+    Shell Dialog(string title, double width, double height) =>
+        new(Pref, title, width, height, Math.Min(width, 340), Math.Min(height, 250)) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+
+    /// <summary>Disables the button while its request runs.</summary>
+    static void Busy(Button button, bool running) { button.IsEnabled = !running; button.Cursor = running ? Cursors.Wait : null; }
+
+    void Report(Exception error, Window owner) { if (owner.IsVisible) MessageBox.Show(owner, error.Message); }
+
+    /// <summary>Shows a short message at the bottom of the home view for three seconds.</summary>
+    void Toast(string text)
+    {
+        var shown = UI.Margin(UI.T(text, 14, true), 14, 10, 14, 10);
+        toast.Child = shown;
+        toast.Visibility = Visibility.Visible;
+        var hide = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        hide.Tick += (_, _) => { hide.Stop(); if (toast.Child == shown) toast.Visibility = Visibility.Collapsed; };
+        hide.Start();
+    }
+
+    /// <summary>A notice while the window is in front: a toast instead of a tray balloon.</summary>
+    void NotifyInside(string title, string text, string peer) { latestPeer = peer; Toast(title + " • " + text); }
+
+    /// <summary>True while the main window is hidden in the notification area.</summary>
+    bool InTray => !IsVisible && tray?.Ready == true;
+
+    /// <summary>A minimized window goes to the tray when the setting asks for it and the icon exists.</summary>
+    void Minimized() { if (WindowState == WindowState.Minimized && Pref.MinimizeToTray && tray?.Ready == true) Hide(); }
+
+    void RestoreWindows()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
+        if (ChatWindow is { IsVisible: false } chat) chat.Show();
+    }
+
+    /// <summary>The tray icon lives while a session is open.</summary>
+    void StartBackground() => tray ??= new TrayIcon(this, RestoreWindows, TrayMenu, () => { RestoreWindows(); if (latestPeer != "") Open(latestPeer); });
+
+    void StopBackground() { tray?.Dispose(); tray = null; }
+
+    void TrayMenu()
+    {
+        var menu = new ContextMenu();
+        AddMenuItem(menu, "Deschide", RestoreWindows);
+        AddMenuItem(menu, "Status", MenuStatus);
+        AddMenuItem(menu, "Reconectare", MenuReconnect);
+        AddMenuItem(menu, "Setări", MenuPreferences);
+        AddMenuItem(menu, "Ieșire", Close);
+        menu.IsOpen = true;
+    }
+
+    /// <summary>Opens the file with Media Foundation, which throws for a missing or unreadable sound.</summary>
+    static MediaFoundationReader LoadSound(string path) => new(path);
+
+    /// <summary>
+    /// Plays a chosen sound file, or the system sound when none is set. Only a preview plays while
+    /// sounds are off or the status is "Nu deranja".
+    /// </summary>
+    public void PlaySound(string path, bool buzz, bool preview)
+    {
+        if (!preview && (!Pref.Sound || Data?.Status == "Nu deranja")) return;
+        if (path == "") { (buzz ? SystemSounds.Exclamation : SystemSounds.Asterisk).Play(); return; }
+        try
+        {
+            var reader = LoadSound(path);
+            var output = new WaveOutEvent();
+            output.PlaybackStopped += (_, _) => { output.Dispose(); reader.Dispose(); };
+            output.Init(reader);
+            output.Play();
+        }
+        catch (Exception) { SystemSounds.Asterisk.Play(); }
+    }
+
+    /// <summary>A buzz plays the saved buzz sound; the theme only picks the caption and picture.</summary>
+    public void PlayTheme(int theme, bool preview) => PlaySound(Pref.BuzzSound, true, preview);
+
+    /// <summary>Draws the avatar art as a 160 x 160 PNG.</summary>
+    public static byte[] AvatarBytes(int animal, int mood, int tone)
+    {
+        var art = AvatarArt(animal, mood, tone);
+        art.Measure(new Size(160, 160));
+        art.Arrange(new Rect(0, 0, 160, 160));
+        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(160, 160, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(art);
+        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+        using var stream = new MemoryStream();
+        encoder.Save(stream);
+        return stream.ToArray();
+    }
+
+    void Administration() => new AccountsWindow(this) { WindowStartupLocation = WindowStartupLocation.CenterOwner }.Show();
+
+    /// <summary>The blocked accounts in a dialog; Blocked fills and refreshes the list.</summary>
+    void BlockList()
+    {
+        var dialog = Dialog("Conturi blocate", 400, 460);
+        var list = UI.Stack();
+        dialog.SetPage(UI.Margin(UI.Scroll(list), 20, 18, 20, 18));
+        dialog.Loaded += (_, _) => Guard(() => Blocked(dialog, list));
+        dialog.ShowDialog();
+    }
 }

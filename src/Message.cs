@@ -20,7 +20,7 @@ public record Message(long Id, string From, string To, string Body, long Time, s
     /// <summary>The text before the last edit, when the server sends it.</summary>
     public string? EditText { get; init; }
     /// <summary>An attachment's extension without the dot; null without an attachment.</summary>
-    public string? FileType => string.IsNullOrEmpty(FileName) ? null : Path.GetExtension(FileName).TrimStart('.');
+    public string? FileType => string.IsNullOrEmpty(FileName) ? null : System.IO.Path.GetExtension(FileName).TrimStart('.');
     public InviteState Invite { get; init; }
 }
 
