@@ -12,7 +12,7 @@ public partial class Main
 {
   void Profile(string id,Window parent)
   {
-    Async(async()=>{var x=Api;var y=await x.Profile(id);
+    Guard(async()=>{var x=Api;var y=await x.Profile(id);
       // The client is captured before the await, so a reply is discarded if the client was
       // replaced or the parent window closed.
       if(x!=Api||!parent.IsVisible)return;
@@ -35,5 +35,5 @@ public partial class Main
       if(panel.Children.Count==1)Field("Profil","Nu sunt alte detalii vizibile.");
       var action=UI.Btn("Mesaj",()=>{d.Close();Open(id);},true);
       d.SetPage(UI.Docked(UI.Scroll(UI.Margin(panel,18,18,18,6)),(Dock.Bottom,UI.Margin(action,18,8,18,16))));
-      d.ShowDialog();},Show("Profil"));}
+      d.ShowDialog();});}
 }

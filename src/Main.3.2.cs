@@ -16,7 +16,7 @@ partial class Main
   var d=StaticShell(460,POINT(),390,655);var first=Input(current.FirstName,"",true);var last=Input(current.LastName,"",true);
   var alias=Input(current.Alias,"",true);alias.MaxLength=32;
   var about=new TextBox{Text=current.About,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,Style=DarkInput(),Height=102,MaxLength=300,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,
-   Padding=new Thickness(10),BorderBrush=Hex("#574A8A"),BorderThickness=new Thickness(1)};
+   Padding=new Thickness(10),BorderBrush=UI.Paint("#574A8A"),BorderThickness=new Thickness(1)};
   var count=UI.T("",12,false,"#6A657D");count.HorizontalAlignment=HorizontalAlignment.Right;count.Margin=new Thickness(0,5,0,0);
   // Counts characters against the 300 limit set by MaxLength. It is called once at the start so
   // the counter is right before any edit.

@@ -77,7 +77,7 @@ public partial class Main : Shell
     // Contacts with no private message sort as time 0, after all who have one. Ties put online
     // contacts first, then sort by display name ignoring case in the current culture.
     var shown = Data.Contacts.Where(Keep).OrderByDescending(
-      c => last.GetValueOrDefault(c.Id)?.Unix ?? 0).ThenByDescending(c => c.Online)
+      c => last.GetValueOrDefault(c.Id)?.Time ?? 0).ThenByDescending(c => c.Online)
       .ThenBy(c => c.Display, StringComparer.CurrentCultureIgnoreCase).ToList();
     count.Text = (byTime ? "RECENTE" : "CONTACTE") + "   " + shown.Count;
     // The empty-state card is shown only when no contact passed and either a filter is active or
@@ -220,7 +220,8 @@ public partial class Main : Shell
     var dialog = Dialog("Caută în mesaje", 565, 612);
     var term = new TextBox { MaxLength = 150 };
     term.ToolTip = "Caută după text, autor sau fișier";
-    var results = UI.Stack(), scroll = UI.Scroll(results);
+    var results = UI.Stack();
+    var scroll = UI.Scroll(results);
     var tabs = new UniformGrid { Columns = 3 };
     int mode = 0, limit = 60;
     var countLabel = Note("");
@@ -302,7 +303,7 @@ public partial class Main : Shell
       tabs, UI.Margin(countLabel, 0, 12, 0, 12));
     dialog.SetPage(UI.Margin(UI.Docked(scroll, (Dock.Top, layout)), 17, 17, 17, 17));
     Show(false);
-    dialog.Loaded += (_, _) => dialog.SearchBox(term);
+    dialog.Loaded += (_, _) => term.Focus();
     dialog.ShowDialog();
   }
 
@@ -591,7 +592,7 @@ public partial class Main : Shell
       ("Profilul meu", EditProfile), ("Status", StatusMenu),
       ("Imagine de profil", ProfileMenu), ("Adaugă prieten", Add),
       ("Caută în mesaje", () => SearchMessages()), ("Conturi blocate", BlockList),
-      ("Securitatea contului", SecurityDialog), ("Cod de recuperare", GenerateCode)
+      ("Securitatea contului", SecurityDialog), ("Cod de recuperare", SecurityDialog)
     };
     if (Data?.Admin ?? false) menu.Add(("Administrare", Administration));
     menu.Add(("Deconectare", Logout));

@@ -246,7 +246,7 @@ public partial class Main : Shell
             // The exceptions entry appears only while the current status is Invisible, matching
             // the guard in Exceptions.
             if (current == "Invizibil") Add("Cine mă vede online?", "Gestionează excepțiile", "#7D51BD", Exceptions, false);
-            Add("Melodia curentă…", "Preia titlul din Windows și confirmă", "#6F57BE", MusicStatus, false);
+            Add("Melodia curentă…", "Preia titlul din Windows și confirmă", "#6F57BE", () => Guard(CurrentTrack), false);
             // Does nothing when no session data is loaded.
             Add("Status personalizat…", "Vei fi vizibil prietenilor", "#16BF83", async delegate { if (Data == null) return; await EditStatus(); }, false);
             Add("Deconectare", "", "#9B9BAA", Logout, false);

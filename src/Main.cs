@@ -325,12 +325,8 @@ public partial class Main : Shell
                 {
                     try
                     {
-                        Feed feed = await Api.Send(c.Id, body: TuneBody(int.Parse(kind)));
-                        Data = feed;
-                        Status status = feed.Statuses.First(x => x.Id == Data.Status);
-                        Apply(feed, false, status.Online && feed.Contacts.Any(x => x.Online));
-                        ChatWindow?.Apply(feed, status.Online);
-                        SendSignal(c.Id, "message-push");
+                        await Api.Call("send", c.Id, TuneBody(int.Parse(kind)));
+                        await Refresh();
                     }
                     catch (Exception error) { Error(error); }
                 };
@@ -459,6 +455,55 @@ public partial class Main : Shell
         using var stream = new MemoryStream();
         encoder.Save(stream);
         return stream.ToArray();
+    }
+
+    /// <summary>A fixed-size dialog of this window, centred on the given point.</summary>
+    Shell StaticShell(double width, Point center, double minWidth, double height)
+    {
+        var shell = new Shell(Pref, Title, width, height, minWidth, height) { Owner = this, ResizeMode = ResizeMode.NoResize };
+        shell.Left = center.X - width / 2;
+        shell.Top = center.Y - height / 2;
+        return shell;
+    }
+
+    /// <summary>The centre of this window on the screen.</summary>
+    Point POINT() => new(Left + ActualWidth / 2, Top + ActualHeight / 2);
+
+    static TextBox Input(string text, string hint, bool dark)
+    {
+        var box = UI.Input(hint, 40);
+        box.Text = text;
+        if (dark) box.Style = DarkInput();
+        return box;
+    }
+
+    /// <summary>Text and caret in the theme's ink colour, for inputs on a dark page.</summary>
+    static Style DarkInput()
+    {
+        var style = new Style(typeof(TextBox));
+        style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Ink")));
+        style.Setters.Add(new Setter(TextBoxBase.CaretBrushProperty, new DynamicResourceExtension("Ink")));
+        return style;
+    }
+
+    /// <summary>A message the user has not read yet: sent to this account after the read mark.</summary>
+    bool Unread(Message m) => m.From != Id && m.To == Id && m.Id > (Find(m.From)?.Read ?? 0);
+
+    /// <summary>The search text and the chosen filter (Toți, Online, Favorite, Necitite, Invitații).</summary>
+    bool Keep(Contact c)
+    {
+        string wanted = search.Text.Trim();
+        return (wanted == "" || c.Display.Contains(wanted, StringComparison.CurrentCultureIgnoreCase) || c.Id.Contains(wanted, StringComparison.CurrentCultureIgnoreCase))
+            && mode switch { 1 => c.Online, 2 => c.Favorite, 3 => History.Any(m => m.From == c.Id && Unread(m)), 4 => c.State == "in", _ => true };
+    }
+
+    /// <summary>
+    /// A cell wins when its mark is also on the cell above and the cell to the left; winner is that mark.
+    /// </summary>
+    static bool TicTacToe(Button? above, Button? left, string mark, out string winner)
+    {
+        winner = mark is "✕" or "O" && above?.Content as string == mark && left?.Content as string == mark ? mark : "";
+        return winner != "";
     }
 
     void Administration() => new AccountsWindow(this) { WindowStartupLocation = WindowStartupLocation.CenterOwner }.Show();

@@ -54,14 +54,9 @@ public record Feed(
   public bool PreviewMessages { get; init; } = true;
   public bool ReactionNotifications { get; init; } = true;
   public bool PendingBuzz { get; init; }
-  /// <summary>The statuses the server offers, each with whether it shows the user online.</summary>
-  public Status[] Statuses { get; init; } = [];
   public long[] Pinned { get; init; } = [];
   public long[] Favorites { get; init; } = [];
 }
-
-//? One status the server offers and whether it counts as online.
-public record Status(string Id, bool Online);
 
 //? The body of PATCH /status: the new status and the privacy switches sent with it.
 public record StatusInput(string Status, bool LastSeen, bool Receipts, string ReturnStatus, bool PreviewMessages, bool ReactionNotifications, bool PendingBuzz, string Music);

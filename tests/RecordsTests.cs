@@ -36,7 +36,6 @@ public class RecordsTests
         Assert.True(feed.Rooms[0].Joined);
         Assert.Equal("", feed.Display);
         Assert.Empty(feed.Pinned);
-        Assert.Empty(feed.Statuses);
         Assert.True(feed.Receipts);
     }
 
