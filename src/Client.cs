@@ -251,8 +251,9 @@ public sealed partial class Client:IDisposable
     /// </summary>
     public void Dispose(){Libraries.Clear();foreach(byte[] b in keys.Values)CryptographicOperations.ZeroMemory(b);keys.Clear();http.Dispose();}
 
-    public Task<SocialReply> Social(string op,long after=0,string body="",string[]?guests=null,string link="",long cursor=0)
-      =>Post<SocialReply>(new{op,after,body,guests,link,cursor});
+    /// <summary>Watch-party operations name their room, clip, voice keys and playback position.</summary>
+    public Task<SocialReply> Social(string op,long after=0,string body="",string[]?guests=null,string link="",long cursor=0,string room="",string clip="",string[]?voice=null,long ms=0)
+      =>Post<SocialReply>(new{op,after,body,guests,link,cursor,room,clip,voice,ms});
     public async Task<SocialReply> Publish(string text,bool moment,byte[]?image)
     {
         // A dictionary is serialized here, so a missing image is sent as an explicit null while
@@ -466,6 +467,26 @@ public sealed partial class Client:IDisposable
     /// Restores the raw wire body and original file name, clears the lock and runs Decode again,
     /// typically after a key has been imported.
     /// </summary>
+    /// <summary>
+    /// Opens a sealed body with the conversation key named by its tag. The sealed author and
+    /// target must match the message's own, so a box moved to another message is not shown. A
+    /// body that can't be opened yet is kept in Wire and the message is marked Locked.
+    /// </summary>
+    Message Decode(Message m)
+    {
+        if(!m.Body.StartsWith(Magic)||m.Body.Length<37||m.Body[36]!='~')return m;
+        string peer=m.To.StartsWith('@')||m.From==Me?m.To:m.From;
+        try
+        {
+            var p=JsonSerializer.Deserialize<Payload>(Unseal(Convert.FromBase64String(m.Body[37..]),KeyFor(peer,m.Body[4..36])),serialization)!;
+            if(p.Author!=m.From||p.Target!=m.To)throw new InvalidDataException("Mesaj mutat.");
+            return m with{Body=p.Text,Style=p.Style,Reply=p.Reply,FileName=p.File??m.FileName,Digest=p.Digest};
+        }
+        catch(Exception e) when(e is InvalidDataException or FormatException or CryptographicException or JsonException or System.Security.SecurityException)
+        {
+            return m with{Locked=true,Wire=m.Body,OriginalFile=m.FileName,Body="🔒 Mesaj criptat",FileName=""};
+        }
+    }
     public Message Unlock(Message m)=>m.Locked?Decode(m with{Body=m.Wire,FileName=m.OriginalFile,Locked=false,Wire=null,OriginalFile=null}):m;
 
     private record Payload(string Author,string Target,string Text,MessageStyle Style,long Reply,string? File,string? Digest);
