@@ -136,12 +136,47 @@ public sealed partial class Client:IDisposable
         await Connect(prefs);
         await Read<JsonElement>(await http.PostAsJsonAsync("request-reset",new{id}));
     }
+    public const string Network="Serverul nu răspunde. Verifică rețeaua și încearcă din nou.";
+    static string? server;
+    /// <summary>The server this process signs in to, read once from the saved settings.</summary>
+    public static string Server=>server??=App.Load().Address;
+    /// <summary>Drops the address read before the saved server changed.</summary>
+    public static void Forget()=>server=null;
+    public static string ServerName(string address)=>Uri.TryCreate(address,UriKind.Absolute,out Uri? uri)?uri.Authority:address;
+    public static string? Value(JsonDocument doc,string name)=>doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty(name,out JsonElement v)&&v.ValueKind==JsonValueKind.String?v.GetString():null;
+    /// <summary>Connects to Server ahead of the sign-in, starting the bundled local server when it is not up.</summary>
+    public Task Serve()=>Connect(new Options{Address=Server});
+    /// <summary>
+    /// Signs in or registers; on success the session in the reply becomes this client's. The reply
+    /// is handed back for the caller to read.
+    /// </summary>
+    public async Task<HttpResponseMessage> Access(string mode,string id,string password,string? otp,string device,string session)
+    {
+        await Connect(new Options{Address=Server});
+        HttpResponseMessage reply=await http.PostAsJsonAsync("auth",new{id,password,register=mode=="register",otp,device,session});
+        if(reply.IsSuccessStatusCode&&await reply.Content.ReadFromJsonAsync<Session>() is {} s){Me=s.Id;http.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",s.Token);}
+        return reply;
+    }
+    /// <summary>Sets the status chosen on the sign-in page; an empty one keeps the last status.</summary>
+    public async Task Presence(string status){if(status!="")await Call("status","",status);}
+    /// <summary>Loads this account's conversation key tags after a sign-in, as a resumed login does.</summary>
+    public Task UploadKeys()=>Sync(0);
     public Task<SecurityInfo> Security()=>Post<SecurityInfo>(new{op="security-info"});
     public Task<JsonElement> Factor(string op,string body="",string password="")=>Post<JsonElement>(new{op="security-"+op,body,password});
     public Task<string[]> Blocked()=>Post<string[]>(new{op="blocked"});
     public Task<Moderation> AdminList(string to="")=>Post<Moderation>(new{op="admin-list",to});
     public async Task<string> Backup()=>(await Post<JsonElement>(new{op="admin-backup"})).GetProperty("name").GetString()!;
-    public async Task<string> RecoveryCode(string body)=>(await Post<JsonElement>(new{op="recovery-code",body})).GetProperty("code").GetString()!;
+    public Task<string> RecoveryCode(string body)=>Recovery("",body);
+    /// <summary>A new recovery code, confirmed with the password and the authenticator code.</summary>
+    public async Task<string> Recovery(string password,string otp)=>(await Post<JsonElement>(new{op="recovery-code",body=otp,password})).GetProperty("code").GetString()!;
+    CancellationTokenSource cts=new();
+    /// <summary>Cancels the pending e-mail checks; a spent source is replaced on the next read.</summary>
+    public CancellationTokenSource Cts{get{if(cts.IsCancellationRequested){cts.Dispose();cts=new();}return cts;}}
+    public async Task<Reply> Check(string op,string to,long after)=>await Read<Reply>(await http.PostAsJsonAsync("api",new{op,to,after},Cts.Token));
+    /// <summary>Sends body as JSON with the given method to a path under the server.</summary>
+    public async Task Request(string method,string path,object body)=>await Read<JsonElement>(await http.SendAsync(new(new HttpMethod(method),path.TrimStart('/')){Content=JsonContent.Create(body)}));
+    /// <summary>Throws SessionExpired when the token is no longer valid.</summary>
+    public Task Validate()=>Sync(0);
     /// <summary>
     /// Connects, then either reuses the remembered token (resume) or posts credentials to auth.
     /// When the server demands a second factor, prompt is asked once for a code and auth is
@@ -166,9 +201,16 @@ public sealed partial class Client:IDisposable
     /// A "send" to a peer with any fingerprint, even the empty one, is routed through SendText so
     /// it gets encrypted with a default style instead of going out as plaintext.
     /// </summary>
-    public Task Call(string op,string to="",string body="",long after=0)=>op=="send"&&Fingerprint(to)!=null
-      ?SendText(to,body,new MessageStyle("Segoe UI",15,"#28243B",false,false,false))
-      :Post<JsonElement>(new{op,to,body,after});
+    public async Task<Reply> Call(string op,string to="",string body="",long after=0,CallSetup[]? setup=null,string contenttype="")
+    {
+        if(op=="send"&&Fingerprint(to)!=null){await SendText(to,body,new MessageStyle("Segoe UI",15,"#28243B",false,false,false));return new();}
+        JsonElement reply=await Post<JsonElement>(new{op,to,body,after,setup,contenttype});
+        return reply.ValueKind==JsonValueKind.Object?reply.Deserialize<Reply>(JsonSerializerOptions.Web)!:new();
+    }
+    /// <summary>The e-mail confirmation: the code in body and the address in mail.</summary>
+    public Task<Reply> Call(string op,string to,string body,string mail)=>Post<Reply>(new{op,to,body,mail});
+    /// <summary>The last block rows of the board shared with a peer.</summary>
+    public Task<List<Row>> Call(string op,string with,int block)=>Post<List<Row>>(new{op,with,block});
         public Task Ripple(string to,int index,int after)=>Post<JsonElement>(new{op="ripple",to,index,after});
     public Task<SudokuState> Sudoku(string to,string op="sudoku-view",long after=0,int index=1,int[]? points=null)
       =>Post<SudokuState>(new{op,to,after,index,points});
@@ -249,7 +291,7 @@ public sealed partial class Client:IDisposable
     /// Keys are zeroed before the dictionary is cleared, so cached key material doesn't outlive the
     /// client.
     /// </summary>
-    public void Dispose(){Libraries.Clear();foreach(byte[] b in keys.Values)CryptographicOperations.ZeroMemory(b);keys.Clear();http.Dispose();}
+    public void Dispose(){Libraries.Clear();cts.Dispose();foreach(byte[] b in keys.Values)CryptographicOperations.ZeroMemory(b);keys.Clear();http.Dispose();}
 
     /// <summary>Watch-party operations name their room, clip, voice keys and playback position.</summary>
     public Task<SocialReply> Social(string op,long after=0,string body="",string[]?guests=null,string link="",long cursor=0,string room="",string clip="",string[]?voice=null,long ms=0)
@@ -491,4 +533,13 @@ public sealed partial class Client:IDisposable
 
     private record Payload(string Author,string Target,string Text,MessageStyle Style,long Reply,string? File,string? Digest);
     internal record Providers(string Youtube,string Tiktok);
+}
+
+/// <summary>
+/// Reads a sign-in reply. The server's replies carry no signature here, so this parses the JSON
+/// and any malformed reply throws JsonException.
+/// </summary>
+public static class JsonSignature
+{
+    public static JsonDocument ReadTrusted(string raw)=>JsonDocument.Parse(raw);
 }

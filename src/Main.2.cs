@@ -137,18 +137,13 @@ public partial class Main : Shell
         CheckBox auto = new() { Content = "Reconectare automată pe acest PC", IsChecked = Pref.Ticket != "", FontSize = 13 };
         string initial = "";
         Button presence = UI.Btn("Păstrează ultimul status  ▾", () => { });
-        // The dialog lists the current choice first, followed by every other mode from
-        // Client.Modes, and the first returned value becomes the status sent after sign-in.
-        presence.Click += async (_, _) =>
+        // The presence menu marks the current choice, and the chosen value becomes the status
+        // sent after sign-in.
+        presence.Click += (_, _) => PresenceMenu(presence, initial, choice =>
         {
-            string[]? choice = await Dialog.Options(this, "Status inițial",
-                [initial, .. Client.Modes.Where(m => m != initial)]);
-            if (choice != null)
-            {
-                initial = choice[0];
-                presence.Content = initial + "  ▾";
-            }
-        };
+            initial = choice;
+            presence.Content = (choice == "" ? "Păstrează ultimul status" : choice) + "  ▾";
+        }, true);
         TextBlock error = UI.T("", 12, false, "#A62747");
         error.TextWrapping = TextWrapping.Wrap;
         TextBlock title = UI.T("Bine ai revenit", 21, true);
@@ -176,7 +171,7 @@ public partial class Main : Shell
         StackPanel header = UI.Row(logo,
             UI.Margin(UI.Stack(brand, UI.T("M E S S E N G E R", 11, true, "#F5E9FF")), 12, 9, 0, 0));
         header.HorizontalAlignment = HorizontalAlignment.Center;
-        Button forgot = UI.Btn("Ai uitat parola?", () => _ = Forgot(pass, auto), false);
+        Button forgot = UI.Btn("Ai uitat parola?", () => ResetPassword(id, pass), false);
         forgot.FontSize = 12;
         forgot.Padding = new(4);
         UI.Style(forgot, Control.ForegroundProperty, "Link");
@@ -202,10 +197,10 @@ public partial class Main : Shell
             serverChoice.Content = "Server  " + Client.ServerName(Client.Server) + "  ▾";
         }
         UpdateServerChoice();
-        serverChoice.Click += async (_, _) =>
+        serverChoice.Click += (_, _) =>
         {
             int attempt = ++serverVersion;
-            string[]? url = await Dialog.ServerPicker(this);
+            string[]? url = ServerPicker();
             if (attempt != serverVersion || url == null)
             {
                 return;

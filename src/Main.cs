@@ -517,4 +517,47 @@ public partial class Main : Shell
         dialog.Loaded += (_, _) => Guard(() => Blocked(dialog, list));
         dialog.ShowDialog();
     }
+
+    /// <summary>The Windows media session now in front, or null when there is none.</summary>
+    static WSMessageboxInfo? CurrentMusic()
+    {
+        var session = Windows.Media.Control.GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask().Result.GetCurrentSession();
+        return session == null ? null : new WSMessageboxInfo { Playing = session.GetPlaybackInfo()?.PlaybackStatus == Windows.Media.Control.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing };
+    }
+
+    /// <summary>
+    /// Asks for a server address; returns it, checked by Client.Address, or null when the dialog
+    /// is closed.
+    /// </summary>
+    string[]? ServerPicker()
+    {
+        var input = new TextBox { Text = Client.Server, Height = 40, MaxLength = 512 };
+        Shell dialog = Dialog("Server de conectare", 440, 280);
+        string[]? chosen = null;
+        var save = UI.Btn("Salvează", () =>
+        {
+            try { chosen = [Client.Address(input.Text)]; dialog.DialogResult = true; }
+            catch (Exception exception) { MessageBox.Show(dialog, exception.Message); }
+        }, true);
+        dialog.SetPage(UI.Margin(UI.Stack(UI.T("Adresă HTTPS sau server local", 14, true), UI.Margin(input, 0, 10, 0, 10), UI.Btn("Folosește serverul personal", () => input.Text = "http://127.0.0.1:5191/"), UI.Margin(save, 0, 8, 0, 0)), 18, 16, 18, 8));
+        return dialog.ShowDialog() == true ? chosen : null;
+    }
+
+    /// <summary>Saves the signed-in id and remembers the server that accepted it.</summary>
+    Task Remember()
+    {
+        Pref.Id = Api.Me!;
+        TrustedServer.Remember(Client.Server);
+        Save();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Failures of background work, appended to diagnostics.log in the settings folder.</summary>
+    static class Diagnostics
+    {
+        public static void Record(Exception failure) => File.AppendAllText(System.IO.Path.Combine(Options.Folder, "diagnostics.log"), $"{DateTime.Now:u} {failure}{Environment.NewLine}");
+    }
 }
+
+/// <summary>Whether the current Windows media session is playing.</summary>
+public sealed class WSMessageboxInfo { public bool Playing { get; init; } }

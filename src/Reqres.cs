@@ -64,6 +64,12 @@ public record StatusInput(string Status, bool LastSeen, bool Receipts, string Re
 //? One guest of a conference call and whether the guest is asked for video.
 public record CallSetup(string Peer, bool Video);
 
+/// <summary>What a Client.Call reply may carry; members the reply leaves out stay empty.</summary>
+public record Reply(bool Otp = false, string K = "", string Mail = "", string Err = "", int Sent = 0);
+
+/// <summary>One move or stroke list on a drawing or game board.</summary>
+public record Row(string From, string Text);
+
 //? The operator's user list: one account plus its admin and suspended flags.
 public record UserRow(string Id, bool Admin, bool Suspended);
 

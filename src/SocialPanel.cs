@@ -1,0 +1,94 @@
+/*
+ * The social page of the main window: a strip of friends' moments above the list switcher, and a
+ * page that shares the contact list's grid cell with the Feed (posts, likes, publishing) and
+ * Watch Party (open parties, starting one with a picked clip) tabs.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace LorviVex;
+
+public sealed class SocialPanel
+{
+    readonly Main main;
+    readonly Options prefs;
+    readonly StackPanel body = new();
+    string tab = "Feed";
+    public readonly StackPanel Strip = UI.Row();
+    public readonly FrameworkElement Page;
+    /// <summary>The party window opened from the Watch Party tab, closed with the panel.</summary>
+    public WatchWindow? partyWindow;
+
+    public SocialPanel(Main owner, Options options, Grid home)
+    {
+        main = owner; prefs = options;
+        Page = UI.Margin(UI.Card(UI.Scroll(UI.Margin(body, 14, 12, 14, 12)), 16), 10, 10, 10, 3);
+        Page.Visibility = Visibility.Collapsed;
+    }
+
+    public bool Visible => Page.Visibility == Visibility.Visible;
+
+    /// <summary>A wrapping text block, in the given colour when one is passed.</summary>
+    public static TextBlock Wrap(string text, double size = 14, bool bold = false, string? color = null) => UI.T(text, size, bold, color, true);
+
+    public void Hide() => Page.Visibility = Visibility.Collapsed;
+
+    public void Close() { partyWindow?.Close(); partyWindow = null; Hide(); }
+
+    public void SelectTab(string name) { tab = name; Page.Visibility = Visibility.Visible; Run(Fill); }
+
+    /// <summary>Shows the friends' moments, newest first, in the strip.</summary>
+    public void RefreshStories() => Run(async () =>
+    {
+        var posts = (await main.Api.Social("social-feed")).Posts ?? [];
+        Strip.Children.Clear();
+        foreach (SocialPost p in posts.Where(p => p.Moment).Take(8))
+            Strip.Children.Add(UI.Margin(UI.Btn(UI.T(p.Author, 12), () => main.OpenSocial("Feed")), 0, 0, 6, 8));
+    });
+
+    async Task Fill()
+    {
+        body.Children.Clear();
+        if (tab == "Feed")
+        {
+            TextBox text = UI.Input("Ce faci azi?");
+            CheckBox moment = new() { Content = "Moment" };
+            body.Children.Add(UI.Docked(text, (Dock.Right, UI.Margin(UI.Btn("Publică", () => Run(async () =>
+            {
+                if (text.Text.ActiveText() == "") return;
+                await main.Api.Publish(text.Text.ActiveText(), moment.IsChecked == true, null);
+                await Fill(); RefreshStories();
+            }), true), 8, 0, 0, 0)), (Dock.Right, UI.Margin(moment, 8, 0, 0, 0))));
+            foreach (SocialPost p in (await main.Api.Social("social-feed")).Posts ?? [])
+            {
+                Button like = UI.Btn((p.Liked ? "♥ " : "♡ ") + p.Likes, () => Run(async () => { await main.Api.Social("social-like", p.Id); await Fill(); }));
+                StackPanel post = UI.Stack(UI.T(p.Author, 14, true), Wrap(p.Text), UI.Margin(like, 0, 6, 0, 0));
+                if (p.Photo) post.Children.Insert(2, UI.Margin(new Image { Source = Client.ImageData(await main.Api.SocialPhoto(p.Id), 480), MaxHeight = 320 }, 0, 6, 0, 0));
+                body.Children.Add(UI.Margin(post, 0, 14, 0, 0));
+            }
+            return;
+        }
+        body.Children.Add(UI.Btn("Pornește un Watch Party", () => Run(async () =>
+        {
+            var picker = new ClipPicker(prefs, main.Api, false) { Owner = main };
+            if (picker.ShowDialog() == true) Open((await main.Api.Social("watch-start", clip: ClipLink.Parse(picker.SelectedUrl))).Party);
+        }), true));
+        foreach (PartyInfo p in (await main.Api.Social("watch-list")).Parties ?? [])
+            body.Children.Add(UI.Margin(UI.Docked(UI.T($"{p.Host} • {p.Watching} privesc", 14), (Dock.Right, UI.Btn("Intră", () => Open(p)))), 0, 12, 0, 0));
+    }
+
+    void Open(PartyInfo? party)
+    {
+        if (party == null) return;
+        partyWindow?.Close();
+        partyWindow = new WatchWindow(prefs, main.Api, party) { Owner = main };
+        partyWindow.Closed += (_, _) => partyWindow = null;
+        partyWindow.Show();
+    }
+
+    async void Run(Func<Task> action)
+    {
+        try { await action(); }
+        catch (Exception e) { MessageBox.Show(main, e.Message, "Social"); }
+    }
+}
