@@ -438,7 +438,7 @@ public partial class Main : Shell
       {
         if (MessageBox.Show(dialog, "Ștergi piesa pentru toți?", "Piesa la pian",
           MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-        Guard(async () => { await Api.Call("mail", contenttype: "draw", body: "[]"); paper.Children.Clear(); });
+        Guard(async () => { await Api.Call("mail", contenttype: "draw:" + peer, body: "[]"); paper.Children.Clear(); });
       }
       else Guard(async () =>
       {

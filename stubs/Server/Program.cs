@@ -32,18 +32,20 @@ app.MapPost("/recover", () => Bad("Serverul nu are SMTP configurat."));
 app.MapPost("/auth", async (HttpContext c) =>
 {
   var j = await JsonNode.ParseAsync(c.Request.Body);
+  // The sign-in page's form (with a device id) reads errors as JSON {error}; the older form as text.
+  IResult No(string m) => j?["device"] is null ? Bad(m) : Results.Json(new { error = m }, statusCode: 400);
   string id = ((string)j?["id"] ?? "").Trim().ToLowerInvariant(), pw = (string)j?["password"] ?? "";
   lock (st)
   {
-    if (id.Length is < 3 or > 32 || !id.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '_' or '.' or '-')) return Bad("Id invalid (3-32 litere, cifre, _ . -).");
+    if (id.Length is < 3 or > 32 || !id.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '_' or '.' or '-')) return No("Id invalid (3-32 litere, cifre, _ . -).");
     if ((bool?)j["register"] == true)
     {
-      if (st.Users.ContainsKey(id)) return Bad("Id-ul este deja folosit.");
-      if (pw.Length < 8) return Bad("Parola trebuie să aibă cel puțin 8 caractere.");
+      if (st.Users.ContainsKey(id)) return No("Id-ul este deja folosit.");
+      if (pw.Length < 8) return No("Parola trebuie să aibă cel puțin 8 caractere.");
       st.Register(id, pw);
       if ((string)j["initial"] is { Length: > 0 } ini) st.Users[id].Status = ini;
     }
-    else if (!st.Users.TryGetValue(id, out var u) || !u.Check(pw)) return Bad("Id sau parolă greșită.");
+    else if (!st.Users.TryGetValue(id, out var u) || !u.Check(pw)) return No("Id sau parolă greșită.");
     var t = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     st.Tokens[t] = id; st.Save();
     return Results.Json(new { id, token = t });
@@ -104,6 +106,7 @@ class Msg
 }
 class RoomRec { public long Id, Since; public string Title, Owner; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = []; }
 class CallRec { public string Id, Caller, Callee, Room; public bool Video, Accepted; public string Offer = "", Answer = ""; public List<string[]> Links = []; }
+class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = []; }
 class Post { public long Id, Created; public string Author, Text; public bool Moment; public byte[] Image; public List<string> Likes = []; }
 class State
 {
@@ -116,6 +119,8 @@ class State
   public List<CallRec> Calls = [];
   public List<Post> Posts = [];
   public List<string[]> Reports = [];
+  public Dictionary<string, List<string[]>> Boards = [];
+  public List<Party> Parties = [];
   public long Seq, Rev;
   string path;
   static readonly JsonSerializerOptions opt = new() { IncludeFields = true };
@@ -161,6 +166,38 @@ class State
   Msg Mine(string me, long id) => Messages.FirstOrDefault(m => m.Id == id && Sees(me, m)) ?? throw new Oops("Mesajul nu există.");
   static string S(JsonObject j, string k) => j[k] is JsonValue v && v.TryGetValue(out string s) ? s : "";
   static long L(JsonObject j, string k) => j[k] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
+
+  List<string[]> Board(string a, string b) { string k = string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a; if (!Boards.TryGetValue(k, out var l)) Boards[k] = l = []; return l; }
+  Party PartyOf(string me, string room) => Parties.FirstOrDefault(p => p.Room == room && (p.Host == me || Friends(me, p.Host))) ?? throw new Oops("Petrecerea s-a încheiat.");
+  // Seconds run on from the last play or pause while the party is playing.
+  object Info(Party p) => new { p.Host, p.Clip, p.Playing, Seconds = (p.Ms + (p.Playing ? Now() - p.At : 0)) / 1000.0, p.Revision, Watching = p.Viewers.Count, p.Room };
+  object Watch(string me, string op, JsonObject j)
+  {
+    string room = S(j, "room"), clip = S(j, "clip");
+    switch (op)
+    {
+      case "watch-list": return new { Parties = Parties.Where(p => p.Host == me || Friends(me, p.Host)).Select(Info).ToArray() };
+      case "watch-start":
+        {
+          if (clip == "") throw new Oops("Alege un clip.");
+          Parties.RemoveAll(p => p.Host == me);
+          var p = new Party { Host = me, Clip = clip, Room = (++Seq).ToString(), At = Now(), Viewers = [me] };
+          Parties.Add(p); return new { Party = Info(p) };
+        }
+    }
+    var party = PartyOf(me, room);
+    if (!party.Viewers.Contains(me)) party.Viewers.Add(me);
+    if (op is "watch-change" or "watch-play" or "watch-pause" && party.Host != me) throw new Oops("Doar gazda controlează clipul.");
+    switch (op)
+    {
+      case "watch-view": break;
+      case "watch-change": party.Clip = clip; party.Ms = 0; party.Playing = false; party.At = Now(); party.Revision++; break;
+      case "watch-play": case "watch-pause": party.Playing = op == "watch-play"; party.Ms = L(j, "ms"); party.At = Now(); party.Revision++; break;
+      case "watch-leave": party.Viewers.Remove(me); if (party.Host == me) Parties.Remove(party); break;
+      default: throw new Oops("Audio în Watch Party nu este disponibil pe serverul local.");
+    }
+    return new { Party = Info(party) };
+  }
 
   public object Op(string me, JsonObject j, string token)
   {
@@ -283,8 +320,11 @@ class State
             .Select(p => new { p.Id, p.Author, p.Text, p.Created, p.Moment, Photo = p.Image != null, Likes = p.Likes.Count, Liked = p.Likes.Contains(me), Comments = 0 }).ToArray();
           return new { Posts = posts, Now = Now() };
         }
+      case "mail": { string c = S(j, "contenttype"); Board(me, c[(c.IndexOf(':') + 1)..].Trim().ToLowerInvariant()).Add([me, body]); return new { }; }
+      case "thread": return Board(me, S(j, "with").Trim().ToLowerInvariant()).Select(r => new { From = r[0], Text = r[1] }).ToArray();
       case "social-like": { var p = Posts.FirstOrDefault(x => x.Id == after) ?? throw new Oops("Postarea nu există."); if (!p.Likes.Remove(me)) p.Likes.Add(me); return new { Id = p.Id, Now = Now() }; }
     }
+    if (op.StartsWith("watch-")) return Watch(me, op, j);
     if (op.StartsWith("security-") || op == "recovery-code") throw new Oops("Autentificarea în doi pași și e-mailul nu sunt configurate pe serverul local (SMTP lipsă).");
     if (op.StartsWith("admin-")) throw new Oops("Acces interzis.");
     throw new Oops("Operația „" + op + "” nu este disponibilă pe serverul local.");
