@@ -506,10 +506,6 @@ public sealed partial class Client:IDisposable
         return Magic+fingerprint+"~"+Convert.ToBase64String(Seal(payload,KeyFor(peer,fingerprint)));
     }
     /// <summary>
-    /// Restores the raw wire body and original file name, clears the lock and runs Decode again,
-    /// typically after a key has been imported.
-    /// </summary>
-    /// <summary>
     /// Opens a sealed body with the conversation key named by its tag. The sealed author and
     /// target must match the message's own, so a box moved to another message is not shown. A
     /// body that can't be opened yet is kept in Wire and the message is marked Locked.
@@ -529,6 +525,10 @@ public sealed partial class Client:IDisposable
             return m with{Locked=true,Wire=m.Body,OriginalFile=m.FileName,Body="🔒 Mesaj criptat",FileName=""};
         }
     }
+    /// <summary>
+    /// Restores the raw wire body and original file name, clears the lock and runs Decode again,
+    /// typically after a key has been imported.
+    /// </summary>
     public Message Unlock(Message m)=>m.Locked?Decode(m with{Body=m.Wire,FileName=m.OriginalFile,Locked=false,Wire=null,OriginalFile=null}):m;
 
     private record Payload(string Author,string Target,string Text,MessageStyle Style,long Reply,string? File,string? Digest);
