@@ -44,11 +44,11 @@ public sealed partial class Client:IDisposable
     /// <summary>
     /// Active key tag per peer, taken from Sync; only values of length 0 or 32 are stored.
     /// </summary>
-    readonly Dictionary<string,string> vaults=[];
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string,string> vaults=new();
     /// <summary>
     /// Raw 32-byte keys keyed by "peer|tag", filled by KeyFor and SetKey and zeroed in Dispose.
     /// </summary>
-    readonly Dictionary<string,byte[]> keys=[];
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string,byte[]> keys=new();
     /// <summary>
     /// Cleared in Login when the signed-in id changes, so one account's video list never shows
     /// under another.
