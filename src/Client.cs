@@ -93,7 +93,7 @@ public sealed partial class Client:IDisposable
             return (await reply.Content.ReadFromJsonAsync<T>())!;
         }
     }
-    async Task<T> Post<T>(object packet)=>await Read<T>(await http.PostAsJsonAsync("api",packet));
+    async Task<T> Post<T>(object packet,CancellationToken cancel=default)=>await Read<T>(await http.PostAsJsonAsync("api",packet,cancel));
     async Task Connect(Options prefs)
     {
         // Alpha mode ignores the saved address and always uses the fixed hosted server.
@@ -172,7 +172,7 @@ public sealed partial class Client:IDisposable
     CancellationTokenSource cts=new();
     /// <summary>Cancels the pending e-mail checks; a spent source is replaced on the next read.</summary>
     public CancellationTokenSource Cts{get{if(cts.IsCancellationRequested){cts.Dispose();cts=new();}return cts;}}
-    public async Task<Reply> Check(string op,string to,long after)=>await Read<Reply>(await http.PostAsJsonAsync("api",new{op,to,after},Cts.Token));
+    public Task<Reply> Check(string op,string to,long after)=>Post<Reply>(new{op,to,after},Cts.Token);
     /// <summary>Sends body as JSON with the given method to a path under the server.</summary>
     public async Task Request(string method,string path,object body)=>await Read<JsonElement>(await http.SendAsync(new(new HttpMethod(method),path.TrimStart('/')){Content=JsonContent.Create(body)}));
     /// <summary>Throws SessionExpired when the token is no longer valid.</summary>

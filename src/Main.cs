@@ -199,7 +199,7 @@ public partial class Main : Shell
                 return;
             }
             if (Data.Status == "Indisponibil" || !OperatingSystem.IsWindows()) { MessageBox.Show(this, "Împarte-ți activitatea preferată din meniul de lângă ID-ul tău."); return; }
-            WSMessageboxInfo? info = CurrentMusic();
+            WSMessageboxInfo? info = await CurrentMusic();
             if (info?.Playing != true) { MessageBox.Show(this, "Pornește muzica favorită înainte de a intra în starea Muzică."); return; }
             await Api.Request("PATCH", "/status", new StatusInput("Muzică", Data.LastSeen, Data.Receipts, Data.Status, Data.PreviewMessages, Data.ReactionNotifications, Data.PendingBuzz, ""));
             await Refresh();
@@ -519,9 +519,9 @@ public partial class Main : Shell
     }
 
     /// <summary>The Windows media session now in front, or null when there is none.</summary>
-    static WSMessageboxInfo? CurrentMusic()
+    static async Task<WSMessageboxInfo?> CurrentMusic()
     {
-        var session = Windows.Media.Control.GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask().Result.GetCurrentSession();
+        var session = (await Windows.Media.Control.GlobalSystemMediaTransportControlsSessionManager.RequestAsync()).GetCurrentSession();
         return session == null ? null : new WSMessageboxInfo { Playing = session.GetPlaybackInfo()?.PlaybackStatus == Windows.Media.Control.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing };
     }
 

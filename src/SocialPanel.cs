@@ -38,13 +38,14 @@ public sealed class SocialPanel
     public void SelectTab(string name) { tab = name; Page.Visibility = Visibility.Visible; Run(Fill); }
 
     /// <summary>Shows the friends' moments, newest first, in the strip.</summary>
-    public void RefreshStories() => Run(async () =>
+    public void RefreshStories() => Run(async () => ShowStories((await main.Api.Social("social-feed")).Posts ?? []));
+
+    void ShowStories(SocialPost[] posts)
     {
-        var posts = (await main.Api.Social("social-feed")).Posts ?? [];
         Strip.Children.Clear();
         foreach (SocialPost p in posts.Where(p => p.Moment).Take(8))
             Strip.Children.Add(UI.Margin(UI.Btn(UI.T(p.Author, 12), () => main.OpenSocial("Feed")), 0, 0, 6, 8));
-    });
+    }
 
     async Task Fill()
     {
@@ -55,11 +56,15 @@ public sealed class SocialPanel
             CheckBox moment = new() { Content = "Moment" };
             body.Children.Add(UI.Docked(text, (Dock.Right, UI.Margin(UI.Btn("Publică", () => Run(async () =>
             {
-                if (text.Text.ActiveText() == "") return;
-                await main.Api.Publish(text.Text.ActiveText(), moment.IsChecked == true, null);
-                await Fill(); RefreshStories();
+                string words = text.Text.ActiveText();
+                if (words == "") return;
+                await main.Api.Publish(words, moment.IsChecked == true, null);
+                await Fill();
             }), true), 8, 0, 0, 0)), (Dock.Right, UI.Margin(moment, 8, 0, 0, 0))));
-            foreach (SocialPost p in (await main.Api.Social("social-feed")).Posts ?? [])
+            // The one feed read fills both the page and the moments strip.
+            SocialPost[] posts = (await main.Api.Social("social-feed")).Posts ?? [];
+            ShowStories(posts);
+            foreach (SocialPost p in posts)
             {
                 Button like = UI.Btn((p.Liked ? "♥ " : "♡ ") + p.Likes, () => Run(async () => { await main.Api.Social("social-like", p.Id); await Fill(); }));
                 StackPanel post = UI.Stack(UI.T(p.Author, 14, true), Wrap(p.Text), UI.Margin(like, 0, 6, 0, 0));

@@ -168,7 +168,8 @@ class State
   static long L(JsonObject j, string k) => j[k] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
 
   List<string[]> Board(string a, string b) { string k = string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a; if (!Boards.TryGetValue(k, out var l)) Boards[k] = l = []; return l; }
-  Party PartyOf(string me, string room) => Parties.FirstOrDefault(p => p.Room == room && (p.Host == me || Friends(me, p.Host))) ?? throw new Oops("Petrecerea s-a încheiat.");
+  bool Watches(string me, Party p) => p.Host == me || Friends(me, p.Host);
+  Party PartyOf(string me, string room) => Parties.FirstOrDefault(p => p.Room == room && Watches(me, p)) ?? throw new Oops("Petrecerea s-a încheiat.");
   // Seconds run on from the last play or pause while the party is playing.
   object Info(Party p) => new { p.Host, p.Clip, p.Playing, Seconds = (p.Ms + (p.Playing ? Now() - p.At : 0)) / 1000.0, p.Revision, Watching = p.Viewers.Count, p.Room };
   object Watch(string me, string op, JsonObject j)
@@ -176,7 +177,7 @@ class State
     string room = S(j, "room"), clip = S(j, "clip");
     switch (op)
     {
-      case "watch-list": return new { Parties = Parties.Where(p => p.Host == me || Friends(me, p.Host)).Select(Info).ToArray() };
+      case "watch-list": return new { Parties = Parties.Where(p => Watches(me, p)).Select(Info).ToArray() };
       case "watch-start":
         {
           if (clip == "") throw new Oops("Alege un clip.");
