@@ -96,8 +96,8 @@ public sealed partial class Client:IDisposable
     async Task<T> Post<T>(object packet,CancellationToken cancel=default)=>await Read<T>(await http.PostAsJsonAsync("api",packet,cancel));
     async Task Connect(Options prefs)
     {
-        // Alpha mode ignores the saved address and always uses the fixed hosted server.
-        Uri server=new(Options.Alpha?"https://api.messenger.example/":Address(prefs.Address));
+        // The normal start hands the hosted address in Alpha mode (App.OnStartup), the preview its own server.
+        Uri server=new(Address(prefs.Address));
         if(http.BaseAddress==null)http.BaseAddress=server;
         else if(http.BaseAddress!=server)throw new InvalidOperationException("Reconectează-te pentru a schimba serverul.");
         // For the fixed local loopback address and port, a failed health check launches the
@@ -138,8 +138,8 @@ public sealed partial class Client:IDisposable
     }
     public const string Network="Serverul nu răspunde. Verifică rețeaua și încearcă din nou.";
     static string? server;
-    /// <summary>The server this process signs in to, read once from the saved settings.</summary>
-    public static string Server=>server??=App.Load().Address;
+    /// <summary>The server this process signs in to: the hosted one in Alpha mode, as App.OnStartup sets it, else the saved one.</summary>
+    public static string Server=>server??=Options.Alpha?Options.PublicServer:App.Load().Address;
     /// <summary>Drops the address read before the saved server changed.</summary>
     public static void Forget()=>server=null;
     public static string ServerName(string address)=>Uri.TryCreate(address,UriKind.Absolute,out Uri? uri)?uri.Authority:address;

@@ -271,6 +271,9 @@ public partial class Main : Shell
                 // The last argument asks for a partial session when automatic reconnect is checked
                 // and a plain login otherwise.
                 sent = await Api.Access(register ? "register" : "login", id.Text, pass.Password, null, device, auto.IsChecked == true ? "partial" : "login");
+                // An account with two-step verification is asked for the authenticator's code once.
+                if (sent.StatusCode == System.Net.HttpStatusCode.PreconditionRequired && AskOtp()?.Trim() is { Length: > 0 } code)
+                    sent = await Api.Access("login", id.Text, pass.Password, code, device, auto.IsChecked == true ? "partial" : "login");
                 string raw = await sent.Content.ReadAsStringAsync();
                 if (!sent.IsSuccessStatusCode)
                 {
@@ -281,10 +284,11 @@ public partial class Main : Shell
                 await Remember();
                 string? ticket = Client.Value(JsonSignature.ReadTrusted(raw), "ticket");
                 // The ticket and the device id used for this request are saved together, and only
-                // when the user asked for automatic reconnect and the server returned a ticket.
+                // when the user asked for automatic reconnect and the server returned a ticket. It is
+                // kept protected, the form in which the next start's resume reads it.
                 if (auto.IsChecked == true && ticket != null)
                 {
-                    Pref.Ticket = ticket;
+                    Pref.Remember(ticket);
                     Pref.Device = device;
                     Save();
                 }
@@ -329,6 +333,19 @@ public partial class Main : Shell
                 }
             }
         };
+        // A saved ticket signs in without the password. A refused one is dropped; a network failure keeps it.
+        async void Resume()
+        {
+            busy = true;
+            try { await Api.Login(Pref, "", false, true, true); Save(); await Home(); }
+            catch (Exception ex)
+            {
+                if (ex is not HttpRequestException) { Pref.Ticket = ""; Save(); }
+                error.Text = ex is HttpRequestException ? Client.Network : "Sesiunea nu mai este disponibilă. Introdu parola.";
+            }
+            finally { busy = false; }
+        }
+        if (Pref.Ticket != "") Resume();
         // Starts the client's Serve loop on a background thread once the form is shown, recording
         // any failure instead of letting it escape.
         panel.Loaded += (_, _) => _ = Task.Run(async () =>

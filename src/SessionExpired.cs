@@ -3,8 +3,6 @@
  * expires.
  */
 using System;
-using System.Windows;
-using System.Windows.Interop;
 
 namespace LorviVex;
 

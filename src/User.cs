@@ -41,7 +41,8 @@ public sealed class NeedFactor : Exception { public NeedFactor() : base("Introdu
 /// <summary>Options shared by client variants.</summary>
 public sealed class Options
 {
-    public const string PublicServer = "https://api.messenger.example/";
+    /// <summary>The hosted server; the VALRAREN_SERVER environment variable points it elsewhere, such as a local server.</summary>
+    public static string PublicServer => Environment.GetEnvironmentVariable("VALRAREN_SERVER") is { Length: > 0 } server ? server : "https://api.messenger.example/";
     public const string Local = "http://127.0.0.1:5191/";
 
     /// <summary>The default chat server, the one an empty address falls back to.</summary>

@@ -204,9 +204,9 @@ public partial class App: Application
         var options = Options.Load();
         // In Alpha builds a saved address other than the fixed one is replaced, and Ticket is
         // cleared along with it.
-        if (Options.Alpha && options.Address != "https://api.messenger.example/")
+        if (Options.Alpha && options.Address != Options.PublicServer)
         {
-          options.Address = "https://api.messenger.example/";
+          options.Address = Options.PublicServer;
           options.Ticket = "";
         }
         UI.Theme(options);

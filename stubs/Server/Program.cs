@@ -48,7 +48,8 @@ app.MapPost("/auth", async (HttpContext c) =>
     else if (!st.Users.TryGetValue(id, out var u) || !u.Check(pw)) return No("Id sau parolă greșită.");
     var t = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     st.Tokens[t] = id; st.Save();
-    return Results.Json(new { id, token = t });
+    // A "partial" session (keep signed in) gets its token back as the ticket that later starts resume with.
+    return Results.Json(new { id, token = t, ticket = (string)j["session"] == "partial" ? t : null });
   }
 });
 app.MapPost("/api", async (HttpContext c) => { var j = await JsonNode.ParseAsync(c.Request.Body) as JsonObject ?? []; return Guard(c, me => Results.Json(st.Op(me, j, c.Request.Headers.Authorization.ToString()[7..]))); });
