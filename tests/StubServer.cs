@@ -54,7 +54,7 @@ public sealed class StubServer : IDisposable
     }
 
     /// <summary>One asks, the other accepts, as the contact menu's "add" does on both sides.</summary>
-    public static async Task Friends(Client a, Client b)
+    public async Task Friends(Client a, Client b)
     {
         await a.Call("add", b.Me!);
         await b.Call("add", a.Me!);
