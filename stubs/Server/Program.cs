@@ -299,7 +299,7 @@ class State
           if (to.StartsWith('@') || RoomOf(to) is { } && !Users.ContainsKey(to)) throw new Oops("Apelurile de grup nu sunt disponibile pe serverul local.");
           if (!Friends(me, to)) throw new Oops("Poți apela doar prieteni.");
           Calls.RemoveAll(c => c.Caller == me || c.Callee == me || c.Caller == to || c.Callee == to);
-          var c = new CallRec { Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)), Caller = me, Callee = to, Video = video };
+          var c = new CallRec { Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)), Caller = me, Callee = to, Video = video };
           Calls.Add(c); return LiveCall(me, c);
         }
       case "call-sdp":
