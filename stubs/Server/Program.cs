@@ -108,7 +108,7 @@ class RoomRec { public long Id, Since; public string Title, Owner; public int Sc
 class CallRec { public string Id, Caller, Callee, Room; public bool Video, Accepted; public string Offer = "", Answer = ""; public List<string[]> Links = []; }
 class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = []; }
 class Post { public long Id, Created; public string Author, Text; public bool Moment; public byte[] Image; public List<string> Likes = []; }
-class State
+partial class State
 {
   public Dictionary<string, User> Users = [];
   public Dictionary<string, string> Tokens = [];
@@ -195,7 +195,7 @@ class State
       case "watch-change": party.Clip = clip; party.Ms = 0; party.Playing = false; party.At = Now(); party.Revision++; break;
       case "watch-play": case "watch-pause": party.Playing = op == "watch-play"; party.Ms = L(j, "ms"); party.At = Now(); party.Revision++; break;
       case "watch-leave": party.Viewers.Remove(me); if (party.Host == me) Parties.Remove(party); break;
-      default: throw new Oops("Audio în Watch Party nu este disponibil pe serverul local.");
+      default: return Voice(me, op, j, party);
     }
     return new { Party = Info(party) };
   }
@@ -204,6 +204,7 @@ class State
   {
     string op = S(j, "op"), to = S(j, "to").Trim().ToLowerInvariant(), body = S(j, "body"); long after = L(j, "after");
     var u = Users[me];
+    if (op.StartsWith("call-") && Meetings.Any(m => m.Id == to)) return Meet(me, op, to, j);
     switch (op)
     {
       case "sync":
@@ -218,7 +219,7 @@ class State
           {
             Id = r.Key, r.Value.State, Status = shows ? o.Status == "Invizibil" ? "Offline" : o.Status : "", Online = shows && Online(r.Key), Face = o?.Face ?? 0,
             Seen = back?.Read ?? 0, r.Value.Read, Writing = shows && o.TypingTo == me && Now() - o.Typed < 6000,
-            Photo = shows && o.Photo != "" ? o.Photo.GetHashCode().ToString("x") : null, Scene = 0, r.Value.CanSeeMe, r.Value.Folder, r.Value.Nickname, r.Value.Favorite,
+            Photo = shows && o.Photo != "" ? o.Photo.GetHashCode().ToString("x") : null, Scene = SceneOf(me, r.Key), r.Value.CanSeeMe, r.Value.Folder, r.Value.Nickname, r.Value.Favorite,
             Alias = shows ? JsonNode.Parse(o.Profile)?["ShareAlias"]?.GetValue<bool>() != false ? (string)JsonNode.Parse(o.Profile)?["Alias"] ?? "" : "" : ""
           };
         }).ToArray();
@@ -229,7 +230,7 @@ class State
           Contacts = contacts, Messages = seen.Where(m => m.Id > after).Select(m => Wire(me, m)).ToArray(), u.Status, u.Face,
           Photo = u.Photo == "" ? null : u.Photo.GetHashCode().ToString("x"), Groups = u.Groups.Select(g => new { Id = g.Key, Title = g.Value }).ToArray(),
           Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = r.Id.ToString(), r.Title, r.Owner, r.Scene, r.Since, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
-          Call = LiveCall(me, call), Admin = false, Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
+          Call = LiveCall(me, call) ?? GroupCall(me), Effects = Effects(me), Admin = false, Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
           Vaults = mine.Where(r => r.Value.Vault != null).ToDictionary(r => r.Key, r => r.Value.Vault)
         };
       case "send":
@@ -313,6 +314,9 @@ class State
       case "call-end": Calls.RemoveAll(c => c.Id == to && (c.Caller == me || c.Callee == me)); return new { };
       case "call-media": case "call-invite":
         { var c = CallFor(me, to); var p = body.Split(':'); c.Links.RemoveAll(l => l[0] == body); c.Links.Add([body, me, c.Caller == me ? c.Callee : c.Caller, op == "call-media" ? p.ElementAtOrDefault(1) ?? "" : body]); return new { }; }
+      case "conference": return Conference(me, after, j);
+      case "scene": return Scene(me, to, after);
+      case "ripple": return Ripple(me, to, j);
       case "logout": Tokens.Remove(token); return new { };
       case "security-info": return new { Otp = false, Mail = "", Smtp = false };
       case "social-feed": case "social":
@@ -326,6 +330,7 @@ class State
       case "social-like": { var p = Posts.FirstOrDefault(x => x.Id == after) ?? throw new Oops("Postarea nu există."); if (!p.Likes.Remove(me)) p.Likes.Add(me); return new { Id = p.Id, Now = Now() }; }
     }
     if (op.StartsWith("watch-")) return Watch(me, op, j);
+    if (op.StartsWith("sudoku-")) return Sudoku(me, op, to, after, j);
     if (op.StartsWith("security-") || op == "recovery-code") throw new Oops("Autentificarea în doi pași și e-mailul nu sunt configurate pe serverul local (SMTP lipsă).");
     if (op.StartsWith("admin-")) throw new Oops("Acces interzis.");
     throw new Oops("Operația „" + op + "” nu este disponibilă pe serverul local.");
