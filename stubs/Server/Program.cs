@@ -168,7 +168,7 @@ partial class State
   static string S(JsonObject j, string k) => j[k] is JsonValue v && v.TryGetValue(out string s) ? s : "";
   static long L(JsonObject j, string k) => j[k] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
 
-  List<string[]> Board(string a, string b) { string k = string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a; if (!Boards.TryGetValue(k, out var l)) Boards[k] = l = []; return l; }
+  List<string[]> Board(string a, string b) { string k = Pair(a, b); if (!Boards.TryGetValue(k, out var l)) Boards[k] = l = []; return l; }
   bool Watches(string me, Party p) => p.Host == me || Friends(me, p.Host);
   Party PartyOf(string me, string room) => Parties.FirstOrDefault(p => p.Room == room && Watches(me, p)) ?? throw new Oops("Petrecerea s-a încheiat.");
   // Seconds run on from the last play or pause while the party is playing.
