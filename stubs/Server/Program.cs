@@ -20,15 +20,16 @@ if (Environment.GetEnvironmentVariable("VALRAREN_DEMO") == "1")
 var b = WebApplication.CreateSlimBuilder();
 b.WebHost.UseUrls(url);
 var app = b.Build();
-string Me(HttpContext c) { var h = c.Request.Headers.Authorization.ToString(); return h.StartsWith("Bearer ") && st.Tokens.TryGetValue(h[7..], out var id) && st.Users.ContainsKey(id) ? id : null; }
+string Me(HttpContext c) { var h = c.Request.Headers.Authorization.ToString(); return h.StartsWith("Bearer ") && st.Tokens.TryGetValue(h[7..], out var id) && st.Users.ContainsKey(id) && !st.Suspended(id) ? id : null; }
 IResult Bad(string m) => Results.Text(m, "text/plain; charset=utf-8", null, 400);
 IResult Guard(HttpContext c, Func<string, IResult> f) { var me = Me(c); if (me == null) return Results.Unauthorized(); lock (st) { try { var r = f(me); st.Save(); return r; } catch (Oops e) { return Bad(e.Message); } } }
 
 app.MapGet("/health", () => "ok");
 app.MapGet("/messages-version", () => "1");
 app.MapGet("/social-version", () => "1");
-app.MapPost("/request-reset", () => Bad("Serverul nu are SMTP configurat."));
-app.MapPost("/recover", () => Bad("Serverul nu are SMTP configurat."));
+IResult Open(JsonNode j, Action<JsonNode> f) { lock (st) { try { f(j); st.Save(); return Results.Json(new { }); } catch (Oops e) { return Bad(e.Message); } } }
+app.MapPost("/request-reset", async (HttpRequest r) => Open(await JsonNode.ParseAsync(r.Body), st.RequestReset));
+app.MapPost("/recover", async (HttpRequest r) => Open(await JsonNode.ParseAsync(r.Body), st.Recover));
 app.MapPost("/auth", async (HttpContext c) =>
 {
   var j = await JsonNode.ParseAsync(c.Request.Body);
@@ -46,6 +47,8 @@ app.MapPost("/auth", async (HttpContext c) =>
       if ((string)j["initial"] is { Length: > 0 } ini) st.Users[id].Status = ini;
     }
     else if (!st.Users.TryGetValue(id, out var u) || !u.Check(pw)) return No("Id sau parolă greșită.");
+    else if (st.Suspended(id)) return No("Contul este suspendat.");
+    else if (!st.Factor(id, (string)j["otp"])) return Results.Json(new { error = "Introdu codul din aplicația de autentificare." }, statusCode: 428);
     var t = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     st.Tokens[t] = id; st.Save();
     return Results.Json(new { id, token = t });
@@ -81,6 +84,7 @@ app.MapPost("/social/publish", async (HttpContext c) =>
 });
 app.MapGet("/social/photo/{id:long}", (HttpContext c, long id) => Guard(c, me => st.Posts.FirstOrDefault(p => p.Id == id) is { Image: { } i } ? Results.Bytes(i, "image/jpeg") : Results.NotFound()));
 app.MapGet("/social/video-providers", (HttpContext c) => Guard(c, me => Results.Json(new { youtube = Environment.GetEnvironmentVariable("VALRAREN_YOUTUBE_CLIENT") ?? "", tiktok = Environment.GetEnvironmentVariable("VALRAREN_TIKTOK_CLIENT") ?? "" })));
+Updates.Map(app, data);
 app.MapPost("/social/videos", (HttpContext c) => Guard(c, me => Bad("Importul video nu este configurat pe acest server.")));
 app.Run();
 
@@ -108,7 +112,7 @@ class RoomRec { public long Id, Since; public string Title, Owner; public int Sc
 class CallRec { public string Id, Caller, Callee, Room; public bool Video, Accepted; public string Offer = "", Answer = ""; public List<string[]> Links = []; }
 class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = []; }
 class Post { public long Id, Created; public string Author, Text; public bool Moment; public byte[] Image; public List<string> Likes = []; }
-class State
+partial class State
 {
   public Dictionary<string, User> Users = [];
   public Dictionary<string, string> Tokens = [];
@@ -229,7 +233,7 @@ class State
           Contacts = contacts, Messages = seen.Where(m => m.Id > after).Select(m => Wire(me, m)).ToArray(), u.Status, u.Face,
           Photo = u.Photo == "" ? null : u.Photo.GetHashCode().ToString("x"), Groups = u.Groups.Select(g => new { Id = g.Key, Title = g.Value }).ToArray(),
           Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = r.Id.ToString(), r.Title, r.Owner, r.Scene, r.Since, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
-          Call = LiveCall(me, call), Admin = false, Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
+          Call = LiveCall(me, call), Admin = Admins.Contains(me), Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
           Vaults = mine.Where(r => r.Value.Vault != null).ToDictionary(r => r.Key, r => r.Value.Vault)
         };
       case "send":
@@ -270,7 +274,7 @@ class State
       case "block": Rel(me, to).Blocked = true; Rel(me, to).State = Rel(me, to).State; return new { };
       case "unblock": if (Find(me, to) is { } bl) bl.Blocked = false; return new { };
       case "blocked": return Rels.GetValueOrDefault(me)?.Where(r => r.Value.Blocked).Select(r => r.Key).ToArray() ?? [];
-      case "report": Reports.Add([me, to, body, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString()]); return new { };
+      case "report": Reports.Add([me, to, body, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), (++Seq).ToString()]); return new { };
       case "visibility": Rel(me, to).CanSeeMe = body == "allow"; return new { };
       case "favorite": { var r = Rel(me, to); r.Favorite = j["after"] is null ? !r.Favorite : after == 1; return new { }; }
       case "nickname": Rel(me, to).Nickname = body.Length > 40 ? body[..40] : body; return new { };
@@ -314,7 +318,6 @@ class State
       case "call-media": case "call-invite":
         { var c = CallFor(me, to); var p = body.Split(':'); c.Links.RemoveAll(l => l[0] == body); c.Links.Add([body, me, c.Caller == me ? c.Callee : c.Caller, op == "call-media" ? p.ElementAtOrDefault(1) ?? "" : body]); return new { }; }
       case "logout": Tokens.Remove(token); return new { };
-      case "security-info": return new { Otp = false, Mail = "", Smtp = false };
       case "social-feed": case "social":
         {
           var posts = Posts.Where(p => p.Author == me || Friends(me, p.Author)).Where(p => after == 0 || p.Id < after).OrderByDescending(p => p.Id).Take(30)
@@ -326,8 +329,8 @@ class State
       case "social-like": { var p = Posts.FirstOrDefault(x => x.Id == after) ?? throw new Oops("Postarea nu există."); if (!p.Likes.Remove(me)) p.Likes.Add(me); return new { Id = p.Id, Now = Now() }; }
     }
     if (op.StartsWith("watch-")) return Watch(me, op, j);
-    if (op.StartsWith("security-") || op == "recovery-code") throw new Oops("Autentificarea în doi pași și e-mailul nu sunt configurate pe serverul local (SMTP lipsă).");
-    if (op.StartsWith("admin-")) throw new Oops("Acces interzis.");
+    if (op is "security-info" or "otp-setup" or "otp-on" or "otp-off" or "recovery-code" or "check-mail" or "verify-mail") return Secure(me, op, j, to, body);
+    if (op.StartsWith("admin-")) return Admin(me, op, to, after);
     throw new Oops("Operația „" + op + "” nu este disponibilă pe serverul local.");
   }
   static readonly string[] Fonts = ["Segoe UI", "Arial", "Calibri", "Cambria", "Comic Sans MS", "Consolas", "Georgia", "Tahoma", "Times New Roman", "Verdana"];
