@@ -51,7 +51,8 @@ app.MapPost("/auth", async (HttpContext c) =>
     else if (!st.Factor(id, (string)j["otp"])) return Results.Json(new { error = "Introdu codul din aplicația de autentificare." }, statusCode: 428);
     var t = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     st.Tokens[t] = id; st.Save();
-    return Results.Json(new { id, token = t });
+    // A "partial" session (keep signed in) gets its token back as the ticket that later starts resume with.
+    return Results.Json(new { id, token = t, ticket = (string)j["session"] == "partial" ? t : null });
   }
 });
 app.MapPost("/api", async (HttpContext c) => { var j = await JsonNode.ParseAsync(c.Request.Body) as JsonObject ?? []; return Guard(c, me => Results.Json(st.Op(me, j, c.Request.Headers.Authorization.ToString()[7..]))); });
@@ -302,7 +303,7 @@ partial class State
           if (to.StartsWith('@') || RoomOf(to) is { } && !Users.ContainsKey(to)) throw new Oops("Apelurile de grup nu sunt disponibile pe serverul local.");
           if (!Friends(me, to)) throw new Oops("Poți apela doar prieteni.");
           Calls.RemoveAll(c => c.Caller == me || c.Callee == me || c.Caller == to || c.Callee == to);
-          var c = new CallRec { Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)), Caller = me, Callee = to, Video = video };
+          var c = new CallRec { Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)), Caller = me, Callee = to, Video = video };
           Calls.Add(c); return LiveCall(me, c);
         }
       case "call-sdp":
