@@ -207,7 +207,7 @@ public sealed partial class Client:IDisposable
         JsonElement reply=await Post<JsonElement>(new{op,to,body,after,setup,contenttype});
         return reply.ValueKind==JsonValueKind.Object?reply.Deserialize<Reply>(JsonSerializerOptions.Web)!:new();
     }
-    /// <summary>The e-mail confirmation: the code in body and the address in mail.</summary>
+    /// <summary>The e-mail confirmation: the authenticator's code in body and the e-mailed code in mail.</summary>
     public Task<Reply> Call(string op,string to,string body,string mail)=>Post<Reply>(new{op,to,body,mail});
     /// <summary>The last block rows of the board shared with a peer.</summary>
     public Task<List<Row>> Call(string op,string with,int block)=>Post<List<Row>>(new{op,with,block});

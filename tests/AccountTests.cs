@@ -9,7 +9,7 @@ using Xunit;
 public sealed class AccountTests(StubServer stub)
 {
     /// <summary>The authenticator app's current code for a base32 key (RFC 6238: SHA-1, 30 s, 6 digits).</summary>
-    static string Code(string key)
+    internal static string Code(string key)
     {
         var bits = string.Concat(key.Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
         var secret = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();

@@ -52,4 +52,18 @@ public sealed class SignInTests(StubServer stub)
         Assert.Equal("signin_keep", next.Me);
         Assert.NotEqual("", pref.Ticket);
     }
+
+    [Fact]
+    public async Task TheSignInPageSendsTheAuthenticatorsCodeWhenTheServerAsksForIt()
+    {
+        using var owner = await stub.SignUp("signin_otp");
+        string key = (await owner.Call("otp-setup")).K;
+        await owner.Call("otp-on", "", AccountTests.Code(key));
+        using var page = new Client();
+        using (var asked = await page.Access("login", "signin_otp", StubServer.Password, null, "device", "login"))
+            Assert.Equal(System.Net.HttpStatusCode.PreconditionRequired, asked.StatusCode);
+        using var reply = await page.Access("login", "signin_otp", StubServer.Password, AccountTests.Code(key), "device", "login");
+        Assert.True(reply.IsSuccessStatusCode);
+        await page.Sync(0);
+    }
 }
