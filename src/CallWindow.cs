@@ -2,7 +2,7 @@
  * Hosts a call inside an embedded Edge WebView2 page and relays data between that page and the
  * server. The server pushes call state through Sync. After the first accepted state, StartMedia
  * builds the browser and restricts its navigation, permissions and network access. The page sends
- * back JSON messages: "ready" unlocks delivery of the remote description or the group roster,
+ * back JSON messages: "ready" gets the ICE servers and unlocks delivery of the remote description or the group roster,
  * "answer" and "link" become server calls, and "connected" stops the timeout. Every failure path
  * goes through Fail, which closes the window and reports the reason.
  */
@@ -200,6 +200,8 @@ public sealed class CallWindow : Shell {
                     var type = value.GetProperty("type").GetString();
                     if (type == "ready" && !closed) {
                         ready = true;
+                        // The page learns the ICE servers, whether to ask for the camera, and the call's kind.
+                        core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "start", ice = IceServers(), video = call.Video, group = group != null }));
                         Deliver();
                     } else if (type == "answer") {
                         status.Text = "Se conectează…";

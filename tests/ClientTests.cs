@@ -79,19 +79,23 @@ public sealed class ClientTests(StubServer stub)
     }
 
     [Fact]
-    public async Task ACallRingsThePeerAndRelaysBothDescriptions()
+    public async Task ACallRingsThePeerAndRelaysTheFirstOfferAndItsAnswer()
     {
         var (a, b) = await Pair("call");
         using (a) using (b)
         {
             var call = await a.Dial(b.Me!, true);
-            await a.Call("call-answer", call.Id, "oferta");
             var ringing = (await b.Sync(0)).Call!;
-            Assert.Equal((call.Id, "call_a", false, true, "oferta"), (ringing.Id, ringing.Peer, ringing.Outgoing, ringing.Video, ringing.Description));
+            Assert.Equal((call.Id, "call_a", false, true, false), (ringing.Id, ringing.Peer, ringing.Outgoing, ringing.Video, ringing.Accepted));
             await b.Call("call-accept", call.Id);
+            // Both pages offer through "link"; the first offer stands and each side is handed the other's description once.
+            await a.Call("call-invite", call.Id, "oferta a");
+            await b.Call("call-invite", call.Id, "oferta b");
+            var caller = (await a.Sync(0)).Call!;
+            Assert.Equal((true, null), (caller.Accepted, caller.Description));
+            Assert.Equal("oferta a", (await b.Sync(0)).Call!.Description);
             await b.Call("call-answer", call.Id, "raspuns");
-            var answered = (await a.Sync(0)).Call!;
-            Assert.Equal((true, "raspuns"), (answered.Accepted, answered.Description));
+            Assert.Equal("raspuns", (await a.Sync(0)).Call!.Description);
             await b.Call("call-end", call.Id);
             Assert.Null((await a.Sync(0)).Call);
         }

@@ -122,10 +122,13 @@ public sealed class PlayTests(StubServer stub)
         Assert.Equal(["group_mara", "group_alex", "group_ioana"], joined.Participants!);
         Assert.Equal(["group_alex", "group_mara"], joined.Links!.Select(l => l.Peer).Order());
         var link = joined.Links!.Single(l => l.Peer == mara.Me);
-        await ioana.Signal(ring.Id, link.Id, "offer");
-        Assert.Equal("offer", (await mara.Sync(0)).Call!.Links!.Single(l => l.Id == link.Id).Description);
-        await mara.Signal(ring.Id, link.Id, "answer");
-        Assert.Equal("answer", (await ioana.Sync(0)).Call!.Links!.Single(l => l.Id == link.Id).Description);
+        Assert.True(link.Outgoing);
+        // The call page sends each link's description through "link", as JSON naming the link.
+        string offer = $$"""{"link":"{{link.Id}}","type":"offer"}""", answer = $$"""{"link":"{{link.Id}}","type":"answer"}""";
+        await ioana.Call("call-invite", ring.Id, offer);
+        Assert.Equal(offer, (await mara.Sync(0)).Call!.Links!.Single(l => l.Id == link.Id).Description);
+        await mara.Call("call-invite", ring.Id, answer);
+        Assert.Equal(answer, (await ioana.Sync(0)).Call!.Links!.Single(l => l.Id == link.Id).Description);
         await mara.Call("call-end", ring.Id);
         Assert.Null((await mara.Sync(0)).Call);
         Assert.Equal([alex.Me!], (await ioana.Sync(0)).Call!.Links!.Select(l => l.Peer));

@@ -122,7 +122,8 @@ partial class State
     m.Id, Peer = "@" + m.Room, Outgoing = m.Host == me, m.Video, Accepted = m.Joined.Contains(me), Description = "", m.Room, m.Host, Participants = m.Joined, m.Waiting,
     Links = m.Links.Where(l => l[1] == me || l[2] == me).Select(l => new { Id = l[0], Peer = l[1] == me ? l[2] : l[1], Outgoing = l[1] == me, Description = l[1] == me ? l[4] : l[3] }).ToArray()
   } : null;
-  // Answers, invites and media reports need nothing here: the links are made when members join.
+  // The links are made when members join. A page sends its description for a link, as JSON naming the
+  // link, through call-invite or call-answer (call-sdp names it apart); media reports need nothing here.
   object Meet(string me, string op, string id, JsonObject j)
   {
     var m = Meetings.First(x => x.Id == id);
@@ -130,9 +131,10 @@ partial class State
     switch (op)
     {
       case "call-accept": if (!m.Joined.Contains(me)) Join(m, me); break;
-      case "call-sdp":
+      case "call-sdp": case "call-invite": case "call-answer":
         {
-          var l = m.Links.FirstOrDefault(x => x[0] == S(j, "link") && (x[1] == me || x[2] == me)) ?? throw new Oops("Legătura nu există.");
+          string link = op == "call-sdp" ? S(j, "link") : JsonNode.Parse(S(j, "body")) is JsonObject d ? (string)d["link"] : null;
+          var l = m.Links.FirstOrDefault(x => x[0] == link && (x[1] == me || x[2] == me)) ?? throw new Oops("Legătura nu există.");
           l[l[1] == me ? 3 : 4] = S(j, "body"); break;
         }
       case "call-end":

@@ -110,7 +110,8 @@ class Msg
   public bool Edited, Deleted, Pinned; public List<string> Stars = []; public Dictionary<string, string> Reactions = [];
 }
 class RoomRec { public long Id, Since; public string Title, Owner; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = []; }
-class CallRec { public string Id, Caller, Callee, Room; public bool Video, Accepted; public string Offer = "", Answer = ""; public List<string[]> Links = []; }
+// Both call pages offer at start; the first offer (call-invite) makes its sender the offerer, and the other side answers it.
+class CallRec { public string Id, Caller, Callee, Room, Offerer; public bool Video, Accepted; public string Offer = "", Answer = ""; }
 class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = []; }
 class Post { public long Id, Created; public string Author, Text; public bool Moment; public byte[] Image; public List<string> Likes = []; }
 partial class State
@@ -164,8 +165,8 @@ partial class State
   object LiveCall(string me, CallRec c) => c == null ? null : new
   {
     c.Id, Peer = c.Room != null ? "@" + c.Room : c.Caller == me ? c.Callee : c.Caller, Outgoing = c.Caller == me, c.Video, c.Accepted,
-    Description = c.Caller == me ? c.Answer : c.Offer, c.Room, Host = c.Caller,
-    Links = c.Links.Where(l => l[1] == me || l[2] == me).Select(l => new { Id = l[0], Peer = l[1] == me ? l[2] : l[1], Outgoing = l[1] == me, Description = l[3] }).ToArray()
+    // The other side's description, null until it is there, so that CallWindow hands each page exactly one.
+    Description = (c.Offerer == me ? c.Answer : c.Offerer != null ? c.Offer : "") is { Length: > 0 } d ? d : null, c.Room, Host = c.Caller
   };
   CallRec CallFor(string me, string id) => Calls.FirstOrDefault(c => c.Id == id && (c.Caller == me || c.Callee == me)) ?? throw new Oops("Apelul nu mai există.");
   Msg Mine(string me, long id) => Messages.FirstOrDefault(m => m.Id == id && Sees(me, m)) ?? throw new Oops("Mesajul nu există.");
@@ -307,18 +308,11 @@ partial class State
           var c = new CallRec { Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)), Caller = me, Callee = to, Video = video };
           Calls.Add(c); return LiveCall(me, c);
         }
-      case "call-sdp":
-        {
-          var c = CallFor(me, to == "" ? S(j, "link") : to); var link = S(j, "link");
-          if (link != "" && link != c.Id) c.Links.Add([link, me, c.Caller == me ? c.Callee : c.Caller, body]);
-          else if (c.Caller == me) c.Offer = body; else c.Answer = body;
-          return new { };
-        }
-      case "call-answer": { var c = CallFor(me, to); if (c.Caller == me) c.Offer = body; else c.Answer = body; return new { }; }
+      case "call-invite": { var c = CallFor(me, to); if (c.Offerer == null) { c.Offerer = me; c.Offer = body; } return new { }; }
+      case "call-answer": { var c = CallFor(me, to); if (c.Offerer != null && c.Offerer != me) c.Answer = body; return new { }; }
       case "call-accept": { var c = CallFor(me, to); if (c.Callee == me) c.Accepted = true; return new { }; }
       case "call-end": Calls.RemoveAll(c => c.Id == to && (c.Caller == me || c.Callee == me)); return new { };
-      case "call-media": case "call-invite":
-        { var c = CallFor(me, to); var p = body.Split(':'); c.Links.RemoveAll(l => l[0] == body); c.Links.Add([body, me, c.Caller == me ? c.Callee : c.Caller, op == "call-media" ? p.ElementAtOrDefault(1) ?? "" : body]); return new { }; }
+      case "call-media": CallFor(me, to); return new { };
       case "conference": return Conference(me, after, j);
       case "scene": return Scene(me, to, after);
       case "ripple": return Ripple(me, to, j);
