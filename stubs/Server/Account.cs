@@ -78,7 +78,7 @@ partial class State
     bool mailed = a != null && a.ResetCode != "" && a.ResetUntil > Now() && code == a.ResetCode;
     if (!mailed && (a == null || a.Recovery == "" || Hash(code) != a.Recovery)) throw new Oops("Codul nu este corect.");
     if (pw.Length < 8) throw new Oops("Parola trebuie să aibă cel puțin 8 caractere.");
-    var salt = RandomNumberGenerator.GetBytes(16); Users[id].Salt = Convert.ToHexString(salt); Users[id].Hash = Convert.ToHexString(User.Derive(pw, salt));
+    Users[id].SetPassword(pw);
     if (mailed) a.ResetCode = "";
   }
 

@@ -102,6 +102,7 @@ class User
   public Dictionary<long, string> Groups = [];
   public bool Check(string pw) => CryptographicOperations.FixedTimeEquals(Convert.FromHexString(Hash), Derive(pw, Convert.FromHexString(Salt)));
   public static byte[] Derive(string pw, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(pw, salt, 100_000, HashAlgorithmName.SHA256, 32);
+  public void SetPassword(string pw) { var salt = RandomNumberGenerator.GetBytes(16); Salt = Convert.ToHexString(salt); Hash = Convert.ToHexString(Derive(pw, salt)); }
 }
 class Rel { public string State = "out", Nickname = ""; public long Folder, Read; public bool Favorite, CanSeeMe = true, Blocked; public string Vault; }
 class Msg
@@ -138,7 +139,7 @@ partial class State
     s ??= new(); s.path = p; return s;
   }
   public void Save() { if (path == null) return; Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, opt)); File.Move(path + ".tmp", path, true); }
-  public void Register(string id, string pw) { var salt = RandomNumberGenerator.GetBytes(16); Users[id] = new User { Salt = Convert.ToHexString(salt), Hash = Convert.ToHexString(User.Derive(pw, salt)) }; }
+  public void Register(string id, string pw) { Users[id] = new User(); Users[id].SetPassword(pw); }
   public Rel Rel(string a, string b) { if (!Rels.TryGetValue(a, out var d)) Rels[a] = d = []; if (!d.TryGetValue(b, out var r)) d[b] = r = new(); return r; }
   Rel Find(string a, string b) => Rels.GetValueOrDefault(a)?.GetValueOrDefault(b);
   bool Friends(string a, string b) => Find(a, b)?.State == "ok" && Find(b, a)?.State == "ok";
