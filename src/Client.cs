@@ -522,7 +522,7 @@ public sealed partial class Client:IDisposable
         }
         catch(Exception e) when(e is InvalidDataException or FormatException or CryptographicException or JsonException or System.Security.SecurityException)
         {
-            return m with{Locked=true,Wire=m.Body,OriginalFile=m.FileName,Body="🔒 Mesaj criptat",FileName=""};
+            return m with{Locked=true,Wire=m.Body,OriginalFile=m.FileName,Body="🔒 Mesaj criptat",FileName=null!};
         }
     }
     /// <summary>

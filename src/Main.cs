@@ -116,7 +116,7 @@ public partial class Main : Shell
         start.Click += async (_, _) =>
         {
             Busy(start, true);
-            try { await Api.Call("conference", "", "", long.Parse(room.Id), setup: choices.Where(item => item.Value.IsChecked == true).Select(item => new CallSetup(item.Key, video)).ToArray()); dialog.Close(); }
+            try { await Api.Call("conference", "", "", long.Parse(room.Id[1..]), setup: choices.Where(item => item.Value.IsChecked == true).Select(item => new CallSetup(item.Key, video)).ToArray()); dialog.Close(); }
             catch (Exception error) { Report(error, dialog); }
             finally { Busy(start, false); }
         };
@@ -487,7 +487,7 @@ public partial class Main : Shell
     }
 
     /// <summary>A message the user has not read yet: sent to this account after the read mark.</summary>
-    bool Unread(Message m) => m.From != Id && m.To == Id && m.Id > (Find(m.From)?.Read ?? 0);
+    bool Unread(Message m) => m.From != Id && m.To == Id && m.Id > (Find(m.From)?.Seen ?? 0);
 
     /// <summary>The search text and the chosen filter (Toți, Online, Favorite, Necitite, Invitații).</summary>
     bool Keep(Contact c)

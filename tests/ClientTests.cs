@@ -73,8 +73,8 @@ public sealed class ClientTests(StubServer stub)
             Assert.Equal((id, false, "room_b"), (invited.Id, invited.Joined, invited.Pending));
             await b.Call("room-accept", id);
             Assert.Equal(["room_a", "room_b"], (await a.Sync(0)).Rooms.Single().People);
-            await b.SendText("@" + id, "vin și eu", new MessageStyle());
-            Assert.Equal(("room_b", "@" + id), (await a.Sync(0)).Messages.Select(m => (m.From, m.To)).Single());
+            await b.SendText(id, "vin și eu", new MessageStyle());
+            Assert.Equal(("room_b", id), (await a.Sync(0)).Messages.Select(m => (m.From, m.To)).Single());
         }
     }
 

@@ -111,8 +111,8 @@ public sealed class PlayTests(StubServer stub)
         using var ioana = await stub.SignUp("group_ioana");
         await stub.Friends(mara, ioana);
         string room = await mara.CreateRoom("Seară", [alex.Me!, ioana.Me!]);
-        await alex.Call("room-accept", "@" + room); await ioana.Call("room-accept", "@" + room);
-        await mara.Call("conference", "", "", long.Parse(room), setup: [new CallSetup(alex.Me!, true), new CallSetup(ioana.Me!, true)]);
+        await alex.Call("room-accept", room); await ioana.Call("room-accept", room);
+        await mara.Call("conference", "", "", long.Parse(room[1..]), setup: [new CallSetup(alex.Me!, true), new CallSetup(ioana.Me!, true)]);
         var ring = (await alex.Sync(0)).Call!;
         Assert.Equal((room, "group_mara", false), (ring.Room, ring.Host, ring.Accepted));
         Assert.Equal(["group_alex", "group_ioana"], ring.Waiting!);

@@ -105,8 +105,8 @@ partial class State
     var r = Rooms.FirstOrDefault(x => x.Id == room && x.Members.Contains(me)) ?? throw new Oops("Nu ești în această conferință.");
     var setup = (j["setup"] as JsonArray ?? []).Select(x => (Peer: ((string)x?["peer"] ?? "").ToLowerInvariant(), Video: (bool?)x?["video"] == true)).Where(x => x.Peer != me && r.Members.Contains(x.Peer)).ToList();
     if (setup.Count == 0) throw new Oops("Alege membri ai conferinței.");
-    var m = Meetings.FirstOrDefault(x => x.Room == r.Id.ToString());
-    if (m == null) Meetings.Add(m = new Meeting { Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)), Host = me, Room = r.Id.ToString(), Video = setup.Any(x => x.Video) });
+    var m = Meetings.FirstOrDefault(x => x.Room == "@" + r.Id);
+    if (m == null) Meetings.Add(m = new Meeting { Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)), Host = me, Room = "@" + r.Id, Video = setup.Any(x => x.Video) });
     if (!m.Joined.Contains(me)) Join(m, me);
     foreach (var (peer, _) in setup) if (!m.Joined.Contains(peer) && !m.Waiting.Contains(peer)) m.Waiting.Add(peer);
     return new { };
@@ -119,7 +119,7 @@ partial class State
   }
   object GroupCall(string me) => Meetings.LastOrDefault(m => m.Joined.Contains(me) || m.Waiting.Contains(me)) is { } m ? new
   {
-    m.Id, Peer = "@" + m.Room, Outgoing = m.Host == me, m.Video, Accepted = m.Joined.Contains(me), Description = "", m.Room, m.Host, Participants = m.Joined, m.Waiting,
+    m.Id, Peer = m.Room, Outgoing = m.Host == me, m.Video, Accepted = m.Joined.Contains(me), Description = "", m.Room, m.Host, Participants = m.Joined, m.Waiting,
     Links = m.Links.Where(l => l[1] == me || l[2] == me).Select(l => new { Id = l[0], Peer = l[1] == me ? l[2] : l[1], Outgoing = l[1] == me, Description = l[1] == me ? l[4] : l[3] }).ToArray()
   } : null;
   // The links are made when members join. A page sends its description for a link, as JSON naming the

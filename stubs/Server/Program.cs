@@ -107,10 +107,11 @@ class User
 class Rel { public string State = "out", Nickname = ""; public long Folder, Read; public bool Favorite, CanSeeMe = true, Blocked; public string Vault; }
 class Msg
 {
-  public long Id, Time, Size, Reply, Rev; public string From, To, Body, FileName = "", KeyTag, Digest; public JsonNode Style;
+  public long Id, Time, Size, Reply, Rev; public int BuzzTheme; public string From, To, Body, FileName, KeyTag, Digest; public JsonNode Style;
   public bool Edited, Deleted, Pinned; public List<string> Stars = []; public Dictionary<string, string> Reactions = [];
 }
-class RoomRec { public long Id, Since; public string Title, Owner; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = []; }
+// Since: per member, the last message id when that member joined (0 for the owner); the room keeps messages above it.
+class RoomRec { public long Id; public string Title, Owner; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = [], Since = []; }
 // Both call pages offer at start; the first offer (call-invite) makes its sender the offerer, and the other side answers it.
 class CallRec { public string Id, Caller, Callee, Room, Offerer; public bool Video, Accepted; public string Offer = "", Answer = ""; }
 class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = []; }
@@ -154,18 +155,19 @@ partial class State
     else if (!Friends(me, to)) throw new Oops("Poți scrie doar prietenilor.");
     else if (Find(to, me).Blocked) throw new Oops("Mesajul nu poate fi trimis.");
     if (body.Length > 65536) throw new Oops("Mesaj prea lung.");
-    var m = new Msg { Id = ++Seq, From = me, To = to, Body = body, Time = Now(), Style = style?.DeepClone(), Reply = reply, Rev = ++Rev };
+    var m = new Msg { Id = ++Seq, From = me, To = to, Body = body, Time = Now(), Style = style?.DeepClone(), Reply = reply, Rev = ++Rev,
+      BuzzTheme = body != "BUZZ!!!" ? 0 : to.StartsWith('@') ? RoomOf(to).Scene : SceneOf(me, to) };
     if (body.StartsWith("~Y1~") && body.Length > 37 && body[36] == '~') m.KeyTag = body[4..36];
     Messages.Add(m); return m;
   }
   object Wire(string me, Msg m) => new
   {
-    m.Id, m.From, m.To, Body = m.Deleted ? "" : m.Body, m.Time, m.FileName, m.Size, BuzzTheme = 0, m.Style, m.Reply, m.Edited, m.Deleted, m.Pinned,
+    m.Id, m.From, m.To, Body = m.Deleted ? "" : m.Body, m.Time, m.FileName, m.Size, m.BuzzTheme, m.Style, m.Reply, m.Edited, m.Deleted, m.Pinned,
     Star = m.Stars.Contains(me), Reactions = string.Join(",", m.Reactions.Select(r => r.Key + ":" + r.Value)), m.KeyTag, m.Digest
   };
   object LiveCall(string me, CallRec c) => c == null ? null : new
   {
-    c.Id, Peer = c.Room != null ? "@" + c.Room : c.Caller == me ? c.Callee : c.Caller, Outgoing = c.Caller == me, c.Video, c.Accepted,
+    c.Id, Peer = c.Room ?? (c.Caller == me ? c.Callee : c.Caller), Outgoing = c.Caller == me, c.Video, c.Accepted,
     // The other side's description, null until it is there, so that CallWindow hands each page exactly one.
     Description = (c.Offerer == me ? c.Answer : c.Offerer != null ? c.Offer : "") is { Length: > 0 } d ? d : null, c.Room, Host = c.Caller
   };
@@ -225,7 +227,7 @@ partial class State
           return new
           {
             Id = r.Key, r.Value.State, Status = shows ? o.Status == "Invizibil" ? "Offline" : o.Status : "", Online = shows && Online(r.Key), Face = o?.Face ?? 0,
-            Seen = back?.Read ?? 0, r.Value.Read, Writing = shows && o.TypingTo == me && Now() - o.Typed < 6000,
+            Seen = r.Value.Read, Read = back?.Read ?? 0, Writing = shows && o.TypingTo == me && Now() - o.Typed < 6000,
             Photo = shows && o.Photo != "" ? o.Photo.GetHashCode().ToString("x") : null, Scene = SceneOf(me, r.Key), r.Value.CanSeeMe, r.Value.Folder, r.Value.Nickname, r.Value.Favorite,
             Alias = shows ? JsonNode.Parse(o.Profile)?["ShareAlias"]?.GetValue<bool>() != false ? (string)JsonNode.Parse(o.Profile)?["Alias"] ?? "" : "" : ""
           };
@@ -236,7 +238,8 @@ partial class State
         {
           Contacts = contacts, Messages = seen.Where(m => m.Id > after).Select(m => Wire(me, m)).ToArray(), u.Status, u.Face,
           Photo = u.Photo == "" ? null : u.Photo.GetHashCode().ToString("x"), Groups = u.Groups.Select(g => new { Id = g.Key, Title = g.Value }).ToArray(),
-          Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = r.Id.ToString(), r.Title, r.Owner, r.Scene, r.Since, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
+          Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = "@" + r.Id, r.Title, r.Owner, r.Scene, Since = r.Members.Contains(me) ? r.Since.GetValueOrDefault(me) : -1, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
+          Pinned = seen.Where(m => m.Pinned).Select(m => m.Id).ToArray(), Favorites = seen.Where(m => m.Stars.Contains(me)).Select(m => m.Id).ToArray(),
           Call = LiveCall(me, call) ?? GroupCall(me), Effects = Effects(me), Admin = Admins.Contains(me), Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
           Vaults = mine.Where(r => r.Value.Vault != null).ToDictionary(r => r.Key, r => r.Value.Vault)
         };
@@ -291,12 +294,12 @@ partial class State
         Rel(me, to).Vault = body; Rel(to, me).Vault = body; return new { };
       case "room-create":
         {
-          var r = new RoomRec { Id = ++Seq, Title = body.Length > 60 ? body[..60] : body, Owner = me, Since = Now(), Members = [me] };
+          var r = new RoomRec { Id = ++Seq, Title = body.Length > 60 ? body[..60] : body, Owner = me, Members = [me] };
           r.Pending = to.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(g => g != me && Friends(me, g)).Distinct().ToList();
-          Rooms.Add(r); return new { id = r.Id.ToString() };
+          Rooms.Add(r); return new { id = "@" + r.Id };
         }
       case "room-invite": { var r = RoomOf(to) ?? throw new Oops("Conferința nu există."); if (!r.Members.Contains(me) || !Friends(me, body)) throw new Oops("Nu poți invita."); if (!r.Members.Contains(body) && !r.Pending.Contains(body)) r.Pending.Add(body); return new { }; }
-      case "room-accept": { var r = RoomOf(to) ?? throw new Oops("Conferința nu există."); if (r.Pending.Remove(me)) r.Members.Add(me); return new { }; }
+      case "room-accept": { var r = RoomOf(to) ?? throw new Oops("Conferința nu există."); if (r.Pending.Remove(me)) { r.Members.Add(me); r.Since[me] = Seq; } return new { }; }
       case "room-leave": { var r = RoomOf(to); r?.Pending.Remove(me); r?.Members.Remove(me); return new { }; }
       case "room-kick": { var r = RoomOf(to); if (r?.Owner != me) throw new Oops("Doar organizatorul poate elimina."); r.Members.Remove(body); r.Pending.Remove(body); return new { }; }
       case "room-close": { var r = RoomOf(to); if (r?.Owner != me) throw new Oops("Doar organizatorul poate închide."); Rooms.Remove(r); return new { }; }
