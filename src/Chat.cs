@@ -200,7 +200,7 @@ public sealed class Chat : Shell
 		// Preview events reach the grid even though the backdrop itself is not hit-testable, so a
 		// click anywhere in the timeline area can burst the backdrop.
 		left.PreviewMouseLeftButtonDown += SceneDown;
-		left.PreviewMouseLeftButtonUp += SceneUp;
+		left.PreviewMouseRightButtonUp += SceneUp;
 		compose = new()
 		{
 			AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxLength = 2000, MaxHeight = 140,
@@ -1785,7 +1785,7 @@ public sealed class Chat : Shell
 		catch (Exception exception) { if (IsVisible) notice.Text = exception.Message; }
 	}
 	/// <summary>
-	/// Pauses the backdrop on release unless the click ended on text.
+	/// Pauses or resumes the backdrop on a right-button release unless the click ended on text.
 	/// </summary>
 	void SceneUp(object sender, MouseButtonEventArgs e)
 	{

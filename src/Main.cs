@@ -318,14 +318,14 @@ public partial class Main : Shell
             _ = Add("Mesaj către " + c.Id, () => Open(c.Id)); _ = Add("Vezi profilul", () => Profile(c.Id, this));
             _ = Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
             MenuItem sounds = Add("");
-            foreach (var (kind, name) in Activities)
+            foreach (var (id, name) in Tunes.Index())
             {
                 MenuItem item = new() { Header = name };
                 item.Click += async (_, _) =>
                 {
                     try
                     {
-                        await Api.Call("send", c.Id, TuneBody(int.Parse(kind)));
+                        await Api.Call("send", c.Id, TuneBody(id));
                         await Refresh();
                     }
                     catch (Exception error) { Error(error); }
@@ -333,11 +333,11 @@ public partial class Main : Shell
                 sounds.Items.Add(item);
             }
             if (c.Online) { _ = Add("Apel audio", () => StartCall(c.Id, false)); _ = Add("Apel video", () => StartCall(c.Id, true)); }
-            _ = Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id));
+            _ = Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id, after: c.Favorite ? 0 : 1));
             MenuItem move = Add("");
             foreach (ContactGroup g in Groups()) { MenuItem item = new() { Header = UI.T(g.Title, 13), IsChecked = g.Id == c.Folder, IsEnabled = g.Id != c.Folder }; item.Click += (_, _) => Change("move", c.Id, after: g.Id); move.Items.Add(item); }
             _ = Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Alias, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
-            if (Data?.Status == "Invizibil") _ = Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "false" : "true"));
+            if (Data?.Status == "Invizibil") _ = Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "hide" : "allow"));
             menu.Items.Add(new Separator());
         }
         _ = Add("Raportează…", () => { string reason = Ask("Raportează " + c.Id, "Motivul raportării"); if (!string.IsNullOrWhiteSpace(reason)) Change("report", c.Id, reason); });
