@@ -146,7 +146,10 @@ partial class State
   RoomRec RoomOf(string to) => long.TryParse(to.TrimStart('@'), out var n) ? Rooms.FirstOrDefault(r => r.Id == n) : null;
   public bool Sees(string me, Msg m) => m.From == me || m.To == me || (m.To.StartsWith('@') && RoomOf(m.To)?.Members.Contains(me) == true);
   static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-  bool Online(string id) => Users.TryGetValue(id, out var u) && Now() - u.Seen < 30_000 && u.Status != "Invizibil";
+  // While Invizibil a user shows only to the friends he lets see him (CanSeeMe); idle, he shows as Inactiv.
+  bool Hides(string id, string viewer) => Users[id].Status == "Invizibil" && Find(id, viewer)?.CanSeeMe != true;
+  bool Online(string id, string viewer) => Users.TryGetValue(id, out var u) && Now() - u.Seen < 30_000 && !Hides(id, viewer);
+  string Presence(string id, string viewer) => Hides(id, viewer) ? "Offline" : Users[id].Idle ? "Inactiv" : Users[id].Status;
 
   public Msg Send(string me, string to, string body, JsonNode style, long reply)
   {
@@ -221,11 +224,11 @@ partial class State
         var contacts = mine.Where(r => !r.Value.Blocked).Select(r =>
         {
           var o = Users.GetValueOrDefault(r.Key); var back = Find(r.Key, me); bool ok = r.Value.State == "ok";
-          bool shows = ok && back?.CanSeeMe != false && o != null;
+          bool shows = ok && o != null;
           return new
           {
-            Id = r.Key, r.Value.State, Status = shows ? o.Status == "Invizibil" ? "Offline" : o.Status : "", Online = shows && Online(r.Key), Face = o?.Face ?? 0,
-            Seen = back?.Read ?? 0, r.Value.Read, Writing = shows && o.TypingTo == me && Now() - o.Typed < 6000,
+            Id = r.Key, r.Value.State, Status = shows ? Presence(r.Key, me) : "", Online = shows && Online(r.Key, me), Face = o?.Face ?? 0,
+            Seen = back?.Read ?? 0, r.Value.Read, Writing = shows && !Hides(r.Key, me) && o.TypingTo == me && Now() - o.Typed < 6000,
             Photo = shows && o.Photo != "" ? o.Photo.GetHashCode().ToString("x") : null, Scene = SceneOf(me, r.Key), r.Value.CanSeeMe, r.Value.Folder, r.Value.Nickname, r.Value.Favorite,
             Alias = shows ? JsonNode.Parse(o.Profile)?["ShareAlias"]?.GetValue<bool>() != false ? (string)JsonNode.Parse(o.Profile)?["Alias"] ?? "" : "" : ""
           };
@@ -253,7 +256,7 @@ partial class State
         if (to.StartsWith('@')) { if (RoomOf(to) is { } rr) rr.Seen[me] = after; } else if (Find(me, to) is { } rd) rd.Read = Math.Max(rd.Read, after);
         return new { };
       case "typing": u.TypingTo = to; u.Typed = Now(); return new { };
-      case "status": if (body.Length > 80) throw new Oops("Status prea lung."); u.Status = body; return new { };
+      case "status": if (body.Length > 80) throw new Oops("Status prea lung."); u.Status = body; if (body == "Invizibil") foreach (var r in Rels.GetValueOrDefault(me)?.Values.ToList() ?? []) r.CanSeeMe = false; return new { };
       case "face": u.Face = (int)after; return new { };
       case "photo": if (body.Length > 700_000) throw new Oops("Poză prea mare."); u.Photo = body; return new { };
       case "portrait":
@@ -264,7 +267,7 @@ partial class State
           if (!Friends(me, to)) throw new Oops("Profil indisponibil.");
           var p = JsonNode.Parse(Users[to].Profile) as JsonObject ?? []; bool F(string k, bool d) => p[k] is JsonValue v && v.TryGetValue(out bool x) ? x : d;
           string T(string k) => (string)p[k] ?? "";
-          return new { Me = to, Status = Users[to].Status == "Invizibil" ? "Offline" : Users[to].Status, Online = Online(to), Photo = Users[to].Face, FirstName = F("ShareName", false) ? T("FirstName") : "", LastName = F("ShareName", false) ? T("LastName") : "", Alias = F("ShareAlias", true) ? T("Alias") : "", About = F("ShareAbout", false) ? T("About") : "", ShareName = false, ShareAlias = true, ShareAbout = false, SharePhoto = F("SharePhoto", true) };
+          return new { Me = to, Status = Presence(to, me), Online = Online(to, me), Photo = Users[to].Face, FirstName = F("ShareName", false) ? T("FirstName") : "", LastName = F("ShareName", false) ? T("LastName") : "", Alias = F("ShareAlias", true) ? T("Alias") : "", About = F("ShareAbout", false) ? T("About") : "", ShareName = false, ShareAlias = true, ShareAbout = false, SharePhoto = F("SharePhoto", true) };
         }
       case "profile-save": { var p = j["profile"] as JsonObject ?? throw new Oops("Profil invalid."); if (p.ToJsonString().Length > 2000) throw new Oops("Profil prea lung."); u.Profile = p.ToJsonString(); return new { }; }
       case "add":
@@ -274,14 +277,14 @@ partial class State
           if (was is "out" or "ok") { r.State = "ok"; back.State = "ok"; } else if (r.State != "ok") { r.State = "out"; back.State = "in"; }
           return new { };
         }
-      case "remove": Rels.GetValueOrDefault(me)?.Remove(to); Rels.GetValueOrDefault(to)?.Remove(me); return new { };
+      case "remove": case "reject": case "delete": Rels.GetValueOrDefault(me)?.Remove(to); Rels.GetValueOrDefault(to)?.Remove(me); return new { };
       case "block": Rel(me, to).Blocked = true; Rel(me, to).State = Rel(me, to).State; return new { };
       case "unblock": if (Find(me, to) is { } bl) bl.Blocked = false; return new { };
       case "blocked": return Rels.GetValueOrDefault(me)?.Where(r => r.Value.Blocked).Select(r => r.Key).ToArray() ?? [];
       case "report": Reports.Add([me, to, body, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), (++Seq).ToString()]); return new { };
       case "visibility": Rel(me, to).CanSeeMe = body == "allow"; return new { };
       case "favorite": { var r = Rel(me, to); r.Favorite = j["after"] is null ? !r.Favorite : after == 1; return new { }; }
-      case "nickname": Rel(me, to).Nickname = body.Length > 40 ? body[..40] : body; return new { };
+      case "nickname": case "set-alias": Rel(me, to).Nickname = body.Length > 40 ? body[..40] : body; return new { };
       case "group-create": { var id = ++Seq; u.Groups[id] = body; return new { id }; }
       case "group-rename": if (u.Groups.ContainsKey(after)) u.Groups[after] = body; return new { };
       case "group-delete": u.Groups.Remove(after); foreach (var r in Rels.GetValueOrDefault(me)?.Values.ToList() ?? []) if (r.Folder == after) r.Folder = 0; return new { };
