@@ -3,8 +3,10 @@
  * page that shares the contact list's grid cell with the Feed (posts, likes, publishing) and
  * Watch Party (open parties, starting one with a picked clip) tabs.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 
 namespace LorviVex;
 
@@ -54,13 +56,21 @@ public sealed class SocialPanel
         {
             TextBox text = UI.Input("Ce faci azi?");
             CheckBox moment = new() { Content = "Moment" };
+            // A picture chosen here goes with the next post, which then may have no text.
+            byte[]? image = null;
+            Button photo = UI.Btn("Poză", () => { });
+            photo.Click += (_, _) => Run(async () =>
+            {
+                var picker = new OpenFileDialog { Filter = "Imagini|*.png;*.jpg;*.jpeg;*.bmp;*.gif" };
+                if (picker.ShowDialog(main) == true) { image = await File.ReadAllBytesAsync(picker.FileName); photo.Content = "Poză ✓"; }
+            });
             body.Children.Add(UI.Docked(text, (Dock.Right, UI.Margin(UI.Btn("Publică", () => Run(async () =>
             {
                 string words = text.Text.ActiveText();
-                if (words == "") return;
-                await main.Api.Publish(words, moment.IsChecked == true, null);
+                if (words == "" && image == null) return;
+                await main.Api.Publish(words, moment.IsChecked == true, image);
                 await Fill();
-            }), true), 8, 0, 0, 0)), (Dock.Right, UI.Margin(moment, 8, 0, 0, 0))));
+            }), true), 8, 0, 0, 0)), (Dock.Right, UI.Margin(moment, 8, 0, 0, 0)), (Dock.Right, UI.Margin(photo, 8, 0, 0, 0))));
             // The one feed read fills both the page and the moments strip.
             SocialPost[] posts = (await main.Api.Social("social-feed")).Posts ?? [];
             ShowStories(posts);
