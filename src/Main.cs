@@ -92,19 +92,23 @@ public partial class Main : Shell
 
     public CallWindow? ActiveCall { get; private set; }
 
-    private void PickCall(Room room, bool video)
+    private void PickCall(Room room, bool video) => PickPeople(video ? "Conferință video" : "Conferință audio", room.Title, "Alege între 1 și 3 membri disponibili. Toți vor vedea ID-urile celor invitați, inclusiv ID-ul tău dacă ești invizibil.",
+        "Pornește apelul", room.People.Where(peer => peer != Api.Me), 1, 3, chosen => Api.Call("conference", "", "", long.Parse(room.Id), setup: chosen.Select(peer => new CallSetup(peer, video)).ToArray()));
+
+    /// <summary>Checks least to most of the people and hands them to run; the dialog stays open when run fails.</summary>
+    public void PickPeople(string title, string heading, string hint, string label, IEnumerable<string> people, int least, int most, Func<string[], Task> run)
     {
-        Shell dialog = Dialog(video ? "Conferință video" : "Conferință audio", 420, 465);
+        Shell dialog = Dialog(title, 420, 465);
         StackPanel panel = UI.Stack();
         Dictionary<string, CheckBox> choices = [];
-        TextBlock hint = Note("Alege între 1 și 3 membri disponibili. Toți vor vedea ID-urile celor invitați, inclusiv ID-ul tău dacă ești invizibil.");
-        Button start = UI.Btn("Pornește apelul", () => { }, true);
+        Button start = UI.Btn(label, () => { }, true);
         void Refresh()
         {
-            for (int i = 0; i < panel.Children.Count; i++) ((CheckBox)panel.Children[i]).IsEnabled = choices.Values.Count(x => x.IsChecked == true) < 3 || ((CheckBox)panel.Children[i]).IsChecked == true;
-            start.IsEnabled = choices.Values.Count(x => x.IsChecked == true) is >= 1 and <= 3;
+            int count = choices.Values.Count(x => x.IsChecked == true);
+            for (int i = 0; i < panel.Children.Count; i++) ((CheckBox)panel.Children[i]).IsEnabled = count < most || ((CheckBox)panel.Children[i]).IsChecked == true;
+            start.IsEnabled = count >= least && count <= most;
         }
-        foreach (string peer in room.People.Where(peer => peer != Api.Me))
+        foreach (string peer in people)
         {
             Contact? contact = Find(peer);
             CheckBox box = new() { Content = UI.Row(UI.Avatar(Api, peer, contact?.Face ?? 0, 34, UI.Dot(contact?.Online == true, contact?.Status ?? "")), UI.Margin(UI.T(peer, 15, true), 12, 0, 0, 0)), Margin = new Thickness(4, 7, 0, 7), VerticalContentAlignment = VerticalAlignment.Center };
@@ -116,11 +120,11 @@ public partial class Main : Shell
         start.Click += async (_, _) =>
         {
             Busy(start, true);
-            try { await Api.Call("conference", "", "", long.Parse(room.Id), setup: choices.Where(item => item.Value.IsChecked == true).Select(item => new CallSetup(item.Key, video)).ToArray()); dialog.Close(); }
+            try { await run([.. choices.Where(item => item.Value.IsChecked == true).Select(item => item.Key)]); dialog.Close(); }
             catch (Exception error) { Report(error, dialog); }
             finally { Busy(start, false); }
         };
-        dialog.SetPage(UI.Margin(UI.Docked(UI.Scroll(panel), (Dock.Top, UI.Stack(UI.T(room.Title, 19, true), UI.Margin(hint, 0, 8, 0, 14))), (Dock.Bottom, UI.Margin(start, 0, 14, 0, 0))), 18, 18, 18, 16));
+        dialog.SetPage(UI.Margin(UI.Docked(UI.Scroll(panel), (Dock.Top, UI.Stack(UI.T(heading, 19, true), UI.Margin(Note(hint), 0, 8, 0, 14))), (Dock.Bottom, UI.Margin(start, 0, 14, 0, 0))), 18, 18, 18, 16));
         dialog.ShowDialog();
     }
 

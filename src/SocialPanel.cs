@@ -1,7 +1,7 @@
 /*
  * The social page of the main window: a strip of friends' moments above the list switcher, and a
  * page that shares the contact list's grid cell with the Feed (posts, likes, publishing) and
- * Watch Party (open parties, starting one with a picked clip) tabs.
+ * Watch Party (open parties, starting one with a picked clip and invited friends) tabs.
  */
 using System.IO;
 using System.Windows;
@@ -83,10 +83,14 @@ public sealed class SocialPanel
             }
             return;
         }
-        body.Children.Add(UI.Btn("Pornește un Watch Party", () => Run(async () =>
+        body.Children.Add(UI.Btn("Pornește un Watch Party", () => Run(() =>
         {
             var picker = new ClipPicker(prefs, main.Api, false) { Owner = main };
-            if (picker.ShowDialog() == true) Open((await main.Api.Social("watch-start", clip: ClipLink.Parse(picker.SelectedUrl))).Party);
+            // The host invites any of the confirmed friends, or none, as the party starts.
+            string[] friends = main.Data?.Contacts.Where(c => c.State == "ok").Select(c => c.Id).ToArray() ?? [];
+            if (picker.ShowDialog() == true) main.PickPeople("Watch Party", "Invită prieteni", "Prietenii aleși primesc o invitație la vizionare.", "Pornește", friends, 0, friends.Length,
+                async guests => Open((await main.Api.Social("watch-start", guests: guests, clip: ClipLink.Parse(picker.SelectedUrl))).Party));
+            return Task.CompletedTask;
         }), true));
         foreach (PartyInfo p in (await main.Api.Social("watch-list")).Parties ?? [])
             body.Children.Add(UI.Margin(UI.Docked(UI.T($"{p.Host} • {p.Watching} privesc", 14), (Dock.Right, UI.Btn("Intră", () => Open(p)))), 0, 12, 0, 0));
