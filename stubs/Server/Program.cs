@@ -113,7 +113,7 @@ class Msg
 class RoomRec { public long Id, Since; public string Title, Owner; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = []; }
 // Both call pages offer at start; the first offer (call-invite) makes its sender the offerer, and the other side answers it.
 class CallRec { public string Id, Caller, Callee, Room, Offerer; public bool Video, Accepted; public string Offer = "", Answer = ""; }
-class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = []; }
+class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = [], Guests = []; }
 class Post { public long Id, Created; public string Author, Text; public bool Moment; public byte[] Image; public List<string> Likes = []; }
 partial class State
 {
@@ -190,11 +190,14 @@ partial class State
           if (clip == "") throw new Oops("Alege un clip.");
           Parties.RemoveAll(p => p.Host == me);
           var p = new Party { Host = me, Clip = clip, Room = (++Seq).ToString(), At = Now(), Viewers = [me] };
+          // Each friend named in guests is invited until it joins the party or the party ends.
+          p.Guests = [.. (j["guests"] as JsonArray ?? []).Select(g => ((string)g ?? "").ToLowerInvariant()).Where(g => Friends(me, g)).Distinct()];
           Parties.Add(p); return new { Party = Info(p) };
         }
     }
     var party = PartyOf(me, room);
     if (!party.Viewers.Contains(me)) party.Viewers.Add(me);
+    party.Guests.Remove(me);
     if (op is "watch-change" or "watch-play" or "watch-pause" && party.Host != me) throw new Oops("Doar gazda controlează clipul.");
     switch (op)
     {
@@ -235,7 +238,7 @@ partial class State
         return new
         {
           Contacts = contacts, Messages = seen.Where(m => m.Id > after).Select(m => Wire(me, m)).ToArray(), u.Status, u.Face,
-          Photo = u.Photo == "" ? null : u.Photo.GetHashCode().ToString("x"), Groups = u.Groups.Select(g => new { Id = g.Key, Title = g.Value }).ToArray(),
+          Photo = u.Photo == "" ? null : u.Photo.GetHashCode().ToString("x"), Groups = u.Groups.Select(g => new { Id = g.Key, Title = g.Value }).ToArray(), WatchInvites = Parties.Count(p => p.Guests.Contains(me)),
           Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = r.Id.ToString(), r.Title, r.Owner, r.Scene, r.Since, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
           Call = LiveCall(me, call) ?? GroupCall(me), Effects = Effects(me), Admin = Admins.Contains(me), Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
           Vaults = mine.Where(r => r.Value.Vault != null).ToDictionary(r => r.Key, r => r.Value.Vault)
