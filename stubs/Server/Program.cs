@@ -204,7 +204,7 @@ partial class State
       case "watch-view": break;
       case "watch-change": party.Clip = clip; party.Ms = 0; party.Playing = false; party.At = Now(); party.Revision++; break;
       case "watch-play": case "watch-pause": party.Playing = op == "watch-play"; party.Ms = L(j, "ms"); party.At = Now(); party.Revision++; break;
-      case "watch-leave": party.Viewers.Remove(me); if (party.Host == me) Parties.Remove(party); break;
+      case "watch-leave": party.Viewers.Remove(me); Voices.GetValueOrDefault(party.Room)?.RemoveAll(t => t.Name == me); if (party.Host == me) Parties.Remove(party); break;
       default: return Voice(me, op, j, party);
     }
     return new { Party = Info(party) };
