@@ -1,10 +1,12 @@
 /*
  * The social page of the main window: a strip of friends' moments above the list switcher, and a
  * page that shares the contact list's grid cell with the Feed (posts, likes, publishing) and
- * Watch Party (open parties, starting one with a picked clip) tabs.
+ * Watch Party (open parties, starting one with a picked clip and invited friends) tabs.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 
 namespace LorviVex;
 
@@ -54,13 +56,21 @@ public sealed class SocialPanel
         {
             TextBox text = UI.Input("Ce faci azi?");
             CheckBox moment = new() { Content = "Moment" };
+            // A picture chosen here goes with the next post, which then may have no text.
+            byte[]? image = null;
+            Button photo = UI.Btn("Poză", () => { });
+            photo.Click += (_, _) => Run(async () =>
+            {
+                var picker = new OpenFileDialog { Filter = "Imagini|*.png;*.jpg;*.jpeg;*.bmp;*.gif" };
+                if (picker.ShowDialog(main) == true) { image = await File.ReadAllBytesAsync(picker.FileName); photo.Content = "Poză ✓"; }
+            });
             body.Children.Add(UI.Docked(text, (Dock.Right, UI.Margin(UI.Btn("Publică", () => Run(async () =>
             {
                 string words = text.Text.ActiveText();
-                if (words == "") return;
-                await main.Api.Publish(words, moment.IsChecked == true, null);
+                if (words == "" && image == null) return;
+                await main.Api.Publish(words, moment.IsChecked == true, image);
                 await Fill();
-            }), true), 8, 0, 0, 0)), (Dock.Right, UI.Margin(moment, 8, 0, 0, 0))));
+            }), true), 8, 0, 0, 0)), (Dock.Right, UI.Margin(moment, 8, 0, 0, 0)), (Dock.Right, UI.Margin(photo, 8, 0, 0, 0))));
             // The one feed read fills both the page and the moments strip.
             SocialPost[] posts = (await main.Api.Social("social-feed")).Posts ?? [];
             ShowStories(posts);
@@ -73,10 +83,14 @@ public sealed class SocialPanel
             }
             return;
         }
-        body.Children.Add(UI.Btn("Pornește un Watch Party", () => Run(async () =>
+        body.Children.Add(UI.Btn("Pornește un Watch Party", () => Run(() =>
         {
             var picker = new ClipPicker(prefs, main.Api, false) { Owner = main };
-            if (picker.ShowDialog() == true) Open((await main.Api.Social("watch-start", clip: ClipLink.Parse(picker.SelectedUrl))).Party);
+            // The host invites any of the confirmed friends, or none, as the party starts.
+            string[] friends = main.Data?.Contacts.Where(c => c.State == "ok").Select(c => c.Id).ToArray() ?? [];
+            if (picker.ShowDialog() == true) main.PickPeople("Watch Party", "Invită prieteni", "Prietenii aleși primesc o invitație la vizionare.", "Pornește", friends, 0, friends.Length,
+                async guests => Open((await main.Api.Social("watch-start", guests: guests, clip: ClipLink.Parse(picker.SelectedUrl))).Party));
+            return Task.CompletedTask;
         }), true));
         foreach (PartyInfo p in (await main.Api.Social("watch-list")).Parties ?? [])
             body.Children.Add(UI.Margin(UI.Docked(UI.T($"{p.Host} • {p.Watching} privesc", 14), (Dock.Right, UI.Btn("Intră", () => Open(p)))), 0, 12, 0, 0));
