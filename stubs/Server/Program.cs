@@ -329,6 +329,7 @@ partial class State
       case "social-like": { var p = Posts.FirstOrDefault(x => x.Id == after) ?? throw new Oops("Postarea nu există."); if (!p.Likes.Remove(me)) p.Likes.Add(me); return new { Id = p.Id, Now = Now() }; }
     }
     if (op.StartsWith("watch-")) return Watch(me, op, j);
+    if (op.StartsWith("play-")) return Table(me, op, to, body, after, j);
     if (op.StartsWith("sudoku-")) return Sudoku(me, op, to, after, j);
     if (op is "security-info" or "otp-setup" or "otp-on" or "otp-off" or "recovery-code" or "check-mail" or "verify-mail") return Secure(me, op, j, to, body);
     if (op.StartsWith("admin-")) return Admin(me, op, to, after);
