@@ -1033,7 +1033,7 @@ public sealed class Chat : Shell
 		var items = new List<(string, Action)> { ("Audibles • personaje sonore", Audibles) };
 		if (!IsRoom)
 			foreach (var (kind, title) in Main.Activities)
-				items.Add((title, () => main.PlayWith(Peer, kind)));
+				items.Add((title, () => main.OpenTable(Peer, kind)));
 		UI.Menu(anchor, items.ToArray());
 	}
 
@@ -1080,7 +1080,7 @@ public sealed class Chat : Shell
 		if (IsRoom) return;
 		foreach (var kind in Main.Activities.Keys)
 			if (m.Body == Main.InviteText(kind))
-				block.Children.Add(UI.Btn("Deschide tabla", () => main.PlayWith(Peer, kind), true));
+				block.Children.Add(UI.Btn("Deschide tabla", () => main.OpenTable(Peer, kind), true));
 	}
 
 	/// <summary>

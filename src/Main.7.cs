@@ -6,6 +6,7 @@
  * running flag keeps one request in flight at a time. Drawing flows PaperDown → AddPoint →
  * FinishLine, which queues the stroke for Play. Settings keeps the dialog's controls and working
  * colours, PaletteColor and ThemePreset write into it, and Save copies everything to main.Pref.
+ * OpenTable builds the table's window and wires its handlers.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +25,43 @@ using QRCoder;
 namespace LorviVex;
 public partial class Main : Shell
 {
+    /// <summary>
+    /// Opens the live table of one kind with an accepted private contact: the 800×560 paper with its
+    /// swatches for "draw", a board of 3 columns for "xo" and 7 for "four". Sudoku keeps its own window.
+    /// </summary>
+    public void OpenTable(string peer, string kind)
+    {
+        if (Find(peer)?.State != "ok" || peer.StartsWith('@')) return;
+        if (kind == "sudoku") { OpenSudoku(peer); return; }
+        bool draw = kind == "draw";
+        var d = new Shell(Pref, $"{Activities[kind]} • {peer}", 620, 600, 430, 440) { Owner = ChatWindow ?? (Window)this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var ink = UI.Row(); ink.HorizontalAlignment = HorizontalAlignment.Center;
+        var t = new ck
+        {
+            ank = this, d = d, peer = peer, kind = kind, draw = draw, note = UI.T("Conectare…", 15, true), colors = ink.Children,
+            paper = new Canvas { Width = 800, Height = 560, Background = Brushes.White, ClipToBounds = true }, board = new UniformGrid { Columns = kind == "xo" ? 3 : 7 },
+            timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(draw ? 550 : 850) }
+        };
+        // Swatch 7, white, is the eraser.
+        string[] colors = { "#222437", "#CC2350", "#FA7816", "#E9AD1C", "#049365", "#176ECC", "#903ACB", "#FFFFFF" };
+        for (int i = 0; i < colors.Length; i++)
+        {
+            var swatch = UI.Btn(i == 0 ? "✓" : "", new ColorChoice { index = i, table = t }.Select);
+            swatch.Width = swatch.Height = 30; swatch.Padding = new(2); swatch.ToolTip = i == 7 ? "Radieră" : colors[i];
+            swatch.Background = UI.Paint(colors[i]); swatch.Foreground = i == 7 ? Brushes.Black : Brushes.White;
+            ink.Children.Add(UI.Margin(swatch, 3, 5, 3, 7));
+        }
+        t.paper.MouseLeftButtonDown += t.PaperDown; t.paper.MouseMove += t.PaperMove; t.paper.MouseLeftButtonUp += t.PaperUp; t.paper.LostMouseCapture += t.PaperLost;
+        t.timer.Tick += t.Tick; d.Loaded += t.Opened; d.Closed += t.Closed;
+        var buttons = UI.Row(UI.Btn("Invită", t.Invite, true), UI.Margin(UI.Btn("Resetează", t.Reset), 6, 0, 0, 0));
+        if (draw) buttons.Children.Add(UI.Margin(UI.Btn("Salvează", t.Export), 6, 0, 0, 0));
+        buttons.HorizontalAlignment = HorizontalAlignment.Center;
+        var layout = UI.Stack(UI.T(Activities[kind] + "  ·  " + peer, 19, true), UI.Margin(t.note, 0, 6, 0, 10));
+        if (draw) layout.Children.Add(ink);
+        UIElement table = draw ? new Viewbox { Child = t.paper } : t.board;
+        d.SetPage(UI.Margin(UI.Docked(table, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
+        d.ShowDialog();
+    }
     sealed partial class ck 
     {
         public Main ank;
