@@ -152,12 +152,14 @@ public partial class Main:Shell {
 		// This local busy only blocks closing the dialog while a recovery code is being generated.
 		var mailConfirm=UI.Btn("Confirmă adresa",()=>{},true);bool busy=false;
 		var body=UI.Stack(UI.T("Verificare în doi pași",19,true),UI.Margin(Note(i.Otp?"Activă. Pentru dezactivare confirmă parola și un cod nou.":"La conectarea cu parola vei introduce și un cod temporar din aplicația de autentificare."),0,7,0,13),UI.T("Parola actuală",13,true),UI.Margin(password,0,6,0,10));
-		// The code field is shown only when verification is already on. Turning it on takes the
-		// code from the key dialog flow below.
+		// The code field is shown only when verification is already on. Turning it on asks for the
+		// code in Activate's key screen.
 		if(i.Otp){body.Children.Add(UI.T("Cod din aplicație",13,true));body.Children.Add(UI.Margin(otp,0,6,0,8));}body.Children.Add(toggle);
 		body.Children.Add(UI.Margin(UI.T("Recuperare prin e-mail",17,true),0,20,0,7));
 		// E-mail recovery controls appear only when the server reports SMTP configured.
-		if(i.Smtp){body.Children.Add(Note(i.Mail==""?"Adaugă o adresă și confirmă parola de mai sus.":"Adresă confirmată • "+i.Mail));body.Children.Add(UI.Margin(email,0,8,0,6));body.Children.Add(mailSend);}
+		if(i.Smtp){body.Children.Add(Note(i.Mail==""?"Adaugă o adresă și confirmă parola de mai sus.":"Adresă confirmată • "+i.Mail));body.Children.Add(UI.Margin(email,0,8,0,6));body.Children.Add(mailSend);
+			// The mailed code is typed here with the password above.
+			body.Children.Add(UI.Margin(UI.T("Codul primit prin e-mail",13,true),0,12,0,6));body.Children.Add(verify);body.Children.Add(UI.Margin(mailConfirm,0,8,0,0));}
 		else body.Children.Add(Note("Acest server nu are serviciul de e-mail configurat. Folosește Cod de recuperare din meniul Cont."));
 		body.Children.Add(UI.Margin(UI.T("Cod de recuperare",17,true),0,20,0,7));
 		// The form is disabled during the request and re-enabled only on failure, where the error
@@ -174,27 +176,9 @@ public partial class Main:Shell {
 		// Api.Cts is armed to cancel after 60 seconds, and the result depends on r.Sent being
 		// greater than 0.
 		mailSend.Click+=(_,_)=>{if(email.Text.Trim().Length<3)email.Focus();else{string address=email.Text;d.DialogResult=password.Password!="";Api?.Cts.CancelAfter(60000);Guard(async()=>{try{var r=await Api!.Check("check-mail",address,0);MessageBox.Show(this,r.Sent>0?"Codul a fost trimis. Accesul pentru învechirea contului a fost programat pentru peste șase luni.":"Trimisul configurat a refuzat mesajul. Codul nu a fost emis.","Confirmare");}catch{MessageBox.Show(this,"Trimisul nu a răspuns. Verificați SMTP și rețeaua.");}});}};
-		// Requires a six-character code before anything is sent, then closes the dialog with
-		// false.
-		toggle.Click+=(_,_)=>{if(otp.Text.Trim().Length!=6){err.Text="Codul din aplicație are șase cifre.";return;}err.Text="";d.DialogResult=false;Api?.Cts.CancelAfter(60000);
-			// Disabling counts as failed when the reply still has Otp true. Enabling calls
-			// otp-setup and then otp-on, and success is shown by Otp being true in the reply.
-			Guard(async()=>{try{if(i.Otp){var r=await Api!.Call("otp-off","",otp.Text);if(r.Otp)MessageBox.Show(this,"Codul lipsește, a fost folosit sau nu mai este valid.");}else{await Api!.Call("otp-setup");var r=await Api!.Call("otp-on","",otp.Text);if(r.Otp){var key=r.K;await RefreshSecurity();
-						var code=new TextBox{Text=key,IsReadOnly=true,Height=40};var cd=new Shell(Pref,"Metodă nouă",420,260,340,250){Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner};
-						var enter=UI.Btn("Trimite codul de confirmare prin e-mail",()=>{if(email.Text.Trim().Length<3)email.Focus();else{string address=email.Text;cd.DialogResult=true;Api?.Cts.CancelAfter(60000);Guard(async()=>{try{var check=await Api!.Check("check-mail",address,0);MessageBox.Show(this,check.Sent>0?"Codul a fost trimis. Accesul pentru învechirea contului a fost programat peste șase luni.":"Trimisul configurat a refuzat mesajul. Codul nu a fost emis.","Confirmare");}catch{MessageBox.Show(this,"Trimisul nu a răspuns. Verificați SMTP și rețeaua.");}});}},false);
-						// The key goes to the clipboard on a background task tied to Api.Cts.
-						Task.Run(()=>Clipboard.SetText(key),Api!.Cts.Token);
-						cd.SetPage(UI.Docked(UI.Stack(UI.T("Cheia ta TOTP",17,true),UI.Margin(UI.T("Codul modificat, cheia și e-mailurile noi au fost expediate și copiate scurt în clipboard. Pentru alt tip de aplicație apasă Enter.",13,wrap:true),0,6,0,10),code,UI.Margin(Note("Adaugă această cheie în Microsoft Authenticator sau altă aplicație TOTP, apoi introdu codul din aplicație. Cheia nu se afișează la conectările viitoare."),0,7,0,0),enter)));code.SelectAll();code.CaretIndex=key.Length;
-						// Selecting the text again after rendering keeps the key highlighted once
-						// the window is shown. A true result runs the main dialog's mail-send
-						// command.
-						cd.ContentRendered+=(_,_)=>{code.Focus();code.SelectAll();code.CaretIndex=key.Length;};if(cd.ShowDialog()==true)mailSend.Command.Execute(null);}
-						else MessageBox.Show(this,string.IsNullOrEmpty(r.Err)?"Codul nu este corect.":"Codul nu mai este valid. Generează un cod nou după câteva secunde.","Confirmare",MessageBoxButton.OK,MessageBoxImage.Warning);
-					}
-					// The message reads the pre-toggle i.Otp, so "disabled" means verification was
-					// on before.
-					await RefreshSecurity();MessageBox.Show(this,i.Otp?"Verificarea a fost dezactivată.":"Verificarea a fost activată.","Securitate");
-				}catch(Exception ex){err.Text=ex.Message;}});};
+		// Activate takes the password, then shows the key and asks for the code; turning off sends the
+		// code and password. A refused step is reported in the dialog.
+		toggle.Click+=(_,_)=>RunInDialog(d,()=>Activate(i.Otp,otp,password,d,body,w=>{RunInDialog(d,w);return Task.CompletedTask;}));
 		// Needs a verification code, the password, and a six-character code when verification is
 		// active.
 		mailConfirm.Click+=(_,_)=>{if(verify.Text.Trim()=="")verify.Focus();else if(password.Password==""||(i.Otp&&otp.Text.Trim().Length!=6)){err.Text="Pentru schimbarea adresei introdu parola actuală și codul din aplicație.";return;}else{err.Text="";d.DialogResult=false;

@@ -22,35 +22,42 @@ public sealed class AccountTests(StubServer stub)
     string Mailed(string to) => File.ReadLines(Path.Combine(stub.Data, "server", "outbox.txt")).Last(l => l.StartsWith(to + "\t")).Split('\t')[2];
 
     [Fact]
-    public async Task TheAuthenticatorIsTurnedOnAndSignInAsksForItsCodeAndTheRecoveryCodeResetsThePassword()
+    public async Task TheAuthenticatorIsTurnedOnAndSignInAsksForItsCodeAndTheBackupCodeResetsThePassword()
     {
-        using var api = await stub.SignUp("otp_mara");
+        using var api = await stub.SignUp("a24_mara");
         Assert.Equal(new SecurityInfo(false, "", true, 0), await api.Security());
-        string key = (await api.Call("otp-setup")).K;
-        Assert.Equal(new Reply(true, key), await api.Call("otp-on", "", Code(key)));
-        using (var plain = new Client()) await Assert.ThrowsAsync<NeedFactor>(() => plain.Login(For("otp_mara"), StubServer.Password, false));
-        using (var asked = new Client())
-        {
-            await asked.Login(For("otp_mara"), StubServer.Password, false, prompt: () => Code(key));
-            Assert.Equal("otp_mara", asked.Me);
-        }
-        string rescue = await api.Recovery(StubServer.Password, Code(key));
+        string key = (await api.Factor("begin", "", StubServer.Password)).GetProperty("secret").GetString()!;
+        string rescue = (await api.Factor("confirm", Code(key))).GetProperty("rescue").GetString()!;
         var info = await api.Security();
         Assert.Equal((true, 1), (info.Otp, info.Codes));
-        using (var reset = new Client()) await reset.Recover(For("otp_mara"), "otp_mara", rescue, "parola-noua-1");
-        using (var back = new Client()) await back.Login(For("otp_mara"), "parola-noua-1", false, prompt: () => Code(key));
-        Assert.False((await api.Call("otp-off", "", Code(key))).Otp);
+        using (var plain = new Client()) await Assert.ThrowsAsync<NeedFactor>(() => plain.Login(For("a24_mara"), StubServer.Password, false));
+        using (var asked = new Client())
+        {
+            await asked.Login(For("a24_mara"), StubServer.Password, false, prompt: () => Code(key));
+            Assert.Equal("a24_mara", asked.Me);
+        }
+        using (var reset = new Client()) await reset.Recover(For("a24_mara"), "a24_mara", rescue, "parola-noua-1");
+        string code = await api.Recovery("parola-noua-1", Code(key));
+        using (var again = new Client()) await again.Recover(For("a24_mara"), "a24_mara", code, "parola-noua-2");
+        await api.Factor("disable", Code(key), "parola-noua-2");
+        Assert.False((await api.Security()).Otp);
+        using var back = new Client();
+        await back.Login(For("a24_mara"), "parola-noua-2", false);
     }
 
     [Fact]
-    public async Task AWrongAuthenticatorCodeIsRefused()
+    public async Task AWrongPasswordOrAuthenticatorCodeIsRefused()
     {
-        using var api = await stub.SignUp("otp_wrong");
-        string key = (await api.Call("otp-setup")).K;
-        Assert.False((await api.Call("otp-on", "", Wrong(key))).Otp);
-        await api.Call("otp-on", "", Code(key));
-        using (var signIn = new Client()) await Assert.ThrowsAsync<NeedFactor>(() => signIn.Login(For("otp_wrong"), StubServer.Password, false, prompt: () => Wrong(key)));
-        Assert.True((await api.Call("otp-off", "", Wrong(key))).Otp);
+        using var api = await stub.SignUp("a24_wrong");
+        Assert.Equal("Parola nu este corectă.", (await Assert.ThrowsAsync<Exception>(() => api.Factor("begin", "", "parola-gresita"))).Message);
+        string key = (await api.Factor("begin", "", StubServer.Password)).GetProperty("secret").GetString()!;
+        Assert.Equal("Codul din aplicație nu este corect.", (await Assert.ThrowsAsync<Exception>(() => api.Factor("confirm", Wrong(key)))).Message);
+        Assert.False((await api.Security()).Otp);
+        await api.Factor("confirm", Code(key));
+        using (var signIn = new Client()) await Assert.ThrowsAsync<NeedFactor>(() => signIn.Login(For("a24_wrong"), StubServer.Password, false, prompt: () => Wrong(key)));
+        await Assert.ThrowsAsync<Exception>(() => api.Factor("disable", Wrong(key), StubServer.Password));
+        await Assert.ThrowsAsync<Exception>(() => api.Factor("disable", Code(key), "parola-gresita"));
+        Assert.True((await api.Security()).Otp);
     }
 
     [Fact]

@@ -57,8 +57,8 @@ public sealed class SignInTests(StubServer stub)
     public async Task TheSignInPageSendsTheAuthenticatorsCodeWhenTheServerAsksForIt()
     {
         using var owner = await stub.SignUp("signin_otp");
-        string key = (await owner.Call("otp-setup")).K;
-        await owner.Call("otp-on", "", AccountTests.Code(key));
+        string key = (await owner.Factor("begin", "", StubServer.Password)).GetProperty("secret").GetString()!;
+        await owner.Factor("confirm", AccountTests.Code(key));
         using var page = new Client();
         using (var asked = await page.Access("login", "signin_otp", StubServer.Password, null, "device", "login"))
             Assert.Equal(System.Net.HttpStatusCode.PreconditionRequired, asked.StatusCode);

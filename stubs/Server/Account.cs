@@ -40,11 +40,18 @@ partial class State
     switch (op)
     {
       case "security-info": return new { Otp = a.Key != "", a.Mail, Smtp = path != null, Codes = a.Recovery == "" ? 0 : 1 };
-      case "otp-setup": a.Pending = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)); return new { K = Base32(Convert.FromHexString(a.Pending)) };
-      case "otp-on":
-        if (a.Pending != "" && Valid(a.Pending, body)) { a.Key = a.Pending; a.Pending = ""; return new { Otp = true, K = Base32(Convert.FromHexString(a.Key)) }; }
-        return new { Otp = a.Key != "" };
-      case "otp-off": if (Valid(a.Key, body)) a.Key = ""; return new { Otp = a.Key != "" };
+      case "security-begin":
+        if (!Users[me].Check(S(j, "password"))) throw new Oops("Parola nu este corectă.");
+        a.Pending = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)); return new { secret = Base32(Convert.FromHexString(a.Pending)) };
+      case "security-confirm": // the backup code it returns is the account's recovery code from then on
+        {
+          if (a.Pending == "" || !Valid(a.Pending, body)) throw new Oops("Codul din aplicație nu este corect.");
+          a.Key = a.Pending; a.Pending = ""; var rescue = Base32(RandomNumberGenerator.GetBytes(10)); a.Recovery = Hash(rescue); return new { rescue };
+        }
+      case "security-disable":
+        if (!Users[me].Check(S(j, "password"))) throw new Oops("Parola nu este corectă.");
+        if (!Valid(a.Key, body)) throw new Oops("Codul din aplicație nu este corect.");
+        a.Key = ""; return new { Otp = false };
       case "recovery-code":
         {
           if (!Users[me].Check(S(j, "password"))) throw new Oops("Parola nu este corectă.");

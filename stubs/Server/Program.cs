@@ -330,7 +330,7 @@ partial class State
     }
     if (op.StartsWith("watch-")) return Watch(me, op, j);
     if (op.StartsWith("sudoku-")) return Sudoku(me, op, to, after, j);
-    if (op is "security-info" or "otp-setup" or "otp-on" or "otp-off" or "recovery-code" or "check-mail" or "verify-mail") return Secure(me, op, j, to, body);
+    if (op is "security-info" or "security-begin" or "security-confirm" or "security-disable" or "recovery-code" or "check-mail" or "verify-mail") return Secure(me, op, j, to, body);
     if (op.StartsWith("admin-")) return Admin(me, op, to, after);
     throw new Oops("Operația „" + op + "” nu este disponibilă pe serverul local.");
   }
