@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using LorviVex;
 using Xunit;
 
-/// <summary>The account menu's security dialog, password reset, admin window and update check against the stub.</summary>
+/// <summary>The account menu's security dialog, password reset, profile, admin window and update check against the stub.</summary>
 [Collection("stub")]
 public sealed class AccountTests(StubServer stub)
 {
@@ -72,6 +72,32 @@ public sealed class AccountTests(StubServer stub)
         await reset.Recover(For("mail_ana"), "mail_ana", Mailed("ana@example.ro"), "parola-noua-2");
         using var back = new Client();
         await back.Login(For("mail_ana"), "parola-noua-2", false);
+    }
+
+    [Fact]
+    public async Task AFriendReadsTheSavedProfileAndNoPhotoWhenItIsNotShared()
+    {
+        using Client pia = await stub.SignUp("a24_pia"), ion = await stub.SignUp("a24_ion");
+        await stub.Friends(pia, ion);
+        await pia.Call("photo", "", Convert.ToBase64String([1, 2, 3]));
+        await pia.SaveProfile(new ProfileInfo("Pia", "Pop", "pixi", "despre", ShareName: true, ShareAbout: true, SharePhoto: false));
+        var seen = await ion.Profile("a24_pia");
+        Assert.Equal(("Pia", "Pop", "pixi", "despre", false), (seen.FirstName, seen.LastName, seen.Alias, seen.About, seen.SharePhoto));
+        var contact = (await ion.Sync(0)).Contacts.Single(c => c.Id == "a24_pia");
+        Assert.Equal("pixi", contact.Alias);
+        await ion.Photo("a24_pia", contact.Photo);
+        Assert.False(ion.Photos.ContainsKey("a24_pia"));
+    }
+
+    [Fact]
+    public async Task PickingAFaceClearsTheUploadedPhoto()
+    {
+        using var api = await stub.SignUp("a24_face");
+        await api.Call("photo", "", Convert.ToBase64String([1, 2, 3]));
+        Assert.NotNull((await api.Sync(0)).Photo);
+        await api.Call("face", "", "", 7);
+        var feed = await api.Sync(0);
+        Assert.Equal((7, null), (feed.Face, feed.Photo));
     }
 
     [Fact]

@@ -254,7 +254,7 @@ partial class State
         return new { };
       case "typing": u.TypingTo = to; u.Typed = Now(); return new { };
       case "status": if (body.Length > 80) throw new Oops("Status prea lung."); u.Status = body; return new { };
-      case "face": u.Face = (int)after; return new { };
+      case "face": u.Face = (int)after; u.Photo = ""; return new { };
       case "photo": if (body.Length > 700_000) throw new Oops("Poză prea mare."); u.Photo = body; return new { };
       case "portrait":
         { var o = Users.GetValueOrDefault(to); bool share = to == me || (Friends(me, to) && JsonNode.Parse(o.Profile)?["SharePhoto"]?.GetValue<bool>() != false); return new { data = share && o?.Photo is { Length: > 0 } p ? p : null }; }
@@ -266,7 +266,8 @@ partial class State
           string T(string k) => (string)p[k] ?? "";
           return new { Me = to, Status = Users[to].Status == "Invizibil" ? "Offline" : Users[to].Status, Online = Online(to), Photo = Users[to].Face, FirstName = F("ShareName", false) ? T("FirstName") : "", LastName = F("ShareName", false) ? T("LastName") : "", Alias = F("ShareAlias", true) ? T("Alias") : "", About = F("ShareAbout", false) ? T("About") : "", ShareName = false, ShareAlias = true, ShareAbout = false, SharePhoto = F("SharePhoto", true) };
         }
-      case "profile-save": { var p = j["profile"] as JsonObject ?? throw new Oops("Profil invalid."); if (p.ToJsonString().Length > 2000) throw new Oops("Profil prea lung."); u.Profile = p.ToJsonString(); return new { }; }
+      // Client sends the fields in camel case; they are kept in Pascal case, as sync, portrait and profile read them.
+      case "profile-save": { var p = j["profile"] as JsonObject ?? throw new Oops("Profil invalid."); if (p.ToJsonString().Length > 2000) throw new Oops("Profil prea lung."); u.Profile = new JsonObject(p.Select(k => KeyValuePair.Create(char.ToUpperInvariant(k.Key[0]) + k.Key[1..], k.Value?.DeepClone()))).ToJsonString(); return new { }; }
       case "add":
         {
           if (to == me || !Users.ContainsKey(to)) throw new Oops("Utilizatorul nu există.");
