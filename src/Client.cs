@@ -138,8 +138,8 @@ public sealed partial class Client:IDisposable
     }
     public const string Network="Serverul nu răspunde. Verifică rețeaua și încearcă din nou.";
     static string? server;
-    /// <summary>The server this process signs in to: the hosted one in Alpha mode, as App.OnStartup sets it, else the saved one.</summary>
-    public static string Server=>server??=Options.Alpha?Options.PublicServer:App.Load().Address;
+    /// <summary>The server this process signs in to: the preview's own server as StartPreview sets it, else the hosted one in Alpha mode, as App.OnStartup sets it, else the saved one.</summary>
+    public static string Server{get=>server??=Options.Alpha?Options.PublicServer:App.Load().Address;set=>server=value;}
     /// <summary>Drops the address read before the saved server changed.</summary>
     public static void Forget()=>server=null;
     public static string ServerName(string address)=>Uri.TryCreate(address,UriKind.Absolute,out Uri? uri)?uri.Authority:address;

@@ -239,7 +239,6 @@ public partial class Main : Shell
             );
             Close();
         };
-        settings.Click += (_, _) => Preferences();
         // Unloading the picker invalidates any dialog still open, so its result is ignored.
         serverChoice.Unloaded += (_, _) => serverVersion++;
         StackPanel panel = UI.Margin(UI.Stack(card,

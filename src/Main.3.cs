@@ -624,6 +624,7 @@ public partial class Main : Shell
       Api.Dispose();
       Api = new();
       Data = null;
+      expired = false;
       History.Clear();
       rows.Children.Clear();
       ResetList();

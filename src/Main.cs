@@ -79,10 +79,13 @@ public partial class Main : Shell
         if (expired && Pref.Notifications && Data?.Status != "Nu deranja") tray?.Notify("Valraren!", "Reconectează-te pentru a primi mesaje.");
     }
 
+    // An expired session signs in again with the password; otherwise the token is checked and a
+    // failed check leaves polling running.
     private void Reconnect() => Guard(async () =>
     {
+        if (expired) { await ReconnectLocal(); return; }
         timer.Stop();
-        await Api.Validate();
+        try { await Api.Validate(); } catch { timer.Start(); throw; }
         failures = 0;
         SetLogo(true, true);
         timer.Interval = TimeSpan.FromSeconds(SocialRefreshSeconds);

@@ -80,6 +80,8 @@ public partial class App: Application
             free.Start();
             url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
           }
+        // A sign-in after Deconectare goes to this server too.
+        Client.Server = url;
         var start = new ProcessStartInfo(server)
         {
           WorkingDirectory = Path.GetDirectoryName(server),
