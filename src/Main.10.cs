@@ -144,12 +144,12 @@ sealed class AccountsWindow : Shell
         field = UI.Docked(query, (Dock.Left, UI.Margin(UI.Icon(Glyph.Search2), 0, 0, 10, 0)));
         Title = "Valraren — Administrare";
         Width = 600; Height = 800; MinWidth = 510; MinHeight = 480;
-        Content = UI.Page(UI.Stack(
+        SetPage(UI.Page(UI.Stack(
             UI.T("Administrare", 36, true),
             UI.Padding(UI.Row(users, issues, refresh, backup), 0, 14, 0, 12),
             UI.Padding(field, 0, 0, 0, 12),
             UI.Padding(note, 0, 0, 0, 12),
-            UI.Field(UI.Scroll(list))));
+            UI.Field(UI.Scroll(list)))));
         // Each tab sets the mode before loading; the calls are fire-and-forget and rely on Safe
         // for their errors.
         users.Click += (_, _) => { reports = false; _ = Safe(Load); };

@@ -117,14 +117,6 @@ public partial class Main : Shell
             content.Children.Add(box);
             return box;
         }
-        // Indents the box under the sound option; the last box in the group gets a larger bottom
-        // margin to separate it from what follows.
-        CheckBox SoundCheck(string text, bool value, bool last)
-        {
-            CheckBox box = Check(text, value);
-            box.Margin = new Thickness(26, 3, 0, last ? 8 : 3);
-            return box;
-        }
         Border card = UI.Card(UI.Margin(UI.T("Valraren!    •    Disponibil", 14, true, "#FFFFFF"), 16, 12, 16, 12), 14, null);
         UI.Style(card, Border.BackgroundProperty, "Band");
         content.Children.Add(UI.Margin(card, 0, 10, 0, 0));
@@ -174,8 +166,9 @@ public partial class Main : Shell
         motion.Checked += delegate { effects.IsEnabled = true; }; motion.Unchecked += delegate { effects.IsEnabled = false; };
         content.Children.Add(UI.Margin(UI.T("Notificări și sunete", 18, true), 0, 13, 0, 4));
         CheckBox trayOption = Check("La minimizare, ascunde lângă ceas", Pref.MinimizeToTray), notify = Check("Notificări în aplicație și în Windows", Pref.Notifications), preview = Check("Arată textul mesajului în notificare", Pref.PreviewMessages), sounds = Check("Sunete pentru mesaje și BUZZ", Pref.Sound);
-        // A ticked sound box means the built-in sound; unticking keeps a custom WAV path.
-        CheckBox messageSound = SoundCheck("Mesaj", Pref.MessageSound == "", false), buzzSound = SoundCheck("BUZZ clasic", Pref.BuzzSound == "", true);
+        // Each picker chooses a WAV, plays it or goes back to the built-in sound (an empty path).
+        Settings picker = new() { main = this, d = d, content = content };
+        Func<string> messageSound = picker.SoundPicker("Mesaj", Pref.MessageSound, false), buzzSound = picker.SoundPicker("BUZZ clasic", Pref.BuzzSound, true);
         int minutes = Pref.IdleMinutes;
         Button idle = UI.Btn(IdleLabel(minutes), delegate { });
         // minutes changes only when IdleDialog returns true, and reaches Pref.IdleMinutes only on
@@ -206,7 +199,7 @@ public partial class Main : Shell
             string address = server.Text.Trim().TrimEnd('/');
             try { if (!Options.Alpha && trayOption.IsChecked == true && notify.IsChecked == true) await AppNotifications.Register(notify.IsChecked == true); } catch (Exception error) { MessageBox.Show(d, error.Message, "Notification Valraren!"); return; }
             Pref.Color = chosen; Pref.Gradient = gradient ? recipes.FirstOrDefault(r => r.Left == chosen).Right ?? "" : ""; Pref.Dark = dark.IsChecked == true; Pref.Frost = frost.IsChecked == true; Pref.Classic = classic.IsChecked == true; Pref.Motion = motion.IsChecked == true; Pref.BuzzEffects = effects.IsChecked == true;
-            Pref.MinimizeToTray = trayOption.IsChecked == true; Pref.Notifications = notify.IsChecked == true; Pref.PreviewMessages = preview.IsChecked == true; Pref.Sound = sounds.IsChecked == true; Pref.MessageSound = messageSound.IsChecked == true ? "" : Pref.MessageSound; Pref.BuzzSound = buzzSound.IsChecked == true ? "" : Pref.BuzzSound;
+            Pref.MinimizeToTray = trayOption.IsChecked == true; Pref.Notifications = notify.IsChecked == true; Pref.PreviewMessages = preview.IsChecked == true; Pref.Sound = sounds.IsChecked == true; Pref.MessageSound = messageSound(); Pref.BuzzSound = buzzSound();
             Pref.IdleMinutes = minutes; Pref.ReadReceipts = read.IsChecked == true; Pref.Typing = writing.IsChecked == true; Pref.Downloads = images.IsChecked == true; Pref.AutoUpdates = updates.IsChecked == true;
             if (!server.IsReadOnly) Pref.Address = string.IsNullOrWhiteSpace(address) ? Options.Host : address;
             Pref.Save();
@@ -411,9 +404,10 @@ public partial class Main : Shell
         finally { try { temp?.Delete(true); } catch (IOException) { } }
     }
     /// <summary>
-    /// Returns at once if another update check is running. The server is contacted only when
-    /// Pref.AutoUpdates is on; if Update returns true, no message is shown. Otherwise an automatic
-    /// check reports the app is up to date, and a manual one reports the running version.
+    /// Returns at once if another update check is running. A manual check always asks the server,
+    /// an automatic one only when Pref.AutoUpdates is on; if Update returns true, no message is
+    /// shown. Otherwise an automatic check reports the app is up to date, and a manual one reports
+    /// the running version.
     /// </summary>
     async void CheckOnline(Window owner, bool automatic)
     {
@@ -421,7 +415,7 @@ public partial class Main : Shell
         checkingUpdate = true;
         try
         {
-            if (Pref.AutoUpdates && await Update(automatic)) return;
+            if ((!automatic || Pref.AutoUpdates) && await Update(automatic)) return;
             MessageBox.Show(owner, automatic ? "Valraren! este la zi." : "Valraren! rulează versiunea " + Release.Current + ".", "Actualizare Valraren!");
         }
         catch (Exception error)
