@@ -5,17 +5,10 @@ using Xunit;
 [Collection("stub")]
 public sealed class BoardTests(StubServer stub)
 {
-    async Task<(Client, Client)> Pair(string a, string b)
-    {
-        var one = await stub.SignUp(a); var two = await stub.SignUp(b);
-        await stub.Friends(one, two);
-        return (one, two);
-    }
-
     [Fact]
     public async Task XoIsPlayedInTurnsToThreeInARowAndRefusesWrongMoves()
     {
-        var (mara, alex) = await Pair("b23_xo_mara", "b23_xo_alex");
+        var (mara, alex) = await stub.Pair("b23_xo_mara", "b23_xo_alex");
         var table = await mara.Play(alex.Me!, "xo");
         Assert.Equal(("b23_xo_mara", 1, ""), (table.Owner, table.Turn, table.Winner));
         Assert.Equal(new int[9], table.Cells);
@@ -33,7 +26,7 @@ public sealed class BoardTests(StubServer stub)
     [Fact]
     public async Task FourDropsEachPieceIntoTheClickedColumnToFourInARow()
     {
-        var (mara, alex) = await Pair("b23_four_mara", "b23_four_alex");
+        var (mara, alex) = await stub.Pair("b23_four_mara", "b23_four_alex");
         long epoch = (await mara.Play(alex.Me!, "four")).Epoch;
         PlayState table = null!;
         // Mara clicks the top of column 3, Alex a middle cell of column 4.
@@ -51,7 +44,7 @@ public sealed class BoardTests(StubServer stub)
     [Fact]
     public async Task LinesDrawnOnOneSideAreReadBackByTheOtherAfterItsCount()
     {
-        var (mara, alex) = await Pair("b23_draw_mara", "b23_draw_alex");
+        var (mara, alex) = await stub.Pair("b23_draw_mara", "b23_draw_alex");
         long epoch = (await mara.Play(alex.Me!, "draw")).Epoch;
         Assert.Equal([[1, 10, 20, 30, 40]], (await mara.Play(alex.Me!, "draw", "play-line", epoch, 0, [1, 10, 20, 30, 40])).Lines);
         Assert.Equal([[7, 500, 500, 500, 500]], (await mara.Play(alex.Me!, "draw", "play-line", epoch, 1, [7, 500, 500, 500, 500])).Lines);
@@ -62,7 +55,7 @@ public sealed class BoardTests(StubServer stub)
     [Fact]
     public async Task AResetStartsANewEpochWithAnEmptyBoardAndRefusesMovesForTheOldOne()
     {
-        var (mara, alex) = await Pair("b23_reset_mara", "b23_reset_alex");
+        var (mara, alex) = await stub.Pair("b23_reset_mara", "b23_reset_alex");
         long epoch = (await mara.Play(alex.Me!, "xo")).Epoch;
         await mara.Play(alex.Me!, "xo", "play-move", epoch, 4);
         var fresh = await alex.Play(mara.Me!, "xo", "play-reset", epoch);

@@ -6,12 +6,7 @@ using Xunit;
 [Collection("stub")]
 public sealed class ClientTests(StubServer stub)
 {
-    async Task<(Client A, Client B)> Pair(string name)
-    {
-        Client a = await stub.SignUp(name + "_a"), b = await stub.SignUp(name + "_b");
-        await stub.Friends(a, b);
-        return (a, b);
-    }
+    Task<(Client A, Client B)> Pair(string name) => stub.Pair(name + "_a", name + "_b");
 
     [Fact]
     public async Task AFriendRequestWaitsUntilItIsAccepted()

@@ -5,12 +5,7 @@ using Xunit;
 [Collection("stub")]
 public sealed class ContactTests(StubServer stub)
 {
-    async Task<(Client A, Client B)> Pair(string name)
-    {
-        Client a = await stub.SignUp("c22_" + name + "_a"), b = await stub.SignUp("c22_" + name + "_b");
-        await stub.Friends(a, b);
-        return (a, b);
-    }
+    Task<(Client A, Client B)> Pair(string name) => stub.Pair("c22_" + name + "_a", "c22_" + name + "_b");
 
     static async Task<Contact> Seen(Client viewer, Client friend) => (await viewer.Sync(0)).Contacts.Single(c => c.Id == friend.Me);
 

@@ -6,12 +6,7 @@ using Xunit;
 [Collection("stub")]
 public sealed class MessageTests(StubServer stub)
 {
-    async Task<(Client A, Client B)> Pair(string name)
-    {
-        Client a = await stub.SignUp("m21_" + name + "_a"), b = await stub.SignUp("m21_" + name + "_b");
-        await stub.Friends(a, b);
-        return (a, b);
-    }
+    Task<(Client A, Client B)> Pair(string name) => stub.Pair("m21_" + name + "_a", "m21_" + name + "_b");
 
     [Fact]
     public async Task ARoomKeepsItsAtIdFromCreationToTheGroupCall()

@@ -5,13 +5,6 @@ using Xunit;
 [Collection("stub")]
 public sealed class PlayTests(StubServer stub)
 {
-    async Task<(Client, Client)> Pair(string a, string b)
-    {
-        var one = await stub.SignUp(a); var two = await stub.SignUp(b);
-        await stub.Friends(one, two);
-        return (one, two);
-    }
-
     /// <summary>Invites, accepts and starts a round as SudokuWindow does, then waits out the countdown.</summary>
     static async Task<SudokuState> Playing(Client creator, Client guest)
     {
@@ -46,7 +39,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task ASudokuRoundRunsFromTheInvitationToTheFirstCorrectGrid()
     {
-        var (mara, alex) = await Pair("sudoku_mara", "sudoku_alex");
+        var (mara, alex) = await stub.Pair("sudoku_mara", "sudoku_alex");
         Assert.Equal("none", (await alex.Sudoku(mara.Me!)).Phase);
         var round = await Playing(mara, alex);
         var done = await alex.Sudoku(mara.Me!, "sudoku-submit", round.Id, 1, Solve(round.Puzzle));
@@ -58,7 +51,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task AWrongSudokuGridIsRefusedAndTheOpponentsCorrectOneWins()
     {
-        var (mara, alex) = await Pair("sudoku_wrong_mara", "sudoku_wrong_alex");
+        var (mara, alex) = await stub.Pair("sudoku_wrong_mara", "sudoku_wrong_alex");
         var round = await Playing(mara, alex);
         var solution = Solve(round.Puzzle);
         int[] wrong = [.. solution];
@@ -74,7 +67,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task AChosenBackdropShowsInBothSidesOfTheChat()
     {
-        var (mara, alex) = await Pair("scene_mara", "scene_alex");
+        var (mara, alex) = await stub.Pair("scene_mara", "scene_alex");
         await mara.Call("scene", alex.Me!, "", 3);
         Assert.Equal(3, (await alex.Sync(0)).Contacts.Single(c => c.Id == mara.Me).Scene);
         Assert.Equal(3, (await mara.Sync(0)).Contacts.Single(c => c.Id == alex.Me).Scene);
@@ -83,7 +76,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task RipplesComeBackInThePeersSyncInOrder()
     {
-        var (mara, alex) = await Pair("ripple_mara", "ripple_alex");
+        var (mara, alex) = await stub.Pair("ripple_mara", "ripple_alex");
         await mara.Ripple(alex.Me!, 500, 250);
         await mara.Ripple(alex.Me!, 100, 900);
         var effects = (await alex.Sync(0)).Effects!;
@@ -94,7 +87,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task ARippleReachesOnlyTheChatsPeer()
     {
-        var (mara, alex) = await Pair("ripple_only_mara", "ripple_only_alex");
+        var (mara, alex) = await stub.Pair("ripple_only_mara", "ripple_only_alex");
         using var ioana = await stub.SignUp("ripple_only_ioana");
         await stub.Friends(mara, ioana);
         await mara.Ripple(alex.Me!, 500, 500);
@@ -107,7 +100,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task AGroupCallRingsTheChosenMembersLinksThoseWhoJoinAndEndsWithTheLast()
     {
-        var (mara, alex) = await Pair("group_mara", "group_alex");
+        var (mara, alex) = await stub.Pair("group_mara", "group_alex");
         using var ioana = await stub.SignUp("group_ioana");
         await stub.Friends(mara, ioana);
         string room = await mara.CreateRoom("Seară", [alex.Me!, ioana.Me!]);
@@ -139,7 +132,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task WatchPartyVoiceRelaysSignalsBetweenItsMembers()
     {
-        var (mara, alex) = await Pair("voice_mara", "voice_alex");
+        var (mara, alex) = await stub.Pair("voice_mara", "voice_alex");
         string room = (await mara.Social("watch-start", clip: "yt:dQw4w9WgXcQ")).Party!.Room;
         Assert.Empty((await mara.Social("watch-voice-join", voice: ["km"], room: room)).Voice!);
         Assert.Equal([new VoicePeer("voice_mara", "km", "")], (await alex.Social("watch-voice-join", voice: ["ka"], room: room)).Voice!);
@@ -152,7 +145,7 @@ public sealed class PlayTests(StubServer stub)
     [Fact]
     public async Task OnlyAVoiceMemberOfThePartyMaySignal()
     {
-        var (mara, alex) = await Pair("voice_only_mara", "voice_only_alex");
+        var (mara, alex) = await stub.Pair("voice_only_mara", "voice_only_alex");
         using var dan = await stub.SignUp("voice_only_dan");
         string room = (await mara.Social("watch-start", clip: "yt:dQw4w9WgXcQ")).Party!.Room;
         await mara.Social("watch-voice-join", voice: ["km"], room: room);

@@ -5,17 +5,10 @@ using Xunit;
 [Collection("stub")]
 public sealed class SocialTests(StubServer stub)
 {
-    async Task<(Client, Client)> Pair(string a, string b)
-    {
-        var one = await stub.SignUp(a); var two = await stub.SignUp(b);
-        await stub.Friends(one, two);
-        return (one, two);
-    }
-
     [Fact]
     public async Task APostWithOnlyAPictureShowsItsPhotoToFriends()
     {
-        var (mara, alex) = await Pair("s25_photo_mara", "s25_photo_alex");
+        var (mara, alex) = await stub.Pair("s25_photo_mara", "s25_photo_alex");
         byte[] image = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9];
         long id = (await mara.Publish("", false, image)).Id;
         var post = (await alex.Social("social-feed")).Posts!.Single(p => p.Id == id);
@@ -26,7 +19,7 @@ public sealed class SocialTests(StubServer stub)
     [Fact]
     public async Task AFriendInvitedOnWatchStartIsCountedUntilItJoinsOrThePartyEnds()
     {
-        var (mara, alex) = await Pair("s25_invite_mara", "s25_invite_alex");
+        var (mara, alex) = await stub.Pair("s25_invite_mara", "s25_invite_alex");
         var ioana = await stub.SignUp("s25_invite_ioana");
         var dan = await stub.SignUp("s25_invite_dan");
         await stub.Friends(mara, ioana);
@@ -41,7 +34,7 @@ public sealed class SocialTests(StubServer stub)
     [Fact]
     public async Task LeavingAWatchPartyLeavesItsVoiceChat()
     {
-        var (mara, alex) = await Pair("s25_leave_mara", "s25_leave_alex");
+        var (mara, alex) = await stub.Pair("s25_leave_mara", "s25_leave_alex");
         string room = (await mara.Social("watch-start", clip: "yt:dQw4w9WgXcQ")).Party!.Room;
         await mara.Social("watch-voice-join", voice: ["km"], room: room);
         await alex.Social("watch-voice-join", voice: ["ka"], room: room);

@@ -60,6 +60,14 @@ public sealed class StubServer : IDisposable
         await b.Call("add", a.Me!);
     }
 
+    /// <summary>Two new accounts that are friends.</summary>
+    public async Task<(Client A, Client B)> Pair(string a, string b)
+    {
+        var one = await SignUp(a); var two = await SignUp(b);
+        await Friends(one, two);
+        return (one, two);
+    }
+
     public void Dispose()
     {
         process.Kill(true);
