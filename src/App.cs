@@ -219,7 +219,7 @@ sealed class SudokuWindow : Shell
     /// </summary>
     async Task Sync(string action = "sudoku-view")
     {
-        if (busy || closed || sending) return;
+        if (closed || (action == "sudoku-view" && (busy || sending))) return;
         busy = true;
         try
         {

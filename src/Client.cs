@@ -42,11 +42,13 @@ public sealed partial class Client:IDisposable
     readonly Dictionary<string,string> versions=[];
     const string Magic="~Y1~";
     /// <summary>
-    /// Active key tag per peer, taken from Sync; only values of length 0 or 32 are stored.
+    /// Active key tag per peer, taken from Sync; only values of length 0 or 32 are stored. Cleared,
+    /// with keys, in Login when the signed-in id changes.
     /// </summary>
     readonly System.Collections.Concurrent.ConcurrentDictionary<string,string> vaults=new();
     /// <summary>
-    /// Raw 32-byte keys keyed by "peer|tag", filled by KeyFor and SetKey and zeroed in Dispose.
+    /// Raw 32-byte keys keyed by "peer|tag", filled by KeyFor and SetKey and zeroed in Dispose and
+    /// when Login changes account.
     /// </summary>
     readonly System.Collections.Concurrent.ConcurrentDictionary<string,byte[]> keys=new();
     /// <summary>
@@ -188,7 +190,7 @@ public sealed partial class Client:IDisposable
         await Connect(prefs);Session session;
         try{session=resume?new(prefs.Id,prefs.Resume()):await Start();}
         catch(NeedFactor) when(prompt!=null&&!register&&!resume){otp=prompt()?.Trim();if(string.IsNullOrEmpty(otp))throw;session=await Start();}
-        if(Me!=session.Id)Libraries.Clear();
+        if(Me!=session.Id){Libraries.Clear();vaults.Clear();foreach(byte[] b in keys.Values)CryptographicOperations.ZeroMemory(b);keys.Clear();}
         // The bearer header must be set before Sync and every later Post, which authenticate only
         // through it.
         Me=session.Id;http.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",session.Token);

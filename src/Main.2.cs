@@ -281,7 +281,8 @@ public partial class Main : Shell
                     return;
                 }
                 await Remember();
-                string? ticket = Client.Value(JsonSignature.ReadTrusted(raw), "ticket");
+                string? ticket;
+                using (JsonDocument reply = JsonSignature.ReadTrusted(raw)) ticket = Client.Value(reply, "ticket");
                 // The ticket and the device id used for this request are saved together, and only
                 // when the user asked for automatic reconnect and the server returned a ticket. It is
                 // kept protected, the form in which the next start's resume reads it.

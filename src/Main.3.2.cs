@@ -22,7 +22,7 @@ partial class Main
   // the counter is right before any edit.
   void CountText(){count.Text=$"{about.Text.Length} / 300";}
   about.TextChanged+=(sender,args)=>CountText();CountText();
-  var panel=UI.Stack(UI.T("Nume",13,false,"#6A657D"),first,UI.Margin(UI.T("Prenume",13,false,"#6A657D"),0,8,0,4),last,
+  var panel=UI.Stack(UI.T("Prenume",13,false,"#6A657D"),first,UI.Margin(UI.T("Nume",13,false,"#6A657D"),0,8,0,4),last,
    UI.Margin(UI.T("Poreclă server",13,false,"#6A657D"),0,8,0,4),alias,UI.Margin(UI.T("Despre mine",13,false,"#6A657D"),0,8,0,4),
    about,count,UI.Margin(UI.T("Ce informații sunt trimise serverului",13,true,null),0,14,0,0));
   // Adds a checkbox under the sharing heading in call order and returns it, so its state can be

@@ -89,7 +89,7 @@ public partial class Main : Shell
           16, true), 0, 12, 0, 4));
       empty.HorizontalAlignment = HorizontalAlignment.Center;
       rows.Children.Add(UI.Margin(empty, 0, 35, 0, 0));
-      var action = UI.Btn(Data.Contacts.Length == 0 ? "Adaugă după ID" : "Arată toate contactele", Add, true);
+      var action = UI.Btn(Data.Contacts.Length == 0 ? "Adaugă după ID" : "Arată toate contactele", Data.Contacts.Length == 0 ? Add : () => SwitchList(false, byTime), true);
       action.HorizontalAlignment = HorizontalAlignment.Center;
       rows.Children.Add(UI.Margin(action, 0, 10, 0, 20));
       return;
@@ -399,7 +399,7 @@ public partial class Main : Shell
       // Clicks are ignored for games and once the canvas holds 1600 or more children.
       if (!draw || paper.Children.Count >= 1600) return;
       current = new() { new[] { (int)e.GetPosition(paper).X, (int)e.GetPosition(paper).Y,
-        selected, selected == 6 ? 1 : 0, 0, 0 } };
+        selected, (int)e.GetPosition(paper).X, (int)e.GetPosition(paper).Y, selected == 6 ? 1 : 0 } };
       Put(current);
       // Capturing the mouse keeps move events arriving while the pointer leaves the canvas.
       paper.CaptureMouse();
@@ -409,13 +409,14 @@ public partial class Main : Shell
       // Mouse-move entries are not drawn here; they go into current and the preview queue only.
       if (!draw || current == null) return;
       var point = e.GetPosition(paper);
-      int[] stroke = current[0];
-      var item = new[] { stroke[0], stroke[1], (int)point.X, (int)point.Y, stroke[2], stroke[3], 0 };
+      int[] stroke = current[^1];
+      var item = new[] { stroke[3], stroke[4], stroke[2], (int)point.X, (int)point.Y, stroke[5] };
       current.Add(item);
       (preview ??= new()).Enqueue(item);
     };
-    paper.MouseLeftButtonUp += (_, _) => current = null;
-    // On losing capture, an unfinished stroke is moved into pending and current is cleared.
+    paper.MouseLeftButtonUp += (_, _) => paper.ReleaseMouseCapture();
+    // On losing capture, which releasing the button causes, the stroke is moved into pending and
+    // current is cleared.
     paper.LostMouseCapture += (_, _) =>
     {
       if (current == null) return;

@@ -372,8 +372,8 @@ public partial class Main : Shell
     {
         var client = Api;
         var info = await client.Profile(id);
-        // The result is also dropped when the parent window is visible but no longer active.
-        if (client != Api || (parent.IsVisible && !parent.IsActive) || closed) return;
+        // The result is also dropped when the parent window was closed or is no longer active.
+        if (client != Api || !parent.IsVisible || !parent.IsActive || closed) return;
         var d = new Shell(Pref, "Informații", 410, 600, 345, 410) { Owner = parent, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var panel = UI.Stack();
         (string Label, string Text)[] items = [("Identificator", info.Me), ("Prenume", Value(info.FirstName)), ("Nume", Value(info.LastName)), ("Pseudonim", Value(info.Alias)), ("Despre", Value(info.About))];

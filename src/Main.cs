@@ -200,7 +200,7 @@ public partial class Main : Shell
             if (Data is null) return;
             if (Data.Status == "Muzică")
             {
-                await Api.Request("PATCH", "/status", new StatusInput(Data.History, Data.LastSeen, Data.Receipts, Data.ReturnStatus, Data.PreviewMessages, Data.ReactionNotifications, Data.PendingBuzz, ""));
+                await Api.Request("PATCH", "/status", new StatusInput(Data.ReturnStatus, Data.LastSeen, Data.Receipts, Data.ReturnStatus, Data.PreviewMessages, Data.ReactionNotifications, Data.PendingBuzz, ""));
                 await Refresh();
                 PlayTune(Pref.MusicStatusTune);
                 return;

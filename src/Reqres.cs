@@ -47,7 +47,6 @@ public record Feed(
   /// <summary>The own name as shown to friends.</summary>
   public string Display { get; init; } = "";
   /// <summary>The status to go back to when the Music status ends.</summary>
-  public string History { get; init; } = "Online";
   public string ReturnStatus { get; init; } = "Online";
   public bool LastSeen { get; init; } = true;
   public bool Receipts { get; init; } = true;

@@ -102,4 +102,21 @@ public sealed class MessageTests(StubServer stub)
             Assert.Empty((await a.Sync(0)).Favorites);
         }
     }
+
+    [Fact]
+    public async Task AConversationKeyStaysWithTheAccountThatSetIt()
+    {
+        var (a, b) = await Pair("vault");
+        using Client c = await stub.SignUp("m21_vault_c");
+        using (a) using (b)
+        {
+            await stub.Friends(c, b);
+            await a.SetKey(b.Me!, Client.GenerateCode(), true);
+            Assert.Equal(32, (await b.Sync(0)).Vaults![a.Me!].Length);
+            // The same client signs in as another friend of b, who has no key with b.
+            await a.Login(new Options { Address = stub.Url, Id = c.Me! }, StubServer.Password, false);
+            await a.SendText(b.Me!, "salut", new MessageStyle());
+            Assert.Equal("salut", (await b.Sync(0)).Messages.Single(m => m.From == c.Me).Body);
+        }
+    }
 }
