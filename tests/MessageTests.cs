@@ -37,10 +37,9 @@ public sealed class MessageTests(StubServer stub)
             Assert.Equal(0, (await a.Sync(0)).Rooms.Single().Since);
             Assert.Equal(-1, (await b.Sync(0)).Rooms.Single().Since);
             await b.Call("room-accept", id);
-            long since = (await b.Sync(0)).Rooms.Single().Since;
+            Assert.True((await b.Sync(0)).Rooms.Single().Since >= (await a.Sync(0)).Messages.Single().Id);
             await a.SendText(id, "după", new MessageStyle());
-            var messages = (await b.Sync(0)).Messages;
-            Assert.Equal(["după"], messages.Where(m => m.Id > since).Select(m => m.Body));
+            Assert.Equal(["după"], (await b.Sync(0)).Messages.Select(m => m.Body));
         }
     }
 

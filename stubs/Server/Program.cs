@@ -145,7 +145,7 @@ partial class State
   Rel Find(string a, string b) => Rels.GetValueOrDefault(a)?.GetValueOrDefault(b);
   bool Friends(string a, string b) => Find(a, b)?.State == "ok" && Find(b, a)?.State == "ok";
   RoomRec RoomOf(string to) => long.TryParse(to.TrimStart('@'), out var n) ? Rooms.FirstOrDefault(r => r.Id == n) : null;
-  public bool Sees(string me, Msg m) => m.From == me || m.To == me || (m.To.StartsWith('@') && RoomOf(m.To)?.Members.Contains(me) == true);
+  public bool Sees(string me, Msg m) => m.From == me || m.To == me || (m.To.StartsWith('@') && RoomOf(m.To) is { } r && r.Members.Contains(me) && m.Id > r.Since.GetValueOrDefault(me));
   static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
   // While Invizibil a user shows only to the friends he lets see him (CanSeeMe); idle, he shows as Inactiv.
   bool Hides(string id, string viewer) => Users[id].Status == "Invizibil" && Find(id, viewer)?.CanSeeMe != true;
