@@ -239,8 +239,8 @@ public partial class Main : Shell
       tabs.Children.Add(tab);
     }
 
-    // Show(false) clears the results before rendering; the load-more button calls it with true,
-    // which keeps existing rows.
+    // Show(false) clears the results before rendering; the load-more button removes itself and
+    // calls it with true, which keeps existing rows and adds the next 60.
     void Show(bool more)
     {
       if (Data == null) return;
@@ -273,7 +273,7 @@ public partial class Main : Shell
       countLabel.Text = found.Length == 0 ? "Nu există rezultate."
         : $"Se arată {Math.Min(found.Length, limit)} din {found.Length}.";
       // Cancelled invitations are dropped after the Take, so they are never rendered.
-      foreach (var x in found.Take(limit).Where(m => m.Invite is not InviteState.Cancelled))
+      foreach (var x in found.Take(limit).Skip(more ? limit - 60 : 0).Where(m => m.Invite is not InviteState.Cancelled))
       {
         // The author label is "Tu" for own messages and "#" plus the title for conference
         // messages; otherwise it falls back from display name to raw id.
@@ -293,7 +293,7 @@ public partial class Main : Shell
       // load (limit 120) it reads 30.
       if (found.Length > limit)
       {
-        var valraren = UI.Btn($"Încarcă și următoarele {Math.Min(60, found.Length - limit)}", () => { limit += 60; Show(true); });
+        var valraren = UI.Btn($"Încarcă și următoarele {Math.Min(60, found.Length - limit)}", () => { results.Children.RemoveAt(results.Children.Count - 1); limit += 60; Show(true); });
         results.Children.Add(UI.Margin(valraren, 0, 8, 0, 0));
       }
     }
@@ -627,6 +627,7 @@ public partial class Main : Shell
       Data = null;
       expired = false;
       History.Clear();
+      loadingHistory = true;
       rows.Children.Clear();
       ResetList();
       collapsed.Clear();

@@ -67,12 +67,13 @@ public partial class Main:Shell {
 				// selected.
 				submit.IsEnabled=title.Text.Trim().Length>0&&selected.Count>0&&selected.Count<=31;box.IsChecked=selected.Contains(c.Id);};list.Children.Add(box);}
 		// Repeats the enable rule, so a click that arrives after the state has changed does
-		// nothing.
-		submit.Click+=async(_,_)=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
-			var id=await Api!.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
+		// nothing. The button is disabled while the room is created, so a second click sends
+		// nothing more.
+		submit.Click+=(_,_)=>Guard(async()=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
+			submit.IsEnabled=false;var id=await Api!.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
 			// Api.Room returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
-			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);};
+			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,(UIElement)head),(Dock.Bottom,(UIElement)UI.Margin(submit,0,12,0,0))),20,18,20,18));
 		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await LoadSidepanel())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
@@ -85,7 +86,7 @@ public partial class Main:Shell {
 		var d=new Shell(Pref,"Participanți",394,488,345,360){Owner=parent,WindowStartupLocation=WindowStartupLocation.CenterOwner};bool owner=r.Owner==Api!.Me;
 		// Action buttons never target the current user. After each action, the dialog closes and
 		// reopens itself through recursion, so the list is rebuilt from the refreshed room.
-		var list=UI.Stack();void Row(string person,string role,string action,string label){var row=UI.Row(UI.T(person,14,true),UI.Margin(UI.T(role,12,color:"#706A80"),10,0,0,0));row.Width=305;if(action!=""&&person!=Api.Me)row.Children.Add(UI.Margin(UI.Btn(label,async()=>{await Api.Call(action,id,person);await RefreshRooms();(d.Content as FrameworkElement)!.DataContext=null;d.Close();ManageRoom(id,parent);}),10,0,0,0));list.Children.Add(UI.Margin(row,0,5,0,5));}
+		var list=UI.Stack();void Row(string person,string role,string action,string label){var row=UI.Row(UI.T(person,14,true),UI.Margin(UI.T(role,12,color:"#706A80"),10,0,0,0));row.Width=305;if(action!=""&&person!=Api.Me)row.Children.Add(UI.Margin(UI.Btn(label,()=>Guard(async()=>{await Api.Call(action,id,person);await RefreshRooms();(d.Content as FrameworkElement)!.DataContext=null;d.Close();ManageRoom(id,parent);})),10,0,0,0));list.Children.Add(UI.Margin(row,0,5,0,5));}
 		// Only the owner gets remove buttons, and never on their own row.
 		foreach(string person in r.People)Row(person,person==r.Owner?"Creator":"Membru",owner&&person!=Api.Me?"room-kick":"","Elimină");
 		// Withdrawing an invitation uses the same room-kick call as removing a member.
@@ -95,11 +96,11 @@ public partial class Main:Shell {
 			foreach(var c in invitable)Row(c.Id,"Prieten","room-invite","Invită");}
 		// Members must confirm leaving. The owner's button closes the conference for everyone
 		// without asking.
-		var leave=UI.Btn(owner?"Închide conferința pentru toți":"Părăsește conferința",async()=>{if(!owner){var a=MessageBox.Show(this,"Nu vei mai putea prelua conferința aceleiași invitații. Continui?","Confirmare",MessageBoxButton.YesNo);if(a!=MessageBoxResult.Yes)return;}
+		var leave=UI.Btn(owner?"Închide conferința pentru toți":"Părăsește conferința",()=>Guard(async()=>{if(!owner){var a=MessageBox.Show(this,"Nu vei mai putea prelua conferința aceleiași invitații. Continui?","Confirmare",MessageBoxButton.YesNo);if(a!=MessageBoxResult.Yes)return;}
 			// Deleting local history removes this room's entry from the Peers of the identity
 			// matching the current account.
 			await Api!.Call(owner?"room-close":"room-leave",id);if(MessageBox.Show(this,"Ștergi toată istoria locală a conferinței?","Istoric local",MessageBoxButton.YesNo)==MessageBoxResult.Yes)Pref.Identities.FirstOrDefault(i=>i.Id==Api.Me)?.Peers.Remove(id);
-			d.DialogResult=true;await RefreshRooms();ChatWindow?.Rebuild();});UI.Style(leave,Control.ForegroundProperty,"Danger");
+			d.DialogResult=true;await RefreshRooms();ChatWindow?.Rebuild();}));UI.Style(leave,Control.ForegroundProperty,"Danger");
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,(UIElement)UI.Margin(UI.T(r.Title,18,true),0,0,0,10)),(Dock.Bottom,(UIElement)UI.Margin(leave,0,10,0,0))),20,18,20,16));d.ShowDialog();}
 	// ------------------------------------------------------------ media
 	public static readonly string[] Tunes={"Bună!","Bravo!","Mi-e dor","Petrecere!","Ups!","Somn ușor"};

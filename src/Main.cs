@@ -343,7 +343,7 @@ public partial class Main : Shell
             _ = Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id, after: c.Favorite ? 0 : 1));
             MenuItem move = Add("");
             foreach (ContactGroup g in Groups()) { MenuItem item = new() { Header = UI.T(g.Title, 13), IsChecked = g.Id == c.Folder, IsEnabled = g.Id != c.Folder }; item.Click += (_, _) => Change("move", c.Id, after: g.Id); move.Items.Add(item); }
-            _ = Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Alias, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
+            _ = Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Nickname, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
             if (Data?.Status == "Invizibil") _ = Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "hide" : "allow"));
             menu.Items.Add(new Separator());
         }
