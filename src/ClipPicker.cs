@@ -2,7 +2,7 @@
  * Runs a modal clip picker that searches YouTube or TikTok in a private, locked-down embedded
  * browser and returns the chosen link through SelectedUrl with DialogResult true. Browser
  * navigation events feed SetSelection, which keeps SelectedUrl, the choose button and the hint in
- * step with the page shown. The field tt holds the active provider. Search switches it and drives
+ * step with the page shown. The field onTikTok holds the active provider. Search switches it and drives
  * navigation, but navigation only takes effect once LoadedEvent has finished creating the browser
  * core. OpenAccount opens a child window for the same provider that can import clip lists into
  * api.Libraries or accept a pasted link, and a pick there also closes the picker.
@@ -32,10 +32,10 @@ internal sealed class ClipPicker : Shell
     internal readonly Microsoft.Web.WebView2.Wpf.WebView2 browser;
     internal readonly Button choose;
     /// <summary>
-    /// tt is true while TikTok is the active provider. closed is set once the window has closed, so
+    /// onTikTok is true while TikTok is the active provider. closed is set once the window has closed, so
     /// late browser callbacks and pending awaits stop touching the UI.
     /// </summary>
-    private bool tt, closed;
+    private bool onTikTok, closed;
 
     /// <summary>
     /// Search, back and choose start disabled; the first Search only sets the provider and hint,
@@ -78,7 +78,7 @@ internal sealed class ClipPicker : Shell
     {
         // The provider is captured once, so the child window stays on the provider that was active
         // when it opened, even if the picker switches later.
-        bool tik = tt;
+        bool tik = onTikTok;
         string name = tik ? "TikTok" : "YouTube";
         Shell details = new(Pref, "Watch Party   •   Cont " + name, 490, 535, 375, 390) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         using CancellationTokenSource lifetime = new();
@@ -191,7 +191,7 @@ internal sealed class ClipPicker : Shell
         // the child, so the picker stays open. For YouTube it opens the subscriptions feed in the
         // system browser, disposes the returned process object and focuses the link box for
         // pasting.
-        Button prefs = UI.Btn(tik ? "Conectare TikTok prin QR" : "Abonamente în browser", delegate
+        Button providerPage = UI.Btn(tik ? "Conectare TikTok prin QR" : "Abonamente în browser", delegate
         {
             try
             {
@@ -208,12 +208,12 @@ internal sealed class ClipPicker : Shell
         }, tik);
         // The TikTok login needs the embedded browser core, so the button is disabled while it
         // does not exist.
-        prefs.IsEnabled = !tik || browser.CoreWebView2 != null;
+        providerPage.IsEnabled = !tik || browser.CoreWebView2 != null;
         StackPanel page = UI.Stack(
             UI.T("Cont " + name, 22, true),
             library,
             UI.Margin(SocialPanel.Wrap(tik ? "Alege „Use QR code” pe TikTok și scanează codul cu telefonul. Sesiunea privată se încheie când închizi selectorul." : "Poți și să alegi manual un link din browser. Această opțiune nu conectează contul la Valraren!", 14), 0, 6, 0, 13),
-            prefs,
+            providerPage,
             UI.Margin(UI.T("Link " + name, 13, true), 0, 15, 0, 5),
             UI.Docked(link, (Dock.Right, UI.Margin(UI.Btn("Alege clipul", delegate { TryUseClip(link.Text); }), 6, 0, 0, 0))),
             error,
@@ -274,10 +274,10 @@ internal sealed class ClipPicker : Shell
     /// </summary>
     internal string SelectedUrl { get; private set; }
 
-    internal static string ResultsUrl(bool tt, string text)
+    internal static string ResultsUrl(bool onTikTok, string text)
     {
         string q = Uri.EscapeDataString(text.Trim());
-        return tt ? "https://www.tiktok.com/" + (q == "" ? "explore" : "search?q=" + q) : "https://www.youtube.com/" + (q == "" ? "" : "results?search_query=" + q);
+        return onTikTok ? "https://www.tiktok.com/" + (q == "" ? "explore" : "search?q=" + q) : "https://www.youtube.com/" + (q == "" ? "" : "results?search_query=" + q);
     }
 
     private static bool Allowed(string url)
@@ -295,17 +295,17 @@ internal sealed class ClipPicker : Shell
     /// </summary>
     internal void Search(bool useTikTok, string text)
     {
-        tt = useTikTok;
-        account.Content = tt ? "Cont TikTok" : "Cont YouTube";
+        onTikTok = useTikTok;
+        account.Content = onTikTok ? "Cont TikTok" : "Cont YouTube";
         query.Text = text;
         SetSelection("");
         foreach (Button b in new[] { youtube, tiktok })
         {
-            bool on = b == (tt ? tiktok : youtube);
+            bool on = b == (onTikTok ? tiktok : youtube);
             b.Background = on ? UI.Accent : Brushes.Transparent;
             b.Foreground = on ? Brushes.White : Foreground;
         }
-        if (ClipLink.Parse(text) != "") browser.CoreWebView2?.Navigate(text.Trim()); else browser.CoreWebView2?.Navigate(ResultsUrl(tt, text));
+        if (ClipLink.Parse(text) != "") browser.CoreWebView2?.Navigate(text.Trim()); else browser.CoreWebView2?.Navigate(ResultsUrl(onTikTok, text));
     }
 
     private void SetSelection(string url)
@@ -392,7 +392,7 @@ internal sealed class ClipPicker : Shell
             // Search stays disabled until this point. The first search uses the provider and text
             // set before the browser was ready.
             search.IsEnabled = true;
-            Search(tt, query.Text);
+            Search(onTikTok, query.Text);
             query.Focus();
         }
         catch (Exception ex)
@@ -409,12 +409,12 @@ internal sealed class ClipPicker : Shell
     private void BackClick(object s, RoutedEventArgs e) { if (browser.CanGoBack) browser.GoBack(); }
     private void YouTubeClick(object s, RoutedEventArgs e) => Search(false, query.Text);
     private void TikTokClick(object s, RoutedEventArgs e) => Search(true, query.Text);
-    private void SearchClick(object s, RoutedEventArgs e) => Search(tt, query.Text);
+    private void SearchClick(object s, RoutedEventArgs e) => Search(onTikTok, query.Text);
     /// <summary>
     /// Enter runs the search and is marked handled so the key is not processed further.
     /// </summary>
     private void SearchKey(object s, KeyEventArgs e)
-    { if (e.Key == Key.Enter) { e.Handled = true; Search(tt, query.Text); } }
+    { if (e.Key == Key.Enter) { e.Handled = true; Search(onTikTok, query.Text); } }
     /// <summary>
     /// Closes with true only when the current selection still parses as a clip.
     /// </summary>
