@@ -91,14 +91,14 @@ public sealed class Scenery : FrameworkElement
     private void PaintView(DrawingContext dc, double w, double h)
     {
         dc.DrawRectangle(skies[kind], null, new(0, 0, w, h));
-        var scene = Math.Min(w, h);
+        var shortSide = Math.Min(w, h);
         // Positions are fractions of w and h; radius is a fraction of the shorter side. Three glow
         // rings at 1.23, 1.46 and 1.69 times the radius go under the disc.
-        void Disc(double by, double ch, double cx, Brush color)
+        void Disc(double x, double y, double radius, Brush color)
         {
-            Point cy = new(by * w, ch * h);
-            for (var ring = 1; ring <= 3; ring++) dc.DrawEllipse(glow, null, cy, scene * cx * (1 + ring * .23), scene * cx * (1 + ring * .23));
-            dc.DrawEllipse(color, null, cy, scene * cx, scene * cx);
+            Point center = new(x * w, y * h);
+            for (var ring = 1; ring <= 3; ring++) dc.DrawEllipse(glow, null, center, shortSide * radius * (1 + ring * .23), shortSide * radius * (1 + ring * .23));
+            dc.DrawEllipse(color, null, center, shortSide * radius, shortSide * radius);
         }
         void Hills(double el, Brush color)
         {
@@ -128,13 +128,13 @@ public sealed class Scenery : FrameworkElement
             Hills(.63, UI.Paint("#484F89")); Hills(.72, UI.Paint("#233665"));
             // 24 pines at w/23 steps span exactly 0 to w. Since a pine is 100 units tall, heights
             // range from .11 to .26 of the shorter side.
-            for (var t = 0; t < 24; t++) Place(pine, w * t / 23, h * .92, scene * (.0011 + .0015 * (t * .472 % 1)), UI.Paint("#0A3453"));
+            for (var t = 0; t < 24; t++) Place(pine, w * t / 23, h * .92, shortSide * (.0011 + .0015 * (t * .472 % 1)), UI.Paint("#0A3453"));
             Hills(.83, kind == 6 ? UI.Paint("#20224F") : UI.Paint("#DEF4FF"));
             if (kind == 8)
             {
                 // On short panels (h ≤ 280) the ground sits lower, at .88h instead of .74h. With
-                // scale = .0054·scene, the tree is .54 of the shorter side tall.
-                var scale = scene * .0054; double x = w * .69, ground = h > 280 ? h * .74 : h * .88;
+                // scale = .0054·shortSide, the tree is .54 of the shorter side tall.
+                var scale = shortSide * .0054; double x = w * .69, ground = h > 280 ? h * .74 : h * .88;
                 Place(pine, x, ground, scale, UI.Paint("#074F51"));
                 for (var light = 0; light < 31; light++)
                 {
@@ -171,8 +171,8 @@ public sealed class Scenery : FrameworkElement
             }
             if (kind == 11)
             {
-                Place(pine, w * .62, h, scene * .3 / 100, Brushes.Black);
-                for (var crow = 0; crow < 4; crow++) Place(bird, w * (.5 + .09 * crow), h * (.2 + .09 * (crow % 3)), scene * .0025, Brushes.Black);
+                Place(pine, w * .62, h, shortSide * .3 / 100, Brushes.Black);
+                for (var crow = 0; crow < 4; crow++) Place(bird, w * (.5 + .09 * crow), h * (.2 + .09 * (crow % 3)), shortSide * .0025, Brushes.Black);
                 return;
             }
         }
@@ -182,7 +182,7 @@ public sealed class Scenery : FrameworkElement
             // center.
             Disc(.7, .4, .14, Blend("#FFBD64", "#E556B6"));
             dc.PushTransform(new RotateTransform(-19, w * .7, h * .4));
-            dc.DrawEllipse(null, new(UI.Paint("#C9FFE8B4"), scene * .021), new(w * .7, h * .4), scene * .25, scene * .045);
+            dc.DrawEllipse(null, new(UI.Paint("#C9FFE8B4"), shortSide * .021), new(w * .7, h * .4), shortSide * .25, shortSide * .045);
             dc.Pop();
             Disc(.19, .7, .062, neon[2]);
             return;
@@ -194,16 +194,16 @@ public sealed class Scenery : FrameworkElement
             if (kind == 7)
             {
                 // Six clouds of three puffs each; the middle puff is taller.
-                for (var cloud = 0; cloud < 6; cloud++) for (var puff = 0; puff < 3; puff++) dc.DrawEllipse(Brushes.White, null, new(w * (cloud * .183 + puff * .045), h * (.18 + cloud % 3 * .15)), scene * .062, scene * (puff == 1 ? .061 : .034));
+                for (var cloud = 0; cloud < 6; cloud++) for (var puff = 0; puff < 3; puff++) dc.DrawEllipse(Brushes.White, null, new(w * (cloud * .183 + puff * .045), h * (.18 + cloud % 3 * .15)), shortSide * .062, shortSide * (puff == 1 ? .061 : .034));
                 Hills(.7, UI.Paint("#6FCBA3")); Hills(.82, UI.Paint("#318D79"));
                 return;
             }
             // The water band fills the bottom 39 % of the panel.
             dc.DrawRectangle(kind == 14 ? Blend("#14D5DB", "#1772A5") : Blend("#FE857F", "#5C388B"), null, new(0, .61 * h, w, .39 * h));
             // 65 flat ellipses, 1.4 px tall, scattered over the water as ripples.
-            for (var wave = 0; wave < 65; wave++) dc.DrawEllipse(mist, null, new(w * (wave * .612 % 1), h * (.62 + .37 * (wave * .36 % 1))), scene * .042, 1.4);
+            for (var wave = 0; wave < 65; wave++) dc.DrawEllipse(mist, null, new(w * (wave * .612 % 1), h * (.62 + .37 * (wave * .36 % 1))), shortSide * .042, 1.4);
             Hills(.87, kind == 14 ? Brushes.Wheat : UI.Paint("#332357"));
-            if (kind == 14) { Place(palm, w * .79, h * .915, scene * .0036, UI.Paint("#075B61")); return; }
+            if (kind == 14) { Place(palm, w * .79, h * .915, shortSide * .0036, UI.Paint("#075B61")); return; }
         }
         else if (kind is 1 or 5)
         {
@@ -218,8 +218,8 @@ public sealed class Scenery : FrameworkElement
             {
                 double x = w * (t * .618 % 1), y = h * (t * .231 % 1);
                 // Kind 1 draws hearts scaled from .002 to .010 of the shorter side.
-                if (kind == 1) Place(heart, x, y, scene * (.002 + t % 5 * .002), mist);
-                else for (var n = 0; n < 5; n++) dc.DrawEllipse(t % 2 == 0 ? Brushes.Pink : Brushes.LavenderBlush, null, new(x + scene * .012 * Math.Sin(n * 1.257), y + scene * .012 * Math.Cos(n * 1.257)), scene * .011, scene * .011);
+                if (kind == 1) Place(heart, x, y, shortSide * (.002 + t % 5 * .002), mist);
+                else for (var n = 0; n < 5; n++) dc.DrawEllipse(t % 2 == 0 ? Brushes.Pink : Brushes.LavenderBlush, null, new(x + shortSide * .012 * Math.Sin(n * 1.257), y + shortSide * .012 * Math.Cos(n * 1.257)), shortSide * .011, shortSide * .011);
             }
         }
     }
@@ -411,19 +411,19 @@ public sealed class Scenery : FrameworkElement
         bursts.RemoveAll(b => t - b.birth > 1.3);
         foreach (var (center, birth) in bursts)
         {
-            var fadeIn = t - birth;
+            var age = t - birth;
             // Opacity falls linearly to 0 at 1.3 s while the ring grows 52 px per second.
-            dc.PushOpacity(Math.Max(0, 1 - fadeIn / 1.3));
-            dc.DrawEllipse(null, bubble, center, fadeIn * 52, fadeIn * 52);
+            dc.PushOpacity(Math.Max(0, 1 - age / 1.3));
+            dc.DrawEllipse(null, bubble, center, age * 52, age * 52);
             for (var spoke = 0; spoke < 14; spoke++)
             {
                 // Steps of 2.4 rad spread the 14 spokes unevenly. Travel eases toward 28–58 px; 1
                 // − e^(−3t) is about .98 at 1.3 s.
                 var angle = spoke * 2.4;
-                var travel = (1 - Math.Exp(-fadeIn * 3)) * (28 + 5 * (spoke % 7));
+                var travel = (1 - Math.Exp(-age * 3)) * (28 + 5 * (spoke % 7));
                 // The vertical spread is squashed to .58. The −20t + 10t² term lifts sparks 10 px
                 // by t = 1, then lets them fall. Size shrinks from 1.15 to .5.
-                Particle(dc, center.X + Math.Cos(angle) * travel, center.Y + Math.Sin(angle) * travel * .58 - fadeIn * 20 + fadeIn * fadeIn * 10, 1.15 - fadeIn * .5, angle + fadeIn * 3);
+                Particle(dc, center.X + Math.Cos(angle) * travel, center.Y + Math.Sin(angle) * travel * .58 - age * 20 + age * age * 10, 1.15 - age * .5, angle + age * 3);
             }
             dc.Pop();
         }
