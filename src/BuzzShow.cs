@@ -71,10 +71,9 @@ public sealed class BuzzShow : FrameworkElement
         glyph = Text(symbols[theme], 29,
             theme == 8 ? Brushes.White : UI.Paint(colors[theme]));
         label = Text(Captions[theme], 24, theme == 0 ? UI.Paint("#552803") : Brushes.White);
-        DependencyProperty m = Phase;
         // Theme 8 runs 2.45 s, the rest 2.1 s. FillBehavior.Stop drops Phase back to 0 at the end
         // instead of holding 1.
-        BeginAnimation(m, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(theme == 8 ? 2.45 : 2.1)) { FillBehavior = FillBehavior.Stop });
+        BeginAnimation(Phase, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(theme == 8 ? 2.45 : 2.1)) { FillBehavior = FillBehavior.Stop });
     }
 
     FormattedText? glyph;
@@ -150,7 +149,7 @@ public sealed class BuzzShow : FrameworkElement
         double zoom = Math.Min(1,Math.Min(h/222,w/285));
         // appear reaches 1 at p=0.2; ease is its cubic ease-out, so p=0.1 gives 0.875.
         double appear = Math.Min(1,p*5), ease = 1-Math.Pow(1-appear,3);
-        double cx=w/2,cy=h/2,x=cx,y=cy-22*zoom,rotate=0,digitScale=1.08*ease;
+        double cx=w/2,cy=h/2,x=cx,y=cy-22*zoom,rotate=0,artScale=1.08*ease;
         var color = UI.Paint(colors[theme]);
         // shake completes three sine cycles per run; pop stays 0 until p=0.68, then rises
         // quadratically to 1, used to throw the centrepiece away at the end.
@@ -162,7 +161,7 @@ public sealed class BuzzShow : FrameworkElement
             ring(d*p,1-p,dc,cx,cy,color);
             break;
         case 1:
-            digitScale*=1+.24*Math.Pow(Math.Sin(p*Math.PI*4),6);
+            artScale*=1+.24*Math.Pow(Math.Sin(p*Math.PI*4),6);
             for(int i=0;i<3;i++){double q=(2*p+i/3.0)%1;ring(q*d,1-q,dc,cx,cy,color);}
             break;
         case 2:
@@ -171,7 +170,7 @@ public sealed class BuzzShow : FrameworkElement
             for(int i=0;i<6;i++) draw(2,((p*1.6+i*.21)%1)*w*1.3-w*.15,h*(.12+i*.15)+shake*14,.36+i*.035,4*shake,dc,zoom,p);
             break;
         case 3:
-            rotate=p*320;digitScale*=1+.16*shake;
+            rotate=p*320;artScale*=1+.16*shake;
             ring(p*d,1-p,dc,cx,cy,color);
             break;
         case 4:
@@ -201,9 +200,9 @@ public sealed class BuzzShow : FrameworkElement
                 dc.PushTransform(new TranslateTransform((.06+i*.11)*w,h*e*e));
                 dc.PushTransform(new RotateTransform(22*Math.Sin(i+6*p)));
                 dc.PushTransform(new ScaleTransform(zoom,zoom));
-                var ugly = i%2==0 ? Brushes.Crimson : Brushes.Teal;
-                dc.DrawRoundedRectangle(ugly,null,new Rect(-15,-12,30,26),3,3);
-                dc.DrawRoundedRectangle(ugly,null,new Rect(-17,-15,34,8),2,2);
+                var wrapping = i%2==0 ? Brushes.Crimson : Brushes.Teal;
+                dc.DrawRoundedRectangle(wrapping,null,new Rect(-15,-12,30,26),3,3);
+                dc.DrawRoundedRectangle(wrapping,null,new Rect(-17,-15,34,8),2,2);
                 dc.DrawRectangle(Brushes.Gold,null,new Rect(-3,-15,6,29));
                 for(int side=-1;side<=1;side+=2)
                     dc.DrawEllipse(null,new Pen(Brushes.Gold,2.4),new Point(side*5,-18),5,3);
@@ -233,7 +232,7 @@ public sealed class BuzzShow : FrameworkElement
             }
             break;
         case 11:
-            x+=shake*w*.08;y+=18*Math.Cos(p*Math.PI*4);digitScale*=1+Math.Sin(Math.PI*p)*.4;rotate=shake*13;
+            x+=shake*w*.08;y+=18*Math.Cos(p*Math.PI*4);artScale*=1+Math.Sin(Math.PI*p)*.4;rotate=shake*13;
             break;
         case 12:
             for(int f=0;f<3;f++)
@@ -251,7 +250,7 @@ public sealed class BuzzShow : FrameworkElement
             }
             break;
         case 13:
-            rotate=shake*20;digitScale*=1+.2*Math.Abs(shake);
+            rotate=shake*20;artScale*=1+.2*Math.Abs(shake);
             for(int i=0;i<22;i++)
             {
                 double height=h*(.04+.21*Math.Abs(Math.Sin(p*15+i*.42)));
@@ -274,9 +273,9 @@ public sealed class BuzzShow : FrameworkElement
             }
             break;
         }
-        // Drawn after the extras so it sits on top, using the x, y, rotate and digitScale set
+        // Drawn after the extras so it sits on top, using the x, y, rotate and artScale set
         // above.
-        draw(theme,x,y,digitScale,rotate,dc,zoom,p);
+        draw(theme,x,y,artScale,rotate,dc,zoom,p);
         dc.PushTransform(new TranslateTransform(cx,cy+54*zoom));
         dc.PushTransform(new ScaleTransform(zoom*ease,zoom*ease));
         // Pill padded 24 px around the caption with radius 24 for round ends, scaling in with
