@@ -47,7 +47,7 @@ static readonly Geometry wink=Geometry.Parse("M-3,0 Q0,-4 3,0");
 public static string Code(int i)=>":"+Cast[i/12].ToLowerInvariant()+"-"+Moods[i%12]+":";
 void Character(DrawingContext dc,double p)
 {
-void Oval(Brush u,double x,double y,double rx,double ry){dc.DrawEllipse(u,null,new Point(x,y),rx,ry);}
+void Oval(Brush fill,double x,double y,double rx,double ry){dc.DrawEllipse(fill,null,new Point(x,y),rx,ry);}
 // Character indexes start at 48, so face 61 gives cast 1 and mood 1. blink swings from -1 to 1
 // over one phase cycle, and pulse is its absolute value.
 int cast=(face-48)/12,mood=(face-48)%12;var coat=coats[cast];var blink=Math.Sin(2*Math.PI*p);var pulse=Math.Abs(blink);
@@ -56,9 +56,9 @@ int cast=(face-48)/12,mood=(face-48)%12;var coat=coats[cast];var blink=Math.Sin(
 // method.
 dc.PushTransform(new RotateTransform(blink*(mood is 2 or 3 or 11?12:5),16,17));dc.PushTransform(new TranslateTransform(0,mood==1?-3*pulse:mood==4?pulse:mood==8?-3*pulse:-pulse));
 if(cast is 0 or 2){dc.DrawGeometry(coat,null,ears);dc.DrawGeometry(rose,null,tips);}
-foreach(var ex in new[]{7,25}){if(cast is 1 or 6){Oval(cast==1?night:coat,ex,8,6,6);Oval(cast==1?ink:rose,ex,8,3,3);}
+foreach(var earX in new[]{7,25}){if(cast is 1 or 6){Oval(cast==1?night:coat,earX,8,6,6);Oval(cast==1?ink:rose,earX,8,3,3);}
 // Cast 7's antenna tips move sideways by blink*2, so they sway together with the head tilt.
-if(cast==4){Oval(coat,ex+1,7,4.4,7);Oval(rose,ex+1,6,1.8,5);}if(cast==5)dc.DrawRoundedRectangle(night,null,new Rect(ex<16?0:26,13,6,10),2,2);if(cast==7){dc.DrawLine(stroke,new Point(ex,12),new Point(ex+blink*2,4));Oval(rose,ex+blink*2,4,3,3);}if(cast==9)Oval(coat,ex<16?9:23,9,7,7);}
+if(cast==4){Oval(coat,earX+1,7,4.4,7);Oval(rose,earX+1,6,1.8,5);}if(cast==5)dc.DrawRoundedRectangle(night,null,new Rect(earX<16?0:26,13,6,10),2,2);if(cast==7){dc.DrawLine(stroke,new Point(earX,12),new Point(earX+blink*2,4));Oval(rose,earX+blink*2,4,3,3);}if(cast==9)Oval(coat,earX<16?9:23,9,7,7);}
 if(cast==5){dc.DrawLine(stroke,new Point(16,7),new Point(16,3));Oval(rose,16,3,3,3);dc.DrawRoundedRectangle(coat,null,new Rect(3,6,26,23),6,6);} else Oval(coat,16,18,14.4,12.7);
 if(cast is 0 or 6) Oval(Brushes.Bisque,16,22,10,7);if(cast==8)for(int a=-1;a<2;a++)Oval(Brushes.Orange,16+a*3,6,1.8,3-a);
 if(cast is 0 or 2 or 6) dc.DrawGeometry(night,null,nose);if(cast is 3 or 8) dc.DrawGeometry(Brushes.OrangeRed,null,beak);
