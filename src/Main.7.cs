@@ -1,7 +1,7 @@
 /*
  * Runs a live table with one contact for shared drawing or a turn-based board game, and holds the
  * helper objects behind the settings dialog and the status menu. Play is the hub: it sends one
- * operation through ank.Api.Play and redraws the paper or the board from the returned PlayState. A
+ * operation through main.Api.Play and redraws the paper or the board from the returned PlayState. A
  * timer tick, opening the window, finishing a stroke and clicking a cell all call it, while the
  * running flag keeps one request in flight at a time. Drawing flows PaperDown → AddPoint →
  * FinishLine, which queues the stroke for Play. Settings keeps the dialog's controls and working
@@ -36,9 +36,9 @@ public partial class Main : Shell
         bool draw = kind == "draw";
         var d = new Shell(Pref, $"{Activities[kind]} • {peer}", 620, 600, 430, 440) { Owner = ChatWindow ?? (Window)this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var ink = UI.Row(); ink.HorizontalAlignment = HorizontalAlignment.Center;
-        var t = new ck
+        var t = new PlayTable
         {
-            ank = this, d = d, peer = peer, kind = kind, draw = draw, note = UI.T("Conectare…", 15, true), colors = ink.Children,
+            main = this, d = d, peer = peer, kind = kind, draw = draw, note = UI.T("Conectare…", 15, true), colors = ink.Children,
             paper = new Canvas { Width = 800, Height = 560, Background = Brushes.White, ClipToBounds = true }, board = new UniformGrid { Columns = kind == "xo" ? 3 : 7 },
             timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(draw ? 550 : 850) }
         };
@@ -62,9 +62,9 @@ public partial class Main : Shell
         d.SetPage(UI.Margin(UI.Docked(table, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
         d.ShowDialog();
     }
-    sealed partial class ck 
+    sealed partial class PlayTable 
     {
-        public Main ank;
+        public Main main;
         public Shell d;
         public string peer, kind;
         public bool draw, running, closedTable;
@@ -80,7 +80,7 @@ public partial class Main : Shell
         /// <summary>
         /// Starts a line on the paper in the colour of swatch c; swatch 7, the eraser, draws wider.
         /// </summary>
-        internal System.Windows.Shapes.Polyline ann(int c)
+        internal System.Windows.Shapes.Polyline StartLine(int c)
         {
             var line = new System.Windows.Shapes.Polyline { Stroke = ((Control)colors[c]).Background, StrokeThickness = c == 7 ? 44 : 8, StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
             paper.Children.Add(line);
@@ -102,12 +102,12 @@ public partial class Main : Shell
             {
                 // If the contact's state is not "ok", the window closes without calling the
                 // server.
-                if (ank.Find(peer)?.State != "ok") { d.Close(); return; }
+                if (main.Find(peer)?.State != "ok") { d.Close(); return; }
                 int[]? next = null;
                 // The oldest queued stroke is only peeked here. It leaves the queue after the call
                 // returns, on success or on error.
                 if (draw && op == "play-view" && pending.TryPeek(out next)) op = "play-line";
-                PlayState result = await ank.Api.Play(peer, kind, op, current?.Epoch ?? 0, draw ? received : index, next);
+                PlayState result = await main.Api.Play(peer, kind, op, current?.Epoch ?? 0, draw ? received : index, next);
                 if (closedTable) return;
                 if (next is not null) pending.Dequeue();
                 // A changed epoch wipes all local drawing state, including an in-progress stroke.
@@ -117,13 +117,13 @@ public partial class Main : Shell
                 current = result;
                 // Maps player n to a label, with the table owner as player 1. If the owner is me,
                 // n=1 gives (true)!=(true) = false, which yields "Tu", and n=2 yields the peer.
-                string turn(int n) => (result.Owner == ank.Api.Me) != (n == 1) ? peer : "Tu";
+                string turn(int n) => (result.Owner == main.Api.Me) != (n == 1) ? peer : "Tu";
                 if (draw)
                 {
                     // Each entry is [colour, x1, y1, x2, y2, …]. Lines are appended without
                     // clearing, scaled from the stored 1000×1000 space to the 800×560 paper, so
                     // (500,500) is drawn at (400,280).
-                    foreach (int[] v in result.Lines) { var l = ann(v[0]); for (int i = 1; i < v.Length; i += 2) l.Points.Add(new(v[i] * .8, v[i + 1] * .56)); received++; }
+                    foreach (int[] v in result.Lines) { var l = StartLine(v[0]); for (int i = 1; i < v.Length; i += 2) l.Points.Add(new(v[i] * .8, v[i + 1] * .56)); received++; }
                     note.Text = received == 0 ? "Desenează cu " + peer : received + " linii sincronizate";
                 }
                 else
@@ -198,23 +198,23 @@ public partial class Main : Shell
         {
             if (current == null) return;
             paper.CaptureMouse();
-            preview = ann(selected);
+            preview = StartLine(selected);
             AddPoint(e.GetPosition(paper));
         }
         internal void PaperMove(object sender, MouseEventArgs e) => AddPoint(e.GetPosition(paper));
         internal void PaperUp(object sender, MouseButtonEventArgs e) => FinishLine();
         internal void PaperLost(object sender, MouseEventArgs e) => FinishLine();
-        internal void Invite() => ank.Guard(SendInvite);
+        internal void Invite() => main.Guard(SendInvite);
         internal async Task SendInvite()
         {
-            await ank.Api.Call("send", peer, InviteText(kind), 0);
+            await main.Api.Call("send", peer, InviteText(kind), 0);
             note.Text = "Invitație trimisă";
         }
         internal void Reset()
         {
             if (MessageBox.Show(d, "Resetezi tabla pentru amândoi?", Activities[kind], MessageBoxButton.YesNo) == MessageBoxResult.Yes) Play("play-reset");
         }
-        internal void Export() => ank.Guard(SaveImage);
+        internal void Export() => main.Guard(SaveImage);
         internal Task SaveImage()
         {
             var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "PNG|*.png", FileName = "Desen.png" };
@@ -242,7 +242,7 @@ public partial class Main : Shell
     sealed class ColorChoice 
     {
         public int index;
-        public ck table;
+        public PlayTable table;
         /// <summary>
         /// Clears the mark on the old swatch before marking the new one. Index 7 shows × instead of
         /// ✓.
