@@ -141,7 +141,7 @@ sealed class AccountsWindow : Shell
     {
         main = owner;
         Owner = owner;
-        field = UI.Docked(query, (Dock.Left, UI.Margin(UI.Icon(Glyph.Search2), 0, 0, 10, 0)));
+        field = UI.Docked(query, (Dock.Left, UI.Margin(UI.Icon(Glyph.Search), 0, 0, 10, 0)));
         Title = "Valraren — Administrare";
         Width = 600; Height = 800; MinWidth = 510; MinHeight = 480;
         SetPage(UI.Page(UI.Stack(
@@ -254,4 +254,4 @@ sealed class AccountsWindow : Shell
 /// <summary>
 /// Segoe MDL2 Assets glyphs for UI.Icon.
 /// </summary>
-public static class Glyph { public const string Search2 = "\uE721"; }
+public static class Glyph { public const string Search = "\uE721"; }

@@ -13,7 +13,7 @@ partial class Main
 {
  void UpdateAccount(ProfileInfo current)
  {var client=Api;
-  var d=StaticShell(460,POINT(),390,655);var first=Input(current.FirstName,"",true);var last=Input(current.LastName,"",true);
+  var d=StaticShell(460,WindowCenter(),390,655);var first=Input(current.FirstName,"",true);var last=Input(current.LastName,"",true);
   var alias=Input(current.Alias,"",true);alias.MaxLength=32;
   var about=new TextBox{Text=current.About,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,Style=DarkInput(),Height=102,MaxLength=300,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,
    Padding=new Thickness(10),BorderBrush=UI.Paint("#574A8A"),BorderThickness=new Thickness(1)};

@@ -13,7 +13,7 @@ partial class Main
 {
  #region Participants
  void Participants(Room r,bool owner)
- {var id=r.Id;var d=StaticShell(400,POINT(),370,370);d.Title="Participanți • "+r.Title;var list=new StackPanel();
+ {var id=r.Id;var d=StaticShell(400,WindowCenter(),370,370);d.Title="Participanți • "+r.Title;var list=new StackPanel();
   // Only a kick asks for confirmation. The dialog closes before the request is sent, and the room
   // list is refreshed after the request succeeds.
   void Call(string op,string user)

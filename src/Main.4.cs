@@ -324,7 +324,7 @@ public partial class Main : Shell
         var me = await client.Profile(client.Me);
         if (client != Api || closed || Data == null) return;
         var d = new Shell(Pref, "Profilul meu", 432, 686, 365, 430) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        TextBox first = ty("FirstName", me.FirstName), last = ty("LastName", me.LastName), @alias = ty("Alias", me.Alias);
+        TextBox first = ProfileTextBox("FirstName", me.FirstName), last = ProfileTextBox("LastName", me.LastName), @alias = ProfileTextBox("Alias", me.Alias);
         TextBox about = new() { Name = "About", Text = me.About, MaxLength = 300, Height = 80, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, VerticalContentAlignment = VerticalAlignment.Top, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var names = new UniformGrid { Columns = 2 };
         names.Children.Add(UI.Margin(UI.Stack(UI.T("Prenume", 13, true), UI.Margin(first, 0, 5, 0, 0)), 0, 0, 5, 0));

@@ -127,7 +127,7 @@ public partial class Main:Shell {
 		if(text.Length>80)text=text[..(char.IsHighSurrogate(text[79])?79:80)];
 		// The user can edit the suggestion; a blank answer leaves the status unchanged.
 		string? status=Ask("Melodia curentă","Status vizibil prietenilor",text,80);if(!string.IsNullOrWhiteSpace(status))SetStatus(status);}
-	internal static TextBox ty(string key,string value){return new TextBox{Name=key,Text=value,MaxLength=40,Height=37};}
+	internal static TextBox ProfileTextBox(string key,string value){return new TextBox{Name=key,Text=value,MaxLength=40,Height=37};}
 	/// <summary>
 	/// Shows a new recovery code once, selected so it can be copied.
 	/// </summary>

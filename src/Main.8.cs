@@ -14,7 +14,7 @@ public partial class Main:Shell
 {
  #region Security
  void Security(SecurityInfo info)
- {var d=StaticShell(420,POINT(),390,330);d.Title="Securitate";
+ {var d=StaticShell(420,WindowCenter(),390,330);d.Title="Securitate";
   var error=UI.T("");error.TextWrapping=TextWrapping.Wrap;
   var email=Input("","Email",true);var password=new PasswordBox();
   var verify=Input("","Cod primit pe email",true);var otp=Input("","Cod OTP",true);

@@ -206,7 +206,7 @@ public partial class Main : Shell
                 return;
             }
             if (Data.Status == "Indisponibil" || !OperatingSystem.IsWindows()) { MessageBox.Show(this, "Împarte-ți activitatea preferată din meniul de lângă ID-ul tău."); return; }
-            WSMessageboxInfo? info = await CurrentMusic();
+            MediaSessionInfo? info = await CurrentMusic();
             if (info?.Playing != true) { MessageBox.Show(this, "Pornește muzica favorită înainte de a intra în starea Muzică."); return; }
             await Api.Request("PATCH", "/status", new StatusInput("Muzică", Data.LastSeen, Data.Receipts, Data.Status, Data.PreviewMessages, Data.ReactionNotifications, Data.PendingBuzz, ""));
             await Refresh();
@@ -474,7 +474,7 @@ public partial class Main : Shell
     }
 
     /// <summary>The centre of this window on the screen.</summary>
-    Point POINT() => new(Left + ActualWidth / 2, Top + ActualHeight / 2);
+    Point WindowCenter() => new(Left + ActualWidth / 2, Top + ActualHeight / 2);
 
     static TextBox Input(string text, string hint, bool dark)
     {
@@ -526,10 +526,10 @@ public partial class Main : Shell
     }
 
     /// <summary>The Windows media session now in front, or null when there is none.</summary>
-    static async Task<WSMessageboxInfo?> CurrentMusic()
+    static async Task<MediaSessionInfo?> CurrentMusic()
     {
         var session = (await Windows.Media.Control.GlobalSystemMediaTransportControlsSessionManager.RequestAsync()).GetCurrentSession();
-        return session == null ? null : new WSMessageboxInfo { Playing = session.GetPlaybackInfo()?.PlaybackStatus == Windows.Media.Control.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing };
+        return session == null ? null : new MediaSessionInfo { Playing = session.GetPlaybackInfo()?.PlaybackStatus == Windows.Media.Control.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing };
     }
 
     /// <summary>
@@ -567,4 +567,4 @@ public partial class Main : Shell
 }
 
 /// <summary>Whether the current Windows media session is playing.</summary>
-public sealed class WSMessageboxInfo { public bool Playing { get; init; } }
+public sealed class MediaSessionInfo { public bool Playing { get; init; } }
