@@ -100,14 +100,14 @@ public partial class Main : Shell
         var groups = Groups().Where(g => g.Id > 0).ToArray();
         if (groups.Length > 0)
         {
-            var feed = new MenuItem { Header = UI.T("Grupează în…", 13, false), Padding = new Thickness(7, 5, 10, 5) };
+            var moveTo = new MenuItem { Header = UI.T("Grupează în…", 13, false), Padding = new Thickness(7, 5, 10, 5) };
             foreach (var g in groups)
             {
                 var item = new MenuItem { Header = UI.T(g.Title, 13, false), Padding = new Thickness(7, 5, 10, 5) };
                 item.Click += (_, _) => Change("move", c.Id, "", g.Id);
-                feed.Items.Add(item);
+                moveTo.Items.Add(item);
             }
-            menu.Items.Add(feed);
+            menu.Items.Add(moveTo);
         }
         menu.Items.Add(new Separator());
         Item(c.Hidden ? "Afișează în listă" : "Ascunde din listă", () => ToggleVisibility(c));

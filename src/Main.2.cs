@@ -385,11 +385,11 @@ public partial class Main : Shell
         // Invalidates any Refresh still waiting on the network so its batch is not applied to the
         // layout being rebuilt.
         generation++;
-        UIElement? visola = Body.Child;
+        UIElement? previous = Body.Child;
         // In preview runs the previous view is disabled while the home view loads.
-        if (visola != null && Environment.GetCommandLineArgs().Any(arg => arg is "--preview" or "--preview-passwords"))
+        if (previous != null && Environment.GetCommandLineArgs().Any(arg => arg is "--preview" or "--preview-passwords"))
         {
-            visola.IsEnabled = false;
+            previous.IsEnabled = false;
         }
         TextBlock name = UI.T(Api.Me, 20, true, "#FFFFFF");
         name.Cursor = System.Windows.Input.Cursors.Hand;

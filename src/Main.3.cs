@@ -57,8 +57,8 @@ public partial class Main : Shell
       HighlightTab(showingRooms ? conferences : byTime ? recent : contacts);
     rows.Children.Clear();
     // The Conferences tab gets a bullet when the user has joined at least one room.
-    int people = Data.Rooms.Count(r => r.Joined);
-    conferences.Content = people > 0 ? $"Conferințe •" : "Conferințe";
+    int joined = Data.Rooms.Count(r => r.Joined);
+    conferences.Content = joined > 0 ? $"Conferințe •" : "Conferințe";
     filter.Visibility = showingRooms ? Visibility.Collapsed : Visibility.Visible;
     create.Content = showingRooms ? "+ Conferință" : "+ Grup";
     add.ToolTip = showingRooms ? "Creează conferință" : "Adaugă prieten";
@@ -70,10 +70,10 @@ public partial class Main : Shell
     // The key is the other party: for a message from Id to "bob" the key is "bob". g.Last() keeps
     // whichever message of the group comes last in History.
     filter.Content = filters[mode] + " ▾";
-    // Lookup by sender; a contact with no unread messages gets an empty group, so rank returns 0
+    // Lookup by sender; a contact with no unread messages gets an empty group, so unreadCount returns 0
     // rather than throwing.
     var unreadById = History.Where(Unread).ToLookup(m => m.From);
-    int rank(Contact c) => unreadById[c.Id].Count();
+    int unreadCount(Contact c) => unreadById[c.Id].Count();
     // Contacts with no private message sort as time 0, after all who have one. Ties put online
     // contacts first, then sort by display name ignoring case in the current culture.
     var shown = Data.Contacts.Where(Keep).OrderByDescending(
@@ -94,11 +94,11 @@ public partial class Main : Shell
       rows.Children.Add(UI.Margin(action, 0, 10, 0, 20));
       return;
     }
-    // GroupRows receives the sorted list and the rank function and decides which contacts are
+    // GroupRows receives the sorted list and the unreadCount function and decides which contacts are
     // emitted as rows.
-    foreach (var c in GroupRows(shown, rank))
+    foreach (var c in GroupRows(shown, unreadCount))
     {
-      int unread = rank(c);
+      int unread = unreadCount(c);
       // Precedence: incoming invite, outgoing invite, typing, then status (or "Offline") in
       // contacts mode, or the last message text in recent mode.
       string Message() => c.State switch
@@ -293,8 +293,8 @@ public partial class Main : Shell
       // load (limit 120) it reads 30.
       if (found.Length > limit)
       {
-        var valraren = UI.Btn($"Încarcă și următoarele {Math.Min(60, found.Length - limit)}", () => { results.Children.RemoveAt(results.Children.Count - 1); limit += 60; Show(true); });
-        results.Children.Add(UI.Margin(valraren, 0, 8, 0, 0));
+        var loadMore = UI.Btn($"Încarcă și următoarele {Math.Min(60, found.Length - limit)}", () => { results.Children.RemoveAt(results.Children.Count - 1); limit += 60; Show(true); });
+        results.Children.Add(UI.Margin(loadMore, 0, 8, 0, 0));
       }
     }
     // Each edit goes back to the first page of results.
