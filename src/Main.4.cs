@@ -107,7 +107,7 @@ public partial class Main : Shell
             foreach (Button b in palette.Children.OfType<Button>()) b.Content = b.Background is SolidColorBrush s && string.Equals(UI.RgbText(s.Color), chosen, StringComparison.OrdinalIgnoreCase) ? "✓" : "";
             Border sample = (Border)content.Children[1];
             var scheme = recipes.FirstOrDefault(r => r.Left == chosen);
-            sample.Background = gradient && scheme.Button != null ? new LinearGradientBrush(UI.Contrast(scheme.Left), UI.Contrast(scheme.Right), 10) : (System.Windows.Media.Brush)UI.Paint(chosen);
+            sample.Background = gradient && scheme.Button != null ? new LinearGradientBrush(UI.Contrast(scheme.Left), UI.Contrast(scheme.Right), 10) : UI.Paint(chosen);
         }
         // Appends to content as it is created, so the order of calls sets the order of the options
         // on the page.

@@ -27,7 +27,7 @@ public partial class Main:Shell {
 			// keep one line.
 			string status=invitation?"Invitație de la "+room.Owner:last==null?"Creată de "+room.Owner:last.From+" • "+last.DisplayText.ReplaceLineEndings(" ");
 			var title=UI.T(room.Title,15);title.ToolTip=room.Title;
-			var open=UI.Btn(UI.Docked(UI.Margin(UI.Stack(title,UI.Margin(UI.T(status,12,false,"#706A80"),0,3,0,0)),12,0,0,0),(Dock.Left,(UIElement)RoomIcon())),()=>{if(invitation)Respond(room);else Open(room.Id);},false);
+			var open=UI.Btn(UI.Docked(UI.Margin(UI.Stack(title,UI.Margin(UI.T(status,12,false,"#706A80"),0,3,0,0)),12,0,0,0),(Dock.Left,RoomIcon())),()=>{if(invitation)Respond(room);else Open(room.Id);},false);
 			open.HorizontalAlignment=HorizontalAlignment.Left;int unread=RoomUnread(room);
 			var actions=UI.Row();actions.VerticalAlignment=VerticalAlignment.Center;
 			// The badge appears only for an invitation ("Răspund") or when there are unread
@@ -35,7 +35,7 @@ public partial class Main:Shell {
 			if(invitation||unread>0)actions.Children.Add(UI.Btn(invitation?"Răspund":unread.ToString(),()=>{if(invitation)Respond(room);else Open(room.Id);},true));
 			// The manage menu is offered only for rooms already joined.
 			if(!invitation)actions.Children.Add(UI.Btn("•••",()=>ManageRoom(room.Id,this)));
-			rows.Children.Add(UI.Margin(UI.Docked(open,(Dock.Right,(UIElement)actions)),4,4,12,0));}}
+			rows.Children.Add(UI.Margin(UI.Docked(open,(Dock.Right,actions)),4,4,12,0));}}
 	/// <summary>
 	/// Yes accepts, No sends room-leave to decline, and Cancel does nothing.
 	/// </summary>
@@ -75,7 +75,7 @@ public partial class Main:Shell {
 			// is told that some invitations failed.
 			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));
-		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,(UIElement)head),(Dock.Bottom,(UIElement)UI.Margin(submit,0,12,0,0))),20,18,20,18));
+		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,head),(Dock.Bottom,UI.Margin(submit,0,12,0,0))),20,18,20,18));
 		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await LoadSidepanel())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
 	/// <summary>
 	/// Reloads the data and shows the conference list; false when no data could be loaded.
@@ -101,7 +101,7 @@ public partial class Main:Shell {
 			// matching the current account.
 			await Api!.Call(owner?"room-close":"room-leave",id);if(MessageBox.Show(this,"Ștergi toată istoria locală a conferinței?","Istoric local",MessageBoxButton.YesNo)==MessageBoxResult.Yes)Pref.Identities.FirstOrDefault(i=>i.Id==Api.Me)?.Peers.Remove(id);
 			d.DialogResult=true;await RefreshRooms();ChatWindow?.Rebuild();}));UI.Style(leave,Control.ForegroundProperty,"Danger");
-		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,(UIElement)UI.Margin(UI.T(r.Title,18,true),0,0,0,10)),(Dock.Bottom,(UIElement)UI.Margin(leave,0,10,0,0))),20,18,20,16));d.ShowDialog();}
+		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,UI.Margin(UI.T(r.Title,18,true),0,0,0,10)),(Dock.Bottom,UI.Margin(leave,0,10,0,0))),20,18,20,16));d.ShowDialog();}
 	// ------------------------------------------------------------ media
 	public static readonly string[] Tunes={"Bună!","Bravo!","Mi-e dor","Petrecere!","Ups!","Somn ușor"};
 	public static readonly Dictionary<string,string> Activities=new(){{"sudoku","Sudoku Battle"},{"xo","X și 0"},{"four","Patru în linie"},{"draw","Desen în doi"}};
@@ -216,7 +216,7 @@ public partial class Main:Shell {
 		d.Loaded+=(_,_)=>pass.Focus();if(d.ShowDialog()!=true){if(connection.Text=="Server local oprit"){expired=false;timer.Start();}return;}
 		// The reconnect button stays disabled and reconnecting blocks re-entry until the finally
 		// block. That block disposes fresh unless it has become Api, and clears the password.
-		reconnecting=true;((UIElement)reconnect!).IsEnabled=false;int gen=generation;var fresh=new Client();var o=new Options{Id=Api.Me,Address=Pref.Address};
+		reconnecting=true;reconnect.IsEnabled=false;int gen=generation;var fresh=new Client();var o=new Options{Id=Api.Me,Address=Pref.Address};
 		try{await fresh.Login(o,pass.Password,false,auto.IsChecked==true,false,"",null,AskOtp);
 			// A close or generation change during login abandons the result.
 			if(closed||generation!=gen)return;
@@ -225,5 +225,5 @@ public partial class Main:Shell {
 			// ticket is saved even when it is empty.
 			Api.Dispose();Api=fresh;Pref.Ticket=o.Ticket;Save();expired=false;Data=null;
 			timer.Interval=TimeSpan.FromSeconds(1);timer.Start();await Refresh();ChatWindow?.Rebuild();o=null!;
-		}finally{if(!ReferenceEquals(Api,fresh))fresh.Dispose();pass.Clear();reconnecting=false;((UIElement)reconnect!).IsEnabled=true;}}
+		}finally{if(!ReferenceEquals(Api,fresh))fresh.Dispose();pass.Clear();reconnecting=false;reconnect.IsEnabled=true;}}
 }
