@@ -26,7 +26,7 @@ public partial class Main : Shell
     {
         if (otpOn)
         {
-            var j = await Api.Factor("disable", otp.Text.Trim(), password.Password);
+            await Api.Factor("disable", otp.Text.Trim(), password.Password);
             if (d.IsVisible)
             {
                 MessageBox.Show(d, "Verificarea în doi pași a fost dezactivată.");
@@ -85,7 +85,7 @@ public partial class Main : Shell
     /// </summary>
     async Task VerifyConfirm(TextBox email, PasswordBox password, Shell d, Panel body, TextBox verify, Button mailConfirm)
     {
-        var j = await Api.Factor("email", email.Text.Trim(), password.Password);
+        await Api.Factor("email", email.Text.Trim(), password.Password);
         if (!d.IsVisible) return;
         password.Clear();
         body.Children.Clear();
