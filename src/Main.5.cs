@@ -40,7 +40,7 @@ public partial class Main:Shell {
 	/// Yes accepts, No sends room-leave to decline, and Cancel does nothing.
 	/// </summary>
 	void Respond(Room r){var answer=MessageBox.Show(this,r.Owner+" te invită în „"+r.Title+"”. Accepți? Vei vedea doar mesajele noi. Alege Nu pentru a refuza.","Invitație",MessageBoxButton.YesNoCancel);
-		if(answer==MessageBoxResult.Cancel)return;Guard(async()=>{await Api!.Call(answer==MessageBoxResult.Yes?"room-accept":"room-leave",r.Id);await RefreshRooms();
+		if(answer==MessageBoxResult.Cancel)return;Guard(async()=>{await Api.Call(answer==MessageBoxResult.Yes?"room-accept":"room-leave",r.Id);await RefreshRooms();
 			// The room opens only if, after the refresh, it still exists and is no longer an
 			// invitation; a missing room makes the lifted comparison false.
 			if(answer==MessageBoxResult.Yes&&Conference(r.Id)?.Since>=0)Open(r.Id);});}
@@ -61,7 +61,7 @@ public partial class Main:Shell {
 		// Enabled only with a non-blank title and 1 to 31 selected friends, for example 32 ticks
 		// disables it.
 		title.TextChanged+=(_,_)=>submit.IsEnabled=title.Text.Trim().Length>0&&selected.Count>0&&selected.Count<=31;
-		foreach(var c in friends){var box=new CheckBox{Content=UI.Row(UI.Avatar(Api!,c.Id,c.Face,32,UI.Dot(c.Online,c.Status)),UI.Margin(UI.T(c.Display+(c.Nickname==""?"":"  ·  "+c.Id),14),10,0,0,0))};box.VerticalContentAlignment=VerticalAlignment.Center;box.Margin=new Thickness(4,6,0,6);
+		foreach(var c in friends){var box=new CheckBox{Content=UI.Row(UI.Avatar(Api,c.Id,c.Face,32,UI.Dot(c.Online,c.Status)),UI.Margin(UI.T(c.Display+(c.Nickname==""?"":"  ·  "+c.Id),14),10,0,0,0))};box.VerticalContentAlignment=VerticalAlignment.Center;box.Margin=new Thickness(4,6,0,6);
 			box.Click+=(_,_)=>{if(box.IsChecked==true)selected.Add(c.Id);else selected.Remove(c.Id);
 				// The checkbox is re-synced from the set, so its visual state always matches
 				// selected.
@@ -70,7 +70,7 @@ public partial class Main:Shell {
 		// nothing. The button is disabled while the room is created, so a second click sends
 		// nothing more.
 		submit.Click+=(_,_)=>Guard(async()=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
-			submit.IsEnabled=false;var id=await Api!.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
+			submit.IsEnabled=false;var id=await Api.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
 			// Api.Room returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
 			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
@@ -83,7 +83,7 @@ public partial class Main:Shell {
 	async Task<bool> LoadSidepanel(){await RefreshRooms();SwitchList(true,false);return Data!=null;}
 	// Participants and invitations belong only to the conference creator.
 	public void ManageRoom(string id,Window parent){var r=Conference(id);if(r==null||r.Since<0)return;
-		var d=new Shell(Pref,"Participanți",394,488,345,360){Owner=parent,WindowStartupLocation=WindowStartupLocation.CenterOwner};bool owner=r.Owner==Api!.Me;
+		var d=new Shell(Pref,"Participanți",394,488,345,360){Owner=parent,WindowStartupLocation=WindowStartupLocation.CenterOwner};bool owner=r.Owner==Api.Me;
 		// Action buttons never target the current user. After each action, the dialog closes and
 		// reopens itself through recursion, so the list is rebuilt from the refreshed room.
 		var list=UI.Stack();void Row(string person,string role,string action,string label){var row=UI.Row(UI.T(person,14,true),UI.Margin(UI.T(role,12,color:"#706A80"),10,0,0,0));row.Width=305;if(action!=""&&person!=Api.Me)row.Children.Add(UI.Margin(UI.Btn(label,()=>Guard(async()=>{await Api.Call(action,id,person);await RefreshRooms();(d.Content as FrameworkElement)!.DataContext=null;d.Close();ManageRoom(id,parent);})),10,0,0,0));list.Children.Add(UI.Margin(row,0,5,0,5));}
@@ -99,7 +99,7 @@ public partial class Main:Shell {
 		var leave=UI.Btn(owner?"Închide conferința pentru toți":"Părăsește conferința",()=>Guard(async()=>{if(!owner){var a=MessageBox.Show(this,"Nu vei mai putea prelua conferința aceleiași invitații. Continui?","Confirmare",MessageBoxButton.YesNo);if(a!=MessageBoxResult.Yes)return;}
 			// Deleting local history removes this room's entry from the Peers of the identity
 			// matching the current account.
-			await Api!.Call(owner?"room-close":"room-leave",id);if(MessageBox.Show(this,"Ștergi toată istoria locală a conferinței?","Istoric local",MessageBoxButton.YesNo)==MessageBoxResult.Yes)Pref.Identities.FirstOrDefault(i=>i.Id==Api.Me)?.Peers.Remove(id);
+			await Api.Call(owner?"room-close":"room-leave",id);if(MessageBox.Show(this,"Ștergi toată istoria locală a conferinței?","Istoric local",MessageBoxButton.YesNo)==MessageBoxResult.Yes)Pref.Identities.FirstOrDefault(i=>i.Id==Api.Me)?.Peers.Remove(id);
 			d.DialogResult=true;await RefreshRooms();ChatWindow?.Rebuild();}));UI.Style(leave,Control.ForegroundProperty,"Danger");
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,UI.Margin(UI.T(r.Title,18,true),0,0,0,10)),(Dock.Bottom,UI.Margin(leave,0,10,0,0))),20,18,20,16));d.ShowDialog();}
 	// ------------------------------------------------------------ media
@@ -145,7 +145,7 @@ public partial class Main:Shell {
 	/// Server security state (i) is fetched first. Every label and branch below reads this
 	/// snapshot, not live values.
 	/// </summary>
-	public void SecurityDialog(){Guard(async()=>{var i=await Api!.Security();
+	public void SecurityDialog(){Guard(async()=>{var i=await Api.Security();
 		var d=Dialog("Securitatea contului",445,580);var password=new PasswordBox{MaxLength=128,Height=40};var otp=new TextBox{MaxLength=6};var err=UI.T("",13,false,"#A62747");err.TextWrapping=TextWrapping.Wrap;
 		var email=new TextBox{Text=i.Mail,MaxLength=254};var verify=new TextBox{MaxLength=8};
 		var toggle=UI.Btn(i.Otp?"Dezactivează verificarea":"Configurează verificarea",()=>{},true);
@@ -176,7 +176,7 @@ public partial class Main:Shell {
 		// Addresses shorter than 3 characters just refocus the field. Otherwise the dialog closes,
 		// Api.Cts is armed to cancel after 60 seconds, and the result depends on r.Sent being
 		// greater than 0.
-		mailSend.Click+=(_,_)=>{if(email.Text.Trim().Length<3)email.Focus();else{string address=email.Text;d.DialogResult=password.Password!="";Api?.Cts.CancelAfter(60000);Guard(async()=>{try{var r=await Api!.Check("check-mail",address,0);MessageBox.Show(this,r.Sent>0?"Codul a fost trimis. Accesul pentru învechirea contului a fost programat pentru peste șase luni.":"Trimisul configurat a refuzat mesajul. Codul nu a fost emis.","Confirmare");}catch{MessageBox.Show(this,"Trimisul nu a răspuns. Verificați SMTP și rețeaua.");}});}};
+		mailSend.Click+=(_,_)=>{if(email.Text.Trim().Length<3)email.Focus();else{string address=email.Text;d.DialogResult=password.Password!="";Api.Cts.CancelAfter(60000);Guard(async()=>{try{var r=await Api.Check("check-mail",address,0);MessageBox.Show(this,r.Sent>0?"Codul a fost trimis. Accesul pentru învechirea contului a fost programat pentru peste șase luni.":"Trimisul configurat a refuzat mesajul. Codul nu a fost emis.","Confirmare");}catch{MessageBox.Show(this,"Trimisul nu a răspuns. Verificați SMTP și rețeaua.");}});}};
 		// Activate takes the password, then shows the key and asks for the code; turning off sends the
 		// code and password. A refused step is reported in the dialog.
 		toggle.Click+=(_,_)=>RunInDialog(d,()=>Activate(i.Otp,otp,password,d,body,w=>{RunInDialog(d,w);return Task.CompletedTask;}));
@@ -184,7 +184,7 @@ public partial class Main:Shell {
 		// active.
 		mailConfirm.Click+=(_,_)=>{if(verify.Text.Trim()=="")verify.Focus();else if(password.Password==""||(i.Otp&&otp.Text.Trim().Length!=6)){err.Text="Pentru schimbarea adresei introdu parola actuală și codul din aplicație.";return;}else{err.Text="";d.DialogResult=false;
 			// Success is judged by the returned address differing from the snapshot's i.Mail.
-			Guard(async()=>{var r=await Api!.Call("verify-mail","",otp.Text,verify.Text);if(r.Mail==i.Mail)MessageBox.Show(this,"Codul nu este corect.");else MessageBox.Show(this,"Adresa e-mail a fost confirmată.","Confirmare");await RefreshSecurity();});}};
+			Guard(async()=>{var r=await Api.Call("verify-mail","",otp.Text,verify.Text);if(r.Mail==i.Mail)MessageBox.Show(this,"Codul nu este corect.");else MessageBox.Show(this,"Adresa e-mail a fost confirmată.","Confirmare");await RefreshSecurity();});}};
 		// The password is cleared after the dialog closes, whatever the outcome.
 		d.ShowDialog();password.Clear();});}
 	/// <summary>
@@ -195,8 +195,8 @@ public partial class Main:Shell {
 	public void OpenSudoku(string peer){
 		// Drafts are keyed by server address, account and peer, so each pair keeps its own board
 		// across openings.
-		string key=Pref.Address+"|"+Api!.Me+"|"+peer;if(!boards.TryGetValue(key,out var d))boards[key]=d=new SudokuDraft();
-		new SudokuWindow(Pref,Api!,peer,d){Owner=ChatWindow??(Window)this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog();}
+		string key=Pref.Address+"|"+Api.Me+"|"+peer;if(!boards.TryGetValue(key,out var d))boards[key]=d=new SudokuDraft();
+		new SudokuWindow(Pref,Api,peer,d){Owner=ChatWindow??(Window)this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog();}
 	/// <summary>
 	/// Set while ReconnectLocal signs in again, so a second reconnect cannot start meanwhile.
 	/// </summary>
@@ -224,6 +224,6 @@ public partial class Main:Shell {
 			// Data is cleared so that Refresh reloads everything for the new client. The new
 			// ticket is saved even when it is empty.
 			Api.Dispose();Api=fresh;Pref.Ticket=o.Ticket;Save();expired=false;Data=null;
-			timer.Interval=TimeSpan.FromSeconds(1);timer.Start();await Refresh();ChatWindow?.Rebuild();o=null!;
+			timer.Interval=TimeSpan.FromSeconds(1);timer.Start();await Refresh();ChatWindow?.Rebuild();
 		}finally{if(!ReferenceEquals(Api,fresh))fresh.Dispose();pass.Clear();reconnecting=false;reconnect.IsEnabled=true;}}
 }
