@@ -100,14 +100,14 @@ public partial class Main : Shell
         var groups = Groups().Where(g => g.Id > 0).ToArray();
         if (groups.Length > 0)
         {
-            var feed = new MenuItem { Header = UI.T("Grupează în…", 13, false), Padding = new Thickness(7, 5, 10, 5) };
+            var moveTo = new MenuItem { Header = UI.T("Grupează în…", 13, false), Padding = new Thickness(7, 5, 10, 5) };
             foreach (var g in groups)
             {
                 var item = new MenuItem { Header = UI.T(g.Title, 13, false), Padding = new Thickness(7, 5, 10, 5) };
                 item.Click += (_, _) => Change("move", c.Id, "", g.Id);
-                feed.Items.Add(item);
+                moveTo.Items.Add(item);
             }
-            menu.Items.Add(feed);
+            menu.Items.Add(moveTo);
         }
         menu.Items.Add(new Separator());
         Item(c.Hidden ? "Afișează în listă" : "Ascunde din listă", () => ToggleVisibility(c));
@@ -141,7 +141,7 @@ sealed class AccountsWindow : Shell
     {
         main = owner;
         Owner = owner;
-        field = UI.Docked(query, (Dock.Left, UI.Margin(UI.Icon(Glyph.Search2), 0, 0, 10, 0)));
+        field = UI.Docked(query, (Dock.Left, UI.Margin(UI.Icon(Glyph.Search), 0, 0, 10, 0)));
         Title = "Valraren — Administrare";
         Width = 600; Height = 800; MinWidth = 510; MinHeight = 480;
         SetPage(UI.Page(UI.Stack(
@@ -254,4 +254,4 @@ sealed class AccountsWindow : Shell
 /// <summary>
 /// Segoe MDL2 Assets glyphs for UI.Icon.
 /// </summary>
-public static class Glyph { public const string Search2 = "\uE721"; }
+public static class Glyph { public const string Search = "\uE721"; }
