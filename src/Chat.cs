@@ -323,8 +323,8 @@ public sealed class Chat : Shell
 			lastEffect = effect.Seq;
 			if (Peer != effect.Peer || !Pref.Motion) continue;
 			// Example: X 500 on a backdrop 800 wide lands at 500*800/1000 = 400 px.
-			if (scene.Child is Scenery value)
-				value.Burst(new(effect.X * value.ActualWidth / 1000, effect.Y * value.ActualHeight / 1000));
+			if (scene.Child is Scenery backdrop)
+				backdrop.Burst(new(effect.X * backdrop.ActualWidth / 1000, effect.Y * backdrop.ActualHeight / 1000));
 		}
 	}
 
@@ -406,9 +406,9 @@ public sealed class Chat : Shell
 	void Tabs()
 	{
 		// Example: current "ana" with tabs ana (0 unread) and @x (2 unread) gives "anaana:0|@x:2".
-		var currentState = Peer + string.Join("|", peers.Select(id => id + ":" + Unread(id)));
-		if (currentState == tabsKey) return;
-		tabsKey = currentState;
+		var key = Peer + string.Join("|", peers.Select(id => id + ":" + Unread(id)));
+		if (key == tabsKey) return;
+		tabsKey = key;
 		tabs.Children.Clear();
 		foreach (var id in peers.ToArray())
 		{
@@ -713,8 +713,8 @@ public sealed class Chat : Shell
 		{ AutoReverse = true, RepeatBehavior = new(2), FillBehavior = FillBehavior.Stop };
 		scale.BeginAnimation(ScaleTransform.ScaleXProperty, pulse);
 		scale.BeginAnimation(ScaleTransform.ScaleYProperty, pulse);
-		if (scene.Child is Scenery value)
-			value.Burst(new(value.ActualWidth / 2, value.ActualHeight / 2));
+		if (scene.Child is Scenery backdrop)
+			backdrop.Burst(new(backdrop.ActualWidth / 2, backdrop.ActualHeight / 2));
 	}
 	/// <summary>
 	/// Renders one message as a bubble, or as a full-width row in classic mode, and appends it to
@@ -1017,9 +1017,9 @@ public sealed class Chat : Shell
 			false, "#706A80");
 		// Replaces the note when sound is off or the status is "Nu deranja".
 		if (!Pref.Sound || main.Data?.Status == "Nu deranja") note.Text = "Sunet oprit. Verifică Preferințe și statusul Nu deranja.";
-		var confirm = UI.Stack(preview, UI.Margin(UI.Docked(label,
+		var previewArea = UI.Stack(preview, UI.Margin(UI.Docked(label,
 			(Dock.Right, test)), 4, 5, 4, 3));
-		dialog.SetPage(UI.Margin(UI.Docked(UI.Scroll(sheet), (Dock.Top, confirm),
+		dialog.SetPage(UI.Margin(UI.Docked(UI.Scroll(sheet), (Dock.Top, previewArea),
 				(Dock.Bottom, UI.Margin(UI.Docked(note, (Dock.Right, select)), 4, 8, 4, 0))),
 			12, 10, 12, 12));
 		dialog.ShowDialog();
@@ -1776,12 +1776,12 @@ public sealed class Chat : Shell
 	/// </summary>
 	async void SceneDown(object sender, MouseButtonEventArgs e)
 	{
-		if (scene.Child is not Scenery value || !Pref.Motion || value.Paused
-				|| value.ActualWidth <= 0 || value.ActualHeight <= 0) return;
-		var point = e.GetPosition(value);
-		value.Burst(point);
+		if (scene.Child is not Scenery backdrop || !Pref.Motion || backdrop.Paused
+				|| backdrop.ActualWidth <= 0 || backdrop.ActualHeight <= 0) return;
+		var point = e.GetPosition(backdrop);
+		backdrop.Burst(point);
 		if (IsRoom || Keyboard.Modifiers != ModifierKeys.Control) return;
-		try { await Api.Ripple(Peer, (int)(1000 * point.X / value.ActualWidth), (int)(1000 * point.Y / value.ActualHeight)); }
+		try { await Api.Ripple(Peer, (int)(1000 * point.X / backdrop.ActualWidth), (int)(1000 * point.Y / backdrop.ActualHeight)); }
 		catch (Exception exception) { if (IsVisible) notice.Text = exception.Message; }
 	}
 	/// <summary>
@@ -1789,7 +1789,7 @@ public sealed class Chat : Shell
 	/// </summary>
 	void SceneUp(object sender, MouseButtonEventArgs e)
 	{
-		if (scene.Child is Scenery value && e.OriginalSource is not TextBlock) value.Pause();
+		if (scene.Child is Scenery backdrop && e.OriginalSource is not TextBlock) backdrop.Pause();
 	}
 	/// <summary>
 	/// Reaching the bottom by scrolling reports the newest message as read.
