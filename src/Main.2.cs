@@ -443,7 +443,7 @@ public partial class Main : Shell
             Converter = new EmptyTextVisibility()
         });
         search.Padding = new(34, 8, 8, 8);
-        TextBlock icon = UI.T("\uE721", 14, false, "#706A80");
+        TextBlock icon = UI.T(Glyph.Search, 14, false, "#706A80");
         icon.FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
         icon.IsHitTestVisible = false;
         Grid searchPanel = new();

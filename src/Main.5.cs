@@ -204,7 +204,7 @@ public partial class Main:Shell {
 	async Task ReconnectLocal(){if(busy||reconnecting||closed)return;
 		// Returns when a refresh shows the session is still valid and there have been no failures
 		// or the server is not the local address. Otherwise it carries on to the password prompt.
-		if(!expired){await Refresh();if(!expired&&(failures==0||Pref.Address!="http://127.0.0.1:5191/"))return;}
+		if(!expired){await Refresh();if(!expired&&(failures==0||Pref.Address!=Options.Local))return;}
 		// Polling stops while expired, so the timer does not retry against the stopped server.
 		if(!expired){expired=true;timer.Stop();connection.Text="Server local oprit";}
 		var d=new Shell(Pref,"Reconectare",362,267,340,248){Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner};

@@ -100,7 +100,7 @@ public partial class Main : Shell
     {
       string serverName = Uri.TryCreate(Pref.Address, UriKind.Absolute, out Uri? serverAddress) ? serverAddress.Authority : "Verifică adresa";
       //The personal server is the ordinary local address; a third-party one is named.
-      string serverText = Pref.Address == "http://127.0.0.1:5191/" ? "Server local • " + serverName : "Server • " + serverName;
+      string serverText = Pref.Address == Options.Local ? "Server local • " + serverName : "Server • " + serverName;
       serverChoice.Content = new TextBlock { Text = serverText, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 268 };
       if(Options.Alpha)
       {
@@ -141,7 +141,7 @@ public partial class Main : Shell
         }
         catch(Exception exception) { MessageBox.Show(dialog, exception.Message); }
       }, true);
-      dialog.SetPage(UI.Margin(UI.Stack(UI.T("Adresă HTTPS sau server local", 14, true), UI.Margin(input, 0, 10, 0, 10), UI.Btn("Folosește serverul personal", () => input.Text = "http://127.0.0.1:5191/"), UI.Margin(save, 0, 8, 0, 0)), 18, 16, 18, 8));
+      dialog.SetPage(UI.Margin(UI.Stack(UI.T("Adresă HTTPS sau server local", 14, true), UI.Margin(input, 0, 10, 0, 10), UI.Btn("Folosește serverul personal", () => input.Text = Options.Local), UI.Margin(save, 0, 8, 0, 0)), 18, 16, 18, 8));
       dialog.ShowDialog();
     };
     //The server line follows address changes made from the settings.

@@ -546,7 +546,7 @@ public partial class Main : Shell
             try { chosen = [Client.Address(input.Text)]; dialog.DialogResult = true; }
             catch (Exception exception) { MessageBox.Show(dialog, exception.Message); }
         }, true);
-        dialog.SetPage(UI.Margin(UI.Stack(UI.T("Adresă HTTPS sau server local", 14, true), UI.Margin(input, 0, 10, 0, 10), UI.Btn("Folosește serverul personal", () => input.Text = "http://127.0.0.1:5191/"), UI.Margin(save, 0, 8, 0, 0)), 18, 16, 18, 8));
+        dialog.SetPage(UI.Margin(UI.Stack(UI.T("Adresă HTTPS sau server local", 14, true), UI.Margin(input, 0, 10, 0, 10), UI.Btn("Folosește serverul personal", () => input.Text = Options.Local), UI.Margin(save, 0, 8, 0, 0)), 18, 16, 18, 8));
         return dialog.ShowDialog() == true ? chosen : null;
     }
 
