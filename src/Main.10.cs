@@ -249,9 +249,6 @@ sealed class AccountsWindow : Shell
 }
 }
 /// <summary>
-/// Per-contact markers sent by the server.
-/// </summary>
-/// <summary>
 /// Segoe MDL2 Assets glyphs for UI.Icon.
 /// </summary>
 public static class Glyph { public const string Search = "\uE721"; }

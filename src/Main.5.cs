@@ -71,7 +71,7 @@ public partial class Main:Shell {
 		// nothing more.
 		submit.Click+=(_,_)=>Guard(async()=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
 			submit.IsEnabled=false;var id=await Api.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
-			// Api.Room returns the new id. If that id is missing from the refreshed list, the user
+			// Api.CreateRoom returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
 			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));

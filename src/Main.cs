@@ -283,7 +283,7 @@ public partial class Main : Shell
     {
         if (byTime)
         {
-            // Pe listă ordinea este făcută doar din timp; nu adunăm rânduri de grup.
+            // Sorted by time alone, the list gathers no group rows.
             foreach (Contact c in friends) yield return c;
             yield break;
         }
