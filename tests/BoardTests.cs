@@ -1,7 +1,7 @@
 using LorviVex;
 using Xunit;
 
-/// <summary>X și 0, Patru în linie and Desen în doi, as Main.7's table calls the stub through Client.Play.</summary>
+/// <summary>X și 0, Patru în linie and Desen în doi, as the table in src/Main.PlayTableAndSettings.cs calls the stub through Client.Play.</summary>
 [Collection("stub")]
 public sealed class BoardTests(StubServer stub)
 {

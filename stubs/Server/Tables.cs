@@ -1,4 +1,4 @@
-// Stand-in for the bundled chat server, part three: the live tables of src/Main.7.cs (X și 0, Patru în
+// Stand-in for the bundled chat server, part three: the live tables of src/Main.PlayTableAndSettings.cs (X și 0, Patru în
 // linie, Desen în doi), one per pair of friends and kind, as Client.Play sends and PlayState reads them.
 using System.Text.Json.Nodes;
 

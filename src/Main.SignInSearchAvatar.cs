@@ -16,7 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
-namespace LorviVex; //Main.cs contains the login screen, the message search and the avatar editor.
+namespace LorviVex; //Main.SignInSearchAvatar.cs contains the login screen, the message search and the avatar editor.
 
 public partial class Main : Shell
 {
