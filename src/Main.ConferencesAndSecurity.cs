@@ -76,11 +76,11 @@ public partial class Main:Shell {
 			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,head),(Dock.Bottom,UI.Margin(submit,0,12,0,0))),20,18,20,18));
-		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await LoadSidepanel())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
+		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await ReloadConferences())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
 	/// <summary>
 	/// Reloads the data and shows the conference list; false when no data could be loaded.
 	/// </summary>
-	async Task<bool> LoadSidepanel(){await RefreshRooms();SwitchList(true,false);return Data!=null;}
+	async Task<bool> ReloadConferences(){await RefreshRooms();SwitchList(true,false);return Data!=null;}
 	// Participants and invitations belong only to the conference creator.
 	public void ManageRoom(string id,Window parent){var r=Conference(id);if(r==null||r.Since<0)return;
 		var d=new Shell(Pref,"Participanți",394,488,345,360){Owner=parent,WindowStartupLocation=WindowStartupLocation.CenterOwner};bool owner=r.Owner==Api.Me;

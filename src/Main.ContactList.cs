@@ -58,7 +58,7 @@ public partial class Main : Shell
     rows.Children.Clear();
     // The Conferences tab gets a bullet when the user has joined at least one room.
     int joined = Data.Rooms.Count(r => r.Joined);
-    conferences.Content = joined > 0 ? $"Conferințe •" : "Conferințe";
+    conferences.Content = joined > 0 ? "Conferințe •" : "Conferințe";
     filter.Visibility = showingRooms ? Visibility.Collapsed : Visibility.Visible;
     create.Content = showingRooms ? "+ Conferință" : "+ Grup";
     add.ToolTip = showingRooms ? "Creează conferință" : "Adaugă prieten";
