@@ -71,16 +71,16 @@ public partial class Main:Shell {
 		// nothing more.
 		submit.Click+=(_,_)=>Guard(async()=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
 			submit.IsEnabled=false;var id=await Api.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
-			// Api.Room returns the new id. If that id is missing from the refreshed list, the user
+			// Api.CreateRoom returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
 			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,head),(Dock.Bottom,UI.Margin(submit,0,12,0,0))),20,18,20,18));
-		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await LoadSidepanel())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
+		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await ReloadConferences())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
 	/// <summary>
 	/// Reloads the data and shows the conference list; false when no data could be loaded.
 	/// </summary>
-	async Task<bool> LoadSidepanel(){await RefreshRooms();SwitchList(true,false);return Data!=null;}
+	async Task<bool> ReloadConferences(){await RefreshRooms();SwitchList(true,false);return Data!=null;}
 	// Participants and invitations belong only to the conference creator.
 	public void ManageRoom(string id,Window parent){var r=Conference(id);if(r==null||r.Since<0)return;
 		var d=new Shell(Pref,"Participanți",394,488,345,360){Owner=parent,WindowStartupLocation=WindowStartupLocation.CenterOwner};bool owner=r.Owner==Api.Me;
@@ -204,7 +204,7 @@ public partial class Main:Shell {
 	async Task ReconnectLocal(){if(busy||reconnecting||closed)return;
 		// Returns when a refresh shows the session is still valid and there have been no failures
 		// or the server is not the local address. Otherwise it carries on to the password prompt.
-		if(!expired){await Refresh();if(!expired&&(failures==0||Pref.Address!="http://127.0.0.1:5191/"))return;}
+		if(!expired){await Refresh();if(!expired&&(failures==0||Pref.Address!=Options.Local))return;}
 		// Polling stops while expired, so the timer does not retry against the stopped server.
 		if(!expired){expired=true;timer.Stop();connection.Text="Server local oprit";}
 		var d=new Shell(Pref,"Reconectare",362,267,340,248){Owner=this,WindowStartupLocation=WindowStartupLocation.CenterOwner};
