@@ -148,7 +148,7 @@ public sealed class Chat : Shell
 		var extras = UI.Symbol("\uE712", "Mai multe", () => { });
 		extras.Click += (_, _) => Extras(extras);
 		var commands = UI.Row(manage, audio, video,
-			UI.Symbol("\uE721", "Caută în conversație", Find),
+			UI.Symbol(Glyph.Search, "Caută în conversație", Find),
 			UI.Symbol("\uE8B9", "Galerie", Files),
 			UI.Symbol("\uE723", "Atașează un fișier", Attach),
 			UI.Symbol("\uE720", "Mesaj vocal", Voice),
