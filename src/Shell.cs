@@ -1,143 +1,172 @@
 /*
- * Checks for, downloads, verifies and launches an update installer, and draws the themed "buzz"
- * sticker art with its labels. CheckForUpdate downloads into a fresh temp folder, then rechecks
- * window visibility, closing, the captured generation and the active call after each await before
- * it goes on. It starts the installer only after verification and a Yes from the user. BuzzArt
- * maps any id onto sixteen themes, draws in a 100-unit square centred on the origin, and reuses
- * parsed path geometry from a static cache.
+ * Builds a borderless window whose own title bar holds a logo, the caption and a row of minimize,
+ * maximize and close buttons, docked above a body area. The constructor keeps the requested size
+ * inside the screen work area and sets up the chrome, theme styles and bar. Subclasses show pages
+ * through View, which fades and slides them in only when Pref.Motion is set. Restore moves the
+ * window to a saved point, and Guard and Save send exceptions to Error. Ask opens a small child
+ * Shell as a modal dialog and returns the text the user typed.
  */
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
+using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shell;
+
 namespace LorviVex;
-public partial class Main:Shell
+
+public class Shell : Window
 {
-[StructLayout(LayoutKind.Sequential)] private struct LastInput{public uint Size;public uint Time;}
-/// <summary>
-/// With automatic set, the "up to date" notice and error messages are suppressed; every exception
-/// is caught inside, so the async void never throws to its caller.
-/// </summary>
-async void CheckForUpdate(Window owner,bool automatic)
-{
-// A second request while one is running, or any request during a call, is dropped without a
-// message.
-if(checkingUpdate||ActiveCall!=null)return;
-checkingUpdate=true;
-DirectoryInfo? temp=null;
-// Captures the generation so a change made while awaiting makes the rest of the flow abort.
-int generation=this.generation;
-try
-{
-temp=Directory.CreateTempSubdirectory("ValrarenUpdate-");
-var version=await Release.Download(Pref.Address,Version.Parse(Release.Current),temp.FullName);
-if(!owner.IsVisible||closed||generation!=this.generation||ActiveCall!=null)return;
-// A null version is the "no newer release" case; the finally block still deletes the temp folder.
-if(version==null){if(!automatic)MessageBox.Show(owner,"Ai ultima versiune disponibilă.");return;}
-// The verifier reads the installer on the thread pool and returns a version, which must equal the
-// downloaded one. The using keeps the stream open until the method ends.
-using var input=File.OpenRead(Path.Combine(temp.FullName,"Valraren-Setup.exe"));var file=await Task.Run(()=>Release.Verify(input));
-if(file!=version||!owner.IsVisible||generation!=this.generation||ActiveCall!=null)return;
-var confirm=MessageBox.Show(owner,$"Versiunea {version} a fost descărcată și verificată.\nÎnchide celelalte instanțe și salvează ciornele. Închizi această sesiune și instalezi acum?","Actualizare Valraren!",MessageBoxButton.YesNo,MessageBoxImage.Information,MessageBoxResult.No);
-if(confirm!=MessageBoxResult.Yes||ActiveCall!=null||closed||generation!=this.generation)return;
-// The installer runs from the temp folder, by the path of the stream that was verified.
-using var installer=Process.Start(new ProcessStartInfo(input.Name){UseShellExecute=false,WorkingDirectory=temp.FullName});
-// Clearing temp stops the finally block from deleting the folder the installer is running from.
-temp=null;if(!ReferenceEquals(owner,this))owner.Close();Close();
-}
-catch(Exception E){if(!automatic&&owner.IsVisible)MessageBox.Show(owner,"Actualizare indisponibilă. "+E.Message);}
-finally{checkingUpdate=false;try{temp?.Delete(true);}catch(IOException){}catch(UnauthorizedAccessException){}}
-}
-}
-public sealed class BuzzArt:FrameworkElement
-{
-/// <summary>
-/// Gradient end colours are indexed by clamped theme id, so bottom, Captions and Scenery.Names need
-/// at least as many entries as top.
-/// </summary>
-static readonly string[] top=["#FFDB59","#D41E60","#027B9A","#2866B8","#B33C51","#BC397F","#4B409D","#126DB4","#CE2542","#6539BA","#4644C8","#A9460C","#434488","#A330A7","#057D77","#21558E"];
-static readonly string[] bottom=["#FFAD21","#9A1347","#064676","#243B89","#752D6B","#822055","#211859","#204684","#89122E","#381555","#252462","#502143","#16213F","#49217F","#06455D","#103F54"];
-static readonly Brush dark=UI.Paint("#282047");static readonly Brush red=UI.Paint("#F23851");static readonly Brush mint=UI.Paint("#6FFFE3");static readonly Brush gold=UI.Paint("#FFD857");static readonly Brush pink=UI.Paint("#FF9FCF");static readonly Brush sky=UI.Paint("#7CEAFF");static readonly Brush orange=UI.Paint("#FF782E");
-public int ThemeId{get;}
-/// <summary>
-/// Out-of-range ids fall back to an end theme: Id(-3) is 0 and Id(20) is 15.
-/// </summary>
-public static int Id(int id)=>Math.Clamp(id,0,top.Length-1);
-public static Brush Fill(int id)=>new LinearGradientBrush(UI.Paint(top[Id(id)]).Color,UI.Paint(bottom[Id(id)]).Color,65);
-public static string Caption(int id)=>BuzzShow.Captions[Id(id)];
-/// <summary>
-/// Theme 0 gets dark brown text and the others white. History rows show the theme caption at size
-/// 23 with a tooltip, while live marks read "BUZZ!!!" at size 27.
-/// </summary>
-public static StackPanel Mark(int id,bool history=false){var ink=id==0?"#552803":"#FFFFFF";var text=UI.T(history&&id!=0?Caption(id):"BUZZ!!!",13,true,ink);text.FontWeight=FontWeights.ExtraBold;text.FontStyle=FontStyles.Italic;var panel=UI.Row(new BuzzArt(id,history?23:27),UI.Margin(text,5,0,1,0));if(history)panel.ToolTip="BUZZ • "+Scenery.Names[Id(id)];return panel;}
-public BuzzArt(int id,double size){ThemeId=Id(id);Width=Height=size;}
-/// <summary>
-/// Moves the origin to the centre and scales so 100 drawing units span the control. It draws phase
-/// 0, a still frame.
-/// </summary>
-protected override void OnRender(DrawingContext dc){dc.PushTransform(new TranslateTransform(ActualWidth/2,ActualHeight/2));dc.PushTransform(new ScaleTransform(ActualWidth/100,ActualHeight/100));Draw(dc,ThemeId,0);dc.Pop();dc.Pop();}
-static readonly Dictionary<string,Geometry> shapes=new();
-/// <summary>
-/// Geometries are frozen so one cached instance can be reused by every render; the key is the path
-/// text.
-/// </summary>
-static Geometry Shape(string path){if(!shapes.TryGetValue(path,out var value)){value=Geometry.Parse(path);value.Freeze();shapes[path]=value;}return value;}
-/// <summary>
-/// p is an animation phase. bob = sin(10πp) runs five cycles per unit of p, so at p=0.05 bob is 1.
-/// </summary>
-public static void Draw(DrawingContext dc,int id,double p)
-{
-void Oval(Brush m,double x,double y,double rx,double ry)=>dc.DrawEllipse(m,null,new Point(x,y),rx,ry);
-void Ball(Brush n,double x,double y,double r)=>Oval(n,x,y,r,r);
-void Path(Brush q,string path)=>dc.DrawGeometry(q,null,Shape(path));
-void Line(Brush s,double width,double x,double y,double xx,double yy)=>dc.DrawLine(new Pen(s,width){StartLineCap=PenLineCap.Round,EndLineCap=PenLineCap.Round},new Point(x,y),new Point(xx,yy));
-void Eyes(double y){foreach(var side in new[]{-1,1})Oval(dark,side*12,y,4,6);}
-var white=Brushes.White;double bob=Math.Sin(p*Math.PI*10);
-switch(id)
-{
-// Draw does not clamp, so an unknown id draws nothing.
-default: return;
-case 0:
-// Both themes share the bolt. Theme 0 draws it in brown; theme 12 draws it in gold and covers the
-// top with a cloud.
-case 12:
-{
-bool yellow=id==0;
-Path(yellow?UI.Paint("#6A3004"):gold,"M1,-46 L38,-46 10,-9 33,-9 -23,46 -10,7 -35,7Z");
-if(id==12){Ball(white,-22,-23,14);Ball(white,-4,-27,20);Ball(white,17,-22,14);return;}
-break;
-}
-case 1: Path(white,"M0,42 C-84,-11 -27,-64 0,-25 C27,-64 84,-11 0,42Z");Path(red,"M0,34 C-66,-10 -21,-52 0,-15 C21,-52 66,-10 0,34Z");Oval(pink,-18,-17,8,5);return;
-case 2:
-// Scales about x=-22, so the tail stretches by up to 22% while the body stays put.
-dc.PushTransform(new ScaleTransform(1+.22*bob,1,-22,0));Path(orange,"M-18,0 L-46,-23 Q-39,0 -46,23Z");dc.Pop();Path(orange,"M-19,-12 Q-12,-42 15,-23 L24,-11Z");Oval(gold,6,0,35,23);Path(white,"M-9,-21 Q-20,0 -9,21 L0,23 Q-9,0 0,-23Z");Ball(white,21,-4,10);Ball(dark,24,-4,6);Ball(white,25,-6,2);Oval(orange,2,6,10,5);return;
-case 3:
-for(int petal=0;petal<6;petal++){dc.PushTransform(new RotateTransform(60*petal));Line(white,7,0,0,0,-43);Line(sky,5,-12,-32,0,-21);Line(sky,5,12,-32,0,-21);dc.Pop();}return;
-case 4:
-// Ten beams 36° apart, all turned by p×90 degrees.
-for(int beam=0;beam<10;beam++){dc.PushTransform(new RotateTransform(beam*36+p*90));Line(gold,6,0,-37,0,-44);dc.Pop();}Ball(gold,0,0,30);Eyes(-5);Path(dark,"M-13,6 Q0,27 13,6 Q0,12 -13,6Z");return;
-case 5:
-for(int leaf=0;leaf<5;leaf++){dc.PushTransform(new RotateTransform(leaf*72));Oval(leaf%2==0?pink:white,0,-23,17,21);dc.Pop();}Ball(gold,0,0,12);return;
-case 6: Path(gold,"M15,-43 C-21,-11 7,28 42,15 C16,70 -66,33 -35,-22 Q-20,-45 15,-43Z");Path(white,"M20,-36 L25,-21 39,-16 25,-11 20,3 15,-11 0,-16 15,-21Z");return;
-case 7: dc.PushTransform(new RotateTransform(bob*20));Path(white,"M-46,-4 Q-34,-31 -2,-5 Q12,-35 45,-26 Q15,-12 3,22 Q-14,-4 -46,-4Z");dc.Pop();Path(gold,"M28,-12 L47,-8 28,-4Z");return;
-case 8:
-Ball(white,0,8,37);Ball(Brushes.PeachPuff,0,0,30);Path(red,"M-34,-12 Q-16,-68 42,-28 L28,-25 34,-12Z");Ball(white,40,-25,9);Line(white,12,-32,-14,32,-14);Eyes(-2);
-// The mouth height moves between 3 and 7 with |bob|.
-Ball(Brushes.Salmon,0,8,7);foreach(int side in new[]{-1,1}){Ball(Brushes.LightSalmon,side*21,8,5);Oval(white,side*11,16,15,8);}Oval(Brushes.Maroon,0,26,5,3+4*Math.Abs(bob));return;
-case 9: for(int comet=0;comet<12;comet++){dc.PushTransform(new RotateTransform(30*comet));var color=comet%3==0?mint:comet%3==1?gold:pink;Line(color,6,0,-14,0,-33);Ball(color,0,-43,3);dc.Pop();}Ball(white,0,0,7);return;
-case 10: Path(orange,"M-9,22 L0,48 9,22Z");Path(gold,"M-5,20 L0,39 5,20Z");Path(red,"M-12,-6 Q-37,6 -27,32 L0,19 27,32 Q37,6 12,-6Z");Path(white,"M0,-48 Q26,-22 12,24 L-12,24 Q-26,-22 0,-48Z");Path(red,"M0,-48 Q10,-37 13,-26 H-13 Q-10,-37 0,-48Z");Ball(dark,0,-7,11);Ball(sky,0,-7,7);return;
-case 11:
-Path(white,"M-34,38 V-5 C-34,-55 34,-55 34,-5 V38 L17,24 0,40 -17,24Z");Eyes(-6);Oval(dark,0,11,6,8);return;
-case 13: Path(mint,"M-24,20 V-30 L32,-42 V12 H22 V-19 L-14,-11 V20Z");Oval(pink,-29,24,17,13);Oval(gold,17,16,17,13);return;
-case 14: Ball(gold,16,-22,14);Path(white,"M-46,23 Q-12,-50 28,-14 Q-10,-19 1,10 Q15,33 46,11 Q7,58 -46,23Z");Path(sky,"M-46,23 Q-21,-16 10,-16 Q-20,0 4,21 Q21,35 46,11 Q7,58 -46,23Z");return;
-// Eight bars sit at x=-35 to 35. Each bar rises and falls 18 units, offset by 0.69 rad from the
-// last; break leaves the switch, as return would.
-case 15: for(int bar=0;bar<8;bar++){double lift=18*Math.Sin(p*9+bar*.69);Line(bar<4?mint:sky,8,bar*10-35,lift-22,bar*10-35,lift+19);}break;
-}
-}
+    /// <summary>
+    /// CaptionHeight 40 lets the user drag the window by its top 40 pixels. Aero caption buttons
+    /// are off because the bar supplies its own buttons.
+    /// </summary>
+    protected readonly WindowChrome chrome = new()
+    {
+        CaptionHeight = 40,
+        ResizeBorderThickness = new Thickness(6),
+        GlassFrameThickness = new Thickness(0),
+        CornerRadius = new CornerRadius(14),
+        UseAeroCaptionButtons = false
+    };
+
+    protected readonly Options Pref;
+    protected readonly Border Body = UI.Card(null, 0, UI.Paint("#F6F5FA"));
+    protected readonly StackPanel Tools = UI.Row();
+    protected readonly TextBlock Caption;
+    internal readonly Image TitleLogo = UI.Logo(22);
+
+    public Shell(Options prefs, string name, double w, double h,
+                 double minw = 340, double minh = 460)
+    {
+        Pref = prefs;
+        Title = name;
+        FontFamily = new FontFamily("Segoe UI");
+        FontSize = 14;
+        Foreground = UI.Paint("#28243B");
+        MinWidth = minw;
+        MinHeight = minh;
+        // Math.Clamp throws when min exceeds max, so Math.Max keeps the upper bound at least minw.
+        // With minw 340, a request of 1200 and a work area 1000 wide, the width is 1000.
+        Width = Math.Clamp(w, minw, Math.Max(minw, SystemParameters.WorkArea.Width));
+        Height = Math.Clamp(h, minh, Math.Max(minh, SystemParameters.WorkArea.Height));
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        UseLayoutRounding = true;
+        RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
+        Icon = UI.Mark();
+        UI.Style<Shell>(this, ForegroundProperty, "Ink");
+        UI.Style<Shell>(this, BackgroundProperty, "Paper");
+        UI.Style<Border>(Body, BackgroundProperty, "Paper");
+        WindowChrome.SetWindowChrome(this, chrome);
+
+        Caption = UI.T(name, 13, true, "#FFFFFF");
+        var min = UI.Symbol("\uE921", "Minimizează", () => WindowState = WindowState.Minimized);
+        var max = UI.Symbol("\uE922", "Maximizează / restaurează", () => WindowState =
+            WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized);
+        var close = UI.Symbol("\uE8BB", "Închide", Close);
+        foreach (var b in new[] { min, max, close })
+        {
+            b.Foreground = Brushes.White;
+            b.Width = 36;
+            Tools.Children.Add(b);
+        }
+        // Without this, clicks on the buttons inside the caption area would start a window drag.
+        WindowChrome.SetIsHitTestVisibleInChrome(Tools, true);
+        var bar = UI.Docked(Caption, (Dock.Left, TitleLogo.Margin(12, 0, 8, 0)), (Dock.Right, Tools.Margin(0, 2, 5, 2)));
+        bar.Height = 41;
+        UI.Style<DockPanel>(bar, BackgroundProperty, "Band");
+        Content = UI.Docked(Body, (Dock.Top, bar));
+
+        // A window owned by another Shell binds its logo and icon to the owner's, so later changes
+        // to the owner's logo or icon also show in this window.
+        Loaded += (_, _) => { if (Owner is Shell s) FollowLogo(s); };
+        // Swaps the maximize glyph and insets the content by 7 pixels while the window is
+        // maximized.
+        StateChanged += (_, _) =>
+        {
+            ((TextBlock)max.Content).Text = WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
+            ((DockPanel)Content).Margin = new Thickness(WindowState == WindowState.Maximized ? 7 : 0);
+        };
+    }
+
+    protected void FollowLogo(Shell parent)
+    {
+        TitleLogo.SetBinding(Image.SourceProperty, new Binding("Source") { Source = parent.TitleLogo });
+        SetBinding(IconProperty, new Binding("Icon") { Source = parent });
+    }
+
+    public void SetPage(UIElement page) => View(page);
+
+    protected void View(UIElement page)
+    {
+        Body.Child = page;
+        // With motion off, the page appears at once.
+        if (!Pref.Motion) return;
+        UI.Fade(page);
+        page.RenderTransform = new TranslateTransform();
+        // Slides the page up from 7 pixels below its place over 210 ms, slowing toward the end.
+        page.RenderTransform.BeginAnimation(TranslateTransform.YProperty,
+            new DoubleAnimation(7, 0, TimeSpan.FromMilliseconds(210)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } });
+    }
+
+    protected void Restore(Point? position)
+    {
+        // A missing point, or one outside the work area, leaves the centred start position.
+        if (position is not { } p || !SystemParameters.WorkArea.Contains(p)) return;
+        var d = SystemParameters.WorkArea;
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        // Pulls the window left so its right edge stays on screen, but never past the work area's
+        // left edge. With a work area from 0 to 1920, Width 800 and X 1500, Left is 1120.
+        Left = Math.Min(p.X, Math.Max(d.Left, d.Right - Width));
+        Top = Math.Min(p.Y, Math.Max(d.Top, d.Bottom - Height));
+    }
+
+    protected void Error(Exception e)
+    {
+        // Network failures get a fixed message about the server. While the window is hidden,
+        // errors are dropped.
+        if (IsVisible) MessageBox.Show(this, e is HttpRequestException
+            ? "Serverul nu răspunde. Verifică adresa și conexiunea."
+            : e.Message, "Valraren!");
+    }
+
+    /// <summary>
+    /// Because this is async void, callers don't wait for it. Any exception from the action ends up
+    /// in Error.
+    /// </summary>
+    protected async void Guard(Func<Task> action)
+    {
+        try { await action(); }
+        catch (Exception e) { Error(e); }
+    }
+
+    protected void Save()
+    {
+        try { Pref.Save(); }
+        catch (Exception e) { Error(e); }
+    }
+
+    protected void Tool(Button b)
+    {
+        b.Foreground = Brushes.White;
+        // Inserting at index 0 puts extra tools to the left of the window buttons.
+        Tools.Children.Insert(0, b);
+    }
+
+    protected string? Ask(string title, string hint, string value = "", int limit = 80)
+    {
+        var dialog = new Shell(Pref, title, 360, 219, 330, 200) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var input = new TextBox { MaxLength = limit, Text = value };
+        input.SelectAll();
+        // Setting DialogResult closes the modal dialog. IsDefault lets Enter confirm it.
+        var ok = UI.Btn("Confirmă", () => dialog.DialogResult = true, true);
+        ok.IsDefault = true;
+        dialog.Body.Child = UI.Stack(UI.T(hint), input.Margin(0, 7, 0, 12), ok).Margin(20, 16, 20, 10);
+        dialog.Loaded += (_, _) => input.Focus();
+        // Closing without confirming gives null. Confirmed text is trimmed, so input of only
+        // spaces gives an empty string.
+        return dialog.ShowDialog() != true ? null : input.Text.Trim();
+    }
 }
