@@ -1,5 +1,5 @@
 // Stand-in for the bundled chat server, part two: Sudoku duels, chat backdrops and ripples, group calls
-// in conferences and the voice chat of watch parties, as src/App.cs, Chat.cs, Main.cs, CallWindow.cs
+// in conferences and the voice chat of watch parties, as src/Sudoku.cs, Chat.cs, Main.cs, CallWindow.cs
 // and WatchWindow.cs send and read them.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

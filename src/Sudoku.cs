@@ -205,7 +205,7 @@ sealed class SudokuWindow : Shell
     /// </summary>
     void LevelButtons()
     {
-        for (var index = 0; index < 3; index++)
+        for (var index = 0; index < labels.Length; index++)
         {
             var button = (Button)levels.Children[index];
             button.Background = index == level ? UI.Tint : Brushes.Transparent;
@@ -286,14 +286,14 @@ sealed class SudokuWindow : Shell
         {
             prompt.Text = "Duel cu " + peer;
             explain.Text = "Alege nivelul. După acceptare, amândoi porniți la același semnal. Adversarul nu vede cifrele sau notițele tale.";
-            ((ContentControl)primary).Content = "Trimite provocarea";
+            primary.Content = "Trimite provocarea";
         }
         else if (next.Phase is "invited" or "ready")
         {
             prompt.Text = next.Phase == "ready" ? "Așteptăm inițiatorul" : creator ? "Provocare trimisă" : peer + " te provoacă!";
             explain.Text = creator ? "Lasă fereastra deschisă. Pornim după ce " + peer + " acceptă." : "Grila rămâne ascunsă până la start. Ai nevoie de cifrele 1–9 pe fiecare rând, coloană și pătrat de 3 × 3.";
-            ((ContentControl)primary).Content = "Acceptă provocarea";
-            ((ContentControl)cancel).Content = creator ? "Retrage provocarea" : "Refuză";
+            primary.Content = "Acceptă provocarea";
+            cancel.Content = creator ? "Retrage provocarea" : "Refuză";
         }
         else if (next.Phase == "countdown")
         {
@@ -308,7 +308,7 @@ sealed class SudokuWindow : Shell
             prompt.Text = next.Winner == api.Me ? "Ai câștigat!" : "A câștigat " + next.Winner;
             // time.Text was already updated above, so this shows the final recorded time.
             explain.Text = "Prima soluție corectă a fost înregistrată în " + time.Text + ". Alege un nivel pentru revanșă.";
-            ((ContentControl)primary).Content = "Cere revanșa";
+            primary.Content = "Cere revanșa";
         }
         else if (next.Phase == "playing")
         {
@@ -442,9 +442,9 @@ sealed class SudokuWindow : Shell
         // Keys are marked handled by default, and the final branch releases any key not used here.
         e.Handled = true;
         Key k = e.Key;
-        // In WPF's Key enum, D1 is 35 and NumPad1 is 75, so these offsets map both to digit 1.
-        if (k is >= Key.D1 and <= Key.D9) Input((int)k - 34);
-        else if (k is >= Key.NumPad1 and <= Key.NumPad9) Input((int)k - 74);
+        // The digit keys follow D0 and NumPad0 in WPF's Key enum, so the offset from those is the digit.
+        if (k is >= Key.D1 and <= Key.D9) Input(k - Key.D0);
+        else if (k is >= Key.NumPad1 and <= Key.NumPad9) Input(k - Key.NumPad0);
         else if (k is Key.Delete or Key.Back or Key.D0 or Key.NumPad0) Input(0);
         else if (k == Key.N) { notes = !notes; PaintBoard(); }
         else if (k == Key.Z && Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) Undo();
