@@ -57,10 +57,10 @@ public record Feed(
   public long[] Favorites { get; init; } = [];
 }
 
-//? The body of PATCH /status: the new status and the privacy switches sent with it.
+/// <summary>The body of PATCH /status: the new status and the privacy switches sent with it.</summary>
 public record StatusInput(string Status, bool LastSeen, bool Receipts, string ReturnStatus, bool PreviewMessages, bool ReactionNotifications, bool PendingBuzz, string Music);
 
-//? One guest of a conference call and whether the guest is asked for video.
+/// <summary>One guest of a conference call and whether the guest is asked for video.</summary>
 public record CallSetup(string Peer, bool Video);
 
 /// <summary>What a Client.Call reply may carry; members the reply leaves out stay empty.</summary>
@@ -69,10 +69,10 @@ public record Reply(bool Otp = false, string K = "", string Mail = "", string Er
 /// <summary>One move or stroke list on a drawing or game board.</summary>
 public record Row(string From, string Text);
 
-//? The operator's user list: one account plus its admin and suspended flags.
+/// <summary>One row of the operator's user list: an account and its admin and suspended flags.</summary>
 public record UserRow(string Id, bool Admin, bool Suspended);
 
-//? One report for the operator's queue.
+/// <summary>One report for the operator's queue.</summary>
 public record ReportRow(
   long Id,
   string Reporter,
