@@ -105,7 +105,7 @@ public sealed partial class Client:IDisposable
         // For the fixed local loopback address and port, a failed health check launches the
         // bundled server executable. It is then polled every 200 ms up to 35 times, about 7
         // seconds, before moving on.
-        if(http.BaseAddress.AbsoluteUri=="http://127.0.0.1:5191/")
+        if(http.BaseAddress.AbsoluteUri==Options.Local)
         {
             try{await http.GetStringAsync("health");}
             catch(HttpRequestException)
@@ -141,7 +141,7 @@ public sealed partial class Client:IDisposable
     public const string Network="Serverul nu răspunde. Verifică rețeaua și încearcă din nou.";
     static string? server;
     /// <summary>The server this process signs in to: the preview's own server as StartPreview sets it, else the hosted one in Alpha mode, as App.OnStartup sets it, else the saved one.</summary>
-    public static string Server{get=>server??=Options.Alpha?Options.PublicServer:App.Load().Address;set=>server=value;}
+    public static string Server{get=>server??=Options.Alpha?Options.PublicServer:Options.Load().Address;set=>server=value;}
     /// <summary>Drops the address read before the saved server changed.</summary>
     public static void Forget()=>server=null;
     public static string ServerName(string address)=>Uri.TryCreate(address,UriKind.Absolute,out Uri? uri)?uri.Authority:address;
@@ -213,7 +213,7 @@ public sealed partial class Client:IDisposable
     public Task<Reply> Call(string op,string to,string body,string mail)=>Post<Reply>(new{op,to,body,mail});
     /// <summary>The last block rows of the board shared with a peer.</summary>
     public Task<List<Row>> Call(string op,string with,int block)=>Post<List<Row>>(new{op,with,block});
-        public Task Ripple(string to,int index,int after)=>Post<JsonElement>(new{op="ripple",to,index,after});
+    public Task Ripple(string to,int index,int after)=>Post<JsonElement>(new{op="ripple",to,index,after});
     public Task<SudokuState> Sudoku(string to,string op="sudoku-view",long after=0,int index=1,int[]? points=null)
       =>Post<SudokuState>(new{op,to,after,index,points});
     public Task<PlayState> Play(string to,string body,string op="play-view",long after=0,int index=0,int[]? points=null)
@@ -231,7 +231,7 @@ public sealed partial class Client:IDisposable
         // Skips the request when the cached version already matches. A reply whose data isn't a
         // string leaves the old picture and version in place.
         if(version==null){versions.Remove(id);Photos.Remove(id);return;}if(versions.GetValueOrDefault(id)==version)return;
-        JsonElement photo=await Post<JsonElement>(new{op="portrait",to=id});if(photo.GetProperty("data").ValueKind==JsonValueKind.String){Photos[id]=(System.Windows.Media.Imaging.BitmapSource)ImageData(photo.GetProperty("data").GetBytesFromBase64(),128);versions[id]=version;}
+        JsonElement photo=await Post<JsonElement>(new{op="portrait",to=id});if(photo.GetProperty("data").ValueKind==JsonValueKind.String){Photos[id]=ImageData(photo.GetProperty("data").GetBytesFromBase64(),128);versions[id]=version;}
     }
     /// <summary>
     /// OnLoad caching decodes the whole stream before the using block disposes it, and Freeze lets

@@ -205,7 +205,7 @@ public partial class Main : Shell
             {
                 return;
             }
-            Options current = App.Load();
+            Options current = Options.Load();
             // Addresses are compared after normalizing, so two spellings of the same server do not
             // count as a change.
             bool changed = TrustedServer.Normalize(current.Address) != TrustedServer.Normalize(url[0]);
@@ -232,7 +232,7 @@ public partial class Main : Shell
             // The app restarts itself in login mode; the fallback server gets no --server
             // argument, any other address is passed URL-escaped, and this window then closes.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                App.Executable, address == Options.Host
+                Environment.ProcessPath!, address == Options.Host
                     ? "--login"
                     : "--login --server " + Uri.EscapeDataString(address))
             { UseShellExecute = true }

@@ -36,11 +36,6 @@ public partial class App: Application
 {
     private readonly Mutex running = new(false, Options.Alpha ? "ValrarenAlpha29" : "ValrarenMessengerWpf16");
     private bool owner;
-    /// <summary>
-    /// The saved options as OnStartup reads them, and the path of this program for a restart.
-    /// </summary>
-    internal static Options Load() => Options.Load();
-    internal static string Executable => Environment.ProcessPath!;
     private async void StartPreview(bool showPasswords = false)
     {
       var server = Path.Combine(AppContext.BaseDirectory, "Server", "Server.exe");
@@ -266,8 +261,8 @@ public static class Release
     /// </summary>
     public static string Current => typeof(Release).Assembly.GetName().Version.ToString(3);
 
-    // Chiar dacă TLS canalul de descărcare este de încredere, aplicația cere o
-    // verificare independentă a pachetului.
+    // Even when the TLS download channel is trusted, the app asks for an independent check of
+    // the package.
     public static Version Verify(FileStream package)
     {
         using var key = RSA.Create();

@@ -1,7 +1,7 @@
 /*
  * Test-only stand-ins for what the linked WPF-free files touch and net10.0 on Linux lacks: the Point
  * that Options keeps window positions in, BuzzArt's caption lookup that Message.DisplayText calls,
- * the two imaging types that Client.ImageData builds, App.Load, and Windows data protection, which
+ * the two imaging types that Client.ImageData builds, and Windows data protection, which
  * here only binds the bytes to their entropy.
  */
 namespace System.Windows
@@ -40,10 +40,5 @@ namespace LorviVex
     public static class BuzzArt
     {
         public static string Caption(int id) => "theme " + id;
-    }
-
-    static class App
-    {
-        internal static Options Load() => Options.Load();
     }
 }
