@@ -126,7 +126,7 @@ sealed class AccountsWindow : Shell
     readonly Button refresh = UI.Btn("Reîncarcă", () => { }, false);
     readonly Button backup = UI.Btn("Backup", () => { }, false);
     readonly DockPanel field;
-    readonly StackPanel list = UI.List();
+    readonly StackPanel list = UI.Stack();
     readonly TextBlock note = Note("");
     /// <summary>
     /// Incremented by each load so that a slower, older response can tell it is stale.
@@ -146,9 +146,9 @@ sealed class AccountsWindow : Shell
         Width = 600; Height = 800; MinWidth = 510; MinHeight = 480;
         SetPage(UI.Page(UI.Stack(
             UI.T("Administrare", 36, true),
-            UI.Padding(UI.Row(users, issues, refresh, backup), 0, 14, 0, 12),
-            UI.Padding(field, 0, 0, 0, 12),
-            UI.Padding(note, 0, 0, 0, 12),
+            UI.Margin(UI.Row(users, issues, refresh, backup), 0, 14, 0, 12),
+            UI.Margin(field, 0, 0, 0, 12),
+            UI.Margin(note, 0, 0, 0, 12),
             UI.Field(UI.Scroll(list)))));
         // Each tab sets the mode before loading; the calls are fire-and-forget and rely on Safe
         // for their errors.
