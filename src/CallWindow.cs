@@ -222,7 +222,7 @@ public sealed class CallWindow : Shell {
                             var local = value.GetProperty("localId").GetInt32();
                             // In group calls, the media id joins the page's two numbers: localId 3
                             // and remote 7 give "3:audio-live:7".
-                            await api.Call("call-media", Id, local + ":audio-live:" + remote, Keys.LocalMedia(local, "audio-live", remote));
+                            await api.Call("call-media", Id, local + ":audio-live:" + remote, MediaId.Number(local, "audio-live", remote));
                             bool media = value.GetProperty("media").GetBoolean();
                             status.Text = group.Room + " • " + (media ? "Conectat" : "Audio");
                         }
@@ -247,6 +247,6 @@ public sealed class CallWindow : Shell {
 /// bits and the remote id in the low ones, so 3 and 7 give 3 * 2^32 + 7. Every media id of a call
 /// has the same kind, so kind does not change the number.
 /// </summary>
-static class Keys {
-    internal static long LocalMedia(int local, string kind, int remote) => ((long)local << 32) | (uint)remote;
+static class MediaId {
+    internal static long Number(int local, string kind, int remote) => ((long)local << 32) | (uint)remote;
 }
