@@ -25,9 +25,9 @@ sealed class GoogleDesktop
         // Files over 64 KiB are rejected before anything is parsed.
         if(new FileInfo(path).Length > 65536) throw new InvalidDataException();
         using var doc = JsonDocument.Parse(File.ReadAllBytes(path));
-        var x = doc.RootElement.GetProperty("installed");
-        var id = x.GetProperty("client_id").GetString();
-        var secret = x.GetProperty("client_secret").GetString();
+        var installed = doc.RootElement.GetProperty("installed");
+        var id = installed.GetProperty("client_id").GetString();
+        var secret = installed.GetProperty("client_secret").GetString();
         // The anchors make the whole id match, so a prefix with a trailing newline or extra text
         // fails, as does a blank secret.
         if(!Regex.IsMatch(id, @"\A[a-zA-Z0-9_-]+\.apps\.googleusercontent\.com\z") || string.IsNullOrWhiteSpace(secret))
@@ -44,8 +44,8 @@ sealed class GoogleDesktop
         using var http = new HttpClient(handler ?? new HttpClientHandler{AllowAutoRedirect=false}) {
             Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 4000000 };
         using var form = new FormUrlEncodedContent(new Dictionary<string,string> {
-            ["client_id"]=id, ["client_secret"]=secret, ["code"]=grant.Item1,
-            ["code_verifier"]=grant.Item2, ["redirect_uri"]=grant.Item4, ["grant_type"]="authorization_code" });
+            ["client_id"]=id, ["client_secret"]=secret, ["code"]=grant.Code,
+            ["code_verifier"]=grant.Verifier, ["redirect_uri"]=grant.Callback, ["grant_type"]="authorization_code" });
         using(var response = await http.PostAsync("https://oauth2.googleapis.com/token", form, cancel)) {
             if(!response.IsSuccessStatusCode)
                 throw new Exception("Google a refuzat autorizarea. Verifică fișierul OAuth Desktop și reîncearcă.");
