@@ -12,7 +12,7 @@ public record ContactGroup(
     string Title);
 
 /// <summary>
-/// 联系人一行的不可变快照，不实现 INotifyPropertyChanged。
+/// An immutable snapshot of one contact row; it does not implement INotifyPropertyChanged.
 /// </summary>
 public record Contact(
     string Id,
@@ -32,7 +32,7 @@ public record Contact(
     string Alias = "",
     PeerFlags Flags = PeerFlags.None)
 {
-    /// <summary>优先显示昵称，其次别名，最后是 Id。</summary>
+    /// <summary>Shows the nickname first, then the alias, and last the Id.</summary>
     public string Display => string.IsNullOrEmpty(Nickname)
         ? (string.IsNullOrEmpty(Alias) ? Id : Alias)
         : Nickname;
