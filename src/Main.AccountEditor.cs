@@ -27,13 +27,13 @@ partial class Main
    about,count,UI.Margin(UI.T("Ce informații sunt trimise serverului",13,true,null),0,14,0,0));
   // Adds a checkbox under the sharing heading in call order and returns it, so its state can be
   // read on save.
-  CheckBox Pair(string key,string text,bool yes)
-  {var input=new CheckBox{Name=key,Content=text,IsChecked=yes,Margin=new Thickness(1,5,0,5)};
-   panel.Children.Add(input);return input;}
-  var real=Pair("isReal","Numele",current.ShareName);
-  var nick=Pair("isNick","Pseudonimul",current.ShareAlias);
-  var bio=Pair("isBio","Descrierea",current.ShareAbout);
-  var photo=Pair("isPhoto","Poza principală",current.SharePhoto);
+  CheckBox Check(string key,string text,bool value)
+  {var box=new CheckBox{Name=key,Content=text,IsChecked=value,Margin=new Thickness(1,5,0,5)};
+   panel.Children.Add(box);return box;}
+  var real=Check("isReal","Numele",current.ShareName);
+  var nick=Check("isNick","Pseudonimul",current.ShareAlias);
+  var bio=Check("isBio","Descrierea",current.ShareAbout);
+  var photo=Check("isPhoto","Poza principală",current.SharePhoto);
   var note=UI.T("Serverul actualizează identitatea, nu mesajele E2EE.",13,false,"#6A657D");note.TextWrapping=TextWrapping.Wrap;
   panel.Children.Add(UI.Margin(note,1,10,0,6));
   var save=new Button{Content="Salvează"};

@@ -1,7 +1,7 @@
 /*
  * Account dialog handlers for the main window: turning two-step verification on or off, confirming
- * an email address, building menu entries and choosing group-call members. Activate and
- * VerifyConfirm await Api.Factor and then check that the dialog is still visible before touching
+ * an email address, building menu entries and choosing group-call members. ToggleTwoStep and
+ * RequestMailCode await Api.Factor and then check that the dialog is still visible before touching
  * it, since the user may close it during the wait. Each step replaces the previous screen by
  * clearing the body panel and adding a new stack. Group calls use the dialing flag so another call
  * cannot start while one is being placed.
@@ -22,7 +22,7 @@ public partial class Main : Shell
     /// enrolment runs in two steps: "begin" returns a secret to show, then "confirm" checks the app
     /// code and returns the backup code.
     /// </summary>
-    async Task Activate(bool otpOn, TextBox otp, PasswordBox password, Shell d, Panel body, Func<Func<Task>, Task> run)
+    async Task ToggleTwoStep(bool otpOn, TextBox otp, PasswordBox password, Shell d, Panel body, Func<Func<Task>, Task> run)
     {
         if (otpOn)
         {
@@ -39,10 +39,10 @@ public partial class Main : Shell
         if (!d.IsVisible) return;
         // The password is only needed for "begin"; the confirm request sends an empty one.
         password.Clear();
-        using var gen = new QRCoder.QRCodeGenerator();
+        using var generator = new QRCoder.QRCodeGenerator();
         // Standard TOTP URI that authenticator apps read: SHA1, 6 digits, 30-second period, with
         // the account name escaped.
-        using var data = gen.CreateQrCode("otpauth://totp/Valraren:" + Uri.EscapeDataString(Api.Me!) + "?secret=" + secret + "&issuer=Valraren&algorithm=SHA1&digits=6&period=30", QRCoder.QRCodeGenerator.ECCLevel.M);
+        using var data = generator.CreateQrCode("otpauth://totp/Valraren:" + Uri.EscapeDataString(Api.Me!) + "?secret=" + secret + "&issuer=Valraren&algorithm=SHA1&digits=6&period=30", QRCoder.QRCodeGenerator.ECCLevel.M);
         using var qr = new QRCoder.PngByteQRCode(data);
         var image = new Image { Source = Client.ImageData(qr.GetGraphic(6, true), 330), Width = 205, Height = 205 };
         var key = new TextBox { IsReadOnly = true, Text = secret, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 13 };
@@ -63,8 +63,8 @@ public partial class Main : Shell
             // even if confirm throws.
             activate.IsEnabled = false;
             try {
-                var j = await Api.Factor("confirm", otp.Text.Trim(), "");
-                var rescue = j.GetProperty("rescue").GetString()!;
+                var confirmed = await Api.Factor("confirm", otp.Text.Trim(), "");
+                var rescue = confirmed.GetProperty("rescue").GetString()!;
                 if (!d.IsVisible) return;
                 var box = new TextBox { IsReadOnly = true, Text = rescue, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 13 };
                 body.Children.Clear();
@@ -83,7 +83,7 @@ public partial class Main : Shell
     /// Sends the new address with the current password, then shows the code-entry screen using the
     /// verify box and confirm button supplied by the caller.
     /// </summary>
-    async Task VerifyConfirm(TextBox email, PasswordBox password, Shell d, Panel body, TextBox verify, Button mailConfirm)
+    async Task RequestMailCode(TextBox email, PasswordBox password, Shell d, Panel body, TextBox verify, Button mailConfirm)
     {
         await Api.Factor("email", email.Text.Trim(), password.Password);
         if (!d.IsVisible) return;

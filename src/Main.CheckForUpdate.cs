@@ -36,8 +36,8 @@ if(!owner.IsVisible||closed||generation!=this.generation||ActiveCall!=null)retur
 if(version==null){if(!automatic)MessageBox.Show(owner,"Ai ultima versiune disponibilă.");return;}
 // The verifier reads the installer on the thread pool and returns a version, which must equal the
 // downloaded one. The using keeps the stream open until the method ends.
-using var input=File.OpenRead(Path.Combine(temp.FullName,"Valraren-Setup.exe"));var file=await Task.Run(()=>Release.Verify(input));
-if(file!=version||!owner.IsVisible||generation!=this.generation||ActiveCall!=null)return;
+using var input=File.OpenRead(Path.Combine(temp.FullName,"Valraren-Setup.exe"));var verified=await Task.Run(()=>Release.Verify(input));
+if(verified!=version||!owner.IsVisible||generation!=this.generation||ActiveCall!=null)return;
 var confirm=MessageBox.Show(owner,$"Versiunea {version} a fost descărcată și verificată.\nÎnchide celelalte instanțe și salvează ciornele. Închizi această sesiune și instalezi acum?","Actualizare Valraren!",MessageBoxButton.YesNo,MessageBoxImage.Information,MessageBoxResult.No);
 if(confirm!=MessageBoxResult.Yes||ActiveCall!=null||closed||generation!=this.generation)return;
 // The installer runs from the temp folder, by the path of the stream that was verified.

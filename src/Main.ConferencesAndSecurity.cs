@@ -69,11 +69,11 @@ public partial class Main:Shell {
 		// Repeats the enable rule, so a click that arrives after the state has changed does
 		// nothing. The button is disabled while the room is created, so a second click sends
 		// nothing more.
-		submit.Click+=(_,_)=>Guard(async()=>{var t=title.Text.Trim();if(t.Length==0||selected.Count==0||selected.Count>31)return;
-			submit.IsEnabled=false;var id=await Api.CreateRoom(t,selected);d.DialogResult=true;await RefreshRooms();
+		submit.Click+=(_,_)=>Guard(async()=>{var name=title.Text.Trim();if(name.Length==0||selected.Count==0||selected.Count>31)return;
+			submit.IsEnabled=false;var id=await Api.CreateRoom(name,selected);d.DialogResult=true;await RefreshRooms();
 			// Api.CreateRoom returns the new id. If that id is missing from the refreshed list, the user
 			// is told that some invitations failed.
-			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+t+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
+			if(!Data!.Rooms.Any(r=>r.Id==id))MessageBox.Show(this,"S-a creat „"+name+"”. Unele invitații nu au putut fi trimise.");else Open(id);});
 		var head=UI.Stack(UI.T("Numele conferinței",16),UI.Margin(title,0,7,0,15),UI.Margin(UI.T("Invită până la 31 de prieteni",13),0,0,0,8));
 		d.SetPage(UI.Margin(UI.Docked(UI.Scroll(list),(Dock.Top,head),(Dock.Bottom,UI.Margin(submit,0,12,0,0))),20,18,20,18));
 		d.Loaded+=(_,_)=>title.Focus();if(d.ShowDialog()==true)Guard(async()=>{if(!await ReloadConferences())MessageBox.Show(this,"Prietenii nu s-au putut încărca.");});}
@@ -96,7 +96,7 @@ public partial class Main:Shell {
 			foreach(var c in invitable)Row(c.Id,"Prieten","room-invite","Invită");}
 		// Members must confirm leaving. The owner's button closes the conference for everyone
 		// without asking.
-		var leave=UI.Btn(owner?"Închide conferința pentru toți":"Părăsește conferința",()=>Guard(async()=>{if(!owner){var a=MessageBox.Show(this,"Nu vei mai putea prelua conferința aceleiași invitații. Continui?","Confirmare",MessageBoxButton.YesNo);if(a!=MessageBoxResult.Yes)return;}
+		var leave=UI.Btn(owner?"Închide conferința pentru toți":"Părăsește conferința",()=>Guard(async()=>{if(!owner){var answer=MessageBox.Show(this,"Nu vei mai putea prelua conferința aceleiași invitații. Continui?","Confirmare",MessageBoxButton.YesNo);if(answer!=MessageBoxResult.Yes)return;}
 			// Deleting local history removes this room's entry from the Peers of the identity
 			// matching the current account.
 			await Api.Call(owner?"room-close":"room-leave",id);if(MessageBox.Show(this,"Ștergi toată istoria locală a conferinței?","Istoric local",MessageBoxButton.YesNo)==MessageBoxResult.Yes)Pref.Identities.FirstOrDefault(i=>i.Id==Api.Me)?.Peers.Remove(id);
@@ -142,49 +142,49 @@ public partial class Main:Shell {
 	/// </summary>
 	string AskOtp(){return Ask("Verificare în doi pași","Codul de șase cifre din aplicație","",6);}
 	/// <summary>
-	/// Server security state (i) is fetched first. Every label and branch below reads this
+	/// Server security state (info) is fetched first. Every label and branch below reads this
 	/// snapshot, not live values.
 	/// </summary>
-	public void SecurityDialog(){Guard(async()=>{var i=await Api.Security();
+	public void SecurityDialog(){Guard(async()=>{var info=await Api.Security();
 		var d=Dialog("Securitatea contului",445,580);var password=new PasswordBox{MaxLength=128,Height=40};var otp=new TextBox{MaxLength=6};var err=UI.T("",13,false,"#A62747");err.TextWrapping=TextWrapping.Wrap;
-		var email=new TextBox{Text=i.Mail,MaxLength=254};var verify=new TextBox{MaxLength=8};
-		var toggle=UI.Btn(i.Otp?"Dezactivează verificarea":"Configurează verificarea",()=>{},true);
+		var email=new TextBox{Text=info.Mail,MaxLength=254};var verify=new TextBox{MaxLength=8};
+		var toggle=UI.Btn(info.Otp?"Dezactivează verificarea":"Configurează verificarea",()=>{},true);
 		var mailSend=UI.Btn("Trimite codul de confirmare",()=>{},false);
 		// This local busy only blocks closing the dialog while a recovery code is being generated.
 		var mailConfirm=UI.Btn("Confirmă adresa",()=>{},true);bool busy=false;
-		var body=UI.Stack(UI.T("Verificare în doi pași",19,true),UI.Margin(Note(i.Otp?"Activă. Pentru dezactivare confirmă parola și un cod nou.":"La conectarea cu parola vei introduce și un cod temporar din aplicația de autentificare."),0,7,0,13),UI.T("Parola actuală",13,true),UI.Margin(password,0,6,0,10));
+		var body=UI.Stack(UI.T("Verificare în doi pași",19,true),UI.Margin(Note(info.Otp?"Activă. Pentru dezactivare confirmă parola și un cod nou.":"La conectarea cu parola vei introduce și un cod temporar din aplicația de autentificare."),0,7,0,13),UI.T("Parola actuală",13,true),UI.Margin(password,0,6,0,10));
 		// The code field is shown only when verification is already on. Turning it on asks for the
-		// code in Activate's key screen.
-		if(i.Otp){body.Children.Add(UI.T("Cod din aplicație",13,true));body.Children.Add(UI.Margin(otp,0,6,0,8));}body.Children.Add(toggle);
+		// code in ToggleTwoStep's key screen.
+		if(info.Otp){body.Children.Add(UI.T("Cod din aplicație",13,true));body.Children.Add(UI.Margin(otp,0,6,0,8));}body.Children.Add(toggle);
 		body.Children.Add(UI.Margin(UI.T("Recuperare prin e-mail",17,true),0,20,0,7));
 		// E-mail recovery controls appear only when the server reports SMTP configured.
-		if(i.Smtp){body.Children.Add(Note(i.Mail==""?"Adaugă o adresă și confirmă parola de mai sus.":"Adresă confirmată • "+i.Mail));body.Children.Add(UI.Margin(email,0,8,0,6));body.Children.Add(mailSend);
+		if(info.Smtp){body.Children.Add(Note(info.Mail==""?"Adaugă o adresă și confirmă parola de mai sus.":"Adresă confirmată • "+info.Mail));body.Children.Add(UI.Margin(email,0,8,0,6));body.Children.Add(mailSend);
 			// The mailed code is typed here with the password above.
 			body.Children.Add(UI.Margin(UI.T("Codul primit prin e-mail",13,true),0,12,0,6));body.Children.Add(verify);body.Children.Add(UI.Margin(mailConfirm,0,8,0,0));}
 		else body.Children.Add(Note("Acest server nu are serviciul de e-mail configurat. Folosește Cod de recuperare din meniul Cont."));
 		body.Children.Add(UI.Margin(UI.T("Cod de recuperare",17,true),0,20,0,7));
 		// The form is disabled during the request and re-enabled only on failure, where the error
 		// is shown inline.
-		var create=UI.Btn(i.Codes>0?"Generează un cod nou":"Generează cod de recuperare",async()=>{err.Text="";busy=true;body.IsEnabled=false;
+		var create=UI.Btn(info.Codes>0?"Generează un cod nou":"Generează cod de recuperare",async()=>{err.Text="";busy=true;body.IsEnabled=false;
 			try{string code=await Api.Recovery(password.Password,otp.Text);busy=false;RecoveryCodeWindow(code);}
 			catch(Exception ex){busy=false;body.IsEnabled=true;err.Text=ex.Message;}});
 		// Three wordings, for 0 codes, exactly 1 code and more than 1.
-		body.Children.Add(Note(i.Codes==0?"Nu ai niciun cod de recuperare activ. Codul apare o singură dată; nu îl transmite altei persoane.":(i.Codes==1?"Există 1 cod activ. El este reutilizabil; generează unul nou dacă ai bănuieli de scurgere.":$"Există {i.Codes} coduri active. Oricare deschide lanțul de recuperare; generează unul nou dacă ai bănuieli de scurgere.")));
+		body.Children.Add(Note(info.Codes==0?"Nu ai niciun cod de recuperare activ. Codul apare o singură dată; nu îl transmite altei persoane.":(info.Codes==1?"Există 1 cod activ. El este reutilizabil; generează unul nou dacă ai bănuieli de scurgere.":$"Există {info.Codes} coduri active. Oricare deschide lanțul de recuperare; generează unul nou dacă ai bănuieli de scurgere.")));
 		body.Children.Add(UI.Margin(create,0,10,0,0));body.Children.Add(err);
 		// Closing is cancelled while a recovery code request is running.
 		d.SetPage(UI.Docked(UI.Scroll(body)));d.Closing+=(_,e)=>{if(busy)e.Cancel=true;};
 		// Addresses shorter than 3 characters just refocus the field. Otherwise the dialog closes,
-		// Api.Cts is armed to cancel after 60 seconds, and the result depends on r.Sent being
+		// Api.Cts is armed to cancel after 60 seconds, and the result depends on reply.Sent being
 		// greater than 0.
-		mailSend.Click+=(_,_)=>{if(email.Text.Trim().Length<3)email.Focus();else{string address=email.Text;d.DialogResult=password.Password!="";Api.Cts.CancelAfter(60000);Guard(async()=>{try{var r=await Api.Check("check-mail",address,0);MessageBox.Show(this,r.Sent>0?"Codul a fost trimis. Accesul pentru învechirea contului a fost programat pentru peste șase luni.":"Trimisul configurat a refuzat mesajul. Codul nu a fost emis.","Confirmare");}catch{MessageBox.Show(this,"Trimisul nu a răspuns. Verificați SMTP și rețeaua.");}});}};
-		// Activate takes the password, then shows the key and asks for the code; turning off sends the
+		mailSend.Click+=(_,_)=>{if(email.Text.Trim().Length<3)email.Focus();else{string address=email.Text;d.DialogResult=password.Password!="";Api.Cts.CancelAfter(60000);Guard(async()=>{try{var reply=await Api.Check("check-mail",address,0);MessageBox.Show(this,reply.Sent>0?"Codul a fost trimis. Accesul pentru învechirea contului a fost programat pentru peste șase luni.":"Trimisul configurat a refuzat mesajul. Codul nu a fost emis.","Confirmare");}catch{MessageBox.Show(this,"Trimisul nu a răspuns. Verificați SMTP și rețeaua.");}});}};
+		// ToggleTwoStep takes the password, then shows the key and asks for the code; turning off sends the
 		// code and password. A refused step is reported in the dialog.
-		toggle.Click+=(_,_)=>RunInDialog(d,()=>Activate(i.Otp,otp,password,d,body,w=>{RunInDialog(d,w);return Task.CompletedTask;}));
+		toggle.Click+=(_,_)=>RunInDialog(d,()=>ToggleTwoStep(info.Otp,otp,password,d,body,work=>{RunInDialog(d,work);return Task.CompletedTask;}));
 		// Needs a verification code, the password, and a six-character code when verification is
 		// active.
-		mailConfirm.Click+=(_,_)=>{if(verify.Text.Trim()=="")verify.Focus();else if(password.Password==""||(i.Otp&&otp.Text.Trim().Length!=6)){err.Text="Pentru schimbarea adresei introdu parola actuală și codul din aplicație.";return;}else{err.Text="";d.DialogResult=false;
-			// Success is judged by the returned address differing from the snapshot's i.Mail.
-			Guard(async()=>{var r=await Api.Call("verify-mail","",otp.Text,verify.Text);if(r.Mail==i.Mail)MessageBox.Show(this,"Codul nu este corect.");else MessageBox.Show(this,"Adresa e-mail a fost confirmată.","Confirmare");await RefreshSecurity();});}};
+		mailConfirm.Click+=(_,_)=>{if(verify.Text.Trim()=="")verify.Focus();else if(password.Password==""||(info.Otp&&otp.Text.Trim().Length!=6)){err.Text="Pentru schimbarea adresei introdu parola actuală și codul din aplicație.";return;}else{err.Text="";d.DialogResult=false;
+			// Success is judged by the returned address differing from the snapshot's info.Mail.
+			Guard(async()=>{var reply=await Api.Call("verify-mail","",otp.Text,verify.Text);if(reply.Mail==info.Mail)MessageBox.Show(this,"Codul nu este corect.");else MessageBox.Show(this,"Adresa e-mail a fost confirmată.","Confirmare");await RefreshSecurity();});}};
 		// The password is cleared after the dialog closes, whatever the outcome.
 		d.ShowDialog();password.Clear();});}
 	/// <summary>
@@ -195,8 +195,8 @@ public partial class Main:Shell {
 	public void OpenSudoku(string peer){
 		// Drafts are keyed by server address, account and peer, so each pair keeps its own board
 		// across openings.
-		string key=Pref.Address+"|"+Api.Me+"|"+peer;if(!boards.TryGetValue(key,out var d))boards[key]=d=new SudokuDraft();
-		new SudokuWindow(Pref,Api,peer,d){Owner=ChatWindow??(Window)this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog();}
+		string key=Pref.Address+"|"+Api.Me+"|"+peer;if(!boards.TryGetValue(key,out var draft))boards[key]=draft=new SudokuDraft();
+		new SudokuWindow(Pref,Api,peer,draft){Owner=ChatWindow??(Window)this,WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog();}
 	/// <summary>
 	/// Set while ReconnectLocal signs in again, so a second reconnect cannot start meanwhile.
 	/// </summary>
@@ -216,14 +216,14 @@ public partial class Main:Shell {
 		d.Loaded+=(_,_)=>pass.Focus();if(d.ShowDialog()!=true){if(connection.Text=="Server local oprit"){expired=false;timer.Start();}return;}
 		// The reconnect button stays disabled and reconnecting blocks re-entry until the finally
 		// block. That block disposes fresh unless it has become Api, and clears the password.
-		reconnecting=true;reconnect.IsEnabled=false;int gen=generation;var fresh=new Client();var o=new Options{Id=Api.Me,Address=Pref.Address};
-		try{await fresh.Login(o,pass.Password,false,auto.IsChecked==true,false,"",null,AskOtp);
+		reconnecting=true;reconnect.IsEnabled=false;int gen=generation;var fresh=new Client();var options=new Options{Id=Api.Me,Address=Pref.Address};
+		try{await fresh.Login(options,pass.Password,false,auto.IsChecked==true,false,"",null,AskOtp);
 			// A close or generation change during login abandons the result.
 			if(closed||generation!=gen)return;
 			socialPanel?.partyWindow?.Close();
 			// Data is cleared so that Refresh reloads everything for the new client. The new
 			// ticket is saved even when it is empty.
-			Api.Dispose();Api=fresh;Pref.Ticket=o.Ticket;Save();expired=false;Data=null;
+			Api.Dispose();Api=fresh;Pref.Ticket=options.Ticket;Save();expired=false;Data=null;
 			timer.Interval=TimeSpan.FromSeconds(1);timer.Start();await Refresh();ChatWindow?.Rebuild();
 		}finally{if(!ReferenceEquals(Api,fresh))fresh.Dispose();pass.Clear();reconnecting=false;reconnect.IsEnabled=true;}}
 }

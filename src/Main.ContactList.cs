@@ -101,7 +101,7 @@ public partial class Main : Shell
       int unread = unreadCount(c);
       // Precedence: incoming invite, outgoing invite, typing, then status (or "Offline") in
       // contacts mode, or the last message text in recent mode.
-      string Message() => c.State switch
+      string Subtitle() => c.State switch
       {
         "in" => "Te invită în lista de prieteni", "out" => "Invitație trimisă",
         _ when c.Writing => "scrie…",
@@ -109,7 +109,7 @@ public partial class Main : Shell
         _ => last.GetValueOrDefault(c.Id)?.DisplayText ?? ""
       };
       // Multi-line messages are flattened so the subtitle stays on one line.
-      var sub = UI.T(Message().ReplaceLineEndings(" "), 13, color: "#746F83");
+      var sub = UI.T(Subtitle().ReplaceLineEndings(" "), 13, color: "#746F83");
       var avatar = UI.Avatar(Api, c.Id, c.Face, 43, UI.Dot(c.Online, c.Status));
       var name = UI.T(c.Display, 15, true);
       // The star is a separate Run, so only it gets the amber colour and the name keeps its own.
@@ -454,10 +454,10 @@ public partial class Main : Shell
     var buttons = UI.Row(begin, UI.Margin(clear, 6, 0, 0, 0));
     buttons.HorizontalAlignment = HorizontalAlignment.Center;
     if (draw) { layout.Children.Add(ink); buttons.Children.Add(UI.Btn("Salvează",
-      () => { var b = new RenderTargetBitmap((int)paper.Width, (int)paper.Height, 96, 96,
-        PixelFormats.Pbgra32); b.Render(paper);
-        var d = new SaveFileDialog { FileName = "Piesa valraren", Filter = "PNG|*.png" };
-        if (d.ShowDialog(dialog) == true) { var e = new PngBitmapEncoder(); e.Frames.Add(BitmapFrame.Create(b)); using var file = File.Create(d.FileName); e.Save(file); } })); }
+      () => { var bitmap = new RenderTargetBitmap((int)paper.Width, (int)paper.Height, 96, 96,
+        PixelFormats.Pbgra32); bitmap.Render(paper);
+        var picker = new SaveFileDialog { FileName = "Piesa valraren", Filter = "PNG|*.png" };
+        if (picker.ShowDialog(dialog) == true) { var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using var file = File.Create(picker.FileName); encoder.Save(file); } })); }
     System.Windows.UIElement canvas = draw ? new Viewbox { Child = paper } : board;
     dialog.SetPage(UI.Margin(UI.Docked(canvas, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
 
@@ -693,10 +693,10 @@ public partial class Main : Shell
     var source = Client.ImageData(await File.ReadAllBytesAsync(picker.FileName), 512);
     // Crops the centered square. Example: 600×400 gives side 400 at offset (100, 0), then scales
     // it to 128×128.
-    int sizePixel = Math.Min(source.PixelWidth, source.PixelHeight);
-    var cropped = new CroppedBitmap(source, new((source.PixelWidth - sizePixel) / 2,
-      (source.PixelHeight - sizePixel) / 2, sizePixel, sizePixel));
-    var preview = new TransformedBitmap(cropped, new ScaleTransform(128.0 / sizePixel, 128.0 / sizePixel));
+    int side = Math.Min(source.PixelWidth, source.PixelHeight);
+    var cropped = new CroppedBitmap(source, new((source.PixelWidth - side) / 2,
+      (source.PixelHeight - side) / 2, side, side));
+    var preview = new TransformedBitmap(cropped, new ScaleTransform(128.0 / side, 128.0 / side));
     // The JPEG is encoded before the preview is shown, so the bytes uploaded match what the user
     // sees.
     var encoder = new JpegBitmapEncoder { QualityLevel = 83 };

@@ -152,14 +152,14 @@ public partial class Main : Shell
         submit.IsDefault = true;
         Button toggle = UI.Btn("Creează un cont", () => { });
         UI.Style(toggle, Control.ForegroundProperty, "Link");
-        TextBlock help = UI.T("Parolă", 13, true);
+        TextBlock passwordLabel = UI.T("Parolă", 13, true);
         // One form serves both sign-in and registration; the register flag picks the labels here
         // and the access mode sent on submit.
         toggle.Click += (_, _) =>
         {
             register = !register;
             title.Text = register ? "Hai să înceapă conversația" : "Bine ai revenit";
-            help.Text = register ? "Alege un ID Valraren! și o parolă" : "Parolă";
+            passwordLabel.Text = register ? "Alege un ID Valraren! și o parolă" : "Parolă";
             toggle.Content = register ? "Am deja un cont" : "Creează un cont";
             submit.Content = register ? "Creează contul" : "Conectare";
             error.Text = "";
@@ -181,7 +181,7 @@ public partial class Main : Shell
         presence.FontSize = 13;
         Border card = UI.Card(UI.Margin(UI.Stack(title,
             UI.Margin(UI.T("ID Valraren!", 13, true), 0, 16, 0, 6), id,
-            UI.Margin(UI.Docked(help, (Dock.Right, forgot)), 0, 9, 0, 5),
+            UI.Margin(UI.Docked(passwordLabel, (Dock.Right, forgot)), 0, 9, 0, 5),
             pass, UI.Margin(presence, 0, 12, 0, 0),
             UI.Margin(auto, 0, 15, 0, 6), error, UI.Margin(submit, 0, 11, 0, 6), toggle), 23, 21, 23, 14), 23);
         TextBlock build = UI.T("Valraren! pentru Windows" + "    ·    " + Release.Current, 12, false, "#706A80");
@@ -191,7 +191,7 @@ public partial class Main : Shell
         UI.Style(serverChoice, Control.ForegroundProperty, "Link");
         // Counts picker openings; a dialog result is used only if no later click or unload has
         // bumped the counter meanwhile.
-        int serverVersion = 0;
+        int pickerOpenings = 0;
         void UpdateServerChoice()
         {
             serverChoice.Content = "Server  " + Client.ServerName(Client.Server) + "  ▾";
@@ -199,9 +199,9 @@ public partial class Main : Shell
         UpdateServerChoice();
         serverChoice.Click += (_, _) =>
         {
-            int attempt = ++serverVersion;
+            int attempt = ++pickerOpenings;
             string[]? url = ServerPicker();
-            if (attempt != serverVersion || url == null)
+            if (attempt != pickerOpenings || url == null)
             {
                 return;
             }
@@ -240,7 +240,7 @@ public partial class Main : Shell
             Close();
         };
         // Unloading the picker invalidates any dialog still open, so its result is ignored.
-        serverChoice.Unloaded += (_, _) => serverVersion++;
+        serverChoice.Unloaded += (_, _) => pickerOpenings++;
         StackPanel panel = UI.Margin(UI.Stack(card,
             UI.Margin(serverChoice, 0, 5, 0, 0), UI.Margin(build, 0, 3, 0, 12)), 19, -22, 19, 0);
         panel.MaxWidth = 422;
@@ -259,7 +259,7 @@ public partial class Main : Shell
             busy = true;
             id.IsEnabled = pass.IsEnabled = submit.IsEnabled = toggle.IsEnabled = false;
             error.Text = "";
-            HttpResponseMessage? sent = null;
+            HttpResponseMessage? response = null;
             try
             {
                 // Each attempt starts from a fresh Client so no state from a failed attempt or an
@@ -269,12 +269,12 @@ public partial class Main : Shell
                 string device = Pref.Device;
                 // The last argument asks for a partial session when automatic reconnect is checked
                 // and a plain login otherwise.
-                sent = await Api.Access(register ? "register" : "login", id.Text, pass.Password, null, device, auto.IsChecked == true ? "partial" : "login");
+                response = await Api.Access(register ? "register" : "login", id.Text, pass.Password, null, device, auto.IsChecked == true ? "partial" : "login");
                 // An account with two-step verification is asked for the authenticator's code once.
-                if (sent.StatusCode == System.Net.HttpStatusCode.PreconditionRequired && AskOtp()?.Trim() is { Length: > 0 } code)
-                    sent = await Api.Access("login", id.Text, pass.Password, code, device, auto.IsChecked == true ? "partial" : "login");
-                string raw = await sent.Content.ReadAsStringAsync();
-                if (!sent.IsSuccessStatusCode)
+                if (response.StatusCode == System.Net.HttpStatusCode.PreconditionRequired && AskOtp()?.Trim() is { Length: > 0 } code)
+                    response = await Api.Access("login", id.Text, pass.Password, code, device, auto.IsChecked == true ? "partial" : "login");
+                string raw = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode)
                 {
                     using JsonDocument doc = JsonSignature.ReadTrusted(raw);
                     error.Text = Client.Value(doc, "error");
@@ -309,8 +309,8 @@ public partial class Main : Shell
             {
                 // A server Date header more than 15 minutes from local UTC points to a wrong PC
                 // clock; e.g. a header 20 minutes ahead gives 20 and selects the clock message.
-                // When Access itself threw, sent is null and this check is false.
-                bool clock = sent?.Headers.Date is { } date && Math.Abs((date - DateTimeOffset.UtcNow).TotalMinutes) > 15;
+                // When Access itself threw, response is null and this check is false.
+                bool clock = response?.Headers.Date is { } date && Math.Abs((date - DateTimeOffset.UtcNow).TotalMinutes) > 15;
                 // Security exceptions show their own message, signature or JSON failures a generic
                 // unsafe-response message, and anything else the network message.
                 error.Text = clock
@@ -493,7 +493,7 @@ public partial class Main : Shell
         StartBackground();
         // Captured before the first refresh so a later Home or window close during the awaits
         // below stops this call from showing its view.
-        int session = generation;
+        int gen = generation;
         // Refresh returns at once while busy is set or no user is signed in.
         await Refresh();
         if (logoAwake && Pref.Motion)
@@ -502,7 +502,7 @@ public partial class Main : Shell
             // enabled.
             await Task.Delay(480);
         }
-        if (closed || session != generation)
+        if (closed || gen != generation)
         {
             return;
         }
@@ -585,8 +585,8 @@ public partial class Main : Shell
                 }
                 changed |= updates.Count > 0;
                 // Own photo is refetched on the first batch or when the face or photo changed.
-                bool profile = first || Data!.Face != batch.Face || Data.Photo != batch.Photo;
-                if (profile)
+                bool avatarChanged = first || Data!.Face != batch.Face || Data.Photo != batch.Photo;
+                if (avatarChanged)
                 {
                     await Api.Photo(Api.Me, batch.Photo);
                 }
@@ -603,7 +603,7 @@ public partial class Main : Shell
                 {
                     return;
                 }
-                if (profile)
+                if (avatarChanged)
                 {
                     self.Content = UI.Avatar(Api, Api.Me, batch.Face, 55, UI.Dot(true, batch.Status));
                 }
@@ -611,11 +611,11 @@ public partial class Main : Shell
                 {
                     self.Content = UI.Avatar(Api, Api.Me, batch.Face, 55, UI.Dot(true, batch.Status));
                 }
-                int ghostCount = batch.Contacts.Count(f => f.CanSeeMe);
+                int exceptionCount = batch.Contacts.Count(f => f.CanSeeMe);
                 // An invisible status shows how many contacts can still see the user: 0 gives
                 // "Invizibil pentru toți", 1 one exception, 3 gives "Invizibil • 3 excepții".
                 status.Text = batch.Status == "Invizibil"
-                    ? ghostCount switch { 0 => "Invizibil pentru toți", 1 => "Invizibil • o excepție", _ => $"Invizibil • {ghostCount} excepții" }
+                    ? exceptionCount switch { 0 => "Invizibil pentru toți", 1 => "Invizibil • o excepție", _ => $"Invizibil • {exceptionCount} excepții" }
                     : batch.Status;
                 status.TextTrimming = TextTrimming.CharacterEllipsis;
                 status.ToolTip = status.Text;
@@ -623,7 +623,7 @@ public partial class Main : Shell
                 // batch.
                 Data = batch;
                 SetLogo(batch.Status != "Invizibil", true);
-                if (first | profile | changed)
+                if (first | avatarChanged | changed)
                 {
                     socialPanel?.RefreshStories();
                 }

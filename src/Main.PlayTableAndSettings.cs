@@ -36,9 +36,9 @@ public partial class Main : Shell
         bool draw = kind == "draw";
         var d = new Shell(Pref, $"{Activities[kind]} • {peer}", 620, 600, 430, 440) { Owner = ChatWindow ?? (Window)this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var ink = UI.Row(); ink.HorizontalAlignment = HorizontalAlignment.Center;
-        var t = new PlayTable
+        var table = new PlayTable
         {
-            main = this, d = d, peer = peer, kind = kind, draw = draw, note = UI.T("Conectare…", 15, true), colors = ink.Children,
+            main = this, d = d, peer = peer, kind = kind, draw = draw, note = UI.T("Conectare…", 15, true), swatches = ink.Children,
             paper = new Canvas { Width = 800, Height = 560, Background = Brushes.White, ClipToBounds = true }, board = new UniformGrid { Columns = kind == "xo" ? 3 : 7 },
             timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(draw ? 550 : 850) }
         };
@@ -46,20 +46,20 @@ public partial class Main : Shell
         string[] colors = { "#222437", "#CC2350", "#FA7816", "#E9AD1C", "#049365", "#176ECC", "#903ACB", "#FFFFFF" };
         for (int i = 0; i < colors.Length; i++)
         {
-            var swatch = UI.Btn(i == 0 ? "✓" : "", new ColorChoice { index = i, table = t }.Select);
+            var swatch = UI.Btn(i == 0 ? "✓" : "", new ColorChoice { index = i, table = table }.Select);
             swatch.Width = swatch.Height = 30; swatch.Padding = new(2); swatch.ToolTip = i == 7 ? "Radieră" : colors[i];
             swatch.Background = UI.Paint(colors[i]); swatch.Foreground = i == 7 ? Brushes.Black : Brushes.White;
             ink.Children.Add(UI.Margin(swatch, 3, 5, 3, 7));
         }
-        t.paper.MouseLeftButtonDown += t.PaperDown; t.paper.MouseMove += t.PaperMove; t.paper.MouseLeftButtonUp += t.PaperUp; t.paper.LostMouseCapture += t.PaperLost;
-        t.timer.Tick += t.Tick; d.Loaded += t.Opened; d.Closed += t.Closed;
-        var buttons = UI.Row(UI.Btn("Invită", t.Invite, true), UI.Margin(UI.Btn("Resetează", t.Reset), 6, 0, 0, 0));
-        if (draw) buttons.Children.Add(UI.Margin(UI.Btn("Salvează", t.Export), 6, 0, 0, 0));
+        table.paper.MouseLeftButtonDown += table.PaperDown; table.paper.MouseMove += table.PaperMove; table.paper.MouseLeftButtonUp += table.PaperUp; table.paper.LostMouseCapture += table.PaperLost;
+        table.timer.Tick += table.Tick; d.Loaded += table.Opened; d.Closed += table.Closed;
+        var buttons = UI.Row(UI.Btn("Invită", table.Invite, true), UI.Margin(UI.Btn("Resetează", table.Reset), 6, 0, 0, 0));
+        if (draw) buttons.Children.Add(UI.Margin(UI.Btn("Salvează", table.Export), 6, 0, 0, 0));
         buttons.HorizontalAlignment = HorizontalAlignment.Center;
-        var layout = UI.Stack(UI.T(Activities[kind] + "  ·  " + peer, 19, true), UI.Margin(t.note, 0, 6, 0, 10));
+        var layout = UI.Stack(UI.T(Activities[kind] + "  ·  " + peer, 19, true), UI.Margin(table.note, 0, 6, 0, 10));
         if (draw) layout.Children.Add(ink);
-        UIElement table = draw ? new Viewbox { Child = t.paper } : t.board;
-        d.SetPage(UI.Margin(UI.Docked(table, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
+        UIElement surface = draw ? new Viewbox { Child = table.paper } : table.board;
+        d.SetPage(UI.Margin(UI.Docked(surface, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
         d.ShowDialog();
     }
     sealed partial class PlayTable 
@@ -75,14 +75,14 @@ public partial class Main : Shell
         public Canvas paper;
         public UniformGrid board;
         public TextBlock note;
-        public UIElementCollection colors;
+        public UIElementCollection swatches;
         public System.Windows.Threading.DispatcherTimer timer;
         /// <summary>
-        /// Starts a line on the paper in the colour of swatch c; swatch 7, the eraser, draws wider.
+        /// Starts a line on the paper in the colour of the given swatch; swatch 7, the eraser, draws wider.
         /// </summary>
-        internal System.Windows.Shapes.Polyline StartLine(int c)
+        internal System.Windows.Shapes.Polyline StartLine(int swatch)
         {
-            var line = new System.Windows.Shapes.Polyline { Stroke = ((Control)colors[c]).Background, StrokeThickness = c == 7 ? 44 : 8, StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+            var line = new System.Windows.Shapes.Polyline { Stroke = ((Control)swatches[swatch]).Background, StrokeThickness = swatch == 7 ? 44 : 8, StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
             paper.Children.Add(line);
             return line;
         }
@@ -117,19 +117,19 @@ public partial class Main : Shell
                 current = result;
                 // Maps player n to a label, with the table owner as player 1. If the owner is me,
                 // n=1 gives (true)!=(true) = false, which yields "Tu", and n=2 yields the peer.
-                string turn(int n) => (result.Owner == main.Api.Me) != (n == 1) ? peer : "Tu";
+                string playerName(int n) => (result.Owner == main.Api.Me) != (n == 1) ? peer : "Tu";
                 if (draw)
                 {
                     // Each entry is [colour, x1, y1, x2, y2, …]. Lines are appended without
                     // clearing, scaled from the stored 1000×1000 space to the 800×560 paper, so
                     // (500,500) is drawn at (400,280).
-                    foreach (int[] v in result.Lines) { var l = StartLine(v[0]); for (int i = 1; i < v.Length; i += 2) l.Points.Add(new(v[i] * .8, v[i + 1] * .56)); received++; }
+                    foreach (int[] stroke in result.Lines) { var line = StartLine(stroke[0]); for (int i = 1; i < stroke.Length; i += 2) line.Points.Add(new(stroke[i] * .8, stroke[i + 1] * .56)); received++; }
                     note.Text = received == 0 ? "Desenează cu " + peer : received + " linii sincronizate";
                 }
                 else
                 {
-                    bool mine = turn(result.Turn) == "Tu";
-                    note.Text = result.Winner switch { "draw" => "Remiză", "1" or "2" => "A câștigat • " + turn(int.Parse(result.Winner)), _ => mine ? "E rândul tău" : "Mută " + peer };
+                    bool mine = playerName(result.Turn) == "Tu";
+                    note.Text = result.Winner switch { "draw" => "Remiză", "1" or "2" => "A câștigat • " + playerName(int.Parse(result.Winner)), _ => mine ? "E rândul tău" : "Mută " + peer };
                     for (int i = 0; i < result.Cells.Length; i++)
                     {
                         // Buttons are created once per cell and reused on later calls. The cell
@@ -142,14 +142,14 @@ public partial class Main : Shell
                             b.FontSize = kind == "xo" ? 46 : 23; b.Padding = new(1);
                             board.Children.Add(UI.Margin(b, 3, 3, 3, 3));
                         }
-                        var c = (Button)board.Children[i]; int value = result.Cells[i];
+                        var button = (Button)board.Children[i]; int value = result.Cells[i];
                         // In "xo" player 1 shows × and player 2 shows ○. Other kinds show ● and
                         // rely on the colour set below.
-                        c.Content = value == 0 ? "" : kind == "xo" ? value == 1 ? "×" : "○" : "●";
-                        c.Foreground = UI.TextColor(value == 1 ? "#C72252" : "#1263BF"); c.Background = UI.Tint;
+                        button.Content = value == 0 ? "" : kind == "xo" ? value == 1 ? "×" : "○" : "●";
+                        button.Foreground = UI.TextColor(value == 1 ? "#C72252" : "#1263BF"); button.Background = UI.Tint;
                         // Cells accept clicks only on my turn while there is no winner. In "four"
                         // any cell is clickable; in other kinds only empty ones are.
-                        c.IsHitTestVisible = c.Focusable = mine && result.Winner == "" && (kind == "four" || value == 0);
+                        button.IsHitTestVisible = button.Focusable = mine && result.Winner == "" && (kind == "four" || value == 0);
                     }
                 }
             }
@@ -247,7 +247,7 @@ public partial class Main : Shell
         /// Clears the mark on the old swatch before marking the new one. Index 7 shows × instead of
         /// ✓.
         /// </summary>
-        internal void Select() { ((ContentControl)table.colors[table.selected]).Content = ""; table.selected = index; ((ContentControl)table.colors[table.selected]).Content = index == 7 ? "×" : "✓"; }
+        internal void Select() { ((ContentControl)table.swatches[table.selected]).Content = ""; table.selected = index; ((ContentControl)table.swatches[table.selected]).Content = index == 7 ? "×" : "✓"; }
     }
     /// <summary>
     /// chosen and gradient are the working theme, written to preferences only by Save. An empty
@@ -258,7 +258,7 @@ public partial class Main : Shell
         public string chosen;
         public string gradient;
         public UniformGrid palette;
-        public List<(Button b, string c, string g)> themes;
+        public List<(Button Button, string Left, string Right)> themes;
         public Main main;
         public Shell d;
         public StackPanel content;
@@ -287,8 +287,8 @@ public partial class Main : Shell
         /// <summary>
         /// Bolds only the preset whose two colours both match the current ones.
         /// </summary>
-        internal void MarkTheme() { foreach (var t in themes) { t.b.Opacity = 1; t.b.FontWeight = t.c == chosen && t.g == gradient ? FontWeights.Bold : FontWeights.SemiBold; } }
-        internal void EditColors(object _, RoutedEventArgs _1)
+        internal void MarkTheme() { foreach (var t in themes) { t.Button.Opacity = 1; t.Button.FontWeight = t.Left == chosen && t.Right == gradient ? FontWeights.Bold : FontWeights.SemiBold; } }
+        internal void EditColors(object sender, RoutedEventArgs e)
     {
         // Valid edits preview the theme live. On cancel, chosen and gradient stay unchanged, and
         // the ApplyColor call at the end re-applies them, undoing the preview.
@@ -312,9 +312,9 @@ public partial class Main : Shell
         if (editor.ShowDialog() == true) { chosen = first.Text; gradient = second.Text; }
         ApplyColor(); MarkTheme();
     }
-        internal CheckBox Option(string text, bool value) { var a = new CheckBox { Content = text, IsChecked = value, Margin = new(0, 7, 0, 7) }; content.Children.Add(a); return a; }
-        internal void EnableEffects(object _, RoutedEventArgs _1) => effects.IsEnabled = true;
-        internal void DisableEffects(object _, RoutedEventArgs _1) => effects.IsEnabled = false;
+        internal CheckBox Option(string text, bool value) { var box = new CheckBox { Content = text, IsChecked = value, Margin = new(0, 7, 0, 7) }; content.Children.Add(box); return box; }
+        internal void EnableEffects(object sender, RoutedEventArgs e) => effects.IsEnabled = true;
+        internal void DisableEffects(object sender, RoutedEventArgs e) => effects.IsEnabled = false;
         /// <summary>
         /// path is captured by the closures. The returned function reads its current value when
         /// Save calls it, and an empty path means the default sound.
@@ -329,18 +329,18 @@ public partial class Main : Shell
             if (dialog.ShowDialog(d) != true) return;
             // LoadSound only validates the file and is disposed at once. path changes only if
             // loading succeeds.
-            try { using var exists = LoadSound(dialog.FileName); path = dialog.FileName; refresh(); }
+            try { using var reader = LoadSound(dialog.FileName); path = dialog.FileName; refresh(); }
             catch (Exception) { MessageBox.Show(d, "Alege un WAV PCM local de cel mult 5 MB."); }
         }, false);
-        var ear = UI.Symbol("\uE768", "Ascultă", () => main.PlaySound(path, buzz, true)); var revert = UI.Symbol("\uE777", "Revino la sunetul implicit", () => { path = ""; refresh(); });
-        content.Children.Add(UI.Margin(UI.Docked(UI.Stack(UI.T(title, 13, true), file), (System.Windows.Controls.Dock.Right, UI.Row(choose, ear, revert))), 0, 6, 0, 4));
+        var listen = UI.Symbol("\uE768", "Ascultă", () => main.PlaySound(path, buzz, true)); var revert = UI.Symbol("\uE777", "Revino la sunetul implicit", () => { path = ""; refresh(); });
+        content.Children.Add(UI.Margin(UI.Docked(UI.Stack(UI.T(title, 13, true), file), (System.Windows.Controls.Dock.Right, UI.Row(choose, listen, revert))), 0, 6, 0, 4));
         return () => path;
     }
         internal string IdleText() => minutes == 0 ? "Dezactivat  ▾" : minutes + " min  ▾";
         /// <summary>
         /// Choosing 0 disables the idle timeout.
         /// </summary>
-        internal void ChooseIdle(object _, RoutedEventArgs _1) => UI.Menu(idle, new[] { 0, 1, 5, 10, 15, 30, 60 }.Select(n => (n == 0 ? "Dezactivat" : n + " min", (Action)(() => { minutes = n; idle.Content = IdleText(); }))).ToArray());
+        internal void ChooseIdle(object sender, RoutedEventArgs e) => UI.Menu(idle, new[] { 0, 1, 5, 10, 15, 30, 60 }.Select(n => (n == 0 ? "Dezactivat" : n + " min", (Action)(() => { minutes = n; idle.Content = IdleText(); }))).ToArray());
         internal void UpdateFromFile() => main.UpdateFromFile(d);
         internal void CheckOnline() => main.CheckOnline(d, false);
         /// <summary>
@@ -351,10 +351,10 @@ public partial class Main : Shell
     {
         try
         {
-            string old = Client.Address(server.Text);
+            string address = Client.Address(server.Text);
             main.Pref.AutoUpdates = updates.IsChecked == true;
             // The stored Ticket is cleared only when the server address actually changes.
-            if (main.Pref.Address != old) { main.Pref.Address = old; main.Pref.Ticket = ""; }
+            if (main.Pref.Address != address) { main.Pref.Address = address; main.Pref.Ticket = ""; }
             main.Pref.Sound = sound.IsChecked == true; main.Pref.Motion = motion.IsChecked == true; main.Pref.ReadReceipts = read.IsChecked == true;
             main.Pref.Typing = writing.IsChecked == true; main.Pref.Downloads = images.IsChecked == true; main.Pref.Color = chosen; main.Pref.MinimizeToTray = trayOption.IsChecked == true; main.Pref.Notifications = notify.IsChecked == true;
             main.Pref.PreviewMessages = preview.IsChecked == true; main.Pref.MessageSound = messageSound(); main.Pref.BuzzSound = buzzSound(); main.Pref.Dark = dark.IsChecked == true; main.Pref.Frost = frost.IsChecked == true; main.Pref.Classic = classic.IsChecked == true;
@@ -372,7 +372,7 @@ public partial class Main : Shell
         /// <summary>
         /// A plain palette colour drops any gradient.
         /// </summary>
-        internal void Pick(object _, RoutedEventArgs _1) { settings.chosen = value; settings.gradient = ""; settings.ApplyColor(); settings.MarkTheme(); }
+        internal void Pick(object sender, RoutedEventArgs e) { settings.chosen = value; settings.gradient = ""; settings.ApplyColor(); settings.MarkTheme(); }
     }
     sealed class ThemePreset 
     {

@@ -324,7 +324,7 @@ public partial class Main : Shell
         var me = await client.Profile(client.Me);
         if (client != Api || closed || Data == null) return;
         var d = new Shell(Pref, "Profilul meu", 432, 686, 365, 430) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        TextBox first = ProfileTextBox("FirstName", me.FirstName), last = ProfileTextBox("LastName", me.LastName), @alias = ProfileTextBox("Alias", me.Alias);
+        TextBox first = ProfileTextBox("FirstName", me.FirstName), last = ProfileTextBox("LastName", me.LastName), alias = ProfileTextBox("Alias", me.Alias);
         TextBox about = new() { Name = "About", Text = me.About, MaxLength = 300, Height = 80, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, VerticalContentAlignment = VerticalAlignment.Top, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var names = new UniformGrid { Columns = 2 };
         names.Children.Add(UI.Margin(UI.Stack(UI.T("Prenume", 13, true), UI.Margin(first, 0, 5, 0, 0)), 0, 0, 5, 0));
@@ -341,7 +341,7 @@ public partial class Main : Shell
         panel.Children.Add(header);
         panel.Children.Add(UI.Margin(names, 0, 14, 0, 0));
         panel.Children.Add(UI.Margin(UI.T("Pseudonim", 13, true), 0, 11, 0, 4));
-        panel.Children.Add(@alias);
+        panel.Children.Add(alias);
         TextBlock count = UI.T("", 12, false, "#706A80");
         // Counts characters and whitespace-separated words, so "Salut lume" gives 10 characters
         // and 2 words. Above 270 of the 300 allowed characters, the counter turns red.
@@ -367,7 +367,7 @@ public partial class Main : Shell
     /// <summary>
     /// A blank profile field is shown as a dash.
     /// </summary>
-    static string Value(string text) => string.IsNullOrWhiteSpace(text) ? "—" : text;
+    static string OrDash(string text) => string.IsNullOrWhiteSpace(text) ? "—" : text;
     public void ViewProfile(string id, Window parent) => Guard(async () =>
     {
         var client = Api;
@@ -376,7 +376,7 @@ public partial class Main : Shell
         if (client != Api || !parent.IsVisible || !parent.IsActive || closed) return;
         var d = new Shell(Pref, "Informații", 410, 600, 345, 410) { Owner = parent, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var panel = UI.Stack();
-        (string Label, string Text)[] items = [("Identificator", info.Me), ("Prenume", Value(info.FirstName)), ("Nume", Value(info.LastName)), ("Pseudonim", Value(info.Alias)), ("Despre", Value(info.About))];
+        (string Label, string Text)[] items = [("Identificator", info.Me), ("Prenume", OrDash(info.FirstName)), ("Nume", OrDash(info.LastName)), ("Pseudonim", OrDash(info.Alias)), ("Despre", OrDash(info.About))];
         // The "Despre" value is drawn larger (20) than the other fields (15).
         foreach (var item in items) panel.Children.Add(UI.Margin(UI.Stack(UI.T(item.Label, 13, true), UI.T(item.Text, item.Label == "Despre" ? 20 : 15, false)), 0, 8, 0, 8));
         Border band = UI.Card(UI.Margin(UI.Docked(panel, (Dock.Left, UI.Avatar(client, info.Me, info.Photo, 92, UI.Dot(info.Online, info.Status)))), 20, 12, 16, 12), 20, null);

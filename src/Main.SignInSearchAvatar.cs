@@ -21,7 +21,7 @@ namespace LorviVex; //Main.SignInSearchAvatar.cs contains the login screen, the 
 public partial class Main : Shell
 {
   /// <summary>Shown while a page loads; the sign-in page hides it.</summary>
-  readonly TextBlock Loading = UI.T("Se încarcă…", 12, false, "#706A80");
+  readonly TextBlock loading = UI.T("Se încarcă…", 12, false, "#706A80");
   /// <summary>A bare control of type T holding content, with small padding.</summary>
   static T Compact<T>(object content) where T : ContentControl, new() => new() { Content = content, Padding = new Thickness(8, 4, 8, 4) };
   static Thickness M(double left, double top, double right, double bottom) => new(left, top, right, bottom);
@@ -48,7 +48,7 @@ public partial class Main : Shell
   void Login()
   {
     more.Visibility = Visibility.Collapsed;
-    Loading.Visibility = Visibility.Collapsed;
+    loading.Visibility = Visibility.Collapsed;
     // Holds the chosen starting presence and is passed to Login; an empty value means keep the
     // last status.
     string initial = "";

@@ -225,8 +225,8 @@ public partial class Main : Shell
             foreach (int frequency in notes[index])
                 for (int i = 0; i < samples; i++)
                 {
-                    double time = i / 22050.0, vibrato = 2 * Math.PI * frequency * time + .15 * Math.Sin(26 * time);
-                    writer.WriteSample((float)(.29 * Math.Sin(Math.PI * i / samples) * (Math.Sin(vibrato) + .25 * Math.Sin(2 * vibrato))));
+                    double time = i / 22050.0, phase = 2 * Math.PI * frequency * time + .15 * Math.Sin(26 * time);
+                    writer.WriteSample((float)(.29 * Math.Sin(Math.PI * i / samples) * (Math.Sin(phase) + .25 * Math.Sin(2 * phase))));
                 }
         }
         return stream.ToArray();
