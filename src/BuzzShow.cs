@@ -84,7 +84,7 @@ public sealed class BuzzShow : FrameworkElement
     /// Transforms apply in reverse push order: BuzzArt's drawing is scaled by zoom*scale, rotated
     /// about its origin, then moved to (x, y). The three Pops must match the three pushes.
     /// </summary>
-    void draw(int id, double x, double y, double scale, double degrees, DrawingContext dc, double zoom, double p)
+    void DrawArt(int id, double x, double y, double scale, double degrees, DrawingContext dc, double zoom, double p)
     {
         dc.PushTransform(new TranslateTransform(x, y));
         dc.PushTransform(new RotateTransform(degrees));
@@ -92,7 +92,7 @@ public sealed class BuzzShow : FrameworkElement
         BuzzArt.Draw(dc, id, p);
         dc.Pop(); dc.Pop(); dc.Pop();
     }
-    void ring(double radius, double alpha, DrawingContext dc, double cx, double cy, SolidColorBrush color)
+    void DrawRing(double radius, double alpha, DrawingContext dc, double cx, double cy, SolidColorBrush color)
     {
         // Callers pass 1 minus the growth fraction, so a ring fades as it expands; the clamp keeps
         // opacity in 0..1.
@@ -112,29 +112,29 @@ public sealed class BuzzShow : FrameworkElement
         dc.PushOpacity(Math.Min(1,Math.Min(9*p,5*(1-p))));
         dc.DrawRectangle(UI.Paint("#38201844"),null,new Rect(0,0,w,h));
         // Base radius for orbits and rings: 46% of the shorter side, so 400x300 gives 138.
-        double d = Math.Min(w,h)*.46;
+        double radius = Math.Min(w,h)*.46;
         for (int i=0;i<34;i++)
         {
-            // n advances 2.4 radians per glyph to scatter angles; ratio wraps a per-glyph offset
+            // angle advances 2.4 radians per glyph to scatter them; ratio wraps a per-glyph offset
             // plus p into 0..1, so each glyph cycles once per run from a different start.
-            double n=i*2.4, ratio=(i*.373+p)%1;
+            double angle=i*2.4, ratio=(i*.373+p)%1;
             // Fast ease-out: about 0.63 at p=0.25 and 0.98 at p=1.
             double expand = 1-Math.Exp(-4*p);
-            double gx=w/2+d*expand*Math.Cos(n), gy=h/2+d*expand*Math.Sin(n);
+            double gx=w/2+radius*expand*Math.Cos(angle), gy=h/2+radius*expand*Math.Sin(angle);
             switch(theme)
             {
-            case 0: gx=w*.5+expand*Math.Cos(n)*w*.45; gy=h*.5+expand*Math.Sin(n)*h*.41; break;
+            case 0: gx=w*.5+expand*Math.Cos(angle)*w*.45; gy=h*.5+expand*Math.Sin(angle)*h*.41; break;
             // Parametric heart curve scaled by expand; y is subtracted because screen y grows
             // downward.
-            case 1: gx=w/2+d*expand*Math.Pow(Math.Sin(n),3); gy=h/2-d*expand*(13*Math.Cos(n)-5*Math.Cos(2*n)-2*Math.Cos(3*n)-Math.Cos(4*n))/17; break;
+            case 1: gx=w/2+radius*expand*Math.Pow(Math.Sin(angle),3); gy=h/2-radius*expand*(13*Math.Cos(angle)-5*Math.Cos(2*angle)-2*Math.Cos(3*angle)-Math.Cos(4*angle))/17; break;
             case 2: gx=i*w/34+12*Math.Sin(p*10+i); gy=(1-ratio)*h; break;
             case 3: case 8: gx=i*w/34+18*Math.Sin(p*5+i); gy=((p+i*.738+i*i*.053)%1)*h; break;
-            case 4: gx=w/2+Math.Cos(n+p)*d; gy=h*(1-p*.6)+Math.Sin(n+p)*d; break;
-            case 5: case 10: gx=w/2+d*ratio*Math.Cos(n+p*7); gy=h/2+d*ratio*Math.Sin(n+p*7); break;
+            case 4: gx=w/2+Math.Cos(angle+p)*radius; gy=h*(1-p*.6)+Math.Sin(angle+p)*radius; break;
+            case 5: case 10: gx=w/2+radius*ratio*Math.Cos(angle+p*7); gy=h/2+radius*ratio*Math.Sin(angle+p*7); break;
             case 6: gx=ratio*w; gy=h*(.25+.46*Math.Sin(ratio*Math.PI)); break;
             case 7: gx=ratio*w;gy=h*(.15+.66*((i*.38)%1)); break;
-            case 9: gx=w*(.3+.38*(i%2))+d*.61*expand*Math.Cos(n); gy=h*.36+d*.61*expand*Math.Sin(n)+h*p*p*.24; break;
-            case 11: gx=w/2+d*(1-p)*Math.Cos(n+p*4); gy=h/2+d*(1-p)*Math.Sin(n+p*4); break;
+            case 9: gx=w*(.3+.38*(i%2))+radius*.61*expand*Math.Cos(angle); gy=h*.36+radius*.61*expand*Math.Sin(angle)+h*p*p*.24; break;
+            case 11: gx=w/2+radius*(1-p)*Math.Cos(angle+p*4); gy=h/2+radius*(1-p)*Math.Sin(angle+p*4); break;
             case 12: gx=w*((i%3)*.29+.2)+16*Math.Sin(25*ratio); gy=ratio*h; break;
             case 13: case 14: gx=i*w/33; gy=h*(.52+.22*Math.Sin(i*.32+p*(theme==13?17:8))); break;
             case 15: gx=i*w/33;gy=h*(.42+.17*Math.Cos(i*.22+p*6)+.14*Math.Sin(i*.45+p*9)); break;
@@ -158,20 +158,20 @@ public sealed class BuzzShow : FrameworkElement
         {
         case 0:
             rotate=shake*15;
-            ring(d*p,1-p,dc,cx,cy,color);
+            DrawRing(radius*p,1-p,dc,cx,cy,color);
             break;
         case 1:
             artScale*=1+.24*Math.Pow(Math.Sin(p*Math.PI*4),6);
-            for(int i=0;i<3;i++){double q=(2*p+i/3.0)%1;ring(q*d,1-q,dc,cx,cy,color);}
+            for(int i=0;i<3;i++){double progress=(2*p+i/3.0)%1;DrawRing(progress*radius,1-progress,dc,cx,cy,color);}
             break;
         case 2:
             // Slides in from 0.67w left as ease grows, then exits right by up to 0.65w with pop.
             x-=(1-ease)*w*.67-pop*w*.65;y+=shake*14;rotate=Math.Cos(p*Math.PI*6)*10;
-            for(int i=0;i<6;i++) draw(2,((p*1.6+i*.21)%1)*w*1.3-w*.15,h*(.12+i*.15)+shake*14,.36+i*.035,4*shake,dc,zoom,p);
+            for(int i=0;i<6;i++) DrawArt(2,((p*1.6+i*.21)%1)*w*1.3-w*.15,h*(.12+i*.15)+shake*14,.36+i*.035,4*shake,dc,zoom,p);
             break;
         case 3:
             rotate=p*320;artScale*=1+.16*shake;
-            ring(p*d,1-p,dc,cx,cy,color);
+            DrawRing(p*radius,1-p,dc,cx,cy,color);
             break;
         case 4:
             y+=h*.65*(1-ease+pop);
@@ -180,12 +180,12 @@ public sealed class BuzzShow : FrameworkElement
             rotate=p*120;
             for(int i=0;i<8;i++)
             {
-                double e=i*Math.PI/4+p*4;
-                draw(5,cx+d*.7*Math.Cos(e),cy+d*.7*Math.Sin(e),.28,p*215,dc,zoom,p);
+                double angle=i*Math.PI/4+p*4;
+                DrawArt(5,cx+radius*.7*Math.Cos(angle),cy+radius*.7*Math.Sin(angle),.28,p*215,dc,zoom,p);
             }
             break;
         case 6:
-            rotate=shake*9; draw(9,w*(1.15-p*1.4),h*(.02+p*.47),.46,p*130,dc,zoom,p);
+            rotate=shake*9; DrawArt(9,w*(1.15-p*1.4),h*(.02+p*.47),.46,p*130,dc,zoom,p);
             break;
         case 7:
             x+=w*(p-.5)*.8;y-=30*shake;
@@ -195,9 +195,9 @@ public sealed class BuzzShow : FrameworkElement
             y+=zoom*(12*Math.Abs(shake)+110*(1-ease));rotate=shake*7;
             for(int i=0;i<9;i++)
             {
-                double e=(i*.123+p*1.05)%1;
-                // Squaring e makes each box accelerate as it falls from the top.
-                dc.PushTransform(new TranslateTransform((.06+i*.11)*w,h*e*e));
+                double progress=(i*.123+p*1.05)%1;
+                // Squaring progress makes each box accelerate as it falls from the top.
+                dc.PushTransform(new TranslateTransform((.06+i*.11)*w,h*progress*progress));
                 dc.PushTransform(new RotateTransform(22*Math.Sin(i+6*p)));
                 dc.PushTransform(new ScaleTransform(zoom,zoom));
                 var wrapping = i%2==0 ? Brushes.Crimson : Brushes.Teal;
@@ -213,9 +213,9 @@ public sealed class BuzzShow : FrameworkElement
             rotate=p*40;
             for(int i=0;i<4;i++)
             {
-                double e=(p+i*.25)%1;
-                dc.PushOpacity(1-e);
-                draw(9,w*(.16+.23*i),h*(i%2==0?.33:.61),2.6*Math.Sqrt(e),i*19,dc,zoom,p);
+                double progress=(p+i*.25)%1;
+                dc.PushOpacity(1-progress);
+                DrawArt(9,w*(.16+.23*i),h*(i%2==0?.33:.61),2.6*Math.Sqrt(progress),i*19,dc,zoom,p);
                 dc.Pop();
             }
             break;
@@ -223,11 +223,11 @@ public sealed class BuzzShow : FrameworkElement
             y+=h*(.69*(1-ease)-pop*.69);rotate=shake*5;
             for(int i=0;i<9;i++)
             {
-                double e=(p*7+i/9.0)%1;
-                dc.PushOpacity(1-e);
+                double progress=(p*7+i/9.0)%1;
+                dc.PushOpacity(1-progress);
                 // Uses the already shifted y, so the ellipses trail below the moving centrepiece,
                 // growing and fading seven times per run.
-                dc.DrawEllipse(Brushes.Orange,new Pen(Brushes.Gold,1),new Point(cx+8*Math.Sin(i),y+zoom*(43+74*e)),zoom*(4+9*e),zoom*(6+9*e));
+                dc.DrawEllipse(Brushes.Orange,new Pen(Brushes.Gold,1),new Point(cx+8*Math.Sin(i),y+zoom*(43+74*progress)),zoom*(4+9*progress),zoom*(6+9*progress));
                 dc.Pop();
             }
             break;
@@ -235,14 +235,14 @@ public sealed class BuzzShow : FrameworkElement
             x+=shake*w*.08;y+=18*Math.Cos(p*Math.PI*4);artScale*=1+Math.Sin(Math.PI*p)*.4;rotate=shake*13;
             break;
         case 12:
-            for(int f=0;f<3;f++)
+            for(int bolt=0;bolt<3;bolt++)
             {
-                var from=new Point(w*(.19+.31*f),0);
-                for(int s=1;s<=10;s++)
+                var from=new Point(w*(.19+.31*bolt),0);
+                for(int segment=1;segment<=10;segment++)
                 {
                     // Ten segments alternate sides and step down 0.07h each, reaching 0.7h; the
                     // wide translucent pen drawn first glows under the thin one.
-                    var to=new Point(from.X+(s%2==0?-1:1)*(.04*w+10*Math.Sin(f+s+p*10)),h*s*.07);
+                    var to=new Point(from.X+(segment%2==0?-1:1)*(.04*w+10*Math.Sin(bolt+segment+p*10)),h*segment*.07);
                     dc.DrawLine(new Pen(UI.Paint("#88FFE84D"),9),from,to);
                     dc.DrawLine(new Pen(Brushes.Ivory,3),from,to);
                     from=to;
@@ -258,9 +258,9 @@ public sealed class BuzzShow : FrameworkElement
             }
             break;
         case 14:
-            // Dividing by zoom cancels draw's zoom, so these pieces scale with width alone: w=850
+            // Dividing by zoom cancels DrawArt's zoom, so these pieces scale with width alone: w=850
             // gives 1.
-            for(int i=0;i<13;i++) draw(14,w*i/12,h*(.69+.14*Math.Sin(i*.81+p*10)),w/zoom/850,0,dc,zoom,p);
+            for(int i=0;i<13;i++) DrawArt(14,w*i/12,h*(.69+.14*Math.Sin(i*.81+p*10)),w/zoom/850,0,dc,zoom,p);
             y+=shake*15;
             break;
         case 15:
@@ -275,7 +275,7 @@ public sealed class BuzzShow : FrameworkElement
         }
         // Drawn after the extras so it sits on top, using the x, y, rotate and artScale set
         // above.
-        draw(theme,x,y,artScale,rotate,dc,zoom,p);
+        DrawArt(theme,x,y,artScale,rotate,dc,zoom,p);
         dc.PushTransform(new TranslateTransform(cx,cy+54*zoom));
         dc.PushTransform(new ScaleTransform(zoom*ease,zoom*ease));
         // Pill padded 24 px around the caption with radius 24 for round ends, scaling in with

@@ -157,16 +157,16 @@ public sealed class Chat : Shell
 			UI.Symbol("\uE74E", "Exportă istoricul", Export),
 			photos, extras, fullscreen);
 		tabs = UI.Row();
-		var top = new ScrollViewer
+		var tabStrip = new ScrollViewer
 		{
 			Content = tabs, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
 			VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
 		};
 		// Converts the vertical mouse wheel into horizontal scrolling of the tab strip, since its
 		// vertical scroll bar is disabled.
-		top.PreviewMouseWheel += (_, e) =>
+		tabStrip.PreviewMouseWheel += (_, e) =>
 		{
-			top.ScrollToHorizontalOffset(top.HorizontalOffset - e.Delta);
+			tabStrip.ScrollToHorizontalOffset(tabStrip.HorizontalOffset - e.Delta);
 			e.Handled = true;
 		};
 		head = new() { Width = 43, Height = 43, CornerRadius = new(21.5),
@@ -178,7 +178,7 @@ public sealed class Chat : Shell
 		labels.Cursor = Cursors.Hand;
 		labels.MouseLeftButtonUp += NameClicked;
 		var peerInfo = UI.Row(head, labels);
-		var bar = UI.Card(UI.Margin(UI.Stack(UI.Docked(peerInfo, (Dock.Right, commands)), top), 12, 8, 12, 6),
+		var bar = UI.Card(UI.Margin(UI.Stack(UI.Docked(peerInfo, (Dock.Right, commands)), tabStrip), 12, 8, 12, 6),
 			18, glass);
 		people = UI.Stack();
 		portraits = UI.Card(UI.Margin(UI.Stack(UI.T("Participanți", 16, true, null), people), 8, 12, 8, 12),
@@ -193,14 +193,14 @@ public sealed class Chat : Shell
 		scene = new() { IsHitTestVisible = false };
 		show = new() { IsHitTestVisible = false };
 		// Children stack in order: backdrop at the back, messages above it, buzz overlay on top.
-		var left = new Grid();
-		left.Children.Add(scene);
-		left.Children.Add(timeline);
-		left.Children.Add(show);
+		var stage = new Grid();
+		stage.Children.Add(scene);
+		stage.Children.Add(timeline);
+		stage.Children.Add(show);
 		// Preview events reach the grid even though the backdrop itself is not hit-testable, so a
 		// click anywhere in the timeline area can burst the backdrop.
-		left.PreviewMouseLeftButtonDown += SceneDown;
-		left.PreviewMouseRightButtonUp += SceneUp;
+		stage.PreviewMouseLeftButtonDown += SceneDown;
+		stage.PreviewMouseRightButtonUp += SceneUp;
 		compose = new()
 		{
 			AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxLength = 2000, MaxHeight = 140,
@@ -246,7 +246,7 @@ public sealed class Chat : Shell
 		var editor = UI.Docked(compose, (Dock.Top, formatBar), (Dock.Top, replyPanel),
 			(Dock.Left, formatButton), (Dock.Left, picker), (Dock.Right, composeFooter));
 		var box = UI.Card(UI.Margin(editor, 12, 6, 8, 6), 27, glass);
-		var conversation = UI.Docked(left, (Dock.Top, UI.Margin(bar, 0, 0, 0, 8)),
+		var conversation = UI.Docked(stage, (Dock.Top, UI.Margin(bar, 0, 0, 0, 8)),
 			(Dock.Bottom, UI.Margin(box, 0, 4, 0, 0)), (Dock.Bottom, UI.Margin(notice, 14, 4, 14, 0)),
 			(Dock.Right, UI.Margin(portraits, 8, 0, 0, 0)));
 		conversation.AllowDrop = true;
@@ -902,8 +902,8 @@ public sealed class Chat : Shell
 			list.Children.Clear();
 			foreach (var message in main.Thread(peer).Where(x => x.FileName != null).Reverse())
 			{
-				var extensionName = Path.GetExtension(message.FileName)?.ToLowerInvariant();
-				if (mode == 1 && extensionName is not (".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp")) continue;
+				var extension = Path.GetExtension(message.FileName)?.ToLowerInvariant();
+				if (mode == 1 && extension is not (".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp")) continue;
 				if (mode == 2 && !IsPlayable(message)) continue;
 				list.Children.Add(UI.Margin(UI.T(message.From + "   ·   " +
 					DateTimeOffset.FromUnixTimeMilliseconds(message.Time).LocalDateTime.ToString("g"),

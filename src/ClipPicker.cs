@@ -3,7 +3,7 @@
  * browser and returns the chosen link through SelectedUrl with DialogResult true. Browser
  * navigation events feed SetSelection, which keeps SelectedUrl, the choose button and the hint in
  * step with the page shown. The field onTikTok holds the active provider. Search switches it and drives
- * navigation, but navigation only takes effect once LoadedEvent has finished creating the browser
+ * navigation, but navigation only takes effect once Window_Loaded has finished creating the browser
  * core. OpenAccount opens a child window for the same provider that can import clip lists into
  * api.Libraries or accept a pasted link, and a pick there also closes the picker.
  */
@@ -39,7 +39,7 @@ internal sealed class ClipPicker : Shell
 
     /// <summary>
     /// Search, back and choose start disabled; the first Search only sets the provider and hint,
-    /// and LoadedEvent repeats it once the browser exists.
+    /// and Window_Loaded repeats it once the browser exists.
     /// </summary>
     internal ClipPicker(Options prefs, Client client, bool useTikTok) : base(prefs, "Watch Party   •   Alege clipul", 980, 720, 560, 480)
     {
@@ -58,8 +58,8 @@ internal sealed class ClipPicker : Shell
         var top = UI.Docked(UI.Margin(query, 8, 0, 8, 0), (Dock.Left, UI.Row(youtube, UI.Margin(tiktok, 4, 0, 0, 0))), (Dock.Right, UI.Row(search, UI.Margin(account, 6, 0, 0, 0))));
         var bottom = UI.Docked(UI.Margin(hint, 10, 0, 10, 0), (Dock.Left, back), (Dock.Right, UI.Row(choose, UI.Margin(UI.Btn("Anulează", CancelClick), 6, 0, 0, 0))));
         SetPage(UI.Margin(UI.Docked(UI.Card(browser, 10), (Dock.Top, UI.Margin(top, 0, 0, 0, 10)), (Dock.Bottom, UI.Margin(bottom, 0, 10, 0, 0))), 14, 12, 14, 12));
-        Loaded += LoadedEvent;
-        Closed += ClosedEvent;
+        Loaded += Window_Loaded;
+        Closed += Window_Closed;
         Search(useTikTok, "");
     }
 
@@ -78,8 +78,8 @@ internal sealed class ClipPicker : Shell
     {
         // The provider is captured once, so the child window stays on the provider that was active
         // when it opened, even if the picker switches later.
-        bool tik = onTikTok;
-        string name = tik ? "TikTok" : "YouTube";
+        bool isTikTok = onTikTok;
+        string name = isTikTok ? "TikTok" : "YouTube";
         Shell details = new(Pref, "Watch Party   •   Cont " + name, 490, 535, 375, 390) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         using CancellationTokenSource lifetime = new();
         // Closing the child cancels lifetime, which aborts the provider lookup and, through the
@@ -110,15 +110,15 @@ internal sealed class ClipPicker : Shell
         // as well.
         void TryUseClip(string url)
         {
-            if (!ClipLink.Parse(url).StartsWith(tik ? "tt:" : "yt:")) { error.Text = "Introdu adresa completă a unui clip " + name + "."; return; }
+            if (!ClipLink.Parse(url).StartsWith(isTikTok ? "tt:" : "yt:")) { error.Text = "Introdu adresa completă a unui clip " + name + "."; return; }
             SelectedUrl = url.Trim();
             details.DialogResult = true;
         }
         ShowLibrary();
-        StackPanel library = UI.Stack();
+        StackPanel likedSection = UI.Stack();
         // The liked-clips section appears only for YouTube, and only when a Google desktop OAuth
         // config file already exists as the window opens.
-        if (!tik && File.Exists(GoogleDesktop.ConfigPath))
+        if (!isTikTok && File.Exists(GoogleDesktop.ConfigPath))
         {
             TextBlock status = SocialPanel.Wrap("");
             // Liked clips are stored under their own key, apart from the server import stored
@@ -185,17 +185,17 @@ internal sealed class ClipPicker : Shell
                 finally { login.IsEnabled = config.IsEnabled = true; }
             };
             RefreshLiked();
-            library.Children.Add(UI.Margin(UI.Card(UI.Margin(UI.Stack(UI.T("Clipuri apreciate", 17, true), UI.Margin(status, 0, 6, 0, 8), login, config, likedList), 12, 12, 12, 12)), 0, 10, 0, 12));
+            likedSection.Children.Add(UI.Margin(UI.Card(UI.Margin(UI.Stack(UI.T("Clipuri apreciate", 17, true), UI.Margin(status, 0, 6, 0, 8), login, config, likedList), 12, 12, 12, 12)), 0, 10, 0, 12));
         }
         // For TikTok this sends the picker's own private browser to the login page and closes only
         // the child, so the picker stays open. For YouTube it opens the subscriptions feed in the
         // system browser, disposes the returned process object and focuses the link box for
         // pasting.
-        Button providerPage = UI.Btn(tik ? "Conectare TikTok prin QR" : "Abonamente în browser", delegate
+        Button providerPage = UI.Btn(isTikTok ? "Conectare TikTok prin QR" : "Abonamente în browser", delegate
         {
             try
             {
-                if (tik)
+                if (isTikTok)
                 {
                     LoginTikTok();
                     details.Close();
@@ -205,14 +205,14 @@ internal sealed class ClipPicker : Shell
                         link.Focus();
             }
             catch (Exception) { error.Text = "Nu am putut deschide pagina de conectare."; }
-        }, tik);
+        }, isTikTok);
         // The TikTok login needs the embedded browser core, so the button is disabled while it
         // does not exist.
-        providerPage.IsEnabled = !tik || browser.CoreWebView2 != null;
+        providerPage.IsEnabled = !isTikTok || browser.CoreWebView2 != null;
         StackPanel page = UI.Stack(
             UI.T("Cont " + name, 22, true),
-            library,
-            UI.Margin(SocialPanel.Wrap(tik ? "Alege „Use QR code” pe TikTok și scanează codul cu telefonul. Sesiunea privată se încheie când închizi selectorul." : "Poți și să alegi manual un link din browser. Această opțiune nu conectează contul la Valraren!", 14), 0, 6, 0, 13),
+            likedSection,
+            UI.Margin(SocialPanel.Wrap(isTikTok ? "Alege „Use QR code” pe TikTok și scanează codul cu telefonul. Sesiunea privată se încheie când închizi selectorul." : "Poți și să alegi manual un link din browser. Această opțiune nu conectează contul la Valraren!", 14), 0, 6, 0, 13),
             providerPage,
             UI.Margin(UI.T("Link " + name, 13, true), 0, 15, 0, 5),
             UI.Docked(link, (Dock.Right, UI.Margin(UI.Btn("Alege clipul", delegate { TryUseClip(link.Text); }), 6, 0, 0, 0))),
@@ -231,7 +231,7 @@ internal sealed class ClipPicker : Shell
             try
             {
                 Client.Providers providers = await api.VideoProviders(lifetime.Token);
-                id = tik ? providers.Tiktok : providers.Youtube;
+                id = isTikTok ? providers.Tiktok : providers.Youtube;
             }
             catch (Exception) { if (lifetime.IsCancellationRequested) return; }
             if (string.IsNullOrWhiteSpace(id)) { info.Text = "Importul clipurilor publicate nu este configurat pe server."; return; }
@@ -251,7 +251,7 @@ internal sealed class ClipPicker : Shell
                     // Keeps at most 50 clips, dropping nulls, blank URLs and links that do not
                     // parse to this provider.
                     VideoChoice[] clips = (await api.ImportVideos(name, id, timeout.Token))
-                        .Where(v => v != null && !string.IsNullOrWhiteSpace(v.Url) && ClipLink.Parse(v.Url).StartsWith(tik ? "tt:" : "yt:")).Take(50).ToArray();
+                        .Where(v => v != null && !string.IsNullOrWhiteSpace(v.Url) && ClipLink.Parse(v.Url).StartsWith(isTikTok ? "tt:" : "yt:")).Take(50).ToArray();
                     // The timeout is linked to lifetime, so this also discards results when the
                     // window closed during the import.
                     if (timeout.IsCancellationRequested) return;
@@ -290,7 +290,7 @@ internal sealed class ClipPicker : Shell
     /// <summary>
     /// Switches the provider, highlights only the active provider button and navigates. Text that
     /// already parses as a clip link opens directly, and anything else goes through ResultsUrl.
-    /// LoadedEvent calls this again once the browser exists, because earlier navigations are
+    /// Window_Loaded calls this again once the browser exists, because earlier navigations are
     /// no-ops.
     /// </summary>
     internal void Search(bool useTikTok, string text)
@@ -318,7 +318,7 @@ internal sealed class ClipPicker : Shell
         hint.Text = parsed == "" ? "Deschide un rezultat, apoi apasă „Alege clipul”." : "Clip " + (parsed.StartsWith("yt:") ? "YouTube" : "TikTok") + " selectat. Confirmă pentru a-l folosi.";
     }
 
-    private async void LoadedEvent(object s, RoutedEventArgs e)
+    private async void Window_Loaded(object s, RoutedEventArgs e)
     {
         Microsoft.Web.WebView2.Core.CoreWebView2Environment environment;
         Microsoft.Web.WebView2.Core.CoreWebView2ControllerOptions options;
@@ -425,7 +425,7 @@ internal sealed class ClipPicker : Shell
     /// closed is set before the browser is disposed, so pending callbacks and awaits see it and
     /// stop.
     /// </summary>
-    private void ClosedEvent(object s, EventArgs e)
+    private void Window_Closed(object s, EventArgs e)
     {
         closed = true;
         browser.Dispose();

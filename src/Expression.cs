@@ -48,24 +48,24 @@ public static string Code(int i)=>":"+Cast[i/12].ToLowerInvariant()+"-"+Moods[i%
 void Character(DrawingContext dc,double p)
 {
 void Oval(Brush fill,double x,double y,double rx,double ry){dc.DrawEllipse(fill,null,new Point(x,y),rx,ry);}
-// Character indexes start at 48, so face 61 gives cast 1 and mood 1. blink swings from -1 to 1
+// Character indexes start at 48, so face 61 gives cast 1 and mood 1. sway swings from -1 to 1
 // over one phase cycle, and pulse is its absolute value.
-int cast=(face-48)/12,mood=(face-48)%12;var coat=coats[cast];var blink=Math.Sin(2*Math.PI*p);var pulse=Math.Abs(blink);
+int cast=(face-48)/12,mood=(face-48)%12;var coat=coats[cast];var sway=Math.Sin(2*Math.PI*p);var pulse=Math.Abs(sway);
 // Moods 2, 3 and 11 tilt up to 12 degrees and the rest tilt 5. Moods 1 and 8 hop 3 units up, mood
 // 4 sinks by pulse, and the others rise by pulse. Both transforms are popped at the end of the
 // method.
-dc.PushTransform(new RotateTransform(blink*(mood is 2 or 3 or 11?12:5),16,17));dc.PushTransform(new TranslateTransform(0,mood==1?-3*pulse:mood==4?pulse:mood==8?-3*pulse:-pulse));
+dc.PushTransform(new RotateTransform(sway*(mood is 2 or 3 or 11?12:5),16,17));dc.PushTransform(new TranslateTransform(0,mood==1?-3*pulse:mood==4?pulse:mood==8?-3*pulse:-pulse));
 if(cast is 0 or 2){dc.DrawGeometry(coat,null,ears);dc.DrawGeometry(rose,null,tips);}
 foreach(var earX in new[]{7,25}){if(cast is 1 or 6){Oval(cast==1?night:coat,earX,8,6,6);Oval(cast==1?ink:rose,earX,8,3,3);}
-// Cast 7's antenna tips move sideways by blink*2, so they sway together with the head tilt.
-if(cast==4){Oval(coat,earX+1,7,4.4,7);Oval(rose,earX+1,6,1.8,5);}if(cast==5)dc.DrawRoundedRectangle(night,null,new Rect(earX<16?0:26,13,6,10),2,2);if(cast==7){dc.DrawLine(stroke,new Point(earX,12),new Point(earX+blink*2,4));Oval(rose,earX+blink*2,4,3,3);}if(cast==9)Oval(coat,earX<16?9:23,9,7,7);}
+// Cast 7's antenna tips move sideways by sway*2, so they sway together with the head tilt.
+if(cast==4){Oval(coat,earX+1,7,4.4,7);Oval(rose,earX+1,6,1.8,5);}if(cast==5)dc.DrawRoundedRectangle(night,null,new Rect(earX<16?0:26,13,6,10),2,2);if(cast==7){dc.DrawLine(stroke,new Point(earX,12),new Point(earX+sway*2,4));Oval(rose,earX+sway*2,4,3,3);}if(cast==9)Oval(coat,earX<16?9:23,9,7,7);}
 if(cast==5){dc.DrawLine(stroke,new Point(16,7),new Point(16,3));Oval(rose,16,3,3,3);dc.DrawRoundedRectangle(coat,null,new Rect(3,6,26,23),6,6);} else Oval(coat,16,18,14.4,12.7);
-if(cast is 0 or 6) Oval(Brushes.Bisque,16,22,10,7);if(cast==8)for(int a=-1;a<2;a++)Oval(Brushes.Orange,16+a*3,6,1.8,3-a);
+if(cast is 0 or 6) Oval(Brushes.Bisque,16,22,10,7);if(cast==8)for(int tuft=-1;tuft<2;tuft++)Oval(Brushes.Orange,16+tuft*3,6,1.8,3-tuft);
 if(cast is 0 or 2 or 6) dc.DrawGeometry(night,null,nose);if(cast is 3 or 8) dc.DrawGeometry(Brushes.OrangeRed,null,beak);
-// s is -1 for the left eye and +1 for the right, and it mirrors the whiskers and cheeks. Cast 9
+// side is -1 for the left eye and +1 for the right, and it mirrors the whiskers and cheeks. Cast 9
 // raises the eyes from y 14 to y 10 to sit in its bumps.
-foreach(var eye in new[]{10,22}){int s=eye<16?-1:1;double y=cast==9?10:14;if(cast is 1 or 3 or 9)Oval(cast==1?night:Brushes.Ivory,eye,y,5.6,5.6);if(cast==2)foreach(int i in new[]{0,3})dc.DrawLine(new Pen(ink,.8),new Point(16+s*9,19+i),new Point(16+s*15,18+i*1.6));
-Oval(rose,eye+s*3,20,2.1,1.1);dc.PushTransform(new TranslateTransform(eye,y));
+foreach(var eye in new[]{10,22}){int side=eye<16?-1:1;double y=cast==9?10:14;if(cast is 1 or 3 or 9)Oval(cast==1?night:Brushes.Ivory,eye,y,5.6,5.6);if(cast==2)foreach(int i in new[]{0,3})dc.DrawLine(new Pen(ink,.8),new Point(16+side*9,19+i),new Point(16+side*15,18+i*1.6));
+Oval(rose,eye+side*3,20,2.1,1.1);dc.PushTransform(new TranslateTransform(eye,y));
 // The heart path is about 32 units wide, so it is shifted by -16 and scaled to about 0.3. This
 // centres it on the eye, and it grows slightly with pulse.
 if(mood==7){dc.PushTransform(new ScaleTransform(.29+pulse*.06,.29+pulse*.06));dc.PushTransform(new TranslateTransform(-16,-16));dc.DrawGeometry(Brushes.Crimson,null,heart);dc.Pop();dc.Pop();}
@@ -97,7 +97,7 @@ if(face>=48){Character(dc,p);dc.Pop();return;}
 // Listed pictures grow up to 1.18 times, hop up to 5 units, or spin once per cycle. Face 44 both
 // hops and spins, and the unlisted pictures only tilt up to 10 degrees. Four pops undo the three
 // transforms pushed here and the outer scale.
-if(art is not null){double sc=face is 24 or 25 or 26 or 46?1+pulse*.18:1;dc.PushTransform(new ScaleTransform(sc,sc,16,16));dc.PushTransform(new TranslateTransform(0,face is 12 or 18 or 34 or 37 or 44?-5*Math.Abs(bounce):0));dc.PushTransform(new RotateTransform(face is 27 or 28 or 35 or 44?360*p:10*bounce,16,16));dc.DrawImage(art,new Rect(0,0,32,32));dc.Pop();dc.Pop();dc.Pop();dc.Pop();return;}
+if(art is not null){double scale=face is 24 or 25 or 26 or 46?1+pulse*.18:1;dc.PushTransform(new ScaleTransform(scale,scale,16,16));dc.PushTransform(new TranslateTransform(0,face is 12 or 18 or 34 or 37 or 44?-5*Math.Abs(bounce):0));dc.PushTransform(new RotateTransform(face is 27 or 28 or 35 or 44?360*p:10*bounce,16,16));dc.DrawImage(art,new Rect(0,0,32,32));dc.Pop();dc.Pop();dc.Pop();dc.Pop();return;}
 if(face==7){dc.PushTransform(new ScaleTransform(1+pulse*.16,1+pulse*.16,16,16));dc.DrawGeometry(new LinearGradientBrush(Colors.HotPink,Colors.Crimson,90),null,heart);dc.Pop();dc.Pop();return;}
 // The winking face 2 rocks by 10 degrees and the others by 4. This rotation and the outer scale
 // are both popped at the end.

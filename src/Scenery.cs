@@ -15,7 +15,7 @@ using System.Windows.Threading;
 
 namespace LorviVex;
 
-/// <summary>Peisaj desenat cu vectori.</summary>
+/// <summary>A landscape drawn with vectors.</summary>
 public sealed class Scenery : FrameworkElement
 {
     /// <summary>
@@ -100,12 +100,12 @@ public sealed class Scenery : FrameworkElement
             for (var ring = 1; ring <= 3; ring++) dc.DrawEllipse(glow, null, center, shortSide * radius * (1 + ring * .23), shortSide * radius * (1 + ring * .23));
             dc.DrawEllipse(color, null, center, shortSide * radius, shortSide * radius);
         }
-        void Hills(double el, Brush color)
+        void Hills(double level, Brush color)
         {
             // Six ellipses at w/5 steps, so the last one is centered on the right edge. With a
-            // vertical radius of .36h, the tops sit near el·h ± .05h; for el = .63, centers fall
+            // vertical radius of .36h, the tops sit near level·h ± .05h; for level = .63, centers fall
             // around .99h.
-            for (var hill = 0; hill < 6; hill++) dc.DrawEllipse(color, null, new(hill * w / 5, h * (el + .36 + .05 * Math.Sin(hill * 4 + el * 21))), w * .31, h * .36);
+            for (var hill = 0; hill < 6; hill++) dc.DrawEllipse(color, null, new(hill * w / 5, h * (level + .36 + .05 * Math.Sin(hill * 4 + level * 21))), w * .31, h * .36);
         }
         void Place(Geometry shape, double x, double y, double scale, Brush brush)
         {
@@ -118,9 +118,9 @@ public sealed class Scenery : FrameworkElement
             dc.Pop();
             dc.Pop();
         }
-        // 120 faint dots; the fractional parts of s·.382 and s·.7123 scatter them, and radii
+        // 120 faint dots; the fractional parts of dot·.382 and dot·.7123 scatter them, and radii
         // alternate between 1 and 2.
-        if (kind is 6 or 8 or 9 or 10 or 13 or 15) for (var s = 0; s < 120; s++) dc.DrawEllipse(mist, null, new(w * (s * .382 % 1), h * (s * .7123 % 1)), 1 + s % 2, 1 + s % 2);
+        if (kind is 6 or 8 or 9 or 10 or 13 or 15) for (var dot = 0; dot < 120; dot++) dc.DrawEllipse(mist, null, new(w * (dot * .382 % 1), h * (dot * .7123 % 1)), 1 + dot % 2, 1 + dot % 2);
         if (kind is 3 or 6 or 8 or 15)
         {
             // Kind 8 moves the disc to (.39w, .31h) to leave room for the tree on the right.
@@ -128,7 +128,7 @@ public sealed class Scenery : FrameworkElement
             Hills(.63, UI.Paint("#484F89")); Hills(.72, UI.Paint("#233665"));
             // 24 pines at w/23 steps span exactly 0 to w. Since a pine is 100 units tall, heights
             // range from .11 to .26 of the shorter side.
-            for (var t = 0; t < 24; t++) Place(pine, w * t / 23, h * .92, shortSide * (.0011 + .0015 * (t * .472 % 1)), UI.Paint("#0A3453"));
+            for (var tree = 0; tree < 24; tree++) Place(pine, w * tree / 23, h * .92, shortSide * (.0011 + .0015 * (tree * .472 % 1)), UI.Paint("#0A3453"));
             Hills(.83, kind == 6 ? UI.Paint("#20224F") : UI.Paint("#DEF4FF"));
             if (kind == 8)
             {
@@ -159,15 +159,15 @@ public sealed class Scenery : FrameworkElement
         else if (kind is 9 or 11 or 12)
         {
             if (kind == 11) Disc(.7, .29, .15, Brushes.Orange);
-            for (var b = 0; b < 29; b++)
+            for (var building = 0; building < 29; building++)
             {
                 // Building tops fall between .56h and .86h, and each building runs to the bottom
                 // edge.
-                var top = h * (.56 + .3 * (b * .386 % 1));
-                dc.DrawRectangle(UI.Paint("#151434"), null, new(b * w / 29, top, w / 28, h - top));
+                var top = h * (.56 + .3 * (building * .386 % 1));
+                dc.DrawRectangle(UI.Paint("#151434"), null, new(building * w / 29, top, w / 28, h - top));
                 // Four windows per building, 14 px apart; the width is kept at 2 px or more on
                 // narrow panels.
-                for (var window = 0; window < 4; window++) dc.DrawRectangle(neon[(b + window) % 5], null, new((b + .31) * w / 29, top + 7 + window * 14, Math.Max(2, w / 130.0), 4));
+                for (var window = 0; window < 4; window++) dc.DrawRectangle(neon[(building + window) % 5], null, new((building + .31) * w / 29, top + 7 + window * 14, Math.Max(2, w / 130.0), 4));
             }
             if (kind == 11)
             {
@@ -214,12 +214,12 @@ public sealed class Scenery : FrameworkElement
                 dc.DrawGeometry(UI.Paint("#65395F"), null, Geometry.Parse(FormattableString.Invariant($"M{w},0 L{w},{h * .55} Q{w * .89},{h * .21} {w * .44},{h * .21} Q{w * .83},{h * .17} {w},0Z")));
                 Hills(.79, UI.Paint("#E497BA")); Hills(.9, UI.Paint("#BC668D"));
             }
-            for (var t = 0; t < 38; t++)
+            for (var spot = 0; spot < 38; spot++)
             {
-                double x = w * (t * .618 % 1), y = h * (t * .231 % 1);
+                double x = w * (spot * .618 % 1), y = h * (spot * .231 % 1);
                 // Kind 1 draws hearts scaled from .002 to .010 of the shorter side.
-                if (kind == 1) Place(heart, x, y, shortSide * (.002 + t % 5 * .002), mist);
-                else for (var n = 0; n < 5; n++) dc.DrawEllipse(t % 2 == 0 ? Brushes.Pink : Brushes.LavenderBlush, null, new(x + shortSide * .012 * Math.Sin(n * 1.257), y + shortSide * .012 * Math.Cos(n * 1.257)), shortSide * .011, shortSide * .011);
+                if (kind == 1) Place(heart, x, y, shortSide * (.002 + spot % 5 * .002), mist);
+                else for (var petal = 0; petal < 5; petal++) dc.DrawEllipse(spot % 2 == 0 ? Brushes.Pink : Brushes.LavenderBlush, null, new(x + shortSide * .012 * Math.Sin(petal * 1.257), y + shortSide * .012 * Math.Cos(petal * 1.257)), shortSide * .011, shortSide * .011);
             }
         }
     }
@@ -351,7 +351,7 @@ public sealed class Scenery : FrameworkElement
 
     private void Hint() => ToolTip = Paused ? "Clic dreapta pentru reluare" : "Clic pentru efect • Clic dreapta pentru pauză";
 
-    /// <summary>Pornește sau oprește animațiile.</summary>
+    /// <summary>Starts or stops the animations.</summary>
     public void Pause()
     {
         // No effect when motion is off, so Paused stays false there.
@@ -383,10 +383,10 @@ public sealed class Scenery : FrameworkElement
             return;
         }
         if (kind == 2) Aquarium(dc, w, h, t); else Landscape(dc, w, h, t);
-        // Particle counts per kind: 6 for kinds 4 and 7, 78 for kinds 3, 8 and 12, 50 for kinds 10
+        // Particle count per kind: 6 for kinds 4 and 7, 78 for kinds 3, 8 and 12, 50 for kinds 10
         // and 15, and 26 otherwise.
-        var counts = kind is 4 or 7 ? 6 : kind is 3 or 8 or 12 ? 78 : kind is 10 or 15 ? 50 : 26;
-        for (var i = 0; i < counts; i++)
+        var count = kind is 4 or 7 ? 6 : kind is 3 or 8 or 12 ? 78 : kind is 10 or 15 ? 50 : 26;
+        for (var i = 0; i < count; i++)
         {
             // The i² term scatters starting phases. Speeds of .04 to .076 cycles/s mean one pass
             // takes about 13 to 25 s.
@@ -491,14 +491,14 @@ public sealed class Scenery : FrameworkElement
         for (var f = 0; f < fishCount; f++)
         {
             var dir = f % 2 == 0 ? 1 : -1;
-            var sceneW = w + 120;
+            var wrapWidth = w + 120;
             var size = (.76 + .18 * (f % 4)) * Math.Clamp(h / 165, .62, 1.96);
             var speed = 20 + f % 3 * 8;
             // Fish wrap over w + 120 px and are shifted by −60 so they enter and leave fully
             // off-screen. Even-numbered fish swim right and odd ones left, at 20, 28 or 36 px/s.
-            // With w = 400, 4 fish, f = 0 and t = 0: 71.5 − 60 = 11.5. Adding sceneW before the
+            // With w = 400, 4 fish, f = 0 and t = 0: 71.5 − 60 = 11.5. Adding wrapWidth before the
             // final modulo corrects the negative remainders of left-moving fish.
-            var x = ((f + .55) / fishCount * sceneW + dir * t * speed % sceneW + sceneW) % sceneW - 60;
+            var x = ((f + .55) / fishCount * wrapWidth + dir * t * speed % wrapWidth + wrapWidth) % wrapWidth - 60;
             var y = h * (.15 + .66 * (f * .39 % 1)) + Math.Sin(t * 2 + f) * Math.Min(10, h * .05);
             dc.PushTransform(new TranslateTransform(x, y));
             // A negative x scale mirrors left-swimming fish.
