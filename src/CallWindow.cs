@@ -196,8 +196,8 @@ public sealed class CallWindow : Shell {
             core.WebMessageReceived += async (_, e) => {
                 try {
                     using var document = JsonDocument.Parse(e.WebMessageAsJson);
-                    var value = document.RootElement;
-                    var type = value.GetProperty("type").GetString();
+                    var root = document.RootElement;
+                    var type = root.GetProperty("type").GetString();
                     if (type == "ready" && !closed) {
                         ready = true;
                         // The page learns the ICE servers, whether to ask for the camera, and the call's kind.
@@ -205,9 +205,9 @@ public sealed class CallWindow : Shell {
                         Deliver();
                     } else if (type == "answer") {
                         status.Text = "Se conectează…";
-                        await api.Call("call-answer", Id, value.GetProperty("data").GetString()!);
+                        await api.Call("call-answer", Id, root.GetProperty("data").GetString()!);
                     } else if (type == "link") {
-                        var link = value.GetProperty("data").GetString();
+                        var link = root.GetProperty("data").GetString();
                         // Sends an invite only when the link is not already among the group's
                         // links.
                         if (group?.Links.Any(l => l.Id == link) != true) await api.Call("call-invite", Id, link!);
@@ -218,12 +218,12 @@ public sealed class CallWindow : Shell {
                         stage.BorderThickness = new Thickness(1);
                         stage.BorderBrush = (Brush)TryFindResource("Cyan")!;
                         if (group != null) {
-                            var remote = value.GetProperty("remote").GetInt32();
-                            var local = value.GetProperty("localId").GetInt32();
+                            var remote = root.GetProperty("remote").GetInt32();
+                            var local = root.GetProperty("localId").GetInt32();
                             // In group calls, the media id joins the page's two numbers: localId 3
                             // and remote 7 give "3:audio-live:7".
                             await api.Call("call-media", Id, local + ":audio-live:" + remote, MediaId.Number(local, "audio-live", remote));
-                            bool media = value.GetProperty("media").GetBoolean();
+                            bool media = root.GetProperty("media").GetBoolean();
                             status.Text = group.Room + " • " + (media ? "Conectat" : "Audio");
                         }
                     } else if (type == "end") Close();

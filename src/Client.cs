@@ -147,7 +147,7 @@ public sealed partial class Client:IDisposable
     public static string ServerName(string address)=>Uri.TryCreate(address,UriKind.Absolute,out Uri? uri)?uri.Authority:address;
     public static string? Value(JsonDocument doc,string name)=>doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty(name,out JsonElement v)&&v.ValueKind==JsonValueKind.String?v.GetString():null;
     /// <summary>Connects to Server ahead of the sign-in, starting the bundled local server when it is not up.</summary>
-    public Task Serve()=>Connect(new Options{Address=Server});
+    public Task Preconnect()=>Connect(new Options{Address=Server});
     /// <summary>
     /// Signs in or registers; on success the session in the reply becomes this client's. The reply
     /// is handed back for the caller to read.
@@ -162,7 +162,7 @@ public sealed partial class Client:IDisposable
     /// <summary>Sets the status chosen on the sign-in page; an empty one keeps the last status.</summary>
     public async Task Presence(string status){if(status!="")await Call("status","",status);}
     /// <summary>Loads this account's conversation key tags after a sign-in, as a resumed login does.</summary>
-    public Task UploadKeys()=>Sync(0);
+    public Task LoadKeyTags()=>Sync(0);
     public Task<SecurityInfo> Security()=>Post<SecurityInfo>(new{op="security-info"});
     public Task<JsonElement> Factor(string op,string body="",string password="")=>Post<JsonElement>(new{op="security-"+op,body,password});
     public Task<string[]> Blocked()=>Post<string[]>(new{op="blocked"});
@@ -250,15 +250,15 @@ public sealed partial class Client:IDisposable
     public async Task UploadBytes(string peer,string path,byte[] buffer)
     {
         if(buffer.Length is <1 or >10_485_760)throw new IOException("Limita unui atașament este 10 MiB.");
-        string name=Path.GetFileName(path);string? box=null;string? key=Fingerprint(peer);
-        if(key!=null)
+        string name=Path.GetFileName(path);string? box=null;string? fingerprint=Fingerprint(peer);
+        if(fingerprint!=null)
         {
             // Sealing adds a 24-byte nonce and a 16-byte tag, 40 bytes in all. Capping plaintext
             // at 10,485,720 keeps the sealed upload within 10 MiB.
             if(buffer.Length>10_485_720)throw new IOException("Fișier prea mare pentru criptare.");
             // The header box seals the real file name and a SHA-256 of the plaintext. The server
             // sees only the generic name and the ciphertext.
-            box=Encode(peer,"Fișier: "+name,null!,0,name,Convert.ToHexString(SHA256.HashData(buffer)));name="sealed.bin";buffer=Seal(buffer,KeyFor(peer,key));
+            box=Encode(peer,"Fișier: "+name,null!,0,name,Convert.ToHexString(SHA256.HashData(buffer)));name="sealed.bin";buffer=Seal(buffer,KeyFor(peer,fingerprint));
         }
         using HttpRequestMessage request=new(HttpMethod.Post,"files/"+Uri.EscapeDataString(peer)+"?name="+Uri.EscapeDataString(name))
           {Content=new ByteArrayContent(buffer)};if(box!=null)request.Headers.Add("X-Valraren-Box",box);
@@ -407,11 +407,11 @@ public sealed partial class Client:IDisposable
                 // loopback port; anything else is skipped.
                 if(line.Length!=3||line[0]!="GET"||!line[1].StartsWith("/callback/?",StringComparison.Ordinal)
                   ||!request.Any(x=>x.Equals("Host: 127.0.0.1:"+port,StringComparison.OrdinalIgnoreCase)))continue;
-                System.Collections.Specialized.NameValueCollection back=HttpUtility.ParseQueryString(line[1].Split('?',2)[1]);
+                System.Collections.Specialized.NameValueCollection parameters=HttpUtility.ParseQueryString(line[1].Split('?',2)[1]);
                 // A request with a wrong state is ignored rather than answered, so only the
                 // redirect for this attempt is accepted.
-                if(back["state"]!=state)continue;
-                string? result=back["code"];
+                if(parameters["state"]!=state)continue;
+                string? result=parameters["code"];
                 await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nCache-Control: no-store\r\nConnection: close\r\n\r\nRevino in Valraren! Messenger. Poti inchide aceasta pagina."),cancel);
                 // The browser gets its reply first. A callback without a code, such as after the
                 // user declines, then ends the flow with an error.
@@ -477,7 +477,7 @@ public sealed partial class Client:IDisposable
     byte[] KeyFor(string peer,string tag)
     {
         if(tag.Length!=32||!tag.All(char.IsAsciiHexDigit))throw new InvalidDataException("Conversație fără cheie disponibilă.");
-        if(keys.TryGetValue(peer+"|"+tag,out byte[]? memory))return memory;string directory=DirectoryFor(peer),path=Path.Combine(directory,tag);
+        if(keys.TryGetValue(peer+"|"+tag,out byte[]? cached))return cached;string directory=DirectoryFor(peer),path=Path.Combine(directory,tag);
         if(!File.Exists(path))throw new InvalidDataException("Importă cheia conversației din meniul de confidențialitate.");
         byte[] key=ProtectedData.Unprotect(File.ReadAllBytes(path),Encoding.UTF8.GetBytes(directory),DataProtectionScope.CurrentUser);
         if(Tag(key)!=tag)throw new InvalidDataException("Cheie incorectă.");return keys[peer+"|"+tag]=key;

@@ -293,11 +293,11 @@ public partial class Main : Shell
                     Save();
                 }
                 await Api.Presence(initial);
-                // Key upload runs on the thread pool without being awaited, so Home is not
-                // delayed; its failures are only recorded.
+                // The key tags load on the thread pool without being awaited, so Home is not
+                // delayed; failures are only recorded.
                 _ = Task.Run(async () =>
                 {
-                    try { await Api.UploadKeys(); }
+                    try { await Api.LoadKeyTags(); }
                     catch (Exception failure) when (failure is not OutOfMemoryException and not StackOverflowException)
                     {
                         Diagnostics.Record(failure);
@@ -346,11 +346,11 @@ public partial class Main : Shell
             finally { busy = false; }
         }
         if (Pref.Ticket != "") Resume();
-        // Starts the client's Serve loop on a background thread once the form is shown, recording
+        // Connects to the server on a background thread once the form is shown, recording
         // any failure instead of letting it escape.
         panel.Loaded += (_, _) => _ = Task.Run(async () =>
         {
-            try { await Api.Serve(); }
+            try { await Api.Preconnect(); }
             catch (Exception failure) when (failure is not OutOfMemoryException and not StackOverflowException)
             {
                 Diagnostics.Record(failure);

@@ -115,12 +115,12 @@ public class Shell : Window
     {
         // A missing point, or one outside the work area, leaves the centred start position.
         if (position is not { } p || !SystemParameters.WorkArea.Contains(p)) return;
-        var d = SystemParameters.WorkArea;
+        var area = SystemParameters.WorkArea;
         WindowStartupLocation = WindowStartupLocation.Manual;
         // Pulls the window left so its right edge stays on screen, but never past the work area's
         // left edge. With a work area from 0 to 1920, Width 800 and X 1500, Left is 1120.
-        Left = Math.Min(p.X, Math.Max(d.Left, d.Right - Width));
-        Top = Math.Min(p.Y, Math.Max(d.Top, d.Bottom - Height));
+        Left = Math.Min(p.X, Math.Max(area.Left, area.Right - Width));
+        Top = Math.Min(p.Y, Math.Max(area.Top, area.Bottom - Height));
     }
 
     protected void Error(Exception e)

@@ -120,14 +120,14 @@ sealed class SudokuWindow : Shell
         var grid = new UniformGrid { Columns = 9, Rows = 9, Width = 486, Height = 486 };
         for (var index = 0; index < 81; index++)
         {
-            var value = index;
+            var square = index;
             // The margins below thicken the left and top edges at box starts (columns and rows 0,
             // 3 and 6) and close the last column and row.
             int r = index / 9, c = index % 9;
             // A click only selects a cell while playing, which keeps clicks on the covered board
             // from doing anything.
-            Button cell = cells[index] = UI.Btn("", () => { if (state?.Phase == "playing") { selected = value; PaintBoard(); } });
-            cell.Tag = "sudoku"; cell.Name = "Cell" + value; cell.Padding = new(0); cell.Focusable = false;
+            Button cell = cells[index] = UI.Btn("", () => { if (state?.Phase == "playing") { selected = square; PaintBoard(); } });
+            cell.Tag = "sudoku"; cell.Name = "Cell" + square; cell.Padding = new(0); cell.Focusable = false;
             cell.Margin = new(c % 3 == 0 ? 2 : 0, r % 3 == 0 ? 2 : 0, c == 8 ? 2 : 1, r == 8 ? 2 : 1);
             grid.Children.Add(cell);
         }
@@ -144,8 +144,8 @@ sealed class SudokuWindow : Shell
 
         for (var index = 0; index < labels.Length; index++)
         {
-            var value = index;
-            var b = UI.Btn(labels[index], () => { level = value; LevelButtons(); }); b.Padding = new(8, 9, 8, 9);
+            var choice = index;
+            var b = UI.Btn(labels[index], () => { level = choice; LevelButtons(); }); b.Padding = new(8, 9, 8, 9);
             levels.Children.Add(UI.Margin(b, 3, 0, 3, 0));
         }
         LevelButtons();
@@ -176,8 +176,8 @@ sealed class SudokuWindow : Shell
         for (var number = 1; number <= 9; number++)
         {
             var n = number;
-            Button c = numbers[number - 1] = UI.Btn(n.ToString(), () => Input(n)); c.FontSize = 20; c.Padding = new(0, 7, 0, 7);
-            c.Background = UI.Tint; c.Foreground = UI.Link; pad.Children.Add(UI.Margin(c, 2, 2, 2, 2));
+            Button button = numbers[number - 1] = UI.Btn(n.ToString(), () => Input(n)); button.FontSize = 20; button.Padding = new(0, 7, 0, 7);
+            button.Background = UI.Tint; button.Foreground = UI.Link; pad.Children.Add(UI.Margin(button, 2, 2, 2, 2));
         }
         pencil = UI.Btn("Notițe", () => { notes = !notes; PaintBoard(); });
         undo = UI.Btn("Înapoi", Undo);
@@ -355,7 +355,7 @@ sealed class SudokuWindow : Shell
             var value = draft.Values[index];
             var button = cells[index];
             var conflict = Conflict(index);
-            var initial = puzzle[index] != 0;
+            var given = puzzle[index] != 0;
             if (conflict) conflicts++;
             // Colour priority: the selected cell first (red if it conflicts), then conflicts, then
             // cells with the same digit as the selected one, then peers of the selection, then the
@@ -363,8 +363,8 @@ sealed class SudokuWindow : Shell
             button.Background = index == selected ? (conflict ? UI.Paint("#AE2348") : UI.Accent)
                 : conflict ? dangerFieldBrush : value != 0 && value == draft.Values[selected] ? UI.Tint
                 : Related(index, selected) ? fieldBrush : surfaceBrush;
-            button.Foreground = index == selected ? Brushes.White : conflict ? dangerBrush : initial ? Foreground : UI.Link;
-            button.FontWeight = initial ? FontWeights.Bold : FontWeights.Medium;
+            button.Foreground = index == selected ? Brushes.White : conflict ? dangerBrush : given ? Foreground : UI.Link;
+            button.FontWeight = given ? FontWeights.Bold : FontWeights.Medium;
             button.FontSize = 25;
             // A blank cell with notes shows a 3 × 3 grid of small digits, one slot per bit from 1
             // to 9.

@@ -74,13 +74,13 @@ sealed class TrayIcon : IDisposable
         // Asks for one 32×32 icon from the running executable; a count of 1 and a nonzero handle
         // mean the handle is ours, otherwise the shared stock icon is used.
         ownIcon = PrivateExtractIcons(
-            Environment.ProcessPath!, 0, 32, 32, out var big, out var id, 1, 0) == 1
-            && big != 0;
+            Environment.ProcessPath!, 0, 32, 32, out var extracted, out var id, 1, 0) == 1
+            && extracted != 0;
         data = new()
         {
             size = Marshal.SizeOf<IconData>(), hwnd = hwnd,
             id = 1, message = Callback,
-            icon = ownIcon ? big : LoadIcon(0, 32512),   // 32512 — the generic app icon
+            icon = ownIcon ? extracted : LoadIcon(0, 32512),   // 32512 — the generic app icon
             tip = "Valraren! Messenger", text = "", title = "",
         };
         // Both click callbacks and restart notices arrive through this hook, so it must stay
@@ -99,7 +99,7 @@ sealed class TrayIcon : IDisposable
 
     // Explorer restarts take every icon down with it; TaskbarCreated is its promise
     // to put ours back.
-    private nint Hook(nint hwnd, int message, nint w, nint l, ref bool handled)
+    private nint Hook(nint hwnd, int message, nint wParam, nint lParam, ref bool handled)
     {
         if (restart != 0 && (uint)message == restart)
         {
@@ -110,20 +110,20 @@ sealed class TrayIcon : IDisposable
         }
         // wParam carries the icon id 1 set in the constructor, and lParam the mouse or balloon
         // event.
-        if (message == Callback && w == 1)
+        if (message == Callback && wParam == 1)
         {
             handled = true;
-            Action? a = (int)l switch
+            Action? action = (int)lParam switch
             {
                 0x0202 => show,     // left click
                 0x0205 => menu,     // right click
                 0x0405 => open,     // balloon click
                 _ => null,
             };
-            if (a != null)
+            if (action != null)
             {
                 SetForegroundWindow(hwnd);   // or the menu never sees its Escape
-                source.Dispatcher.InvokeAsync(a);
+                source.Dispatcher.InvokeAsync(action);
             }
         }
         return 0;

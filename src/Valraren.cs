@@ -35,7 +35,7 @@ sealed class EmptyTextVisibility: IValueConverter
 public partial class App: Application
 {
     private readonly Mutex running = new(false, Options.Alpha ? "ValrarenAlpha29" : "ValrarenMessengerWpf16");
-    private bool owner;
+    private bool ownsMutex;
     private async void StartPreview(bool showPasswords = false)
     {
       var server = Path.Combine(AppContext.BaseDirectory, "Server", "Server.exe");
@@ -111,7 +111,7 @@ public partial class App: Application
         var area = SystemParameters.WorkArea;
         // For a 1000-pixel work area, (1000-40)/2 = 480 is clamped to 396.
         var width = Math.Clamp((area.Width - 40) / 2, 344, 396);
-        var loaded = new List<Main>();
+        var windows = new List<Main>();
         for (var i = 0; i < 2; i++)
         {
           var options = new Options
@@ -135,12 +135,12 @@ public partial class App: Application
           else await window.Api.Call("face", "", "", 7);
           await window.Api.Publish(i == 0 ? "Bun venit! Aici apar momentele noastre." : "Seară de film? 🍿", true, null);
           await window.Api.Publish(i == 0 ? "Cine joacă Sudoku Battle?" : "Eu! Și după aceea alegem un clip pentru Watch Party.", false, null);
-          loaded.Add(window);
+          windows.Add(window);
         }
         // The first window becomes the main window, so after the mode change below, closing it
         // ends the app and, through Exit, stops the server.
-        MainWindow = loaded[0];
-        foreach (var window in loaded)
+        MainWindow = windows[0];
+        foreach (var window in windows)
         {
           window.Show();
           await window.Home();
@@ -178,7 +178,7 @@ public partial class App: Application
     }
     protected override void OnExit(ExitEventArgs e)
     {
-        if (owner) running.ReleaseMutex();
+        if (ownsMutex) running.ReleaseMutex();
         running.Dispose();
         base.OnExit(e);
     }
@@ -193,7 +193,7 @@ public partial class App: Application
         }
         // A second normal start finds the mutex taken and ends without a window; a restart in
         // login mode waits for the closing instance to let it go.
-        if (!(owner = running.WaitOne(e.Args.FirstOrDefault() == "--login" ? 10000 : 0)))
+        if (!(ownsMutex = running.WaitOne(e.Args.FirstOrDefault() == "--login" ? 10000 : 0)))
         {
           Shutdown();
           return;
@@ -266,8 +266,8 @@ public static class Release
     public static Version Verify(FileStream package)
     {
         using var key = RSA.Create();
-        using var stream = new StreamReader(typeof(Release).Assembly.GetManifestResourceStream("release.pem")!);
-        key.ImportFromPem(stream.ReadToEnd());
+        using var reader = new StreamReader(typeof(Release).Assembly.GetManifestResourceStream("release.pem")!);
+        key.ImportFromPem(reader.ReadToEnd());
         // Looks for the signature beside the package under the same ".sig" name Download writes.
         var detached = new FileInfo(package.Name + ".sig");
         // The signature must be exactly the key size in bytes (256 for a 2048-bit key) before the

@@ -32,7 +32,7 @@ public class WatchWindow : Shell
     private readonly Client api;
     private readonly System.Windows.Threading.DispatcherTimer timer;
     private readonly TextBlock status;
-    private readonly TextBlock count;
+    private readonly TextBlock clock;
     private readonly StackPanel controls;
     private readonly TextBlock heading;
     internal readonly Button change;
@@ -98,13 +98,13 @@ public class WatchWindow : Shell
         api = client; state = party; host = party.Host == client.Me; displayClip = ""; lastVideoTime = -1;
         web = new WebView2();
         heading = UI.T("", 16, true); heading.TextTrimming = TextTrimming.CharacterEllipsis;
-        count = UI.T("", 13, false); count.FontFamily = new("Consolas");
+        clock = UI.T("", 13, false); clock.FontFamily = new("Consolas");
         status = UI.T("", 13, false); status.TextWrapping = TextWrapping.Wrap;
         change = UI.Btn("Schimbă clipul", delegate { }, true); change.Click += change_Click;
         controls = UI.Row(UI.Btn("−10 s", minus_Click), UI.Margin(UI.Btn("Redă", play_Click, true), 5, 0, 0, 0),
             UI.Margin(UI.Btn("Pauză", pause_Click), 5, 0, 0, 0), UI.Margin(UI.Btn("+10 s", plus_Click), 5, 0, 0, 0));
         controls.Visibility = change.Visibility = host ? Visibility.Visible : Visibility.Collapsed;
-        var latest = UI.Btn("Sincronizează", latest_Click); latest.ToolTip = "Revino la poziția comună.";
+        var resync = UI.Btn("Sincronizează", resync_Click); resync.ToolTip = "Revino la poziția comună.";
         // The voice browser only carries audio, so its slot stays one pixel wide.
         voiceSlot = new Grid { Width = 1, Height = 1 };
         audioButton = UI.Btn("Intră în audio", delegate { }, true);
@@ -114,8 +114,8 @@ public class WatchWindow : Shell
         timer = new() { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += Timer_Tick;
         voiceTimer = new() { Interval = TimeSpan.FromSeconds(2) };
-        var top = UI.Docked(UI.Stack(heading, count), (Dock.Right, change));
-        var bar = UI.Docked(UI.Margin(status, 10, 0, 10, 0), (Dock.Left, controls), (Dock.Right, latest));
+        var top = UI.Docked(UI.Stack(heading, clock), (Dock.Right, change));
+        var bar = UI.Docked(UI.Margin(status, 10, 0, 10, 0), (Dock.Left, controls), (Dock.Right, resync));
         SetPage(UI.Margin(UI.Docked(UI.Card(web, 10), (Dock.Top, UI.Margin(top, 0, 0, 0, 10)), (Dock.Bottom, VoiceBar()),
             (Dock.Bottom, UI.Margin(bar, 0, 10, 0, 8))), 14, 12, 14, 8));
         PlaybackStatus();
@@ -214,7 +214,7 @@ public class WatchWindow : Shell
                 status.Text = "TikTok nu a pornit încă. Verifică disponibilitatea clipului.";
             }
             lastVideoTime = sample.time;
-            count.Text = TimeSpan.FromSeconds(Math.Clamp(sample.time, 0, 200_000)).ToString(@"hh\:mm\:ss")
+            clock.Text = TimeSpan.FromSeconds(Math.Clamp(sample.time, 0, 200_000)).ToString(@"hh\:mm\:ss")
                 + "   •   " + state.Watching + " în sesiune";
         }
         catch (Exception ex) when (ex is
@@ -240,7 +240,7 @@ public class WatchWindow : Shell
         // 0); a TikTok clip not yet shown shows 0; YouTube shows the server position.
         var displayed = state.Clip.StartsWith("tt:") && displayClip == state.Clip
             ? Math.Max(0, lastVideoTime) : state.Clip.StartsWith("tt:") ? 0 : state.Seconds;
-        count.Text = TimeSpan.FromSeconds(Math.Clamp(displayed, 0, 200_000)).ToString(@"hh\:mm\:ss")
+        clock.Text = TimeSpan.FromSeconds(Math.Clamp(displayed, 0, 200_000)).ToString(@"hh\:mm\:ss")
             + "   •   " + state.Watching + " în sesiune";
         // A clip change reloads the whole page and resets the TikTok tracking, and the page's
         // later "loaded" message resends the state; otherwise, once loaded, the state is posted as
@@ -509,11 +509,11 @@ public class WatchWindow : Shell
             core.PermissionRequested += (_, e) =>
             {
                 e.SavesInProfile = false;
-                var https = Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)
+                var trusted = Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)
                     && uri.GetLeftPart(UriPartial.Authority) == "https://audio.valraren.invalid";
-                var kind = e.PermissionKind == CoreWebView2PermissionKind.Autoplay
+                var allowed = e.PermissionKind == CoreWebView2PermissionKind.Autoplay
                     || (TestVoice is null && e.PermissionKind == CoreWebView2PermissionKind.Microphone);
-                e.State = ReferenceEquals(view, voice) && https && kind
+                e.State = ReferenceEquals(view, voice) && trusted && allowed
                     ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
             };
             // Every request is intercepted: the voice page is served from an embedded resource and
@@ -608,7 +608,7 @@ public class WatchWindow : Shell
     /// <summary>
     /// Resends the current state with force, so the player snaps back to the shared position.
     /// </summary>
-    private void latest_Click() => Push(true);
+    private void resync_Click() => Push(true);
     private void Timer_Tick(object sender, EventArgs e) => Poll();
     /// <summary>
     /// Starts polling at once, then sets up the playback browser in its own profile folder; the
