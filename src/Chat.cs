@@ -1108,7 +1108,7 @@ public sealed class Chat : Shell
 		underlined.TextDecorations = TextDecorations.Underline;
 		underline.Content = underlined;
 		var reset = UI.Symbol("\uE777", "Revino la stilul implicit",
-			() => SetFormat(new MessageStyle("Segoe UI", 15, "#28243B", false, false, false), true));
+			() => SetFormat(new MessageStyle(), true));
 		foreach (var (button, id, tip) in new[]
 		{
 			(font, "FontFace", "Font"), (size, "FontPoints", "Dimensiune"), (bold, "Bold", "Aldin • Ctrl+B"),
@@ -1177,7 +1177,7 @@ public sealed class Chat : Shell
 	/// </summary>
 	void SetFormat(MessageStyle style, bool save = true)
 	{
-		var value = style?.Valid() == true ? style : new MessageStyle("Segoe UI", 15, "#28243B", false, false, false);
+		var value = style?.Valid() == true ? style : new MessageStyle();
 		CurrentStyle = value;
 		font.Content = value.Font + "  ▾";
 		size.Content = value.Size + "  ▾";

@@ -205,7 +205,7 @@ public sealed partial class Client:IDisposable
     /// </summary>
     public async Task<Reply> Call(string op,string to="",string body="",long after=0,CallSetup[]? setup=null,string contenttype="")
     {
-        if(op=="send"&&Fingerprint(to)!=null){await SendText(to,body,new MessageStyle("Segoe UI",15,"#28243B",false,false,false));return new();}
+        if(op=="send"&&Fingerprint(to)!=null){await SendText(to,body,new MessageStyle());return new();}
         JsonElement reply=await Post<JsonElement>(new{op,to,body,after,setup,contenttype});
         return reply.ValueKind==JsonValueKind.Object?reply.Deserialize<Reply>(JsonSerializerOptions.Web)!:new();
     }
@@ -487,7 +487,7 @@ public sealed partial class Client:IDisposable
         // Output layout is 24-byte nonce followed by the box (plaintext plus 16-byte tag).
         // Example: 100 bytes in gives 140 out.
         byte[] nonce=SecretBox.GenerateNonce();byte[] box=SecretBox.Create(bytes,nonce,key);int offset=0;var result=new byte[nonce.Length+box.Length];
-        nonce.CopyTo(result,offset);offset+=nonce.Length;box.CopyTo(result,offset);offset+=box.Length;return result;
+        nonce.CopyTo(result,offset);offset+=nonce.Length;box.CopyTo(result,offset);return result;
     }
     static byte[] Unseal(byte[] bytes,byte[] key)
     {

@@ -6,7 +6,7 @@
  * generation before awaiting and stops if it has changed or the window has closed. ReconnectLocal
  * replaces Api with a new logged-in Client and disposes the old one.
  */
-using System.Diagnostics; using System.IO; using System.Net; using System.Net.Http; using System.Net.Http.Json; using System.Net.Sockets; using System.Runtime.InteropServices; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using SD=System.Drawing; using WF=Windows.Foundation;
+using System.Diagnostics; using System.IO; using System.Net; using System.Net.Http; using System.Net.Http.Json; using System.Net.Sockets; using System.Runtime.InteropServices; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging;
 
 namespace LorviVex;
 public partial class Main:Shell {

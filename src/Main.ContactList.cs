@@ -375,7 +375,7 @@ public partial class Main : Shell
     {
       foreach (var item in segments)
       {
-        int index = Canvas.GetZIndex(paper.Children.Cast<System.Windows.UIElement>()
+        int index = Canvas.GetZIndex(paper.Children.Cast<UIElement>()
           .LastOrDefault(x => ((x as System.Windows.Shapes.Line)?.Tag as int?) == item[2]) ?? paper);
         var line = new System.Windows.Shapes.Line
         {
@@ -444,8 +444,8 @@ public partial class Main : Shell
       else Guard(async () =>
       {
         // A new game sends an empty body and marks the game as not running before refreshing.
-        await Api.Call("mail", contenttype: "game:" + peer, body: "")
-          ; running = false;
+        await Api.Call("mail", contenttype: "game:" + peer, body: "");
+        running = false;
         await Refresh();
       });
     });
@@ -458,7 +458,7 @@ public partial class Main : Shell
         PixelFormats.Pbgra32); bitmap.Render(paper);
         var picker = new SaveFileDialog { FileName = "Piesa valraren", Filter = "PNG|*.png" };
         if (picker.ShowDialog(dialog) == true) { var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using var file = File.Create(picker.FileName); encoder.Save(file); } })); }
-    System.Windows.UIElement canvas = draw ? new Viewbox { Child = paper } : board;
+    UIElement canvas = draw ? new Viewbox { Child = paper } : board;
     dialog.SetPage(UI.Margin(UI.Docked(canvas, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
 
     // Each tick runs under Guard. While received is 0 it loads the thread with block 40 and
@@ -481,7 +481,7 @@ public partial class Main : Shell
           // This runs once per tick at most, because raising the canvas Z-index to 1 makes the
           // condition false.
           if (paper.Children.Count > 0 && Canvas.GetZIndex(paper) == 0 &&
-              paper.Children.Cast<System.Windows.UIElement>().All(x => x is System.Windows.Shapes.Line))
+              paper.Children.Cast<UIElement>().All(x => x is System.Windows.Shapes.Line))
           {
             Canvas.SetZIndex(paper, 1);
             Put(Drain());
@@ -543,7 +543,7 @@ public partial class Main : Shell
                   out string winner))
                 {
                   running = false;
-                  board.Children.Cast<System.Windows.UIElement>().Select(b =>
+                  board.Children.Cast<UIElement>().Select(b =>
                     b as Button).Where(b => b != null).ToList().ForEach(b => b!.IsEnabled = false);
                   Toast(winner == "✕" ? (Data?.Display ?? Id) + " a câștigat runda!"
                     : peer + " a câștigat runda!");

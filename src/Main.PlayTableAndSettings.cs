@@ -62,7 +62,7 @@ public partial class Main : Shell
         d.SetPage(UI.Margin(UI.Docked(surface, (Dock.Top, layout), (Dock.Bottom, UI.Margin(buttons, 0, 12, 0, 0))), 18, 16, 18, 16));
         d.ShowDialog();
     }
-    sealed partial class PlayTable 
+    sealed class PlayTable
     {
         public Main main;
         public Shell d;

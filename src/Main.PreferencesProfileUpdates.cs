@@ -309,7 +309,7 @@ public partial class Main : Shell
             // Frames are 16 ms apart in either direction. With 10 frames, waking plays frames 0 to
             // 9 at 0 to 144 ms, and sleeping plays 9 to 0 at the same times.
             for (int frame = first; awake ? frame <= last : frame >= last; frame += awake ? 1 : -1)
-                animation.KeyFrames.Add(new DiscreteObjectKeyFrame(logoFrames[frame], KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds((Math.Abs(frame - first)) * 16))));
+                animation.KeyFrames.Add(new DiscreteObjectKeyFrame(logoFrames[frame], KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(Math.Abs(frame - first) * 16))));
             target.BeginAnimation(Image.SourceProperty, animation);
         }
         Icon = end;

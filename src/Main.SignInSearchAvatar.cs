@@ -24,7 +24,6 @@ public partial class Main : Shell
   readonly TextBlock loading = UI.T("Se încarcă…", 12, false, "#706A80");
   /// <summary>A bare control of type T holding content, with small padding.</summary>
   static T Compact<T>(object content) where T : ContentControl, new() => new() { Content = content, Padding = new Thickness(8, 4, 8, 4) };
-  static Thickness M(double left, double top, double right, double bottom) => new(left, top, right, bottom);
   /// <summary>A text box of the given width with hint as its placeholder.</summary>
   static TextBox Field(string hint, double width) { var box = UI.Input(hint, 40); box.Width = width; return box; }
   /// <summary>A password box of the given width; hint is its tooltip.</summary>
@@ -70,7 +69,7 @@ public partial class Main : Shell
     var toggle = Compact<Button>("Creează un cont");
     var submit = Compact<Button>(Options.Alpha ? "Intră" : "Conectare");
     submit.FontSize = 15;
-    submit.Padding = M(20, 10, 20, 10);
+    submit.Padding = new Thickness(20, 10, 20, 10);
     var id = Field("ID", 270);
     var pass = Secret("Parolă", 270);
     // Read by Connect and by the retry check, and flipped only outside Alpha mode.
@@ -395,14 +394,14 @@ public partial class Main : Shell
     {
       // The drawn bytes go up base64-encoded as the photo. The dialog closes only if still
       // visible, and then the main view refreshes.
-      await Api.Call("photo", "", Convert.ToBase64String(AvatarBytes(animal, mood, tone)), 0L);
+      await Api.Call("photo", "", Convert.ToBase64String(AvatarBytes(animal, mood, tone)));
       if(d.IsVisible) d.Close();
       await Refresh();
     }), true);
     d.SetPage(UI.Margin(UI.Stack(
       art,
-      Picker(animalLabel, x => animal = (animal + x + 10) % 10),
-      Picker(moodLabel, x => mood = (mood + x + 12) % 12),
+      Picker(animalLabel, x => animal = (animal + x + Expression.Cast.Length) % Expression.Cast.Length),
+      Picker(moodLabel, x => mood = (mood + x + Expression.Moods.Length) % Expression.Moods.Length),
       tones,
       UI.Margin(save, 0, 16, 0, 0)), 18, 16, 18, 8));
     Redraw();

@@ -322,8 +322,8 @@ public partial class Main : Shell
         ContextMenu menu = new();
         if (c.State == "ok")
         {
-            _ = Add("Mesaj către " + c.Id, () => Open(c.Id)); _ = Add("Vezi profilul", () => Profile(c.Id, this));
-            _ = Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
+            Add("Mesaj către " + c.Id, () => Open(c.Id)); Add("Vezi profilul", () => Profile(c.Id, this));
+            Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
             MenuItem sounds = Add("");
             foreach (var (id, name) in Tunes.Index())
             {
@@ -339,17 +339,17 @@ public partial class Main : Shell
                 };
                 sounds.Items.Add(item);
             }
-            if (c.Online) { _ = Add("Apel audio", () => StartCall(c.Id, false)); _ = Add("Apel video", () => StartCall(c.Id, true)); }
-            _ = Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id, after: c.Favorite ? 0 : 1));
+            if (c.Online) { Add("Apel audio", () => StartCall(c.Id, false)); Add("Apel video", () => StartCall(c.Id, true)); }
+            Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id, after: c.Favorite ? 0 : 1));
             MenuItem move = Add("");
             foreach (ContactGroup g in Groups()) { MenuItem item = new() { Header = UI.T(g.Title, 13), IsChecked = g.Id == c.Folder, IsEnabled = g.Id != c.Folder }; item.Click += (_, _) => Change("move", c.Id, after: g.Id); move.Items.Add(item); }
-            _ = Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Nickname, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
-            if (Data?.Status == "Invizibil") _ = Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "hide" : "allow"));
+            Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Nickname, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
+            if (Data?.Status == "Invizibil") Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "hide" : "allow"));
             menu.Items.Add(new Separator());
         }
-        _ = Add("Raportează…", () => { string reason = Ask("Raportează " + c.Id, "Motivul raportării"); if (!string.IsNullOrWhiteSpace(reason)) Change("report", c.Id, reason); });
-        _ = Add("Blochează…", () => { string reason = Ask("Blochează " + c.Id, "Cauza blocării"); if (!string.IsNullOrWhiteSpace(reason)) Change("block", c.Id, reason); });
-        _ = Add(c.State == "in" ? "Refuză" : "Elimină contactul", () => Change(c.State == "in" ? "reject" : "delete", c.Id));
+        Add("Raportează…", () => { string reason = Ask("Raportează " + c.Id, "Motivul raportării"); if (!string.IsNullOrWhiteSpace(reason)) Change("report", c.Id, reason); });
+        Add("Blochează…", () => { string reason = Ask("Blochează " + c.Id, "Cauza blocării"); if (!string.IsNullOrWhiteSpace(reason)) Change("block", c.Id, reason); });
+        Add(c.State == "in" ? "Refuză" : "Elimină contactul", () => Change(c.State == "in" ? "reject" : "delete", c.Id));
         return menu;
 
         MenuItem Add(string text, Action? action = null)

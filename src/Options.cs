@@ -84,7 +84,7 @@ public sealed class Options
     public string BuzzSound { get; set; } = "";
     public bool Motion { get; set; } = true;
     public bool BuzzEffects { get; set; } = true;
-    public MessageStyle TextStyle { get; set; } = new("Segoe UI", 15, "#28243B", false, false, false);
+    public MessageStyle TextStyle { get; set; } = new();
     public string Gradient { get; set; } = "#006F9C";
     public bool ReadReceipts { get; set; } = true;
     public bool Typing { get; set; } = true;

@@ -68,7 +68,7 @@ public sealed class Scenery : FrameworkElement
                 var pulse = h * (.1 + .21 * Math.Abs(Math.Sin(bar * .78 + t * 3) * Math.Cos(bar * .16 - t * 1.7)));
                 // Bars are w/61 wide on a w/48 pitch, which leaves gaps. The extra 3 px pushes the
                 // rounded lower corners past the bottom edge, where ClipToBounds cuts them off.
-                dc.DrawRoundedRectangle(neon[bar % 5], null, new(bar * w / 48, h - pulse, w / 61, pulse + 3), 3, 3);
+                dc.DrawRoundedRectangle(neon[bar % neon.Length], null, new(bar * w / 48, h - pulse, w / 61, pulse + 3), 3, 3);
             }
         if (kind == 15)
             for (var dot = 0; dot < 110; dot++)
@@ -141,7 +141,7 @@ public sealed class Scenery : FrameworkElement
                     var f = light / 31.0;
                     // f runs from 0 to 30/31. Lights climb from 92 scale units above ground down
                     // to about 7.7, and swing wider as they go, following the widening pine.
-                    dc.DrawEllipse(neon[light % 5], null, new(x + scale * (5 + f * 28) * Math.Sin(light * .72), ground - scale * (92 - 85 * f)), scale * 1.5, scale * 1.5);
+                    dc.DrawEllipse(neon[light % neon.Length], null, new(x + scale * (5 + f * 28) * Math.Sin(light * .72), ground - scale * (92 - 85 * f)), scale * 1.5, scale * 1.5);
                 }
                 // The pine's tip is 100 units up, so the star sits on top of it.
                 Place(star, x, ground - 100 * scale, scale * 1.5, Brushes.Gold);
@@ -167,7 +167,7 @@ public sealed class Scenery : FrameworkElement
                 dc.DrawRectangle(UI.Paint("#151434"), null, new(building * w / 29, top, w / 28, h - top));
                 // Four windows per building, 14 px apart; the width is kept at 2 px or more on
                 // narrow panels.
-                for (var window = 0; window < 4; window++) dc.DrawRectangle(neon[(building + window) % 5], null, new((building + .31) * w / 29, top + 7 + window * 14, Math.Max(2, w / 130.0), 4));
+                for (var window = 0; window < 4; window++) dc.DrawRectangle(neon[(building + window) % neon.Length], null, new((building + .31) * w / 29, top + 7 + window * 14, Math.Max(2, w / 130.0), 4));
             }
             if (kind == 11)
             {
@@ -480,7 +480,7 @@ public sealed class Scenery : FrameworkElement
             dc.PushTransform(new RotateTransform(22 * Math.Sin(plant * 3.5) + 8 * Math.Sin(t * 2 + plant)));
             // The vertical stretch follows h/90 but is capped at 4×.
             dc.PushTransform(new ScaleTransform(tall, tall * Math.Min(h / 90, 4)));
-            dc.DrawGeometry(plants[plant % 3], null, grass);
+            dc.DrawGeometry(plants[plant % plants.Length], null, grass);
             dc.Pop();
             dc.Pop();
             dc.Pop();
@@ -504,7 +504,7 @@ public sealed class Scenery : FrameworkElement
             // A negative x scale mirrors left-swimming fish.
             dc.PushTransform(new ScaleTransform(dir * size, size));
             dc.PushTransform(new RotateTransform(5 * Math.Cos(t * 2 + f)));
-            var brush = fish[f % 4];
+            var brush = fish[f % fish.Length];
             // Scaling about (−7, 0), where the tail meets the body, makes the tail flap in place.
             dc.PushTransform(new ScaleTransform(.8 + .25 * Math.Sin(9 * t + f), 1, -7, 0));
             dc.DrawGeometry(brush, null, tail);

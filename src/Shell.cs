@@ -56,9 +56,9 @@ public class Shell : Window
         UseLayoutRounding = true;
         RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
         Icon = UI.Mark();
-        UI.Style<Shell>(this, ForegroundProperty, "Ink");
-        UI.Style<Shell>(this, BackgroundProperty, "Paper");
-        UI.Style<Border>(Body, BackgroundProperty, "Paper");
+        UI.Style(this, ForegroundProperty, "Ink");
+        UI.Style(this, BackgroundProperty, "Paper");
+        UI.Style(Body, BackgroundProperty, "Paper");
         WindowChrome.SetWindowChrome(this, chrome);
 
         Caption = UI.T(name, 13, true, "#FFFFFF");
@@ -76,7 +76,7 @@ public class Shell : Window
         WindowChrome.SetIsHitTestVisibleInChrome(Tools, true);
         var bar = UI.Docked(Caption, (Dock.Left, TitleLogo.Margin(12, 0, 8, 0)), (Dock.Right, Tools.Margin(0, 2, 5, 2)));
         bar.Height = 41;
-        UI.Style<DockPanel>(bar, BackgroundProperty, "Band");
+        UI.Style(bar, BackgroundProperty, "Band");
         Content = UI.Docked(Body, (Dock.Top, bar));
 
         // A window owned by another Shell binds its logo and icon to the owner's, so later changes
