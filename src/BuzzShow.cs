@@ -65,7 +65,7 @@ public sealed class BuzzShow : FrameworkElement
     {
         Plays++;
         // Out-of-range ids are clamped, not rejected: -3 plays theme 0, 40 plays theme 15.
-        theme = Math.Clamp(id, 0, Captions.Length - 1);
+        theme = BuzzArt.Id(id);
         // The text objects are built once per play and reused every frame; they capture the
         // element's DPI at this moment.
         glyph = Text(symbols[theme], 29,
