@@ -37,10 +37,14 @@ public sealed class AccountTests(StubServer stub)
             Assert.Equal("a24_mara", asked.Me);
         }
         using (var reset = new Client()) await reset.Recover(For("a24_mara"), "a24_mara", rescue, "parola-noua-1");
+        // The backup code turned the authenticator off, so the password alone signs in.
+        using (var lost = new Client()) await lost.Login(For("a24_mara"), "parola-noua-1", false);
+        key = (await api.Factor("begin", "", "parola-noua-1")).GetProperty("secret").GetString()!;
+        await api.Factor("confirm", Code(key));
         string code = await api.Recovery("parola-noua-1", Code(key));
-        using (var again = new Client()) await again.Recover(For("a24_mara"), "a24_mara", code, "parola-noua-2");
-        await api.Factor("disable", Code(key), "parola-noua-2");
+        await api.Factor("disable", Code(key), "parola-noua-1");
         Assert.False((await api.Security()).Otp);
+        using (var again = new Client()) await again.Recover(For("a24_mara"), "a24_mara", code, "parola-noua-2");
         using var back = new Client();
         await back.Login(For("a24_mara"), "parola-noua-2", false);
     }
@@ -67,11 +71,14 @@ public sealed class AccountTests(StubServer stub)
         Assert.Equal(1, (await api.Check("check-mail", "ana@example.ro", 0)).Sent);
         Assert.Equal("ana@example.ro", (await api.Call("verify-mail", "", "", Mailed("ana@example.ro"))).Mail);
         Assert.Equal("ana@example.ro", (await api.Security()).Mail);
+        string key = (await api.Factor("begin", "", StubServer.Password)).GetProperty("secret").GetString()!;
+        await api.Factor("confirm", Code(key));
         using var reset = new Client();
         await reset.RequestEmail(For("mail_ana"), "mail_ana");
         await reset.Recover(For("mail_ana"), "mail_ana", Mailed("ana@example.ro"), "parola-noua-2");
+        Assert.True((await api.Security()).Otp);
         using var back = new Client();
-        await back.Login(For("mail_ana"), "parola-noua-2", false);
+        await back.Login(For("mail_ana"), "parola-noua-2", false, prompt: () => Code(key));
     }
 
     [Fact]

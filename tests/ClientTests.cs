@@ -38,6 +38,8 @@ public sealed class ClientTests(StubServer stub)
             var attached = (await b.Sync(sent.Id)).Messages.Single();
             Assert.Equal(("note.txt", file.Length), (attached.FileName, (int)attached.Size));
             Assert.Equal(file, await b.Bytes(attached));
+            await a.Call("delete-message", "", "", attached.Id);
+            Assert.Equal([("Mesaj șters", null), ("Mesaj șters", null)], (await b.Sync(0)).Messages.Select(m => (m.Body, (string?)m.FileName)));
         }
     }
 

@@ -103,6 +103,28 @@ public sealed class MessageTests(StubServer stub)
     }
 
     [Fact]
+    public async Task OnlyItsCreatorEncryptsAConferenceAndAMemberReadsAndAnswersWithTheKey()
+    {
+        var (a, b) = await Pair("roomkey");
+        using (a) using (b)
+        {
+            string id = await a.CreateRoom("Seară", [b.Me!]), key = Client.GenerateCode();
+            await b.Call("room-accept", id);
+            await Assert.ThrowsAsync<Exception>(() => b.SetKey(id, Client.GenerateCode(), true));
+            await a.SetKey(id, key, true);
+            await a.SendText(id, "secret", new MessageStyle());
+            await a.UploadBytes(id, "note.txt", [1, 2, 3]);
+            var locked = (await b.Sync(0)).Messages;
+            Assert.Equal([true, true], locked.Select(m => m.Locked));
+            await b.SetKey(id, key, false);
+            Assert.Equal("secret", b.Unlock(locked[0]).Body);
+            Assert.Equal([1, 2, 3], await b.Bytes(b.Unlock(locked[1])));
+            await b.SendText(id, "primit", new MessageStyle());
+            Assert.Equal(("primit", a.Fingerprint(id)), (await a.Sync(locked[1].Id)).Messages.Select(m => (m.Body, m.KeyTag)).Single());
+        }
+    }
+
+    [Fact]
     public async Task AConversationKeyStaysWithTheAccountThatSetIt()
     {
         var (a, b) = await Pair("vault");

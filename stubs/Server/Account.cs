@@ -77,7 +77,7 @@ partial class State
     if (!Mail(a.Mail, "Resetarea parolei", code)) throw new Oops("Serverul nu are SMTP configurat.");
     a.ResetCode = code; a.ResetUntil = Now() + 600_000;
   }
-  // Sets a new password with the e-mailed reset code (used once) or the account's recovery code.
+  // Sets a new password with the e-mailed reset code (used once) or the account's recovery code, which also turns the authenticator off.
   public void Recover(JsonNode j)
   {
     string id = ((string)j?["id"] ?? "").Trim().ToLowerInvariant(), code = ((string)j?["code"] ?? "").Trim(), pw = (string)j?["password"] ?? "";
@@ -86,7 +86,7 @@ partial class State
     if (!mailed && (a == null || a.Recovery == "" || Hash(code) != a.Recovery)) throw new Oops("Codul nu este corect.");
     if (pw.Length < 8) throw new Oops("Parola trebuie să aibă cel puțin 8 caractere.");
     Users[id].SetPassword(pw);
-    if (mailed) a.ResetCode = "";
+    if (mailed) a.ResetCode = ""; else a.Key = "";
   }
 
   object Admin(string me, string op, string to, long after)

@@ -1,6 +1,7 @@
 // Stand-in for the bundled chat server (Server/Server.exe): a small in-memory HTTP/JSON server
 // that answers what src/Client.cs sends. Usage: Server [url] [dataFolder]; VALRAREN_URL,
 // VALRAREN_DATA, VALRAREN_DEMO and VALRAREN_PASS_<id> (as App.StartPreview sets them) also work.
+// /social/videos is a plain stand-in for YouTube and TikTok: it lists the clips in videos.txt in the data folder.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -86,7 +87,11 @@ app.MapPost("/social/publish", async (HttpContext c) =>
 app.MapGet("/social/photo/{id:long}", (HttpContext c, long id) => Guard(c, me => st.Posts.FirstOrDefault(p => p.Id == id) is { Image: { } i } ? Results.Bytes(i, "image/jpeg") : Results.NotFound()));
 app.MapGet("/social/video-providers", (HttpContext c) => Guard(c, me => Results.Json(new { youtube = Environment.GetEnvironmentVariable("VALRAREN_YOUTUBE_CLIENT") ?? "", tiktok = Environment.GetEnvironmentVariable("VALRAREN_TIKTOK_CLIENT") ?? "" })));
 Updates.Map(app, data);
-app.MapPost("/social/videos", (HttpContext c) => Guard(c, me => Bad("Importul video nu este configurat pe acest server.")));
+app.MapPost("/social/videos", (HttpContext c) => Guard(c, me =>
+{
+  string file = data == null ? null : Path.Combine(data, "videos.txt");
+  return Results.Json((File.Exists(file) ? File.ReadAllLines(file) : []).Select(l => l.Split('\t')).Where(v => v.Length > 1).Select(v => new { Title = v[0], Url = v[1] }));
+}));
 app.Run();
 
 static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -111,7 +116,7 @@ class Msg
   public bool Edited, Deleted, Pinned; public List<string> Stars = []; public Dictionary<string, string> Reactions = [];
 }
 // Since: per member, the last message id when that member joined (0 for the owner); the room keeps messages above it.
-class RoomRec { public long Id; public string Title, Owner; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = [], Since = []; }
+class RoomRec { public long Id; public string Title, Owner, Vault; public int Scene; public List<string> Members = [], Pending = []; public Dictionary<string, long> Seen = [], Since = []; }
 // Both call pages offer at start; the first offer (call-invite) makes its sender the offerer, and the other side answers it.
 class CallRec { public string Id, Caller, Callee, Room, Offerer; public bool Video, Accepted; public string Offer = "", Answer = ""; }
 class Party { public string Host, Clip = "", Room; public bool Playing; public long Ms, At, Revision; public List<string> Viewers = [], Guests = []; }
@@ -165,7 +170,7 @@ partial class State
   }
   object Wire(string me, Msg m) => new
   {
-    m.Id, m.From, m.To, Body = m.Deleted ? "" : m.Body, m.Time, m.FileName, m.Size, m.BuzzTheme, m.Style, m.Reply, m.Edited, m.Deleted, m.Pinned,
+    m.Id, m.From, m.To, Body = m.Deleted ? "Mesaj șters" : m.Body, m.Time, FileName = m.Deleted ? null : m.FileName, Size = m.Deleted ? 0 : m.Size, m.BuzzTheme, m.Style, m.Reply, m.Edited, m.Deleted, m.Pinned,
     Star = m.Stars.Contains(me), Reactions = string.Join(",", m.Reactions.Select(r => r.Key + ":" + r.Value)), m.KeyTag, m.Digest
   };
   object LiveCall(string me, CallRec c) => c == null ? null : new
@@ -247,7 +252,7 @@ partial class State
           Rooms = Rooms.Where(r => r.Members.Contains(me) || r.Pending.Contains(me)).Select(r => new { Id = "@" + r.Id, r.Title, r.Owner, r.Scene, Since = r.Members.Contains(me) ? r.Since.GetValueOrDefault(me) : -1, Seen = r.Seen.GetValueOrDefault(me), Joined = r.Members.Contains(me), Members = string.Join(",", r.Members), Pending = string.Join(",", r.Pending) }).ToArray(),
           Pinned = seen.Where(m => m.Pinned).Select(m => m.Id).ToArray(), Favorites = seen.Where(m => m.Stars.Contains(me)).Select(m => m.Id).ToArray(),
           Call = LiveCall(me, call) ?? GroupCall(me), Effects = Effects(me), Admin = Admins.Contains(me), Revisions = seen.Where(m => m.Id <= after && m.Rev > cursor).Select(m => Wire(me, m)).ToArray(), Cursor = Rev,
-          Vaults = mine.Where(r => r.Value.Vault != null).ToDictionary(r => r.Key, r => r.Value.Vault)
+          Vaults = mine.Select(r => (r.Key, r.Value.Vault)).Concat(Rooms.Where(r => r.Members.Contains(me)).Select(r => ("@" + r.Id, r.Vault))).Where(v => v.Vault != null).ToDictionary()
         };
       case "send":
         if (j["style"] is JsonObject sty && !(MessageStyleOk(sty))) throw new Oops("Stil invalid.");
@@ -297,6 +302,7 @@ partial class State
       case "group-delete": u.Groups.Remove(after); foreach (var r in Rels.GetValueOrDefault(me)?.Values.ToList() ?? []) if (r.Folder == after) r.Folder = 0; return new { };
       case "move": Rel(me, to).Folder = u.Groups.ContainsKey(after) ? after : 0; return new { };
       case "vault-enable":
+        if (to.StartsWith('@')) { var r = RoomOf(to); if (r?.Owner != me) throw new Oops("Doar organizatorul poate activa criptarea."); r.Vault = body; return new { }; }
         if (!Friends(me, to)) throw new Oops("Doar între prieteni.");
         Rel(me, to).Vault = body; Rel(to, me).Vault = body; return new { };
       case "room-create":
