@@ -140,7 +140,7 @@ public sealed partial class Client:IDisposable
     }
     public const string Network="Serverul nu răspunde. Verifică rețeaua și încearcă din nou.";
     static string? server;
-    /// <summary>The server this process signs in to: the preview's own server as StartPreview sets it, else the hosted one in Alpha mode, as App.OnStartup sets it, else the saved one.</summary>
+    /// <summary>The server this process signs in to: the preview's own server as StartPreview sets it, or the one --server names as App.OnStartup sets it, else the hosted one in Alpha mode, else the saved one.</summary>
     public static string Server{get=>server??=Options.Alpha?Options.PublicServer:Options.Load().Address;set=>server=value;}
     /// <summary>Drops the address read before the saved server changed.</summary>
     public static void Forget()=>server=null;

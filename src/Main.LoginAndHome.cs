@@ -205,7 +205,7 @@ public partial class Main : Shell
             {
                 return;
             }
-            Options current = Options.Load();
+            Options current = Pref;
             // Addresses are compared after normalizing, so two spellings of the same server do not
             // count as a change.
             bool changed = TrustedServer.Normalize(current.Address) != TrustedServer.Normalize(url[0]);

@@ -324,7 +324,7 @@ public partial class Main : Shell
         {
             Add("Mesaj către " + c.Id, () => Open(c.Id)); Add("Vezi profilul", () => Profile(c.Id, this));
             Add("Sunet pentru mesaje…", () => ChooseSound(c.Id));
-            MenuItem sounds = Add("");
+            MenuItem sounds = Add("Audibles");
             foreach (var (id, name) in Tunes.Index())
             {
                 MenuItem item = new() { Header = name };
@@ -341,7 +341,7 @@ public partial class Main : Shell
             }
             if (c.Online) { Add("Apel audio", () => StartCall(c.Id, false)); Add("Apel video", () => StartCall(c.Id, true)); }
             Add(c.Favorite ? "Elimină din favorite" : "Adaugă la favorite", () => Change("favorite", c.Id, after: c.Favorite ? 0 : 1));
-            MenuItem move = Add("");
+            MenuItem move = Add("Mută în");
             foreach (ContactGroup g in Groups()) { MenuItem item = new() { Header = UI.T(g.Title, 13), IsChecked = g.Id == c.Folder, IsEnabled = g.Id != c.Folder }; item.Click += (_, _) => Change("move", c.Id, after: g.Id); move.Items.Add(item); }
             Add("Poreclă privată…", () => { string alias = Ask("Poreclă privată", "Alias", c.Nickname, 80); if (!string.IsNullOrWhiteSpace(alias)) Change("set-alias", c.Id, alias); });
             if (Data?.Status == "Invizibil") Add(VisibilityLabel(c), () => Change("visibility", c.Id, c.CanSeeMe ? "hide" : "allow"));

@@ -199,11 +199,12 @@ public partial class App: Application
           return;
         }
         var options = Options.Load();
-        // In Alpha builds a saved address other than the fixed one is replaced, and Ticket is
-        // cleared along with it.
-        if (Options.Alpha && options.Address != Options.PublicServer)
+        if (e.Args is ["--login", "--server", var chosen]) Client.Server = Uri.UnescapeDataString(chosen);
+        // In Alpha builds a saved address other than the fixed one, or the one --server names, is
+        // replaced, and Ticket is cleared along with it.
+        if (Options.Alpha && options.Address != Client.Server)
         {
-          options.Address = Options.PublicServer;
+          options.Address = Client.Server;
           options.Ticket = "";
         }
         UI.Theme(options);
